@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Brilelor.Windows.Forensic;
+
+/// <summary>
+/// Výsledok kontroly pri výmene certifikátu: počet skontrolovaných aktívnych
+/// registračných pokladní a fiškálne čísla, ktoré neboli nájdené.
+/// </summary>
+public sealed record CertificateReplacementValidation(
+    int ActiveRegistersChecked,
+    IReadOnlyList<string> MissingFiscalNumbers);
