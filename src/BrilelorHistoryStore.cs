@@ -1,5 +1,4 @@
 using System.Text.Json;
-using FiscalGateway.Library.Daemon;
 using Microsoft.Data.Sqlite;
 
 namespace Brilelor.Windows.Infrastructure;

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Brilelor.Services;
-using Brilelor.Storage;
 using Serilog;
 
 namespace Brilelor.Windows.Infrastructure;

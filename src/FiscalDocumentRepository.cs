@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Brilelor.Windows.Json;
 using Microsoft.Data.Sqlite;
 
 namespace Brilelor.Windows.Infrastructure;

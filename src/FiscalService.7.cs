@@ -6,8 +6,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Brilelor.Windows.Domain;
-using Brilelor.Windows.Security;
 using Microsoft.Data.Sqlite;
 using Serilog;
 

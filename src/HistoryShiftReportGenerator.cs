@@ -1,11 +1,3 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
-using WindowsReportColor = MigraDoc.DocumentObjectModel.Color;
-
 namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>

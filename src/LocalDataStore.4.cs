@@ -1,6 +1,5 @@
 using System.Data;
 using System.Globalization;
-using Brilelor.Windows.Domain;
 using Microsoft.Data.Sqlite;
 
 namespace Brilelor.Windows.Infrastructure;

@@ -1,19 +1,4 @@
 using System.IO.Compression;
-using Brilelor.Windows.DataStorage;
-using Brilelor.Windows.DocumentProcessing;
-using Brilelor.Windows.Fiscal;
-using Brilelor.Windows.FiscalOperations;
-using Brilelor.Windows.FiscalResponses;
-using Brilelor.Windows.IntegrationOutbox;
-using Brilelor.Windows.FiscalDocuments;
-using Brilelor.Windows.InvoiceReturns;
-using Brilelor.Windows.InvoiceConversions;
-using Brilelor.Windows.LicenseOperations;
-using Brilelor.Windows.ObjectState;
-using Brilelor.Windows.OfflineFiscal;
-using Brilelor.Windows.RegisterRecovery;
-using Brilelor.Windows.Reports;
-using Brilelor.Windows.OfflineReports;
 using Microsoft.Data.Sqlite;
 
 namespace Brilelor.Windows.Infrastructure;

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Serilog;
-using Brilelor.Windows.Endpoints;
 using Brilelor.Windows.Infrastructure;
 
 public partial class Program {
