@@ -30,7 +30,7 @@ public static class FiscalZReportFormatter
         ValidateWidth(width);
         if (!TryReadReport(xml, out XElement? root))
         {
-            return FiscalCheckFormatter.Render(xml, fiscalNumber, width, withPaymentDetails: true, title: "Z-ЗВІТ");
+            return FiscalCheckFormatter.Render(xml, fiscalNumber, width, fallbackTitle: "Z-ЗВІТ");
         }
 
         // The current Ukrainian time is used only when the head carries neither ORDERDATE nor a
