@@ -338,7 +338,7 @@ public sealed class FiscalLegacyApi
             return Results.BadRequest(new { error = "Передайте файл ключа у полі PrivatePart і пароль у полі Password." });
         var form = await context.Request.ReadFormAsync(cancellationToken);
         // Key type 1 is not handled here and is reported as unimplemented.
-        if (form["KeyType"].ToString() == "1") return LegacyApiEndpoints.Unimplemented(new LegacyApiOperation(context.Request.Path, "POST"));
+        if (form["KeyType"].ToString() == "1") return LegacyApiEndpoints.Unimplemented(new LegacyApiOperation(context.Request.Path, "POST", "Господарські одиниці за ключем"));
         var privateKey = form.Files.GetFile("PrivatePart") ?? form.Files.GetFile("privatePart");
         var certificateFile = form.Files.GetFile("certificate");
         var password = form["Password"].ToString();
@@ -463,7 +463,7 @@ public sealed class FiscalLegacyApi
         {
             var openingBalance = store.GetOrCreateShiftOpeningCashBalance(registrar.Id, openingTime.Value);
             var documents = store.GetShiftCashBalanceDocuments(registrar.Id, openingTime.Value, DateTimeOffset.UtcNow);
-            return BrilelorShiftClosureBuilder.CalculateCashBalanceFromDocuments(documents, openingBalance: openingBalance);
+            return BrilelorShiftClosureBuilder.CalculateCashBalanceFromDocuments(documents, null, null, false, null, null, openingBalance);
         }
         catch (InvalidDataException ex) { throw new FiscalRequestException(409, "Не вдалося достовірно визначити залишок готівки: " + ex.Message); }
     }
@@ -634,7 +634,7 @@ public sealed class FiscalLegacyApi
         // Storno sends no products and one zero cash payment, with the header number as the
         // reversed receipt.
         var receipt = new FiscalReceiptInput(null, null, null, null, null, null, number, null, null, null, null, [],
-            [new FiscalPaymentDraft(0, "Готівка", 0m)], []);
+            [new FiscalPaymentDraft(0, "Готівка", 0m, null, null)], []);
         return Text(await fiscal.ReceiptAsync(Company(context), FiscalNumber(context), receipt, 5, cancellationToken));
     }
 
