@@ -1,0 +1,53 @@
+// Shared by the pages: one fetch helper and a place to show the server's answer.
+async function call(method, url, body) {
+  const options = { method, headers: {} };
+  if (body instanceof FormData) options.body = body;
+  else if (body !== undefined) {
+    options.headers['Content-Type'] = 'application/json';
+    options.body = JSON.stringify(body);
+  }
+  const response = await fetch(url, options);
+  const text = await response.text();
+  let data = text;
+  try { data = text ? JSON.parse(text) : null; } catch { /* plain text answer */ }
+  return { ok: response.ok, status: response.status, data };
+}
+
+function show(result) {
+  const out = document.getElementById('out');
+  const message = result.data && (result.data.detail || result.data.message || result.data.error);
+  out.textContent = (result.ok ? 'OK ' : 'Помилка ') + result.status + '\n'
+    + (message && !result.ok ? message + '\n' : '')
+    + (typeof result.data === 'string' ? result.data : JSON.stringify(result.data, null, 2));
+  return result;
+}
+
+function value(id) { return document.getElementById(id).value.trim(); }
+
+async function fillCompanies(selectId) {
+  const result = await call('GET', '/api/companies');
+  const select = document.getElementById(selectId);
+  select.innerHTML = '';
+  const companies = Array.isArray(result.data) ? result.data : (result.data && result.data.companies) || [];
+  for (const company of companies) {
+    const option = document.createElement('option');
+    option.value = company.id;
+    option.textContent = (company.name || company.id) + ' (' + (company.taxId || company.tin || '') + ')';
+    select.appendChild(option);
+  }
+  return show(result);
+}
+
+async function fillCashiers(companySelectId, selectId) {
+  const company = encodeURIComponent(document.getElementById(companySelectId).value);
+  const result = await call('GET', `/api/companies/${company}/workspace`);
+  const select = document.getElementById(selectId);
+  select.innerHTML = '';
+  for (const user of (result.data && result.data.users) || []) {
+    const option = document.createElement('option');
+    option.value = user.id;
+    option.textContent = user.username + (user.fiscalNumber ? ' — каса ' + user.fiscalNumber : '');
+    select.appendChild(option);
+  }
+  return show(result);
+}
