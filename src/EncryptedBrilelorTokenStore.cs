@@ -18,9 +18,6 @@ public sealed class EncryptedBrilelorTokenStore
 
     public void Save(string companyId, string token)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("DPAPI token storage is only available on Windows.");
-
         // The same rules are checked again on Load, so a stored token that fails them is reported
         // as invalid data.
         if (string.IsNullOrWhiteSpace(token) || token.Length > 2048 || token.Any(char.IsWhiteSpace))
@@ -51,9 +48,6 @@ public sealed class EncryptedBrilelorTokenStore
 
     public string Load(string companyId)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("DPAPI token storage is only available on Windows.");
-
         var raw = File.ReadAllBytes(GetPath(companyId));
         byte[]? plain = null;
         try

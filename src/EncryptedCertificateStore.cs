@@ -21,9 +21,6 @@ public sealed class EncryptedCertificateStore
 
     public string Save(byte[] container, string password, byte[]? certificate = null, string? keyId = null)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("DPAPI certificate storage is only available on Windows.");
-
         // A random GUID name never collides with an existing file and always passes
         // ValidateFileName on later calls.
         var fileName = $"{Guid.NewGuid():N}{EncryptedExtension}";
@@ -45,9 +42,6 @@ public sealed class EncryptedCertificateStore
 
                 public void Update(string fileName, byte[] container, string password, byte[] certificate, string keyId)
                 {
-                        if (!OperatingSystem.IsWindows())
-                                throw new PlatformNotSupportedException("DPAPI certificate storage is only available on Windows.");
-
                         ValidateFileName(fileName);
 
                         var filePath = Path.Combine(dataPaths.Certificates, fileName);
@@ -60,9 +54,6 @@ public sealed class EncryptedCertificateStore
                 }
     public StoredKeyContainer Load(string fileName)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("DPAPI certificate storage is only available on Windows.");
-
         ValidateFileName(fileName);
 
         var raw = File.ReadAllBytes(Path.Combine(dataPaths.Certificates, fileName));
@@ -164,9 +155,6 @@ public sealed class EncryptedCertificateStore
         string? keyId,
         bool atomic)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("DPAPI certificate storage is only available on Windows.");
-
         var passwordBytes = Encoding.UTF8.GetBytes(password);
         var certificateBytes = certificate ?? [];
         var keyIdBytes = Encoding.UTF8.GetBytes(keyId ?? string.Empty);
