@@ -24,15 +24,27 @@ public sealed class DpsFiscalClient(HttpClient http)
             {
                 response = await http.PostAsync(relativePath, body, cancellationToken);
             }
-            catch (Exception exception) when (exception is HttpRequestException
-                || (exception is TaskCanceledException && !cancellationToken.IsCancellationRequested))
+            catch (HttpRequestException exception) when (exception.HttpRequestError is HttpRequestError.NameResolutionError
+                or HttpRequestError.ConnectionError or HttpRequestError.SecureConnectionError)
             {
+                // The server never got the request, so it is safe to send again.
                 if (attempt >= Attempts)
                     throw new DpsTransportException($"Фіскальний сервер ДПС недоступний: {exception.Message}", exception)
                     {
+                        RequestNotSent = true,
                         Reason = exception.InnerException?.Message ?? exception.Message,
                     };
                 await Task.Delay(TimeSpan.FromMilliseconds(300 * attempt), cancellationToken);
+            }
+            catch (Exception exception) when (exception is HttpRequestException
+                || (exception is TaskCanceledException && !cancellationToken.IsCancellationRequested))
+            {
+                // A timeout or a broken exchange is not repeated: the server may already have
+                // registered the document, which callers check by its local number.
+                throw new DpsTransportException($"Фіскальний сервер ДПС не відповів: {exception.Message}", exception)
+                {
+                    Reason = exception.InnerException?.Message ?? exception.Message,
+                };
             }
         }
 
@@ -45,12 +57,20 @@ public sealed class DpsFiscalClient(HttpClient http)
             var text = Decode(bytes).Trim();
             string? code = null;
             var message = text;
-            if (DpsFiscalProtocol.TryParseServerError(text, out var parsedCode, out var description))
+            var parsed = DpsFiscalProtocol.TryParseServerError(text, out var parsedCode, out var description);
+            if (parsed)
             {
                 // Only the number is kept: callers compare the code itself ("9", "11").
                 code = parsedCode.Split(' ')[0];
                 message = string.IsNullOrEmpty(description) ? text : description;
             }
+            // A 5xx without the server's error text comes from the server or a gateway failing, not
+            // from a decision on the request.
+            if (!parsed && (int)response.StatusCode >= 500)
+                throw new DpsTransportException($"Фіскальний сервер ДПС недоступний (HTTP {(int)response.StatusCode}).", null)
+                {
+                    Reason = string.IsNullOrEmpty(text) ? response.ReasonPhrase : text,
+                };
             throw new DpsRejectedException((int)response.StatusCode, code,
                 string.IsNullOrEmpty(message) ? $"Фіскальний сервер ДПС відхилив запит (HTTP {(int)response.StatusCode})." : message);
         }
