@@ -1,0 +1,218 @@
+using System.Diagnostics;
+using System.Formats.Asn1;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Brilelor.Tests;
+
+/// <summary>Starts stubs/dps (built with the tests) on a free loopback port with its example seed.</summary>
+public sealed class DpsStandIn : IDisposable
+{
+    private readonly Process _process;
+
+    public DpsStandIn()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs", "dps")))
+            root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("stubs/dps");
+        var stub = Path.Combine(root, "stubs", "dps");
+        var dll = Directory.GetFiles(Path.Combine(stub, "bin"), "DpsStandIn.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        Port = DpsTests.FreePort();
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            ArgumentList = { dll, "--urls", $"http://127.0.0.1:{Port}", "--seed", Path.Combine(stub, "seed.example.json"), "--Logging:LogLevel:Default=Warning" },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        _process = Process.Start(start)!;
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        for (var waited = 0; ; waited += 100)
+        {
+            try
+            {
+                using var probe = new TcpClient();
+                probe.Connect(IPAddress.Loopback, Port);
+                return;
+            }
+            catch (SocketException) when (waited < 30_000 && !_process.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public int Port { get; }
+
+    public DpsFiscalClient Client() => new(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/fs/") });
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
+
+public sealed class DpsTests(DpsStandIn server) : IClassFixture<DpsStandIn>
+{
+    // Seed (stubs/dps/seed.example.json): 1234567890 holds 4000000001-2; the company 12345678 holds
+    // 4000000101 and the closed 4000000102, and lets the holder of 2222222222 act for it.
+    private static readonly X509Certificate2 Person = Key("drfo", "1234567890");
+    private static readonly X509Certificate2 Director = Key("drfo", "2222222222");
+    private readonly DpsFiscalClient _client = server.Client();
+
+    [Theory]
+    [InlineData("drfo", "1234567890", "1234567890")]
+    [InlineData("serial", "EDRPOU-12345678", "12345678")]
+    [InlineData("drfo", "2222222222", "12345678")]
+    [InlineData("serial", "TINUA-9999999999", "")]
+    public async Task ObjectsListOnlyWhatTheSignerHolds(string kind, string taxId, string expectedTin)
+    {
+        var objects = await CommandAsync(Key(kind, taxId), "Objects");
+
+        var tins = objects!["TaxObjects"]!.AsArray().Select(item => item!["Tin"]!.GetValue<string>()).Distinct();
+        Assert.Equal(expectedTin, string.Join(",", tins));
+    }
+
+    [Fact]
+    public async Task RegistrarStateIsAnsweredForTheOwnerOnly()
+    {
+        var state = await CommandAsync(Person, "TransactionsRegistrarState", new() { ["NumFiscal"] = 4000000002, ["IncludeTaxObject"] = true });
+        Assert.Equal(0, state!["ShiftState"]!.GetValue<int>());
+        Assert.Equal(1, state["NextLocalNum"]!.GetValue<long>());
+        Assert.Equal("1234567890", state["TaxObject"]!["Tin"]!.GetValue<string>());
+
+        var foreign = await Assert.ThrowsAsync<DpsRejectedException>(() =>
+            CommandAsync(Person, "TransactionsRegistrarState", new() { ["NumFiscal"] = 4000000101 }));
+        Assert.Equal(("3", 400), (foreign.ErrorCode, foreign.StatusCode));
+        var unsigned = await Assert.ThrowsAsync<DpsRejectedException>(() => CommandAsync(null, "Objects"));
+        Assert.Equal("2", unsigned.ErrorCode);
+    }
+
+    [Fact]
+    public async Task ShiftDocumentsGetConsecutiveNumbersAndMoveTheShiftState()
+    {
+        const string registrar = "4000000001";
+        var open = await SendAsync(Draft(registrar, 100, null, 1));
+        var first = long.Parse(open.OrderTaxNum);
+        var state = await CommandAsync(Person, "TransactionsRegistrarState", new() { ["NumFiscal"] = 4000000001 });
+        Assert.Equal((1, 2L, open.OrderTaxNum), (state!["ShiftState"]!.GetValue<int>(), state["NextLocalNum"]!.GetValue<long>(), state["OpenShiftFiscalNum"]!.GetValue<string>()));
+
+        var sale = await SendAsync(Draft(registrar, 0, 0, 2) with
+        {
+            Sum = 120m,
+            Products = [new FiscalProductDraft("1", "", "", "Кава", 2m, 60m, 120m, "А")],
+            Payments = [new FiscalPaymentDraft(0, "Готівка", 120m, 200m, 80m)],
+            Taxes = [new FiscalTaxDraft(0, "ПДВ", "А", 20m, 120m, 120m, 20m)],
+        });
+        var totals = (await CommandAsync(Person, "LastShiftTotals", new() { ["NumFiscal"] = 4000000001 }))!["Totals"]!;
+        Assert.Equal((1, 120m, 20m, 0), (totals["Real"]!["OrdersCount"]!.GetValue<int>(), totals["Real"]!["Sum"]!.GetValue<decimal>(),
+            totals["Real"]!["Tax"]![0]!["Sum"]!.GetValue<decimal>(), totals["Ret"]!["OrdersCount"]!.GetValue<int>()));
+
+        var sales = new ZPayTotals(120m, 1, [new ZPayFormTotals(0, "Готівка", 120m)], []);
+        var zReport = await SendAsync(DpsFiscalProtocol.BuildZReport(Draft(registrar, 0, null, 3), new ZReportTotals(sales, new ZPayTotals(0m, 0, [], []), new ZCashTotals(120m, 1)), 0m, 0m));
+        var close = await SendAsync(Draft(registrar, 101, null, 4));
+
+        Assert.Equal(new[] { first + 1, first + 2, first + 3 }, new[] { sale, zReport, close }.Select(ticket => long.Parse(ticket.OrderTaxNum)));
+        Assert.Equal("4", close.OrderNum);
+        state = await CommandAsync(Person, "TransactionsRegistrarState", new() { ["NumFiscal"] = 4000000001 });
+        Assert.Equal((0, 5L), (state!["ShiftState"]!.GetValue<int>(), state["NextLocalNum"]!.GetValue<long>()));
+        var documents = await CommandAsync(Person, "Documents", new() { ["NumFiscal"] = 4000000001, ["OpenShiftFiscalNum"] = open.OrderTaxNum });
+        Assert.Equal("OpenShift,SaleGoods,,CloseShift", string.Join(",", documents!["Documents"]!.AsArray().Select(item => (string?)item!["CheckDocType"])));
+        var copy = await _client.PostAsync("cmd", Encoding.UTF8.GetBytes($"{{\"Command\":\"Check\",\"RegistrarNumFiscal\":{registrar},\"NumFiscal\":\"{sale.OrderTaxNum}\"}}"), "application/json", default);
+        Assert.Contains($"<ORDERTAXNUM>{sale.OrderTaxNum}</ORDERTAXNUM>", DpsFiscalClient.Decode(copy.Body));
+        Assert.Contains("Кава", DpsFiscalClient.Decode(copy.Body));
+    }
+
+    [Theory]
+    [InlineData("4000000002", 100, 7L, "6")]   // local number out of order
+    [InlineData("4000000002", 0, 1L, "7")]     // a sale while the shift is closed
+    [InlineData("4000000101", 100, 1L, "3")]   // another taxpayer's registrar
+    public async Task RejectedDocumentsCarryTheServerCode(string registrar, int docType, long orderNumber, string code)
+    {
+        var rejected = await Assert.ThrowsAsync<DpsRejectedException>(() => SendAsync(Draft(registrar, docType, docType == 0 ? 0 : null, orderNumber)));
+
+        Assert.Equal((code, 400), (rejected.ErrorCode, rejected.StatusCode));
+        Assert.False(string.IsNullOrWhiteSpace(rejected.Message));
+    }
+
+    [Fact]
+    public async Task UnreachableServerIsATransportFailure()
+    {
+        var client = new DpsFiscalClient(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{FreePort()}/fs/") });
+
+        var failure = await Assert.ThrowsAsync<DpsTransportException>(() =>
+            client.PostAsync("cmd", Encoding.UTF8.GetBytes("{\"Command\":\"ServerState\"}"), "application/json", default));
+        Assert.True(failure.RequestNotSent);
+    }
+
+    internal static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private async Task<JsonNode?> CommandAsync(X509Certificate2? signer, string name, JsonObject? fields = null)
+    {
+        var command = fields ?? new JsonObject();
+        command["Command"] = name;
+        command["UID"] = Guid.NewGuid().ToString("D").ToUpperInvariant();
+        var body = Encoding.UTF8.GetBytes(command.ToJsonString());
+        var exchange = signer is null
+            ? await _client.PostAsync("cmd", body, "application/json", default)
+            : await _client.PostAsync("cmd", Sign(signer, body), "application/octet-stream", default);
+        return exchange.IsNoContent ? null : JsonNode.Parse(DpsFiscalClient.Decode(exchange.Body));
+    }
+
+    private Task<FiscalTicket> SendAsync(FiscalDocumentDraft draft) => SendAsync(DpsFiscalProtocol.BuildCheck(draft));
+
+    private async Task<FiscalTicket> SendAsync(byte[] xml)
+    {
+        var exchange = await _client.PostAsync("doc", Sign(Person, xml), "application/octet-stream", default);
+        return DpsFiscalProtocol.TryParseTicket(exchange.Body)!;
+    }
+
+    private static FiscalDocumentDraft Draft(string registrar, int docType, int? subType, long orderNumber) => new(
+        Guid.NewGuid().ToString("D").ToUpperInvariant(), docType, subType, "1234567890", null, "ФОП Тестовий", "Магазин", "м. Київ",
+        DpsFiscalProtocol.UkrainianNow(), orderNumber, 1, registrar, "Тестовий касир", null, false, false, null, null, null, null,
+        null, null, null, null, null, null, null, null, [], [], []);
+
+    /// <summary>A self-signed key whose tax id sits where the client reads it (crypto.md §2.6).</summary>
+    private static X509Certificate2 Key(string kind, string taxId)
+    {
+        var name = new X500DistinguishedNameBuilder();
+        name.AddCountryOrRegion("UA");
+        name.AddCommonName("Тестовий підписувач");
+        if (kind == "serial")
+            name.Add("2.5.4.5", taxId, UniversalTagNumber.PrintableString);
+        var request = new CertificateRequest(name.Build(), ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256);
+        if (kind == "drfo")
+        {
+            var attributes = new AsnWriter(AsnEncodingRules.DER);
+            using (attributes.PushSequence())
+            using (attributes.PushSequence())
+            {
+                attributes.WriteObjectIdentifier("1.2.804.2.1.1.1.11.1.4.1.1");
+                using (attributes.PushSetOf())
+                    attributes.WriteCharacterString(UniversalTagNumber.PrintableString, taxId);
+            }
+            request.CertificateExtensions.Add(new X509Extension("2.5.29.9", attributes.Encode(), false));
+        }
+        return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+    }
+
+    private static byte[] Sign(X509Certificate2 signer, byte[] content)
+    {
+        var cms = new SignedCms(new ContentInfo(content));
+        cms.ComputeSignature(new CmsSigner(signer) { IncludeOption = X509IncludeOption.EndCertOnly }, true);
+        return cms.Encode();
+    }
+}
