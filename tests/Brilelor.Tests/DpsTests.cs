@@ -144,6 +144,30 @@ public sealed class DpsTests(DpsStandIn server) : IClassFixture<DpsStandIn>
     }
 
     [Fact]
+    public async Task OfflinePackagesAdvanceTheRegistrarAndRenewTheSession()
+    {
+        const string registrar = "4000000101";
+        var session = (await CommandAsync(Director, "TransactionsRegistrarState", new() { ["NumFiscal"] = 4000000101 }))!["OfflineSessionId"]!.GetValue<string>();
+        byte[] Offline(int docType, int? subType, long number, string? previousHash) => Sign(Director, DpsFiscalProtocol.BuildCheck(
+            Draft(registrar, docType, subType, number) with { Offline = true, PreviousDocumentHash = previousHash, OfflineFiscalNumber = $"{session}.{number}.1" }));
+        var open = Offline(100, null, 2, null);
+
+        // Begin and open-shift are accepted; the check after them names a wrong predecessor hash.
+        var wrongChain = await Assert.ThrowsAsync<DpsRejectedException>(() => PackageAsync(Offline(102, null, 1, null), open, Offline(0, 0, 3, new string('0', 64))));
+        var whileOffline = await Assert.ThrowsAsync<DpsRejectedException>(() => SendAsync(DpsFiscalProtocol.BuildCheck(Draft(registrar, 0, 0, 3)), Director));
+        await PackageAsync(Offline(0, 0, 3, DpsFiscalProtocol.Sha256Hex(open)));
+        var end = await PackageAsync(Offline(103, null, 4, null));
+
+        Assert.Equal(("8", "9"), (wrongChain.ErrorCode, whileOffline.ErrorCode));
+        Assert.Contains("триває офлайн сесія", whileOffline.Message);
+        Assert.NotEqual(session, end.OfflineSessionId);
+        var state = await CommandAsync(Director, "TransactionsRegistrarState", new() { ["NumFiscal"] = 4000000101 });
+        Assert.Equal((1, 5L, end.OfflineSessionId), (state!["ShiftState"]!.GetValue<int>(), state["NextLocalNum"]!.GetValue<long>(), state["OfflineSessionId"]!.GetValue<string>()));
+        var info = await CommandAsync(Director, "DocumentInfoByLocalNum", new() { ["NumFiscal"] = 4000000101, ["NumLocal"] = 3 });
+        Assert.Equal($"{session}.3.1", info!["NumFiscal"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task UnreachableServerIsATransportFailure()
     {
         var client = new DpsFiscalClient(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{FreePort()}/fs/") });
@@ -174,9 +198,15 @@ public sealed class DpsTests(DpsStandIn server) : IClassFixture<DpsStandIn>
 
     private Task<FiscalTicket> SendAsync(FiscalDocumentDraft draft) => SendAsync(DpsFiscalProtocol.BuildCheck(draft));
 
-    private async Task<FiscalTicket> SendAsync(byte[] xml)
+    private async Task<FiscalTicket> SendAsync(byte[] xml, X509Certificate2? signer = null)
     {
-        var exchange = await _client.PostAsync("doc", Sign(Person, xml), "application/octet-stream", default);
+        var exchange = await _client.PostAsync("doc", Sign(signer ?? Person, xml), "application/octet-stream", default);
+        return DpsFiscalProtocol.TryParseTicket(exchange.Body)!;
+    }
+
+    private async Task<FiscalTicket> PackageAsync(params byte[][] signed)
+    {
+        var exchange = await _client.PostAsync("pck", Sign(Director, DpsFiscalProtocol.BuildPackage(signed)), "application/octet-stream", default);
         return DpsFiscalProtocol.TryParseTicket(exchange.Body)!;
     }
 
