@@ -117,9 +117,13 @@ public sealed class IssuerCertificateResolver(CmpClient cmpClient, CertificateDi
                     byte[] der = Convert.FromBase64String(certificateBytes);
                     // Copies the parsed identity and adds the key id and DER bytes that come from
                     // this session.
-                    UapkiCompanyIdentity identity = parsedIdentity.Value with { KeyId = keyId, Certificate = der };
-                    identity.IssuerCommonName = info?["issuer"]?["CN"]?.GetValue<string>();
-                    identity.HolderName = UapkiCertificateInspector.TryReadHolder(info).FullName;
+                    UapkiCompanyIdentity identity = parsedIdentity with
+                    {
+                        KeyId = keyId,
+                        Certificate = der,
+                        IssuerCommonName = info?["issuer"]?["CN"]?.GetValue<string>(),
+                        HolderName = UapkiCertificateInspector.TryReadHolder(info)?.FullName
+                    };
                     return new UapkiResolvedCertificate(identity, keyId, der);
                 }
                 catch (Exception exception) when (exception is UapkiException or FormatException or InvalidOperationException)

@@ -38,7 +38,7 @@ public sealed class UapkiCertificateInspector
             throw new InvalidDataException("Файл ключа порожній.");
         }
 
-        using var session = sessions.Create(includeDefaultProviders: true);
+        using var session = sessions.Create(offline: false);
         session.OpenKeyContainerMemory(container, password);
         // A certificate supplied by the caller must be added before KEYS and SELECT_KEY, so that a
         // container without its own certificate can still resolve a certId.
@@ -333,7 +333,7 @@ public sealed class UapkiCertificateInspector
 
     public CertificateDisplayMetadata ReadMetadata(EncryptedCertificateStore.StoredKeyContainer key)
     {
-        using var session = sessions.Create(includeDefaultProviders: true);
+        using var session = sessions.Create(offline: false);
         session.OpenKeyContainerMemory(key.Container, key.Password);
         AddCertificate(session, key.Certificate);
 

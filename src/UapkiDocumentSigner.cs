@@ -83,6 +83,57 @@ public sealed class UapkiDocumentSigner(
         catch (Exception exception) when (exception is not OutOfMemoryException) { return null; }
     }
 
+    /// <summary>Signs content as attached CMS (CAdES-BES, or CAdES-T with qualifiedTimestamp) with the stored key.</summary>
+    public byte[] SignAttached(byte[] content, EncryptedCertificateStore.StoredKeyContainer key, bool qualifiedTimestamp)
+    {
+        var started = Stopwatch.GetTimestamp();
+        var tspUrls = qualifiedTimestamp ? GetTspUrls(key.Certificate) : null;
+        UapkiSessionPool<UapkiNativeSession>.Lease lease;
+        try
+        {
+            lease = sessions.Rent(offline: false, tspUrls);
+        }
+        catch (Exception exception)
+        {
+            LogSigningFailure(exception, "session", started, key, qualifiedTimestamp, tspUrls, reused: null);
+            throw;
+        }
+
+        using (lease)
+        {
+            var stage = "open";
+            try
+            {
+                OpenKey(lease.Session, key);
+                stage = "sign";
+                // Certificate status is left unchecked only for BES documents, which are also signed offline.
+                var response = lease.Session.Process(CreateSignRequest(content, qualifiedTimestamp, ignoreCertStatus: !qualifiedTimestamp));
+                var signature = response["result"]?["signatures"]?[0]?["bytes"]?.GetValue<string>();
+                if (string.IsNullOrWhiteSpace(signature))
+                    throw new UapkiException("UAPKI did not return a signature.") { Method = "SIGN" };
+                return Convert.FromBase64String(signature);
+            }
+            catch (Exception exception)
+            {
+                LogSigningFailure(exception, stage, started, key, qualifiedTimestamp, tspUrls, lease.Reused);
+                if (exception is UapkiException { ErrorCode: CertificateChainNotFoundError } native)
+                    throw new UapkiException(
+                        $"Не вдалося отримати кваліфіковану позначку часу: сертифікат ЦСК \"{IssuerOf(key.Certificate)}\" відсутній у довірених. Позначка часу: {DescribeTsp(qualifiedTimestamp, tspUrls)}.",
+                        native.ErrorCode)
+                    {
+                        Method = native.Method,
+                        ErrorName = native.ErrorName,
+                        ElapsedMs = native.ElapsedMs
+                    };
+                throw;
+            }
+            finally
+            {
+                CloseKey(lease);
+            }
+        }
+    }
+
     /// <summary>Returns the encapsulated payload from Diia's signed response.</summary>
     /// <remarks>
     /// The response is encoded exactly as this class emitted it: DER SignedData with a nested
@@ -107,7 +158,7 @@ public sealed class UapkiDocumentSigner(
         var started = Stopwatch.GetTimestamp();
         // Disposing the lease returns the session to the pool unless Discard was called on a
         // failure path.
-        using var lease = sessions.Rent();
+        using var lease = sessions.Rent(offline: false);
         try
         {
             var response = lease.Session.Process(new JsonObject
@@ -243,9 +294,9 @@ public sealed class UapkiDocumentSigner(
             ["method"] = "CERT_INFO",
             ["parameters"] = new JsonObject { ["certId"] = certificateId }
         })["result"]?.AsObject();
-        // A null signingTime checks validity against the current time, so an expired or
+        // A null currentTime checks validity against the current time, so an expired or
         // not-yet-valid certificate fails here, before any SIGN request.
-        if (!UapkiCertificateInspector.IsCertificateCurrentlyValid(info, signingTime: null))
+        if (!UapkiCertificateInspector.IsCertificateCurrentlyValid(info, currentTime: null))
             throw new UapkiException("The selected signing certificate is not currently valid.");
     }
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Brilelor.Windows.Forensic;
+namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>
 /// Výsledok kontroly pri výmene certifikátu: počet skontrolovaných aktívnych
