@@ -22,7 +22,7 @@ public sealed partial class LocalDataStore
     /// Picks one registrar of the owner. A null companyId or fiscalNumber disables that filter.
     /// Open registrars come first, then active ones, then the oldest.
     /// </summary>
-    public FiscalRegistrarRecord? GetRegistrar(string ownerIdentityId, string? companyId, string? fiscalNumber)
+    public FiscalRegistrarRecord? GetRegistrar(string ownerIdentityId, string? companyId, string? fiscalNumber = null)
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
@@ -242,13 +242,13 @@ public sealed partial class LocalDataStore
     /// </summary>
     public void SaveRegistrarExchange(
         string registrarId,
-        string? stateJson,
-        string? objectsJson,
-        long? nextLocalNum,
-        long? offlineSequence,
-        string? sessionId,
-        string? seed,
-        bool? testing)
+        string? stateJson = null,
+        string? objectsJson = null,
+        long? nextLocalNum = null,
+        long? nextOfflineLocalNumber = null,
+        string? offlineSessionId = null,
+        string? offlineSeed = null,
+        bool? testing = null)
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
@@ -268,9 +268,9 @@ public sealed partial class LocalDataStore
         command.Parameters.AddWithValue("$state_json", (object?)stateJson ?? DBNull.Value);
         command.Parameters.AddWithValue("$objects_json", (object?)objectsJson ?? DBNull.Value);
         command.Parameters.AddWithValue("$next_local_num", (object?)nextLocalNum ?? DBNull.Value);
-        command.Parameters.AddWithValue("$offline_sequence", (object?)offlineSequence ?? DBNull.Value);
-        command.Parameters.AddWithValue("$session_id", (object?)sessionId ?? DBNull.Value);
-        command.Parameters.AddWithValue("$seed", (object?)seed ?? DBNull.Value);
+        command.Parameters.AddWithValue("$offline_sequence", (object?)nextOfflineLocalNumber ?? DBNull.Value);
+        command.Parameters.AddWithValue("$session_id", (object?)offlineSessionId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$seed", (object?)offlineSeed ?? DBNull.Value);
         // A nullable bool needs an explicit 1 or 0 here, because SQLite has no boolean type.
         command.Parameters.AddWithValue("$testing", testing is null ? DBNull.Value : testing.Value ? 1 : 0);
         _ = command.ExecuteNonQuery();
@@ -387,7 +387,7 @@ public sealed partial class LocalDataStore
     public void SetManualOffline(
         string registrarId,
         bool offline,
-        string? startedAtUtc,
+        string? startedAtUtc = null,
         string? chainStartedAtUtc = null)
     {
         using var connection = Open();
@@ -535,5 +535,23 @@ public sealed partial class LocalDataStore
             """;
         command.Parameters.AddWithValue("$id", registrarId);
         return command.ExecuteScalar() as string;
+    }
+
+    /// <summary>
+    /// Reads the 33 columns of the registrar SELECT in order. NULL text columns come back as null.
+    /// </summary>
+    private static FiscalRegistrarRecord ReadRegistrar(SqliteDataReader reader)
+    {
+        string? Text(int ordinal) => reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
+        return new FiscalRegistrarRecord(
+            reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3), reader.GetString(4),
+            reader.GetString(5), reader.GetString(6), reader.GetString(7),
+            reader.GetString(8), reader.GetString(9), Text(10)!, reader.GetInt64(11),
+            reader.GetInt64(12) == 1, reader.GetInt64(13), reader.GetInt64(14), Text(15)!,
+            Text(16)!, reader.GetString(17), reader.GetInt64(18) == 1, reader.GetInt64(19) == 1,
+            reader.GetInt64(20) == 1, Text(21)!, Text(22)!, Text(23)!,
+            reader.GetInt64(24), Text(25)!, Text(26)!,
+            Text(27)!, reader.GetString(28), reader.GetInt32(29),
+            Text(30)!, Text(31)!, Text(32)!);
     }
 }

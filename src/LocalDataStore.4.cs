@@ -25,7 +25,7 @@ WHERE fiscal_register_id = $register
     OR ($offline IS NOT NULL AND offline_fiscal_number = $offline))
 LIMIT 1;
 """;
-            exists.Parameters.AddWithValue("$register", document.RegisterId);
+            exists.Parameters.AddWithValue("$register", document.RegisterId ?? (object)DBNull.Value);
             exists.Parameters.AddWithValue("$fiscal", document.FiscalNumber ?? (object)DBNull.Value);
             exists.Parameters.AddWithValue("$offline", document.OfflineFiscalNumber ?? (object)DBNull.Value);
             // The check and the insert share one transaction, so the duplicate test and the write
@@ -54,21 +54,21 @@ VALUES(
     $sum, $dps_shift);
 """;
         command.Parameters.AddWithValue("$id", document.Id);
-        command.Parameters.AddWithValue("$company", document.CompanyId);
-        command.Parameters.AddWithValue("$register", document.RegisterId);
+        command.Parameters.AddWithValue("$company", document.CompanyId ?? (object)DBNull.Value);
+        command.Parameters.AddWithValue("$register", document.RegisterId ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$shift_id", document.LocalShiftId ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$type", document.DocumentType);
+        command.Parameters.AddWithValue("$type", document.DocumentType ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$payload", document.Payload);
-        command.Parameters.AddWithValue("$sha", document.PayloadSha256);
+        command.Parameters.AddWithValue("$sha", document.PayloadSha256 ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$fiscal", document.FiscalNumber ?? (object)DBNull.Value);
         // Both created_at_utc and acknowledged_at_utc take the document's own date. The import
         // time is not used for either.
-        command.Parameters.AddWithValue("$created", document.DocumentDateUtc);
+        command.Parameters.AddWithValue("$created", document.DocumentDateUtc ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$offline", document.OfflineFiscalNumber ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$class", document.DocumentClass ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$check_type", document.CheckDocumentType ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$check_subtype", document.CheckDocumentSubtype ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$doc_date", document.DocumentDateUtc);
+        command.Parameters.AddWithValue("$doc_date", document.DocumentDateUtc ?? (object)DBNull.Value);
         // The sum is stored as invariant text, so 12.5 is written as "12.5" whatever the current
         // culture is. Null is stored as NULL.
         command.Parameters.AddWithValue("$sum", document.TotalSum?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? (object)DBNull.Value);

@@ -525,9 +525,9 @@ public sealed partial class LocalDataStore
                   AND r.company_id = $company_id
                   AND r.closed = 0;
                 """;
-            selection.Parameters.AddWithValue("$certificate_id", certificateId);
+            selection.Parameters.AddWithValue("$certificate_id", (object?)certificateId ?? DBNull.Value);
             selection.Parameters.AddWithValue("$company_id", companyId);
-            selection.Parameters.AddWithValue("$register_id", fiscalRegisterId);
+            selection.Parameters.AddWithValue("$register_id", (object?)fiscalRegisterId ?? DBNull.Value);
             if (selection.ExecuteScalar() is null)
             {
                 return CashierSaveResult.InvalidSelection;
@@ -598,9 +598,9 @@ public sealed partial class LocalDataStore
             command.Parameters.AddWithValue("$id", userId);
             command.Parameters.AddWithValue("$company_id", companyId);
             command.Parameters.AddWithValue("$username", assignedUsername);
-            command.Parameters.AddWithValue("$certificate_id", certificateId);
-            command.Parameters.AddWithValue("$fiscal_register_id", fiscalRegisterId);
-            command.Parameters.AddWithValue("$holder_name", holderName);
+            command.Parameters.AddWithValue("$certificate_id", (object?)certificateId ?? DBNull.Value);
+            command.Parameters.AddWithValue("$fiscal_register_id", (object?)fiscalRegisterId ?? DBNull.Value);
+            command.Parameters.AddWithValue("$holder_name", (object?)holderName ?? DBNull.Value);
             if (hash is not null)
             {
                 command.Parameters.Add("$password_hash", SqliteType.Blob).Value = hash;
@@ -623,7 +623,7 @@ public sealed partial class LocalDataStore
                     VALUES ($user_id, $register_id);
                     """;
                 accessCommand.Parameters.AddWithValue("$user_id", userId);
-                accessCommand.Parameters.AddWithValue("$register_id", fiscalRegisterId);
+                accessCommand.Parameters.AddWithValue("$register_id", (object?)fiscalRegisterId ?? DBNull.Value);
                 accessCommand.ExecuteNonQuery();
             }
             transaction.Commit();

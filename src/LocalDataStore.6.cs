@@ -65,7 +65,7 @@ public sealed partial class LocalDataStore
             insert.Parameters.AddWithValue("$company_id", companyId);
             insert.Parameters.AddWithValue("$serial", serialNumber);
             insert.Parameters.AddWithValue("$file_name", fileName);
-            insert.Parameters.AddWithValue("$expires", expiresAtUtc);
+            insert.Parameters.AddWithValue("$expires", (object?)expiresAtUtc ?? DBNull.Value);
             insert.Parameters.AddWithValue("$issuer", issuerCommonName ?? (object)DBNull.Value);
             insert.Parameters.AddWithValue("$holder", holderName ?? (object)DBNull.Value);
             // Round-trip "O" format, for example 2024-05-01T10:00:00.0000000+00:00.

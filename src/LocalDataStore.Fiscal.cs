@@ -223,8 +223,12 @@ LIMIT 1;
                              !registerDocuments.All(document => document.DocumentType is "offline-begin" or "offline-end")
             ? BrilelorShiftClosureBuilder.CalculateCashBalanceFromDocuments(
                 registerDocuments,
-                hasZReportReference: checkpoint is not null,
-                cashBalanceAtZReport: checkpoint?.CashBalance ?? 0m)
+                null,
+                null,
+                openingVerifiedByDps: checkpoint is not null,
+                null,
+                null,
+                openingBalance: checkpoint?.CashBalance ?? 0m)
             : 0m;
 
         using var transaction = connection.BeginTransaction();
@@ -505,7 +509,7 @@ WHERE fiscal_register_id = $id AND ($pending = 0 OR delivery_status = 'pending')
     /// <summary>
     /// Each event gets a fresh 32-character hex id and starts with zero attempts.
     /// </summary>
-    public void EnqueueOutbox(string companyId, string eventType, string payloadJson, string status, string? lastError)
+    public void EnqueueOutbox(string companyId, string eventType, string payloadJson, string status, string? lastError = null)
     {
         using var connection = Open();
         using var command = connection.CreateCommand();

@@ -327,7 +327,7 @@ public sealed partial class LocalDataStore
             certificateCommand.Parameters.AddWithValue("$company_id", legacyCompany.Id);
             certificateCommand.Parameters.AddWithValue("$serial_number", certificateSerialNumber);
             certificateCommand.Parameters.AddWithValue("$file_name", certificateFileName);
-            certificateCommand.Parameters.AddWithValue("$expires_at", certificateExpiresAt);
+            certificateCommand.Parameters.AddWithValue("$expires_at", (object?)certificateExpiresAt ?? DBNull.Value);
             certificateCommand.Parameters.AddWithValue("$issuer",
                 issuerCommonName ?? (object)DBNull.Value);
             certificateCommand.Parameters.AddWithValue("$holder",
@@ -403,7 +403,7 @@ public sealed partial class LocalDataStore
             command.Parameters.AddWithValue("$company_id", company.Id);
             command.Parameters.AddWithValue("$serial_number", certificateSerialNumber);
             command.Parameters.AddWithValue("$relative_file_name", certificateFileName);
-            command.Parameters.AddWithValue("$expires_at_utc", certificateExpiresAt);
+            command.Parameters.AddWithValue("$expires_at_utc", (object?)certificateExpiresAt ?? DBNull.Value);
             command.Parameters.AddWithValue("$issuer",
                 issuerCommonName ?? (object)DBNull.Value);
             command.Parameters.AddWithValue("$holder",
