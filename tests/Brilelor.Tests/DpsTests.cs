@@ -199,6 +199,21 @@ public sealed class DpsTests(DpsStandIn server) : IClassFixture<DpsStandIn>
         Assert.True(failure.RequestNotSent);
     }
 
+    [Theory]
+    [InlineData(HttpStatusCode.BadGateway, "<html>Bad gateway</html>", null)]
+    [InlineData(HttpStatusCode.BadRequest, "Код помилки: 11 ServerBusy\r\nСервер зайнятий", "11")]
+    public async Task GatewayFailureIsTransportAndServerErrorKeepsItsNumber(HttpStatusCode status, string body, string? code)
+    {
+        var client = new DpsFiscalClient(new HttpClient(new Answer(status, body)) { BaseAddress = new Uri("http://127.0.0.1:9/fs/") });
+
+        var failure = await Record.ExceptionAsync(() => client.PostAsync("cmd", [], "application/json", default));
+
+        if (code is null)
+            Assert.False(Assert.IsType<DpsTransportException>(failure).RequestNotSent);
+        else
+            Assert.Equal((code, "Сервер зайнятий"), (Assert.IsType<DpsRejectedException>(failure).ErrorCode, failure.Message));
+    }
+
     internal static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -236,4 +251,10 @@ public sealed class DpsTests(DpsStandIn server) : IClassFixture<DpsStandIn>
         Guid.NewGuid().ToString("D").ToUpperInvariant(), docType, subType, "1234567890", null, "ФОП Тестовий", "Магазин", "м. Київ",
         DpsFiscalProtocol.UkrainianNow(), orderNumber, 1, registrar, "Тестовий касир", null, false, false, null, null, null, null,
         null, null, null, null, null, null, null, null, [], [], []);
+
+    private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
+    }
 }
