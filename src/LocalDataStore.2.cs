@@ -856,7 +856,7 @@ public sealed partial class LocalDataStore
 
             // v20: Z-report cash balance snapshots and the per-company flag
             // to ignore the offline chain limit.
-            if (version < LocalDataStore.CurrentSchemaVersion)
+            if (version < 20)
             {
                 using var transaction = connection.BeginTransaction();
                 // Each Z-report document has at most one cash balance snapshot, and the snapshot
@@ -889,6 +889,33 @@ public sealed partial class LocalDataStore
                 {
                     command.Transaction = transaction;
                     command.CommandText = "INSERT INTO schema_migrations(version, applied_at_utc) VALUES (20, $applied_at_utc);";
+                    command.Parameters.AddWithValue("$applied_at_utc", DateTimeOffset.UtcNow.ToString("O"));
+                    command.ExecuteNonQuery();
+                }
+
+                transaction.Commit();
+                version = 20;
+            }
+
+            // v21: history shift key for upserts (ShiftId, else the opening fiscal number) and an
+            // index over documents whose delivery DPS has not confirmed ('uncertain').
+            if (version < 21)
+            {
+                using var transaction = connection.BeginTransaction();
+                foreach (var statement in new[]
+                {
+                    "ALTER TABLE shifts ADD COLUMN import_key TEXT;",
+                    "CREATE UNIQUE INDEX ux_shifts_register_import_key ON shifts(fiscal_register_id, import_key) WHERE import_key IS NOT NULL;",
+                    // A repeated key in older rows is left without one instead of failing the step.
+                    "UPDATE OR IGNORE shifts SET import_key = COALESCE(dps_shift_id, open_shift_fiscal_num);",
+                    "CREATE INDEX ix_documents_register_uncertain ON fiscal_documents(fiscal_register_id, local_number) WHERE delivery_status = 'uncertain';"
+                })
+                    Execute(connection, transaction, statement);
+
+                using (var command = connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    command.CommandText = "INSERT INTO schema_migrations(version, applied_at_utc) VALUES (21, $applied_at_utc);";
                     command.Parameters.AddWithValue("$applied_at_utc", DateTimeOffset.UtcNow.ToString("O"));
                     command.ExecuteNonQuery();
                 }

@@ -7,7 +7,7 @@ namespace Brilelor.Windows.Infrastructure;
 public sealed partial class LocalDataStore
 {
     public const string LegacyOwnerIdentityId = "local-owner";
-    private const int CurrentSchemaVersion = 20;
+    private const int CurrentSchemaVersion = 21;
     private const int BusyTimeoutSeconds = 5;
     private const long MinimumFreeBackupBytes = 256L * 1024 * 1024;
     private readonly string _databaseFile;
