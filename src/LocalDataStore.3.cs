@@ -327,15 +327,16 @@ public sealed partial class LocalDataStore
     /// <summary>
     /// Records the licence result only for the current session and only from 'unknown'. A late
     /// answer for a replaced session, or a second answer after the result is settled, returns
-    /// false. With refreshDenied, a 'denied' result may be replaced, but an 'allowed' one never is.
+    /// false. With offlineAllowed (the check that lets an offline register go online again), a
+    /// 'denied' result may be replaced, but an 'allowed' one never is.
     /// </summary>
     public bool CompleteLicenseCheck(
         string registrarId,
         string sessionId,
-        bool allowed,
+        bool success,
         string? status,
         string? paymentUrl,
-        bool refreshDenied = false)
+        bool offlineAllowed = false)
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
@@ -352,10 +353,10 @@ public sealed partial class LocalDataStore
             """;
         command.Parameters.AddWithValue("$id", registrarId);
         command.Parameters.AddWithValue("$session_id", sessionId);
-        command.Parameters.AddWithValue("$state", allowed ? "allowed" : "denied");
+        command.Parameters.AddWithValue("$state", success ? "allowed" : "denied");
         command.Parameters.AddWithValue("$status", (object?)status ?? DBNull.Value);
         command.Parameters.AddWithValue("$payment_url", (object?)paymentUrl ?? DBNull.Value);
-        command.Parameters.AddWithValue("$refresh_denied", refreshDenied ? 1 : 0);
+        command.Parameters.AddWithValue("$refresh_denied", offlineAllowed ? 1 : 0);
         return command.ExecuteNonQuery() == 1;
     }
 
