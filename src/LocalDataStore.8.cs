@@ -126,7 +126,7 @@ ON CONFLICT(fiscal_register_id, import_key) WHERE import_key IS NOT NULL DO UPDA
         using var connection = Open();
         using var command = connection.CreateCommand();
         var scope = string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "s");
-        command.CommandText = HistoryShiftColumns + scope + HistoryShiftFilter + """
+        command.CommandText = HistoryShiftColumns + "\n" + scope + HistoryShiftFilter + """
   AND ($after_date IS NULL OR s.opened_at_utc < $after_date OR (s.opened_at_utc = $after_date AND s.id < $after_id))
 ORDER BY s.opened_at_utc DESC, s.id DESC
 LIMIT $limit;
@@ -165,8 +165,9 @@ LIMIT $limit;
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
-        command.CommandText = HistoryDocumentColumns + "FROM fiscal_documents d "
+        command.CommandText = HistoryDocumentColumns + "\nFROM fiscal_documents d "
             + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d") + HistoryDocumentFilter + """
+
 ORDER BY d.doc_date_utc DESC, d.id DESC
 LIMIT $take OFFSET $skip;
 """;
@@ -199,7 +200,7 @@ LIMIT $take OFFSET $skip;
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
-        var scope = "FROM fiscal_documents d " + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d");
+        var scope = "\nFROM fiscal_documents d " + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d");
         command.CommandText = HistoryDocumentColumns + scope + HistoryDocumentFilter + """
   AND ($after_date IS NULL OR d.doc_date_utc < $after_date OR (d.doc_date_utc = $after_date AND d.id < $after_id))
 ORDER BY d.doc_date_utc DESC, d.id DESC
@@ -290,7 +291,7 @@ ORDER BY d.doc_date_utc, d.id;
         command.CommandText = """
 SELECT d.document_type, COALESCE(d.fiscal_number, d.offline_fiscal_number), d.doc_date_utc, d.payload
 FROM fiscal_documents d
-""" + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d") + $"""
+""" + "\n" + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d") + $"""
   AND d.document_type IN ('sale', 'refund')
   AND d.delivery_status IN {CountedDeliveryStatuses}
   AND COALESCE(d.fiscal_number, d.offline_fiscal_number) IS NOT NULL
@@ -324,7 +325,7 @@ ORDER BY d.doc_date_utc DESC, d.id DESC;
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
-        var scope = "FROM fiscal_documents d " + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d") + $"""
+        var scope = "\nFROM fiscal_documents d " + string.Format(CultureInfo.InvariantCulture, HistoryRegisterScope, "d") + $"""
   AND ({LegacyEntityTypeSql}) IS NOT NULL
   AND ($types IS NULL OR ({LegacyEntityTypeSql}) IN (SELECT value FROM json_each($types)))
   AND ($from IS NULL OR d.doc_date_utc >= $from)

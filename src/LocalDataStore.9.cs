@@ -33,7 +33,7 @@ JOIN certificate_metadata m ON m.id = u.certificate_id AND m.company_id = u.comp
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
-        command.CommandText = CashierLoginSelect + """
+        command.CommandText = CashierLoginSelect + "\n" + """
 JOIN cashier_username_claims cl ON cl.cashier_user_id = u.id
 WHERE cl.username = $username AND r.fiscal_number = $fiscal_number AND u.is_enabled = 1;
 """;
@@ -61,7 +61,7 @@ WHERE cl.username = $username AND r.fiscal_number = $fiscal_number AND u.is_enab
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
-        command.CommandText = CashierLoginSelect + "WHERE u.id = $id AND u.is_enabled = 1;";
+        command.CommandText = CashierLoginSelect + "\nWHERE u.id = $id AND u.is_enabled = 1;";
         command.Parameters.AddWithValue("$id", userId);
         using var reader = command.ExecuteReader();
         return reader.Read() ? ReadCashierLogin(reader) : null;
@@ -71,7 +71,7 @@ WHERE cl.username = $username AND r.fiscal_number = $fiscal_number AND u.is_enab
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
-        command.CommandText = CashierLoginSelect + """
+        command.CommandText = CashierLoginSelect + "\n" + """
 WHERE c.owner_identity_id = $owner AND c.id = $company_id AND u.is_enabled = 1
 ORDER BY u.created_at_utc, u.id;
 """;
