@@ -57,15 +57,31 @@ public sealed class DataStoreTests : IDisposable
     {
         var again = new LocalDataStore(Path.Combine(_directory, "brilelor.db"));
         again.Initialize();
-        Assert.Equal(_store.SchemaVersion, again.SchemaVersion);
+        Assert.Equal((21, 21), (_store.SchemaVersion, again.SchemaVersion));
+        Assert.Equal("21", Sql("SELECT COUNT(*) || '' FROM schema_migrations;"));
+    }
+
+    [Fact]
+    public void Initialize_upgrades_a_version_20_file_whose_shifts_repeat_a_key()
+    {
+        Sql($"""
+            DROP INDEX ux_shifts_register_import_key; DROP INDEX ix_documents_register_uncertain;
+            ALTER TABLE shifts DROP COLUMN import_key; DELETE FROM schema_migrations WHERE version = 21;
+            INSERT INTO shifts(id, company_id, fiscal_register_id, state, opened_at_utc, dps_shift_id)
+            VALUES ('s1', '{_company.Id}', '{_registrar.Id}', 'closed', '{At(0)}', '77'),
+                   ('s2', '{_company.Id}', '{_registrar.Id}', 'closed', '{At(1)}', '77');
+            """);
+        new LocalDataStore(Path.Combine(_directory, "brilelor.db")).Initialize();
+        Assert.Equal("1|21", Sql("SELECT COUNT(import_key) || '|' || (SELECT MAX(version) FROM schema_migrations) FROM shifts;"));
+    }
+
+    private string? Sql(string text)
+    {
         using var connection = new SqliteConnection("Data Source=" + Path.Combine(_directory, "brilelor.db"));
         connection.Open();
         using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*), MAX(version) FROM schema_migrations;";
-        using var reader = command.ExecuteReader();
-        reader.Read();
-        Assert.Equal(21, reader.GetInt32(0));
-        Assert.Equal(21, reader.GetInt32(1));
+        command.CommandText = text;
+        return command.ExecuteScalar() as string;
     }
 
     [Fact]
