@@ -224,6 +224,12 @@ public sealed class DataStoreTests : IDisposable
         _store.MarkDocumentsAcknowledged(_store.GetPendingDocuments(_registrar.Id).Select(item => item.Id).ToArray(), At(9));
         Assert.False(_store.HasUndeliveredDocuments(_registrar.Id));
         Assert.Equal(3, _store.CountDocuments(_registrar.Id, onlyPending: false));
+
+        // The opening cash of a later shift replays from the last Z-report's stored balance.
+        SaveDocument("zrep", "acknowledged", 5, 10, "Z-9");
+        Assert.True(_store.SaveZReportCashBalance(_registrar.Id, "Z-9", 50m));
+        SaveDocument("cash-in", "acknowledged", 6, 11, "F-6", total: 20m);
+        Assert.Equal(70m, _store.GetOrCreateShiftOpeningCashBalance(_registrar.Id, DateTimeOffset.Parse(At(12), CultureInfo.InvariantCulture)));
     }
 
     [Fact]
