@@ -391,6 +391,10 @@ ORDER BY r.fiscal_number;
         return result;
     }
 
+    /// <summary>
+    /// Queued and needs-attention counts with the latest error; a failed attempt dates from its
+    /// retry time.
+    /// </summary>
     public BrilelorOutboxSummary GetBrilelorOutboxSummary(string companyId)
     {
         using var connection = Open();
@@ -401,7 +405,7 @@ SELECT
     (SELECT COUNT(*) FROM integration_outbox WHERE company_id = $company_id AND status = 'needs-attention'),
     (SELECT last_error FROM integration_outbox
      WHERE company_id = $company_id AND status IN ('queued', 'needs-attention') AND last_error IS NOT NULL
-     ORDER BY created_at_utc DESC LIMIT 1);
+     ORDER BY COALESCE(next_attempt_at_utc, created_at_utc) DESC LIMIT 1);
 """;
         command.Parameters.AddWithValue("$company_id", companyId);
         using var reader = command.ExecuteReader();
@@ -422,6 +426,61 @@ SET status = 'queued', attempts = 0, next_attempt_at_utc = NULL, last_error = NU
 WHERE company_id = $company_id AND status IN ('queued', 'needs-attention');
 """;
         command.Parameters.AddWithValue("$company_id", companyId);
+        command.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Queued events of one type whose next attempt is due, oldest first.
+    /// </summary>
+    public IReadOnlyList<OutboxRecord> GetDueOutboxEvents(string eventType, DateTimeOffset now)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+SELECT event_id, company_id, event_type, payload_json, attempts
+FROM integration_outbox
+WHERE event_type = $event_type AND status = 'queued'
+  AND (next_attempt_at_utc IS NULL OR next_attempt_at_utc <= $now)
+ORDER BY created_at_utc, event_id;
+""";
+        command.Parameters.AddWithValue("$event_type", eventType);
+        command.Parameters.AddWithValue("$now", Utc(now));
+        using var reader = command.ExecuteReader();
+        var result = new List<OutboxRecord>();
+        while (reader.Read())
+            result.Add(new OutboxRecord(reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3), reader.GetInt32(4)));
+        return result;
+    }
+
+    public void MarkOutboxDelivered(string eventId)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+UPDATE integration_outbox
+SET status = 'delivered', attempts = attempts + 1, next_attempt_at_utc = NULL, last_error = NULL
+WHERE event_id = $event_id;
+""";
+        command.Parameters.AddWithValue("$event_id", eventId);
+        command.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Counts a failed attempt; status is 'queued' for a retry at nextAttemptAt or 'needs-attention'.
+    /// </summary>
+    public void MarkOutboxFailed(string eventId, string status, DateTimeOffset nextAttemptAt, string? error)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+UPDATE integration_outbox
+SET status = $status, attempts = attempts + 1, next_attempt_at_utc = $next, last_error = $error
+WHERE event_id = $event_id;
+""";
+        command.Parameters.AddWithValue("$event_id", eventId);
+        command.Parameters.AddWithValue("$status", status);
+        command.Parameters.AddWithValue("$next", Utc(nextAttemptAt));
+        command.Parameters.AddWithValue("$error", (object?)error ?? DBNull.Value);
         command.ExecuteNonQuery();
     }
 }

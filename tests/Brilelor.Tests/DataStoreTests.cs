@@ -251,12 +251,24 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
-    public void Outbox_enqueue_summary_and_requeue()
+    public void Outbox_enqueue_summary_delivery_and_requeue()
     {
+        var now = DateTimeOffset.UtcNow;
         _store.EnqueueOutbox(_company.Id, "shift-closure", "{}", "queued");
+        _store.EnqueueOutbox(_company.Id, "shift-closure", "[]", "queued");
         _store.EnqueueOutbox(_company.Id, "shift-closure-needs-data", "{}", "needs-attention", "Немає даних");
-        Assert.Equal(new BrilelorOutboxSummary(1, 1, "Немає даних"), _store.GetBrilelorOutboxSummary(_company.Id));
+        Assert.Equal(new BrilelorOutboxSummary(2, 1, "Немає даних"), _store.GetBrilelorOutboxSummary(_company.Id));
+
+        var due = _store.GetDueOutboxEvents("shift-closure", now.AddSeconds(1));
+        Assert.Equal(2, due.Count);
+        _store.MarkOutboxDelivered(due[0].EventId);
+        _store.MarkOutboxFailed(due[1].EventId, "queued", now.AddMinutes(15), "503");
+        Assert.Empty(_store.GetDueOutboxEvents("shift-closure", now.AddMinutes(1)));
+        Assert.Equal(1, _store.GetDueOutboxEvents("shift-closure", now.AddMinutes(16)).Single().Attempts);
+        Assert.Equal(new BrilelorOutboxSummary(1, 1, "503"), _store.GetBrilelorOutboxSummary(_company.Id));
+
         _store.RequeueOutboxForCompany(_company.Id);
         Assert.Equal(new BrilelorOutboxSummary(2, 0, null!), _store.GetBrilelorOutboxSummary(_company.Id));
+        Assert.Single(_store.GetDueOutboxEvents("shift-closure", now.AddSeconds(1)));
     }
 }
