@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using BridgeStandIn;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -145,6 +146,25 @@ public sealed class UpdateBridgeTests
         {
             Assert.Equal(MariaBridgeProxyResult.NotInstalled, result);
         }
+    }
+
+    [Theory]
+    [InlineData("http://attacker.example", 403)]
+    [InlineData("http://127.0.0.1:11000", 404)]
+    public async Task Bridge_update_check_runs_only_from_the_local_origin(string origin, int expectedStatus)
+    {
+        var context = new DefaultHttpContext
+        {
+            RequestServices = new ServiceCollection().AddLogging()
+                .AddSingleton<IConfiguration>(new ConfigurationBuilder().Build()).BuildServiceProvider()
+        };
+        context.Request.Host = new HostString("127.0.0.1", 11000);
+        context.Request.Headers.Origin = origin;
+
+        var result = await UpdateRequestEndpoints.CheckBridgeAsync(
+            context, CreateProxy(Directory.CreateTempSubdirectory("brilelor-root-").FullName), BridgeProductDescriptor.Mg, CancellationToken.None);
+
+        Assert.Equal(expectedStatus, ((IStatusCodeHttpResult)result).StatusCode);
     }
 
     [Fact]
