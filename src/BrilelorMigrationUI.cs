@@ -49,7 +49,7 @@ public static class BrilelorMigrationUI
 
         loggerFactory?.CreateLogger("Brilelor.Migration").LogInformation(
             "Local data imported from {Source}: database and {KeyFiles} key files.", source, keyFiles);
-        Console.WriteLine($"Дані перенесено з {source}: базу даних і файлів ключів: {keyFiles}.");
+        Console.WriteLine($"Дані перенесено з {source}: базу даних і файли ключів ({keyFiles}).");
     }
 
     /// <summary>A folder picker on an interactive Windows desktop; elsewhere null.</summary>
