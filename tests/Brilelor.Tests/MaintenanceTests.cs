@@ -48,7 +48,7 @@ public sealed class MaintenanceTests : IDisposable
         var target = Paths("new");
 
         var missing = Assert.Throws<ArgumentException>(() => BrilelorMigrationUI.RunLocalDataMigration(
-            sourceDirectory: null ?? BrilelorMigrationUI.SelectSourceFolder(root), targetDirectory: target.Root, loggerFactory: null));
+            sourceDirectory: BrilelorMigrationUI.SelectSourceFolder(root), targetDirectory: target.Root, loggerFactory: null));
         Assert.Contains("--source", missing.Message);
         Assert.Throws<FileNotFoundException>(() => BrilelorMigrationUI.RunLocalDataMigration(Directory.CreateDirectory(Path.Combine(root, "empty")).FullName, target.Root, null));
     }
