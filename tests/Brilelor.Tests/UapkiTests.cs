@@ -154,6 +154,14 @@ public sealed class UapkiTests : IDisposable
         Assert.Throws<UapkiUnavailableException>(() => services.GetRequiredService<UapkiSessionFactory>().Create(offline: false));
     }
 
+    [Theory]
+    [InlineData("Іваненко", "Іван Іванович", "ivanenko.i")]
+    [InlineData("Євтушенко", "Юрій", "yevtushenko.y")]
+    [InlineData("Шевчук-Зінчук", null, "shevchuk-zinchuk")]
+    [InlineData(null, null, "")]
+    public void CashierLoginIsSuggestedFromTheHolderName(string? surname, string? givenName, string login) =>
+        Assert.Equal(login, CashierLoginFormatter.SuggestLogin(surname, givenName));
+
     // The registrations of Program.cs for the UAPKI layer.
     private ServiceProvider Services(bool discovery = false, string? libraryDirectory = null)
     {
