@@ -154,6 +154,26 @@ public sealed class UapkiTests : IDisposable
         Assert.Throws<UapkiUnavailableException>(() => services.GetRequiredService<UapkiSessionFactory>().Create(offline: false));
     }
 
+    [Fact]
+    public void CashierCertificateHolderIsReadFromTheStoredKey()
+    {
+        var key = TestKeyIssuer.Issue(TestCa, "1234567890", "Іваненко Іван Іванович", Password);
+        var paths = BrilelorDataPaths.Create(
+            new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["BRILELOR_DATA_DIR"] = cacheDirectory }).Build(),
+            new Microsoft.Extensions.Hosting.Internal.HostingEnvironment { EnvironmentName = "Production" });
+        var store = new LocalDataStore(paths.DatabaseFile);
+        store.Initialize();
+        var certificates = new EncryptedCertificateStore(paths);
+        var company = store.AddCompanyWithCertificate("owner", "1234567890", "Іваненко Іван Іванович", "01", "other.pfx.dpapi", "2030-01-01 00:00:00");
+        var certificateId = store.AddCompanyCertificate("owner", company.Id, "02", certificates.Save(key.Pkcs12, Password, key.Certificate), "2030-01-01 00:00:00", null, null)!;
+        using var services = Services();
+        var reader = new CashierCertificateHolderReader(store, certificates, services.GetRequiredService<UapkiCertificateInspector>());
+
+        Assert.Equal(new CashierCertificateHolder("Іваненко Іван Іванович", "ivanenko.i"), reader.Read("owner", company.Id, certificateId));
+        Assert.Null(reader.Read("someone-else", company.Id, certificateId));
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+    }
+
     [Theory]
     [InlineData("Іваненко", "Іван Іванович", "ivanenko.i")]
     [InlineData("Євтушенко", "Юрій", "yevtushenko.y")]
