@@ -1,7 +1,7 @@
 // Test key tool of the stand-ins (not part of the application).
 //   dotnet run --project stubs/keytool -- --tax-id 1234567890 --name "Іваненко Іван Іванович" --password secret --out key.p12
 //     [--days 365] [--cert key.cer] [--key-only]
-//   dotnet run --project stubs/keytool -- --new-ca stubs/keytool/test-ca.pem src/Resources/CACertificates.p7b
+//   dotnet run --project stubs/keytool -- --new-ca stubs/keytool/test-ca.pem --bundle src/Resources/CACertificates.p7b
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -15,10 +15,15 @@ for (var index = 0; index < args.Length; index++)
     options[name] = value;
 }
 
+string Required(string option) =>
+    options.TryGetValue(option, out var value) && !string.IsNullOrWhiteSpace(value)
+        ? value
+        : throw new ArgumentException($"{option} is required.");
+
 if (options.ContainsKey("--new-ca"))
 {
-    var pemPath = options["--new-ca"] ?? throw new ArgumentException("--new-ca <pem> <p7b>");
-    var bundlePath = args.SkipWhile(arg => arg != pemPath).Skip(1).FirstOrDefault() ?? throw new ArgumentException("--new-ca <pem> <p7b>");
+    var pemPath = Required("--new-ca");
+    var bundlePath = Required("--bundle");
     using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     var subject = new X500DistinguishedNameBuilder();
     subject.AddCountryOrRegion("UA");
@@ -40,11 +45,6 @@ if (options.ContainsKey("--new-ca"))
     Console.WriteLine($"{pemPath}\n{bundlePath}");
     return;
 }
-
-string Required(string option) =>
-    options.TryGetValue(option, out var value) && !string.IsNullOrWhiteSpace(value)
-        ? value
-        : throw new ArgumentException($"{option} is required.");
 
 var caPath = options.GetValueOrDefault("--ca") ?? Path.Combine(AppContext.BaseDirectory, "test-ca.pem");
 using var issuer = TestKeyIssuer.LoadCa(caPath);

@@ -38,6 +38,7 @@ public sealed class UapkiTests : IDisposable
         Assert.Equal((taxId, legalName, organizationTaxId, holder), (identity.TaxId, identity.LegalName, identity.OrganizationTaxId, identity.HolderName));
         Assert.Equal(notAfter.ToString("yyyy-MM-dd HH:mm:ss"), identity.CertificateExpiresAt);
         Assert.Equal(TestCa.GetNameInfo(X509NameType.SimpleName, false), identity.IssuerCommonName);
+        Assert.Equal([Convert.ToBase64String(TestCa.RawData)], services.GetRequiredService<IssuerTrustBundle>().TrustedCertificates);
         Assert.Equal(key.Certificate, identity.Certificate);
         Assert.False(string.IsNullOrEmpty(identity.KeyId));
 
