@@ -116,6 +116,7 @@ public sealed class UapkiDocumentSigner(
             catch (Exception exception)
             {
                 LogSigningFailure(exception, stage, started, key, qualifiedTimestamp, tspUrls, lease.Reused);
+                lease.Discard();
                 if (exception is UapkiException { ErrorCode: CertificateChainNotFoundError } native)
                     throw new UapkiException(
                         $"Не вдалося отримати кваліфіковану позначку часу: сертифікат ЦСК \"{IssuerOf(key.Certificate)}\" відсутній у довірених. Позначка часу: {DescribeTsp(qualifiedTimestamp, tspUrls)}.",
