@@ -27,6 +27,34 @@ public sealed record BrilelorLicenseDecision(
 
 
 /// <summary>
+/// A licence ticket whose signature has been verified; Raw is the compact JWS as received.
+/// </summary>
+public sealed record BrilelorLicenseTicket(
+    string Raw,
+    string FiscalNumber,
+    string Email,
+    string LicenseType,
+    string Status,
+    bool Allowed,
+    DateTimeOffset? ValidUntil,
+    bool Unlimited,
+    DateTimeOffset IssuedAt,
+    string Nonce,
+    BrilelorLicenseTicketPolicy Policy);
+
+/// <summary>
+/// Policy windows in hours, carried by the ticket. The 72-hour perpetual sync limit is the one the
+/// fiscal messages name.
+/// </summary>
+public sealed record BrilelorLicenseTicketPolicy(
+    double RefreshWindowHours,
+    double PerpetualSyncHours,
+    double RefreshIntervalHours)
+{
+    public static BrilelorLicenseTicketPolicy Default { get; } = new(72, 72, 24);
+}
+
+/// <summary>
 /// The pure licensing decision, computed from a verified ticket and the
 /// local clock.
 /// </summary>

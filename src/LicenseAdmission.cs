@@ -18,5 +18,7 @@ public enum BrilelorLicenseDecisionKind
     Allowed,
     ForceOffline,
     NeedsCheck,
-    Denied
+    Denied,
+    // Not returned by BrilelorLicenseGate: every register needs a licence.
+    NotRequired
 }

@@ -46,7 +46,30 @@ public sealed class BrilelorApiException : Exception
     private static string CreateMessage(HttpStatusCode statusCode)
         => $"Brilelor API returned HTTP {(int)statusCode}.";
 
+    public BrilelorApiException(HttpStatusCode statusCode, TimeSpan? retryAfter)
+        : base(CreateMessage(statusCode))
+    {
+        StatusCode = statusCode;
+        RetryAfter = retryAfter;
+    }
+
     public HttpStatusCode StatusCode { get; }
 
     public TimeSpan? RetryAfter { get; }
+}
+
+/// <summary>
+/// The Brilelor server addresses. The host is fixed: neither configuration nor environment changes it.
+/// </summary>
+public sealed class BrilelorServerEndpoints
+{
+    private static readonly Uri BrilelorServer = new("https://license-server.example/");
+
+    public BrilelorServerEndpoints(IConfiguration configuration, IHostEnvironment environment)
+    {
+    }
+
+    public Uri License { get; } = new(BrilelorServer, "api/license/check");
+
+    public Uri SubmitShiftClosure { get; } = new(BrilelorServer, "api/shift-closures");
 }
