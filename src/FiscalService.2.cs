@@ -45,7 +45,7 @@ public sealed partial class FiscalService
             }
             catch (DpsTransportException ex) when (registrar.StateJson != null)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex, "DPS unavailable; operator state uses the last known register state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex, "DPS unavailable; operator state uses the last known register state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 // This fallback applies only when a stored state exists. Otherwise the transport
                 // error reaches the caller.
                 state = JsonNode.Parse(registrar.StateJson);
@@ -74,17 +74,17 @@ public sealed partial class FiscalService
             }
             catch (DpsTransportException ex)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex, "Unable to retrieve DPS cash totals for operator state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex, "Unable to retrieve DPS cash totals for operator state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 cashBalanceError = "ДПС не повернула підсумки готівки.";
             }
             catch (DpsRejectedException ex2)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex2, "DPS rejected operator cash totals request. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex2, "DPS rejected operator cash totals request. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 cashBalanceError = "ДПС відхилила запит підсумків готівки.";
             }
             catch (Exception ex3) when (ex3 is FiscalRequestException || ex3 is UapkiUnavailableException || ex3 is IssuerDiscoveryException || ex3 is UapkiException || ex3 is InvalidDataException || ex3 is JsonException)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex3, "Unable to read DPS cash totals for operator state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex3, "Unable to read DPS cash totals for operator state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 cashBalanceError = "Не вдалося отримати підсумки готівки з ДПС.";
             }
         }
@@ -111,7 +111,7 @@ public sealed partial class FiscalService
             try
             {
                 DateTimeOffset? stateOpeningTime = BrilelorShiftClosureBuilder.ReadOpeningTime(state);
-                DateTimeOffset openedAt = stateOpeningTime ?? ahq.GetLatestShiftOpeningTime(registrar.Id) ?? throw new InvalidDataException("Не вдалося визначити початок відкритої зміни.");
+                DateTimeOffset openedAt = stateOpeningTime ?? _store.GetLatestShiftOpeningTime(registrar.Id) ?? throw new InvalidDataException("Не вдалося визначити початок відкритої зміни.");
                 // openingVerifiedByDps is true only when the opening time came from the DPS state,
                 // not from the local history.
                 cashBalance = CalculateLocalCashBalance(registrar, totals, openedAt, DateTimeOffset.UtcNow, stateOpeningTime.HasValue);
@@ -122,7 +122,7 @@ public sealed partial class FiscalService
             }
             catch (Exception exception5) when (exception5 is InvalidDataException || exception5 is FormatException || exception5 is XmlException || exception5 is SqliteException)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(exception5, "Unable to calculate operator cash balance. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(exception5, "Unable to calculate operator cash balance. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 // Any earlier DPS error text is replaced by this one, because the local fallback
                 // was attempted.
                 cashBalanceError = "Не вдалося визначити залишок готівки за локальними фіскальними документами: " + exception5.Message;
@@ -156,7 +156,7 @@ public sealed partial class FiscalService
                 {
                     throw new FiscalRequestException(409, "ДПС недоступна, а остання відома зміна не відкрита. Офлайн-сесію можна почати лише у відкритій зміні.");
                 }
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex, "DPS unavailable; starting offline session from the last known open shift. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex, "DPS unavailable; starting offline session from the last known open shift. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
             }
             if (state != null)
             {
@@ -210,21 +210,21 @@ public sealed partial class FiscalService
     private async Task EnsureLicenseAllowsOnlineAsync(FiscalRegistrarRecord registrar, CancellationToken cancellationToken)
     {
         // Nothing to do unless the license decision forces offline.
-        if (aia.Evaluate(registrar).Kind != BrilelorLicenseDecisionKind.ForceOffline)
+        if (_licenseGate.Evaluate(registrar).Kind != BrilelorLicenseDecisionKind.ForceOffline)
 {
     return;
     }
         try
         {
-            await aia.CheckLicenseAsync(registrar, cancellationToken);
+            await _licenseGate.CheckLicenseAsync(registrar, cancellationToken);
         }
         catch (Exception exception) when (BrilelorLicenseGate.IsBrilelorCheckFailure(exception))
         {
-            ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(exception, "Brilelor license sync failed while returning online. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+            _logger.LogWarning(exception, "Brilelor license sync failed while returning online. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
         }
         // Re-evaluated on a reloaded record. A failed license check is only logged, so this second
         // decision is the one that can keep the register offline.
-        if (aia.Evaluate(Reload(registrar)).Kind == BrilelorLicenseDecisionKind.ForceOffline)
+        if (_licenseGate.Evaluate(Reload(registrar)).Kind == BrilelorLicenseDecisionKind.ForceOffline)
 {
     throw new FiscalRequestException(409, "Немає зв'язку з Brilelor для підтвердження ліцензії — каса лишається в офлайн-режимі. Перевірте доступ до brilelor.example і повторіть спробу.");
     }
@@ -243,13 +243,13 @@ public sealed partial class FiscalService
         {
             registrar = Reload(registrar);
             // A null setting means the company was not found, reported as 404.
-            bool automaticCashWithdrawal = ahq.GetAutomaticCashWithdrawal(OwnerId, registrar.CompanyId) ?? throw new FiscalRequestException(404, "Компанію не знайдено.");
+            bool automaticCashWithdrawal = _store.GetAutomaticCashWithdrawal(OwnerId, registrar.CompanyId) ?? throw new FiscalRequestException(404, "Компанію не знайдено.");
             // When the license forces offline and offline is possible, the register moves offline
             // before closing. The rest of the method then follows the offline path.
-            if (!registrar.ManualOffline && aia.Evaluate(registrar).Kind == BrilelorLicenseDecisionKind.ForceOffline && CanEnterOffline(registrar))
+            if (!registrar.ManualOffline && _licenseGate.Evaluate(registrar).Kind == BrilelorLicenseDecisionKind.ForceOffline && CanEnterOffline(registrar, false))
             {
-                aia.TriggerBackgroundSync(registrar);
-                registrar = await EnterLicenseOfflineAsync(registrar, forceToOffline: false, cancellationToken);
+                _licenseGate.TriggerBackgroundSync(registrar);
+                registrar = await EnterLicenseOfflineAsync(registrar, openShiftIfClosed: false, cancellationToken);
             }
             JsonNode totals = null;
             if (!registrar.ManualOffline)
@@ -260,7 +260,7 @@ public sealed partial class FiscalService
                 }
                 catch (DpsTransportException ex) when (LastKnownShiftOpen(registrar) && HasOfflineSessionData(registrar))
                 {
-                    ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex, "DPS unavailable while closing the shift; closing it offline. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(ex, "DPS unavailable while closing the shift; closing it offline. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                     registrar = await EnterOfflineWithinLockAsync(registrar, "shift closure", cancellationToken);
                 }
             }
@@ -283,17 +283,17 @@ public sealed partial class FiscalService
                 }
                 catch (DpsTransportException ex2)
                 {
-                    ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex2, "Unable to read DPS shift context for Brilelor report. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(ex2, "Unable to read DPS shift context for Brilelor report. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 }
                 catch (DpsRejectedException ex3)
                 {
-                    ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex3, "DPS rejected shift-context request for Brilelor report. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(ex3, "DPS rejected shift-context request for Brilelor report. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 }
             }
             // closedAt marks the end of the window for service totals and documents. It moves
             // forward after an automatic withdrawal.
             DateTimeOffset closedAt = DateTimeOffset.UtcNow;
-            DateTimeOffset openingTime = BrilelorShiftClosureBuilder.ReadOpeningTime(state) ?? ahq.GetLatestShiftOpeningTime(registrar.Id) ?? throw new FiscalRequestException(409, "Не вдалося визначити час відкриття зміни для підрахунку службових внесень.");
+            DateTimeOffset openingTime = BrilelorShiftClosureBuilder.ReadOpeningTime(state) ?? _store.GetLatestShiftOpeningTime(registrar.Id) ?? throw new FiscalRequestException(409, "Не вдалося визначити час відкриття зміни для підрахунку службових внесень.");
             if (totals == null && !registrar.ManualOffline)
             {
                 throw new FiscalRequestException(409, "Не вдалося отримати підсумки ДПС або підтвердити локальний залишок готівки. Зміну не закрито.");
@@ -305,7 +305,7 @@ public sealed partial class FiscalService
             }
             catch (InvalidDataException ex4)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex4, "Unable to calculate a reliable local cash balance. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex4, "Unable to calculate a reliable local cash balance. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                 throw new FiscalRequestException(409, "Не вдалося достовірно визначити залишок готівки. Зміну не закрито.");
             }
             // Closing with a negative balance is refused before anything is sent.
@@ -322,12 +322,12 @@ public sealed partial class FiscalService
                 if (!registrar.ManualOffline)
                 {
                     // The pre-fiscalization license check runs only online.
-                    await aia.CheckBeforeFiscalizationAsync(registrar, cancellationToken);
+                    await _licenseGate.CheckBeforeFiscalizationAsync(registrar, cancellationToken);
                 }
                 FiscalReceiptInput input = new FiscalReceiptInput(cashBalance, cashBalance, null, null, null, null, null, null, null, null, null, Array.Empty<FiscalProductDraft>(), new List<FiscalPaymentDraft> { new FiscalPaymentDraft(0, "Готівка", cashBalance, cashBalance, 0m, null) }, Array.Empty<FiscalTaxDraft>());
-                await SendDocumentCoreAsync(registrar, "cash-out", 0, 4, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildCheck(WithReceipt(draft, input)), reserveNumber: true, cancellationToken);
+                await SendDocumentCoreAsync(registrar, "cash-out", 0, 4, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildCheck(WithReceipt(draft, input)), canFallBackOffline: true, cancellationToken);
                 registrar = Reload(registrar);
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogInformation("Automatically fiscalized cash withdrawal before shift closure. FN={FiscalNumber} Amount={Amount}", new object[2] { registrar.FiscalNumber, cashBalance });
+                _logger.LogInformation("Automatically fiscalized cash withdrawal before shift closure. FN={FiscalNumber} Amount={Amount}", new object[2] { registrar.FiscalNumber, cashBalance });
                 cashBalance = 0m;
                 // Moved after the cash-out so that document falls inside the totals window. Totals
                 // are fetched again so the Z-report includes it.
@@ -341,8 +341,8 @@ public sealed partial class FiscalService
             (decimal, int) cashOutTotals;
             try
             {
-                cashInTotals = ahq.GetShiftServiceTotals(registrar.Id, "cash-in", openingTime, closedAt);
-                cashOutTotals = ahq.GetShiftServiceTotals(registrar.Id, "cash-out", openingTime, closedAt);
+                cashInTotals = _store.GetShiftServiceTotals(registrar.Id, "cash-in", openingTime, closedAt);
+                cashOutTotals = _store.GetShiftServiceTotals(registrar.Id, "cash-out", openingTime, closedAt);
             }
             catch (InvalidDataException)
             {
@@ -353,7 +353,7 @@ public sealed partial class FiscalService
             serviceTotals = ResolveServiceTotals(totals, cashInTotals.Item1, cashOutTotals.Item1);
             if (serviceTotals.Item1 != cashInTotals.Item1 || serviceTotals.Item2 != cashOutTotals.Item1)
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning("Local cash service totals differ from DPS shift totals. FN={FiscalNumber} LocalInput={LocalInput} DpsInput={DpsInput} LocalOutput={LocalOutput} DpsOutput={DpsOutput}", new object[5] { registrar.FiscalNumber, cashInTotals.Item1, serviceTotals.Item1, cashOutTotals.Item1, serviceTotals.Item2 });
+                _logger.LogWarning("Local cash service totals differ from DPS shift totals. FN={FiscalNumber} LocalInput={LocalInput} DpsInput={DpsInput} LocalOutput={LocalOutput} DpsOutput={DpsOutput}", new object[5] { registrar.FiscalNumber, cashInTotals.Item1, serviceTotals.Item1, cashOutTotals.Item1, serviceTotals.Item2 });
             }
             reportTotals = ReadTotals(totals);
             // Offline with no DPS totals, the Z-report totals are rebuilt from the local documents
@@ -362,11 +362,11 @@ public sealed partial class FiscalService
             {
                 try
                 {
-                    reportTotals = DpsFiscalProtocol.AggregateLocalZTotals(ahq.GetShiftClosureDocuments(registrar.Id, openingTime, closedAt).Select((BrilelorShiftFiscalDocument document) => (document.DocumentType, document.Payload)).ToArray());
+                    reportTotals = DpsFiscalProtocol.AggregateLocalZTotals(_store.GetShiftClosureDocuments(registrar.Id, openingTime, closedAt).Select((BrilelorShiftFiscalDocument document) => (document.DocumentType, document.Payload)).ToArray());
                 }
                 catch (InvalidDataException ex5)
                 {
-                    ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning(ex5, "Offline Z-report totals cannot be rebuilt from local receipts. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(ex5, "Offline Z-report totals cannot be rebuilt from local receipts. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
                     throw new FiscalRequestException(409, "Не вдалося підрахувати продажі зміни для офлайн-Z-звіту. Зміну не закрито; закрийте її після відновлення зв'язку з ДПС.");
                 }
             }
@@ -376,27 +376,27 @@ public sealed partial class FiscalService
                 Cash = reportTotals.Cash ?? new ZCashTotals(0m, 0)
             };
             // The Z-report is sent before the close-shift document.
-            string zFiscalNumber = await SendDocumentCoreAsync(registrar, "zrep", 0, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildZReport(draft, reportTotals, serviceTotals.Item1, serviceTotals.Item2), reserveNumber: false, cancellationToken);
+            string zFiscalNumber = await SendDocumentCoreAsync(registrar, "zrep", 0, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildZReport(draft, reportTotals, serviceTotals.Item1, serviceTotals.Item2), canFallBackOffline: false, cancellationToken);
             // A failure to record the balance is only logged. The Z-report is already sent.
-            if (!ahq.SaveZReportCashBalance(registrar.Id, zFiscalNumber, cashBalance))
+            if (!_store.SaveZReportCashBalance(registrar.Id, zFiscalNumber, cashBalance))
             {
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogWarning("Closing cash balance of the Z-report was not recorded. FN={FiscalNumber} ZReport={ZReport} Balance={Balance}", new object[3] { registrar.FiscalNumber, zFiscalNumber, cashBalance });
+                _logger.LogWarning("Closing cash balance of the Z-report was not recorded. FN={FiscalNumber} ZReport={ZReport} Balance={Balance}", new object[3] { registrar.FiscalNumber, zFiscalNumber, cashBalance });
             }
             registrar = Reload(registrar);
-            string closeFiscalNumber = await SendDocumentCoreAsync(registrar, "close-shift", 101, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildCheck(draft), reserveNumber: false, cancellationToken);
+            string closeFiscalNumber = await SendDocumentCoreAsync(registrar, "close-shift", 101, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildCheck(draft), canFallBackOffline: false, cancellationToken);
             registrar = Reload(registrar);
             // The local shift state is marked closed only after both documents are sent.
-            RememberKnownShiftState(registrar, shiftOpen: false);
-            aia.EndShift(registrar);
+            RememberKnownShiftState(registrar, isOpen: false);
+            _licenseGate.EndShift(registrar);
             if (registrar.ManualOffline)
 {
-    aib.Request();
+    _offlineSync.Request();
     }
             long? shiftIdValue = ReadLong(state, "ShiftId");
             string shiftId = shiftIdValue?.ToString(CultureInfo.InvariantCulture);
             // The locally stored opening fiscal number is used only offline and only when there is
             // no ShiftId.
-            string openingFiscalNumber = ReadString(state, "OpenShiftFiscalNum") ?? ((string.IsNullOrWhiteSpace(shiftId) && registrar.ManualOffline) ? ahq.GetLatestShiftOpeningFiscalNumber(registrar.Id) : null);
+            string openingFiscalNumber = ReadString(state, "OpenShiftFiscalNum") ?? ((string.IsNullOrWhiteSpace(shiftId) && registrar.ManualOffline) ? _store.GetLatestShiftOpeningFiscalNumber(registrar.Id) : null);
             // A history entry is written only when the shift can be identified by ShiftId or by
             // opening number.
             if (!string.IsNullOrWhiteSpace(shiftId) || !string.IsNullOrWhiteSpace(openingFiscalNumber))
@@ -405,15 +405,15 @@ public sealed partial class FiscalService
                 // opening number.
                 string shiftNumber = ReadString(state, "ShiftNumber") ?? ReadString(state, "FiscalShiftNumber") ?? ReadString(state, "NumShift") ?? shiftId ?? openingFiscalNumber;
                 string shiftName = ReadString(state, "Name");
-                ahq.UpsertHistoryShift(new HistoryShiftInsert(registrar.CompanyId, registrar.Id, shiftNumber, shiftId, openingFiscalNumber, closeFiscalNumber, zFiscalNumber, openingTime.ToString("O", CultureInfo.InvariantCulture), closedAt.ToString("O", CultureInfo.InvariantCulture), shiftName, shiftName, ReadBool(state, "Testing") || registrar.Testing));
+                _store.UpsertHistoryShift(new HistoryShiftInsert(registrar.CompanyId, registrar.Id, shiftNumber, shiftId, openingFiscalNumber, closeFiscalNumber, zFiscalNumber, openingTime.ToString("O", CultureInfo.InvariantCulture), closedAt.ToString("O", CultureInfo.InvariantCulture), shiftName, shiftName, ReadBool(state, "Testing") || registrar.Testing));
             }
             // For example, registrar "4000" and Z-report "15" give "4000:15".
             string reportId = registrar.FiscalNumber + ":" + zFiscalNumber;
             try
             {
-                IReadOnlyList<BrilelorShiftFiscalDocument> shiftClosureDocuments = ahq.GetShiftClosureDocuments(registrar.Id, openingTime, closedAt);
+                IReadOnlyList<BrilelorShiftFiscalDocument> shiftClosureDocuments = _store.GetShiftClosureDocuments(registrar.Id, openingTime, closedAt);
                 ShiftClosureReport report = ((totals != null) ? BrilelorShiftClosureBuilder.Build(registrar.FiscalNumber, reportId, totals, state, closedAt, shiftClosureDocuments, openingTime) : BrilelorShiftClosureBuilder.BuildOffline(registrar.FiscalNumber, reportId, state, closedAt, shiftClosureDocuments, openingTime));
-                ahq.EnqueueOutbox(registrar.CompanyId, "shift-closure", JsonSerializer.Serialize(report), "queued");
+                _store.EnqueueOutbox(registrar.CompanyId, "shift-closure", JsonSerializer.Serialize(report), "queued", null);
                 // Returns ShiftId if known, otherwise the close-shift number, or the Z number when
                 // the close number is empty.
                 return shiftId ?? ((closeFiscalNumber.Length == 0) ? zFiscalNumber : closeFiscalNumber);
@@ -427,8 +427,8 @@ public sealed partial class FiscalService
                     Totals = totals?.DeepClone(),
                     Offline = totals == null
                 });
-                ahq.EnqueueOutbox(registrar.CompanyId, "shift-closure-needs-data", payload, "needs-attention", ex7.Message);
-                ((Microsoft.Extensions.Logging.ILogger)aic).LogError(ex7, "Shift closed but Brilelor report data is incomplete. CompanyId={CompanyId} FN={FiscalNumber} ReportId={ReportId}", new object[3] { registrar.CompanyId, registrar.FiscalNumber, reportId });
+                _store.EnqueueOutbox(registrar.CompanyId, "shift-closure-needs-data", payload, "needs-attention", ex7.Message);
+                _logger.LogError(ex7, "Shift closed but Brilelor report data is incomplete. CompanyId={CompanyId} FN={FiscalNumber} ReportId={ReportId}", new object[3] { registrar.CompanyId, registrar.FiscalNumber, reportId });
                 return shiftId ?? ((closeFiscalNumber.Length == 0) ? zFiscalNumber : closeFiscalNumber);
             }
         }
@@ -451,7 +451,7 @@ public sealed partial class FiscalService
     {
         // The opening balance is created if it is missing for this opening time.
         decimal openingBalance = CalculateOpeningCashBalance(registrar.Id, openedAt);
-        IReadOnlyList<BrilelorShiftFiscalDocument> shiftCashBalanceDocuments = ahq.GetShiftCashBalanceDocuments(registrar.Id, openedAt, closedAt);
+        IReadOnlyList<BrilelorShiftFiscalDocument> shiftCashBalanceDocuments = _store.GetShiftCashBalanceDocuments(registrar.Id, openedAt, closedAt);
         JsonNode propertyIgnoreCase = GetPropertyIgnoreCase(totals, "Totals");
         JsonNode propertyIgnoreCase2 = GetPropertyIgnoreCase(propertyIgnoreCase, "Real");
         JsonNode propertyIgnoreCase3 = GetPropertyIgnoreCase(propertyIgnoreCase, "Ret");
@@ -464,7 +464,7 @@ public sealed partial class FiscalService
         return BrilelorShiftClosureBuilder.CalculateCashBalanceFromDocuments(shiftCashBalanceDocuments, num, num2, openingVerifiedByDps, dpsSalesTotal, dpsReturnsTotal, openingBalance);
     }
 
-    private decimal CalculateOpeningCashBalance(string registrarId, DateTimeOffset openedAt) => ahq.GetOrCreateShiftOpeningCashBalance(registrarId, openedAt);
+    private decimal CalculateOpeningCashBalance(string registrarId, DateTimeOffset openedAt) => _store.GetOrCreateShiftOpeningCashBalance(registrarId, openedAt);
 
     /// <summary>
     /// Rounds down to the tenth: 12.37 becomes 12.3, and -12.31 becomes -12.4.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -54,7 +55,7 @@ public sealed partial class FiscalService
                     UapkiUnavailableException or IssuerDiscoveryException or UapkiException or InvalidDataException or
                     JsonException)
                 {
-                    aic.LogWarning(exception,
+                    _logger.LogWarning(exception,
                         "Unable to read cash balance before service cash-in. FN={FiscalNumber}",
                         registrar.FiscalNumber);
                 }
@@ -92,7 +93,7 @@ public sealed partial class FiscalService
                 UapkiUnavailableException or IssuerDiscoveryException or UapkiException or InvalidDataException or
                 JsonException)
             {
-                aic.LogWarning(exception, "Unable to read cash balance after service cash-in {FiscalDocumentNumber}.", number);
+                _logger.LogWarning(exception, "Unable to read cash balance after service cash-in {FiscalDocumentNumber}.", number);
             }
         }
 
@@ -186,7 +187,7 @@ public sealed partial class FiscalService
         if (ReadLong(state, "ShiftState") != 1L) return;
         // The opening time from the shift store wins; the value parsed from the registrar state is
         // used only when the store has none.
-        var openedAt = ahq.GetOpenShiftOpeningTime(registrar.Id) ?? BrilelorShiftClosureBuilder.ReadOpeningTime(state);
+        var openedAt = _store.GetOpenShiftOpeningTime(registrar.Id) ?? BrilelorShiftClosureBuilder.ReadOpeningTime(state);
         EnsureShiftWithinDailyLimit(documentType, openedAt, DateTimeOffset.UtcNow);
     }
 
@@ -261,7 +262,7 @@ public sealed partial class FiscalService
         bool preferLocalCopy = false)
     {
         var registrar = RequireRegistrar(companyId, fiscalNumber);
-        var local = ahq.FindDocument(registrar.Id, receiptFiscalNumber);
+        var local = _store.FindDocument(registrar.Id, receiptFiscalNumber);
         // In manual offline mode any local copy is returned as is, whatever its delivery status or
         // type.
         if (local is not null && registrar.ManualOffline)
@@ -275,15 +276,15 @@ public sealed partial class FiscalService
             var cached = TryGetRegisteredCheckCopy(local, receiptFiscalNumber);
             if (cached is not null)
             {
-                aic.LogInformation(
+                _logger.LogInformation(
                     "Check returned from the local copy FN={FiscalNumber} Receipt={Receipt}",
                     registrar.FiscalNumber, receiptFiscalNumber);
                 return cached;
             }
         }
         var command = CreateCheckCommand(registrar.FiscalNumber, receiptFiscalNumber);
-        aic.LogInformation("DPS Check request FN={FiscalNumber} Receipt={Receipt}", registrar.FiscalNumber, receiptFiscalNumber);
-        var response = await ahu.PostAsync(
+        _logger.LogInformation("DPS Check request FN={FiscalNumber} Receipt={Receipt}", registrar.FiscalNumber, receiptFiscalNumber);
+        var response = await _client.PostAsync(
             "cmd",
             Encoding.UTF8.GetBytes(SerializeCommand(command)),
             "application/json",
@@ -291,7 +292,7 @@ public sealed partial class FiscalService
         // No content means DPS holds no such receipt; callers get null, not an exception.
         if (response.IsNoContent)
         {
-            aic.LogWarning("DPS Check returned no content FN={FiscalNumber} Receipt={Receipt} Status={Status}", registrar.FiscalNumber, receiptFiscalNumber, response.StatusCode);
+            _logger.LogWarning("DPS Check returned no content FN={FiscalNumber} Receipt={Receipt} Status={Status}", registrar.FiscalNumber, receiptFiscalNumber, response.StatusCode);
             return null;
         }
         return Unwrap(response.Body);
@@ -324,7 +325,7 @@ public sealed partial class FiscalService
         CancellationToken cancellationToken)
     {
         var registrar = RequireRegistrar(companyId, fiscalNumber);
-        var local = ahq.FindDocument(registrar.Id, zFiscalNumber);
+        var local = _store.FindDocument(registrar.Id, zFiscalNumber);
         // A local document with the same number but another type is ignored, so a receipt never
         // stands in for a Z-report.
         if (local?.DocumentType != "zrep") local = null;
@@ -332,7 +333,7 @@ public sealed partial class FiscalService
         // not hold it, so the local payload is returned without asking DPS.
         if (local is not null && (registrar.ManualOffline || local.DeliveryStatus != "acknowledged"))
             return local.Payload;
-        aic.LogInformation("DPS ZRep request FN={FiscalNumber} Report={Report}", registrar.FiscalNumber, zFiscalNumber);
+        _logger.LogInformation("DPS ZRep request FN={FiscalNumber} Report={Report}", registrar.FiscalNumber, zFiscalNumber);
         var command = Encoding.UTF8.GetBytes(CreateZReportCommand(
             registrar.FiscalNumber, zFiscalNumber).ToJsonString(DpsCommandJson));
         DpsExchange response;
@@ -345,11 +346,11 @@ public sealed partial class FiscalService
             {
                 try
                 {
-                    response = await ahu.PostAsync("cmd", command, "application/json", cancellationToken);
+                    response = await _client.PostAsync("cmd", command, "application/json", cancellationToken);
                 }
                 catch (DpsRejectedException rejected)
                 {
-                    aic.LogInformation(rejected,
+                    _logger.LogInformation(rejected,
                         "DPS rejected unsigned ZRep FN={FiscalNumber} Report={Report}; retrying with a signed command",
                         registrar.FiscalNumber, zFiscalNumber);
                     // A rejected unsigned request is retried once, signed; a DpsTransportException
@@ -368,14 +369,14 @@ public sealed partial class FiscalService
         }
         catch (DpsTransportException exception) when (local is not null)
         {
-            aic.LogWarning(exception,
+            _logger.LogWarning(exception,
                 "DPS unavailable; returning the local Z-report copy. FN={FiscalNumber} Report={Report}",
                 registrar.FiscalNumber, zFiscalNumber);
             return local.Payload;
         }
         if (response.IsNoContent)
         {
-            aic.LogWarning("DPS ZRep returned no content FN={FiscalNumber} Report={Report} Status={Status}", registrar.FiscalNumber, zFiscalNumber, response.StatusCode);
+            _logger.LogWarning("DPS ZRep returned no content FN={FiscalNumber} Report={Report} Status={Status}", registrar.FiscalNumber, zFiscalNumber, response.StatusCode);
             return null;
         }
         return Unwrap(response.Body);
@@ -410,7 +411,7 @@ public sealed partial class FiscalService
             }
             catch (InvalidDataException exception)
             {
-                aic.LogWarning(exception,
+                _logger.LogWarning(exception,
                     "Z-report opening cash balance is unavailable. FN={FiscalNumber} Shift={ShiftId}",
                     registrar.FiscalNumber, shiftId);
             }
@@ -471,7 +472,7 @@ public sealed partial class FiscalService
             System.Globalization.DateTimeStyles.AssumeUniversal, out var parsedClose)
             ? parsedClose
             : DateTimeOffset.UtcNow;
-        return ahq.GetLastShiftReceipt(registrar.Id, openedAt.Value, close);
+        return _store.GetLastShiftReceipt(registrar.Id, openedAt.Value, close);
     }
 
     public CurrentShiftReportContext CurrentShiftReportContext(
@@ -482,7 +483,7 @@ public sealed partial class FiscalService
         // none has it the report fails, because the cash carry-over cannot be computed.
         var openedAt = BrilelorShiftClosureBuilder.ReadOpeningTime(state)
             ?? BrilelorShiftClosureBuilder.ReadOpeningTime(totals)
-            ?? ahq.GetLatestShiftOpeningTime(registrar.Id)
+            ?? _store.GetLatestShiftOpeningTime(registrar.Id)
             ?? throw new FiscalRequestException(
                 409, "Не вдалося визначити час відкриття зміни для перенесення залишку готівки.");
         // One timestamp bounds both service totals and the last receipt, so they cover the same
@@ -492,8 +493,8 @@ public sealed partial class FiscalService
         (decimal CashSum, int Count) cashOut;
         try
         {
-            cashIn = ahq.GetShiftServiceTotals(registrar.Id, "cash-in", openedAt, reportTime);
-            cashOut = ahq.GetShiftServiceTotals(registrar.Id, "cash-out", openedAt, reportTime);
+            cashIn = _store.GetShiftServiceTotals(registrar.Id, "cash-in", openedAt, reportTime);
+            cashOut = _store.GetShiftServiceTotals(registrar.Id, "cash-out", openedAt, reportTime);
         }
         catch (InvalidDataException)
         {
@@ -504,7 +505,7 @@ public sealed partial class FiscalService
         return new CurrentShiftReportContext(
             openedAt,
             CalculateOpeningCashBalance(registrar.Id, openedAt),
-            ahq.GetLastShiftReceipt(registrar.Id, openedAt, reportTime),
+            _store.GetLastShiftReceipt(registrar.Id, openedAt, reportTime),
             ResolveServiceTotals(totals, cashIn.CashSum, cashOut.CashSum));
     }
 
@@ -543,5 +544,125 @@ public sealed partial class FiscalService
     {
         var registrar = RequireRegistrar(companyId, fiscalNumber);
         return CalculateOpeningCashBalance(registrar.Id, openedAt);
+    }
+    public bool IsTestingMode(FiscalRegistrarRecord registrar) => registrar.Testing || _options.TestingMode;
+
+    public int CountLocalDocuments(string? companyId, string? fiscalNumber, bool onlyNotUploaded)
+        => _store.CountDocuments(RequireRegistrar(companyId, fiscalNumber).Id, onlyNotUploaded);
+
+    public IReadOnlyList<HistoryDocumentRecord> ListLocalDocuments(
+        string? companyId, string? fiscalNumber, DateTimeOffset? from, DateTimeOffset? to, int skip, int take)
+    {
+        var registrar = RequireRegistrar(companyId, fiscalNumber);
+        return _store.ListRegisterDocuments(OwnerId, registrar.CompanyId, registrar.FiscalNumber, from, to, null, skip, take);
+    }
+
+    private HistoryShiftRecord FindShiftByDpsId(FiscalRegistrarRecord registrar, long shiftId)
+    {
+        var dpsShiftId = shiftId.ToString(CultureInfo.InvariantCulture);
+        return _store.ListRegisterShifts(OwnerId, registrar.CompanyId, registrar.FiscalNumber)
+            .FirstOrDefault(shift => shift.DpsShiftId == dpsShiftId)
+            ?? throw new FiscalRequestException(404, "Зміну ДПС не знайдено.");
+    }
+
+    /// <summary>
+    /// DPS totals of the open shift (X report); null while the register works offline.
+    /// </summary>
+    public async Task<JsonNode?> CurrentShiftTotalsAsync(string? companyId, string? fiscalNumber, CancellationToken cancellationToken)
+    {
+        var registrar = RequireRegistrar(companyId, fiscalNumber);
+        if (registrar.ManualOffline)
+        {
+            return null;
+        }
+        return await SignedCommandAsync(registrar, new JsonObject
+        {
+            ["Command"] = "LastShiftTotals",
+            ["NumFiscal"] = RegistrarNumber(registrar.FiscalNumber),
+            ["UID"] = NewUid()
+        }, cancellationToken);
+    }
+
+    public async Task<JsonObject?> CurrentShiftXReportJsonAsync(string? companyId, string? fiscalNumber, CancellationToken cancellationToken)
+    {
+        var totals = await CurrentShiftTotalsAsync(companyId, fiscalNumber, cancellationToken);
+        if (totals is null)
+        {
+            return null;
+        }
+        var registrar = RequireRegistrar(companyId, fiscalNumber);
+        var state = string.IsNullOrWhiteSpace(registrar.StateJson) ? null : JsonNode.Parse(registrar.StateJson);
+        var context = CurrentShiftReportContext(registrar.CompanyId, registrar.FiscalNumber, totals, state);
+        return BuildXReportJson(
+            CreateDraft(registrar, 0, null, registrar.NextLocalNumber, false),
+            totals,
+            ReadString(state, "ShiftId"),
+            context.OpenedAt,
+            context.OpeningCashBalance,
+            context.LastReceipt,
+            context.ServiceTotals);
+    }
+
+    public async Task<JsonNode?> ShiftsAsync(
+        string? companyId, string? fiscalNumber, DateTimeOffset from, DateTimeOffset to, CancellationToken cancellationToken)
+    {
+        var registrar = RequireRegistrar(companyId, fiscalNumber);
+        return await SignedCommandAsync(registrar, new JsonObject
+        {
+            ["Command"] = "Shifts",
+            ["NumFiscal"] = RegistrarNumber(registrar.FiscalNumber),
+            ["From"] = from.ToString("O", CultureInfo.InvariantCulture),
+            ["To"] = to.ToString("O", CultureInfo.InvariantCulture),
+            ["UID"] = NewUid()
+        }, cancellationToken);
+    }
+
+    public async Task<JsonNode?> DocumentsAsync(
+        string companyId, string fiscalNumber, string? dpsShiftId, string? openShiftFiscalNumber, CancellationToken cancellationToken)
+    {
+        var registrar = RequireRegistrar(companyId, fiscalNumber);
+        var command = new JsonObject
+        {
+            ["Command"] = "Documents",
+            ["NumFiscal"] = RegistrarNumber(registrar.FiscalNumber),
+            ["UID"] = NewUid()
+        };
+        if (long.TryParse(dpsShiftId, NumberStyles.None, CultureInfo.InvariantCulture, out var shiftId))
+            command["ShiftId"] = shiftId;
+        if (!string.IsNullOrWhiteSpace(openShiftFiscalNumber))
+            command["OpenShiftFiscalNum"] = openShiftFiscalNumber;
+        return await SignedCommandAsync(registrar, command, cancellationToken);
+    }
+
+    /// <summary>
+    /// One background pass over the registers in manual offline mode: queued documents go to DPS and
+    /// the register returns online when the licence allows. Each register is retried at most once per
+    /// OfflineSyncRetryDelay unless force is set.
+    /// </summary>
+    public async Task SynchronizeOfflineRegistrarsAsync(CancellationToken cancellationToken, bool force)
+    {
+        foreach (var registrar in _store.ListAllManualOfflineRegistrars())
+        {
+            var now = DateTimeOffset.UtcNow;
+            if (!force && _nextSyncAttempt.TryGetValue(registrar.Id, out var next) && next > now)
+            {
+                continue;
+            }
+            _nextSyncAttempt[registrar.Id] = now + OfflineSyncRetryDelay;
+            var ownerIdentityId = _store.GetCompanyOwnerIdentityId(registrar.CompanyId);
+            if (ownerIdentityId is null)
+            {
+                continue;
+            }
+            using var owner = _accountContext.UseOwner(ownerIdentityId);
+            try
+            {
+                await EnsureOnlineLicenseVerifiedAsync(registrar, cancellationToken);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+            {
+                _logger.LogWarning(exception, "Offline synchronization failed; retrying later. FN={FiscalNumber}", registrar.FiscalNumber);
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Xml;
@@ -12,13 +13,13 @@ public sealed partial class FiscalService
         FiscalRegistrarRecord registrar,
         CancellationToken cancellationToken)
     {
-        if (licenseGate.BypassesLicenseChecks)
+        if (_licenseGate.BypassesLicenseChecks)
         {
             return true;
         }
 
-        var current = store.GetRegistrarById(registrar.Id) ?? registrar;
-        var decision = licenseGate.Evaluate(current);
+        var current = _store.GetRegistrarById(registrar.Id) ?? registrar;
+        var decision = _licenseGate.Evaluate(current);
         // No further check is needed when a licence is not required, or when there is no ticket
         // and the stored state already says allowed.
         if (decision.Kind == BrilelorLicenseDecisionKind.NotRequired ||
@@ -48,11 +49,11 @@ public sealed partial class FiscalService
         BrilelorLicenseResponse response;
         try
         {
-            response = await licenseGate.CheckLicenseAsync(current, cancellationToken);
+            response = await _licenseGate.CheckLicenseAsync(current, cancellationToken);
         }
         catch (Exception exception) when (BrilelorLicenseGate.IsBrilelorCheckFailure(exception))
         {
-            logger.LogInformation(
+            _logger.LogInformation(
                 "Brilelor license check unavailable; the register stays offline. FN={FiscalNumber} Reason={Reason}",
                 registrar.FiscalNumber,
                 exception.Message);
@@ -61,13 +62,13 @@ public sealed partial class FiscalService
 
         // The check can update the stored registrar, so the decision is taken again from the fresh
         // record. While a ticket exists, that decision wins over the raw response.
-        decision = licenseGate.Evaluate(store.GetRegistrarById(registrar.Id) ?? current);
+        decision = _licenseGate.Evaluate(_store.GetRegistrarById(registrar.Id) ?? current);
         var allowed = decision.HasTicket
             ? decision.Kind == BrilelorLicenseDecisionKind.Allowed
             : response.Allowed;
         if (!allowed)
         {
-            logger.LogWarning(
+            _logger.LogWarning(
                 "Brilelor license does not allow online mode for offline register. FN={FiscalNumber} Status={Status} Decision={Decision}",
                 registrar.FiscalNumber,
                 response.Status,
@@ -78,13 +79,13 @@ public sealed partial class FiscalService
         var sessionId = current.LicenseSessionId;
         if (sessionId is not null)
         {
-            store.CompleteLicenseCheck(
+            _store.CompleteLicenseCheck(
                 registrar.Id,
                 sessionId,
-                success: true,
+                allowed: true,
                 status: response.Status,
                 paymentUrl: response.PaymentLink,
-                offlineAllowed: true);
+                refreshDenied: true);
         }
 
         // After a success the throttle entry is cleared, so a later check is not delayed.
@@ -128,8 +129,22 @@ public sealed partial class FiscalService
     private async Task FinishOfflineSessionWithinLocksAsync(
         FiscalRegistrarRecord registrar,
         CancellationToken cancellationToken,
-        bool rotating = false)
+        bool rotating = false,
+        bool throwOnFailure = true)
     {
+        if (!throwOnFailure)
+        {
+            try
+            {
+                await FinishOfflineSessionWithinLocksAsync(registrar, cancellationToken, rotating);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                _logger.LogWarning(exception, "DPS offline session could not be finished; register stays offline. FN={FiscalNumber}", registrar.FiscalNumber);
+            }
+            return;
+        }
+
         if (!registrar.ManualOffline)
         {
             return;
@@ -137,7 +152,7 @@ public sealed partial class FiscalService
 
         // The offline-end must be the last document of the session, so every pending document has
         // to be delivered first.
-        if (store.GetPendingDocuments(registrar.Id).Count > 0)
+        if (_store.GetPendingDocuments(registrar.Id).Count > 0)
         {
             throw new InvalidOperationException("Offline documents must be delivered before the offline session ends.");
         }
@@ -164,7 +179,7 @@ public sealed partial class FiscalService
             // The numbers taken for the unsent offline-end go back to the store so the next
             // attempt reuses them. On a transport failure the prepared document is also kept,
             // because the service may still have received it.
-            store.RestoreOfflineNumbers(registrar.Id, offlineEnd.OrderNumber, offlineEnd.OfflineSequence);
+            _store.RestoreOfflineNumbers(registrar.Id, offlineEnd.OrderNumber, offlineEnd.OfflineSequence);
             if (exception is DpsTransportException)
             {
                 _unconfirmedOfflineEnd[registrar.Id] = offlineEnd;
@@ -191,7 +206,7 @@ public sealed partial class FiscalService
         DpsPackageResult result,
         bool rotating = false)
     {
-        var current = store.GetRegistrarById(registrar.Id) ?? registrar;
+        var current = _store.GetRegistrarById(registrar.Id) ?? registrar;
         var elapsed = DateTimeOffset.TryParse(
             current.OfflineStartedAtUtc,
             CultureInfo.InvariantCulture,
@@ -202,7 +217,7 @@ public sealed partial class FiscalService
 
         // The elapsed time is clamped at zero so clock changes cannot subtract time. It is booked
         // to the current Ukrainian year-month.
-        store.AddOfflineDuration(
+        _store.AddOfflineDuration(
             registrar.Id,
             (long)Math.Max(0, elapsed.TotalSeconds),
             DpsFiscalProtocol.UkrainianNow().ToString("yyyy-MM", CultureInfo.InvariantCulture));
@@ -210,7 +225,7 @@ public sealed partial class FiscalService
         // the old data and local numbering restarts at 1.
         if (!string.IsNullOrWhiteSpace(result.OfflineSessionId))
         {
-            store.SaveRegistrarExchange(
+            _store.SaveRegistrarExchange(
                 registrar.Id,
                 offlineSessionId: result.OfflineSessionId,
                 offlineSeed: result.OfflineSeed,
@@ -218,7 +233,7 @@ public sealed partial class FiscalService
         }
 
         _nextSyncAttempt.TryRemove(registrar.Id, out _);
-        logger.LogInformation(
+        _logger.LogInformation(
             rotating
                 ? "DPS offline session rotated; register remains offline. FN={FiscalNumber} OfflineSeconds={Seconds}"
                 : "DPS offline session finished; register is online again. FN={FiscalNumber} OfflineSeconds={Seconds}",
@@ -239,7 +254,7 @@ public sealed partial class FiscalService
         InvalidateCachedState(registrar.Id);
         // Going offline while an earlier document's fate is unknown could give two documents the
         // same local number.
-        if (store.HasUncertainDocumentFrom(registrar.Id, registrar.NextLocalNumber))
+        if (_store.HasUncertainDocumentFrom(registrar.Id, registrar.NextLocalNumber))
         {
             throw new FiscalRequestException(
                 503,
@@ -250,12 +265,12 @@ public sealed partial class FiscalService
         // The offline-begin document is stored before the flag is set. If storing fails, the
         // register stays online.
         await StoreOfflineDocumentAsync(registrar, "offline-begin", 102, null, null, cancellationToken);
-        store.SetManualOffline(
+        _store.SetManualOffline(
             registrar.Id,
             true,
             DateTimeOffset.UtcNow.ToString("O"),
             chainStartedAtUtc);
-        logger.LogWarning(
+        _logger.LogWarning(
             "Register switched to DPS offline mode. FN={FiscalNumber} Reason={Reason}",
             registrar.FiscalNumber,
             reason);
@@ -276,7 +291,7 @@ public sealed partial class FiscalService
                 + "Відновіть зв'язок із Brilelor.");
         }
 
-        logger.LogWarning(
+        _logger.LogWarning(
             "Brilelor has not confirmed the perpetual license within the sync limit; switching to DPS offline mode. FN={FiscalNumber}",
             registrar.FiscalNumber);
         return await EnterOfflineWithinLockAsync(
@@ -333,7 +348,7 @@ public sealed partial class FiscalService
         // An open-shift document skips the licence admission check.
         if (documentType != "open-shift")
         {
-            var admission = await licenseGate.AdmitFiscalizationAsync(registrar, cancellationToken);
+            var admission = await _licenseGate.AdmitFiscalizationAsync(registrar, cancellationToken);
             if (admission == BrilelorLicenseAdmission.ForceOffline && !registrar.ManualOffline)
             {
                 registrar = await EnterLicenseOfflineAsync(
@@ -360,16 +375,127 @@ public sealed partial class FiscalService
             RememberKnownShiftState(registrar, isOpen: true);
             // The shift state is written locally before the licence gate sees the reloaded
             // registrar.
-            licenseGate.BeginShift(Reload(registrar));
+            _licenseGate.BeginShift(Reload(registrar));
         }
         if (registrar.ManualOffline)
         {
             // While offline, a sync is requested so that the stored documents are delivered once
             // the service can be reached.
-            offlineSync.Request();
+            _offlineSync.Request();
         }
 
         return documentId;
+    }
+
+    /// <summary>
+    /// Fiscalizes one document under the registrar lock and returns its fiscal number, online or
+    /// offline. Online, the local number comes from the cached or fresh DPS state; a lost response
+    /// is probed by local number, and an unresolved document is kept as uncertain. Where
+    /// canFallBackOffline allows it, an unreachable DPS switches the register to offline mode and
+    /// the document is stored as an offline one.
+    /// </summary>
+    private async Task<string> SendDocumentCoreAsync(
+        FiscalRegistrarRecord registrar,
+        string documentType,
+        int docType,
+        int? subType,
+        Func<FiscalDocumentDraft, byte[]> build,
+        bool canFallBackOffline,
+        CancellationToken cancellationToken,
+        bool openShiftIfClosed = false,
+        bool closeUnfinishedDpsOfflineSession = false,
+        bool allowCachedState = false)
+    {
+        if (registrar.ManualOffline)
+        {
+            return await StoreOfflineDocumentAsync(registrar, documentType, docType, subType, build, cancellationToken);
+        }
+
+        DpsTransportException? unavailable = null;
+        long? localNumber = allowCachedState ? TakeCachedState(registrar.Id).State?.NextLocalNumber : null;
+        if (localNumber is null)
+        {
+            try
+            {
+                RememberState(registrar, await SignedCommandAsync(registrar, StateCommand(registrar), cancellationToken));
+                registrar = Reload(registrar);
+                localNumber = registrar.NextLocalNumber;
+            }
+            catch (DpsTransportException exception)
+            {
+                unavailable = exception;
+            }
+        }
+
+        if (unavailable is null)
+        {
+            var draft = CreateDraft(registrar, docType, subType, localNumber!.Value, false);
+            var xml = build(draft);
+            var signed = await SignAsync(registrar, xml, false, cancellationToken);
+            try
+            {
+                var ticket = await PostDocumentAsync(signed, cancellationToken);
+                RememberTicket(registrar, ticket, localNumber.Value + 1);
+                SaveCopy(registrar, documentType, xml, signed, draft, ticket.OrderTaxNum, "acknowledged", participates: true);
+                if (allowCachedState)
+                {
+                    StoreCachedState(registrar.Id, CachedStateGeneration(registrar.Id), localNumber.Value + 1, Stopwatch.GetTimestamp());
+                }
+                return ticket.OrderTaxNum;
+            }
+            catch (DpsRejectedException exception) when (closeUnfinishedDpsOfflineSession && IsUnfinishedDpsOfflineSession(exception))
+            {
+                await CloseUnfinishedDpsOfflineSessionAsync(registrar, exception, cancellationToken);
+                return await SendDocumentCoreAsync(Reload(registrar), documentType, docType, subType, build, canFallBackOffline, cancellationToken, openShiftIfClosed);
+            }
+            catch (DpsTransportException exception)
+            {
+                unavailable = exception;
+                if (!exception.RequestNotSent)
+                {
+                    // The response was lost: DPS may hold the document under this local number.
+                    RegisteredDocument? found = null;
+                    try
+                    {
+                        using var probe = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                        probe.CancelAfter(LostResponseProbeTimeout);
+                        found = await FindRegisteredDocumentAsync(registrar, localNumber.Value, documentType == "zrep" ? "ZRep" : "Check", probe.Token);
+                    }
+                    catch (Exception probeFailure) when (probeFailure is DpsTransportException or OperationCanceledException && !cancellationToken.IsCancellationRequested)
+                    {
+                        _logger.LogWarning("DPS did not answer the lost-response probe. FN={FiscalNumber} LocalNumber={LocalNumber} Reason={Reason}", registrar.FiscalNumber, localNumber, probeFailure.Message);
+                    }
+
+                    if (found is { Registered: true, FiscalNumber: { } registeredNumber })
+                    {
+                        _store.SaveRegistrarExchange(registrar.Id, null, null, localNumber.Value + 1, null, null, null, null);
+                        SaveCopy(registrar, documentType, xml, signed, draft, registeredNumber, "acknowledged", participates: true);
+                        return registeredNumber;
+                    }
+
+                    if (found?.Registered != false)
+                    {
+                        // Resolved later by ResolveUncertainDocumentsAsync; the next document takes the next number.
+                        SaveCopy(registrar, documentType, xml, signed, draft, null, "uncertain", participates: true);
+                        _store.SaveRegistrarExchange(registrar.Id, null, null, localNumber.Value + 1, null, null, null, null);
+                        registrar = Reload(registrar);
+                    }
+                }
+            }
+        }
+
+        if (!canFallBackOffline || !CanEnterOffline(registrar, openShiftIfClosed))
+        {
+            throw unavailable;
+        }
+
+        _logger.LogWarning(
+            "DPS unavailable; switching to offline mode. FN={FiscalNumber} Type={DocumentType} Reason={Reason}",
+            registrar.FiscalNumber,
+            documentType,
+            unavailable.Reason ?? unavailable.Message);
+        registrar = await EnterOfflineWithinLockAsync(registrar, unavailable.Reason ?? unavailable.Message, cancellationToken);
+        return await StoreOfflineDocumentAsync(registrar, documentType, docType, subType, build, cancellationToken);
     }
 
     public static bool IsUnfinishedDpsOfflineSession(DpsRejectedException exception)
@@ -392,7 +518,7 @@ public sealed partial class FiscalService
     {
         // With documents still pending, the offline-end cannot be sent, so the original rejection
         // is raised again.
-        if (store.GetPendingDocuments(registrar.Id).Count > 0)
+        if (_store.GetPendingDocuments(registrar.Id).Count > 0)
         {
             throw rejection;
         }
@@ -403,13 +529,13 @@ public sealed partial class FiscalService
         registrar = Reload(registrar);
         if (string.IsNullOrEmpty(registrar.OfflineSessionId) || string.IsNullOrEmpty(registrar.OfflineSeed))
         {
-            logger.LogWarning(
+            _logger.LogWarning(
                 "DPS reports an unfinished offline session but returned no session data. FN={FiscalNumber}",
                 registrar.FiscalNumber);
             throw rejection;
         }
 
-        logger.LogWarning(
+        _logger.LogWarning(
             "DPS reports an unfinished offline session; sending its end. FN={FiscalNumber} OfflineSessionId={OfflineSessionId} NextLocalNum={NextLocalNum} OfflineNextLocalNum={OfflineNextLocalNum}",
             registrar.FiscalNumber,
             registrar.OfflineSessionId,
@@ -438,7 +564,7 @@ public sealed partial class FiscalService
         }
         catch
         {
-            store.RestoreOfflineNumbers(registrar.Id, offlineEnd.OrderNumber, offlineEnd.OfflineSequence);
+            _store.RestoreOfflineNumbers(registrar.Id, offlineEnd.OrderNumber, offlineEnd.OfflineSequence);
             throw;
         }
 
@@ -452,14 +578,14 @@ public sealed partial class FiscalService
             "acknowledged");
         if (!string.IsNullOrWhiteSpace(result.OfflineSessionId))
         {
-            store.SaveRegistrarExchange(
+            _store.SaveRegistrarExchange(
                 registrar.Id,
                 offlineSessionId: result.OfflineSessionId,
                 offlineSeed: result.OfflineSeed,
                 nextOfflineLocalNumber: 1);
         }
-        store.SetManualOffline(registrar.Id, false);
-        logger.LogWarning(
+        _store.SetManualOffline(registrar.Id, false);
+        _logger.LogWarning(
             "Unfinished DPS offline session closed. FN={FiscalNumber} OfflineEnd={OfflineEnd}",
             registrar.FiscalNumber,
             offlineEnd.FiscalNumber);
@@ -481,13 +607,13 @@ public sealed partial class FiscalService
         state["ShiftState"] = isOpen ? 1 : 0;
         if (isOpen)
         {
-            var opened = store.GetLatestShiftOpeningTime(registrar.Id);
+            var opened = _store.GetLatestShiftOpeningTime(registrar.Id);
             if (opened is not null)
             {
                 state["Opened"] = opened.Value.ToString("O", CultureInfo.InvariantCulture);
             }
         }
-        store.SaveRegistrarExchange(registrar.Id, stateJson: state.ToJsonString());
+        _store.SaveRegistrarExchange(registrar.Id, stateJson: state.ToJsonString());
         InvalidateCachedState(registrar.Id);
     }
 
@@ -519,12 +645,12 @@ public sealed partial class FiscalService
                 prepared.Draft,
                 prepared.FiscalNumber,
                 "pending",
-                storeForReport: documentType != "offline-begin" &&
+                participates: documentType != "offline-begin" &&
                                 documentType != "offline-end");
         }
         catch
         {
-            store.RestoreOfflineNumbers(registrar.Id, prepared.OrderNumber, prepared.OfflineSequence);
+            _store.RestoreOfflineNumbers(registrar.Id, prepared.OrderNumber, prepared.OfflineSequence);
             throw;
         }
 
@@ -550,13 +676,13 @@ public sealed partial class FiscalService
             throw new FiscalRequestException(409, "ДПС не видав ідентифікатор або секрет офлайн-сесії.");
         }
 
-        var (localNumber, offlineSequence) = store.AllocateOfflineNumbers(registrar.Id);
+        var (localNumber, offlineSequence) = _store.AllocateOfflineNumbers(registrar.Id);
         try
         {
             // The begin and end documents are not chained to a previous hash.
             var previousHash = documentType is "offline-begin" or "offline-end"
                 ? null
-                : store.GetPreviousOfflineHash(registrar.Id);
+                : _store.GetPreviousOfflineHash(registrar.Id);
             var timestamp = DpsFiscalProtocol.UkrainianNow();
             // A preliminary draft is built first only to read the check total for the hash. The
             // fiscal number, which depends on that hash, goes into the final draft.
@@ -599,7 +725,7 @@ public sealed partial class FiscalService
         catch
         {
             // Any failure returns the allocated numbers, so the offline sequence has no gaps.
-            store.RestoreOfflineNumbers(registrar.Id, localNumber, offlineSequence);
+            _store.RestoreOfflineNumbers(registrar.Id, localNumber, offlineSequence);
             throw;
         }
     }
@@ -610,7 +736,7 @@ public sealed partial class FiscalService
     {
         // Undelivered documents can make the cached state stale, so the cache is dropped before
         // uncertain documents are resolved.
-        if (store.HasUndeliveredDocuments(registrar.Id))
+        if (_store.HasUndeliveredDocuments(registrar.Id))
         {
             InvalidateCachedState(registrar.Id);
         }
@@ -627,7 +753,7 @@ public sealed partial class FiscalService
             throw new InvalidOperationException("Офлайн-Z-звіт без підсумків продажів очікує виправлення перед відправленням до ДПС.");
         }
 
-        var documents = store.GetPendingDocuments(registrar.Id);
+        var documents = _store.GetPendingDocuments(registrar.Id);
         while (documents.Count > 0)
         {
             var chunk = new List<PendingFiscalDocument>();
@@ -667,7 +793,7 @@ public sealed partial class FiscalService
             AcknowledgePackage(registrar, chunk, result);
             // The list is reloaded after every package because acknowledging an offline-end can
             // complete the session and change which documents are pending.
-            documents = store.GetPendingDocuments(registrar.Id);
+            documents = _store.GetPendingDocuments(registrar.Id);
         }
     }
 
@@ -676,7 +802,7 @@ public sealed partial class FiscalService
         IReadOnlyList<PendingFiscalDocument> documents,
         DpsPackageResult result)
     {
-        store.MarkDocumentsAcknowledged(
+        _store.MarkDocumentsAcknowledged(
             documents.Select(item => item.Id).ToArray(),
             DateTimeOffset.UtcNow.ToString("O"));
         if (documents.Any(item => item.DocumentType == "offline-end"))
@@ -684,9 +810,9 @@ public sealed partial class FiscalService
             CompleteOfflineSession(registrar, result);
         }
         else if (!string.IsNullOrWhiteSpace(result.OfflineSessionId) &&
-                 store.GetRegistrarById(registrar.Id) is { ManualOffline: false })
+                 _store.GetRegistrarById(registrar.Id) is { ManualOffline: false })
         {
-            store.SaveRegistrarExchange(
+            _store.SaveRegistrarExchange(
                 registrar.Id,
                 offlineSessionId: result.OfflineSessionId,
                 offlineSeed: result.OfflineSeed,
@@ -696,7 +822,7 @@ public sealed partial class FiscalService
 
     private OfflineZReportRepair? FindOfflineZReportRepair(FiscalRegistrarRecord registrar)
     {
-        var chain = store.GetPendingOfflineChain(registrar.Id);
+        var chain = _store.GetPendingOfflineChain(registrar.Id);
         var index = -1;
         Dictionary<string, byte[]> payloads = new();
         Dictionary<string, decimal> cashAdjustments = new();
@@ -752,7 +878,7 @@ public sealed partial class FiscalService
         OfflineChainDocument document,
         long zLocalNumber)
     {
-        var receipts = store.GetShiftReceiptsBeforeLocalNumber(registrar.Id, zLocalNumber);
+        var receipts = _store.GetShiftReceiptsBeforeLocalNumber(registrar.Id, zLocalNumber);
         if (receipts.Count == 0)
         {
             return null;
@@ -765,7 +891,7 @@ public sealed partial class FiscalService
         }
         catch (InvalidDataException exception)
         {
-            logger.LogError(
+            _logger.LogError(
                 exception,
                 "Offline Z-report without sales totals cannot be rebuilt. FN={FiscalNumber} ZReport={ZReport}",
                 registrar.FiscalNumber,

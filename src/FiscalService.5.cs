@@ -23,7 +23,7 @@ public sealed partial class FiscalService
             && _knedpUnreachableAt.TryGetValue(certificateFile, out var failedAt)
             && failedAt + KnedpOutageLifetime > DateTimeOffset.UtcNow)
         {
-            logger.LogInformation(
+            _logger.LogInformation(
                 "Skipping online signing: KNEDP was unreachable at {FailedAt:O}; next attempt after {RetryAfter:O}. Certificate={CertificateFile}",
                 failedAt, failedAt + KnedpOutageLifetime, certificateFile);
             // Reported as a transport failure of a request that was never sent.
@@ -36,12 +36,12 @@ public sealed partial class FiscalService
 
         try
         {
-            var signed = signer.SignAttached(content, key, withTimestamp: true);
+            var signed = _signer.SignAttached(content, key, qualifiedTimestamp: true);
             // Any successful timestamped signature clears the remembered outage for this
             // certificate, so the next document signs normally.
             if (_knedpUnreachableAt.TryRemove(certificateFile, out var recoveredAt))
             {
-                logger.LogInformation(
+                _logger.LogInformation(
                     "KNEDP reachable again; online signing restored. UnreachableSince={FailedAt:O} Certificate={CertificateFile}",
                     recoveredAt, certificateFile);
             }
@@ -52,7 +52,7 @@ public sealed partial class FiscalService
             // Only UAPKI network errors are remembered; other UAPKI failures propagate without
             // starting an outage window.
             _knedpUnreachableAt[certificateFile] = DateTimeOffset.UtcNow;
-            logger.LogWarning(
+            _logger.LogWarning(
                 "UAPKI could not reach KNEDP while signing; treating it as fiscal server unavailable for {OutageSeconds:0} s. ErrorCode={ErrorCode} ErrorName={ErrorName} Method={Method} MethodMs={MethodMs} Message={Message} Certificate={CertificateFile}",
                 KnedpOutageLifetime.TotalSeconds, exception.ErrorCode, exception.ErrorName, exception.Method,
                 exception.ElapsedMs, exception.Message, certificateFile);
@@ -67,7 +67,7 @@ public sealed partial class FiscalService
 
     private async Task<EncryptedCertificateStore.StoredKeyContainer> LoadSigningKeyAsync(string certificateFile, CancellationToken cancellationToken)
     {
-        var key = certificates.Load(certificateFile);
+        var key = _certificates.Load(certificateFile);
         var transferContainer = false;
         // The key container is zeroed on every path where it does not move to the caller,
         // including exceptions from inspection or persistence.
@@ -82,13 +82,13 @@ public sealed partial class FiscalService
 
             // Without a stored certificate, the container is inspected to recover the owner
             // certificate and key id.
-            var identity = await inspector.InspectKeyContainerAsync(key.Container, key.Password, null, cancellationToken);
+            var identity = await _inspector.InspectKeyContainerAsync(key.Container, key.Password, null, cancellationToken);
             if (identity.Certificate is not { Length: > 0 })
             {
                 throw new IssuerDiscoveryException("Не вдалося зберегти сертифікат власника для підпису.");
             }
             // Persist the owner certificate and key id so that later signing can reuse them.
-            certificates.Update(certificateFile, key.Container, key.Password, identity.Certificate, identity.KeyId);
+            _certificates.Update(certificateFile, key.Container, key.Password, identity.Certificate, identity.KeyId);
             transferContainer = true;
             // The returned record carries the new certificate and key id and shares the same
             // container bytes, which the caller now owns.
@@ -114,7 +114,7 @@ public sealed partial class FiscalService
         }
         try
         {
-            return signer.ExtractVerifiedContent(body);
+            return _signer.ExtractVerifiedContent(body);
         }
         catch (UapkiException)
         {
@@ -132,7 +132,7 @@ public sealed partial class FiscalService
         }
 
         // A manual offline switch is kept: a state answer does not bring the registrar back online.
-        var existing = store.GetRegistrarById(registrar.Id);
+        var existing = _store.GetRegistrarById(registrar.Id);
         // A manually offline registrar keeps no cached state, and the server answer is not saved
         // at all.
         if (existing is { ManualOffline: true })
@@ -146,13 +146,13 @@ public sealed partial class FiscalService
         var nextLocalNumber = ReadLong(state, "NextLocalNum");
         // The answer is persisted without OfflineSeed, but the seed itself is still saved in its
         // own field.
-        store.SaveRegistrarExchange(registrar.Id, Redact(state)?.ToJsonString(), null,
+        _store.SaveRegistrarExchange(registrar.Id, Redact(state)?.ToJsonString(), null,
             nextLocalNumber, ReadLong(state, "OfflineNextLocalNum"), offlineSessionId, offlineSeed, ReadBool(state, "Testing"));
         // The answer is cached only for an open shift with nothing left to deliver.
         if (cacheGeneration is { } generation
             && ReadLong(state, "ShiftState") is 1
             && nextLocalNumber is > 0
-            && !store.HasUndeliveredDocuments(registrar.Id))
+            && !_store.HasUndeliveredDocuments(registrar.Id))
         {
             // With no cacheGeneration the cache is always invalidated. ShiftState 1 together with
             // a positive NextLocalNum and no undelivered documents is the only case that is
@@ -221,7 +221,7 @@ public sealed partial class FiscalService
     }
 
     private void RememberTicket(FiscalRegistrarRecord registrar, FiscalTicket ticket, long nextLocalNumber)
-        => store.SaveRegistrarExchange(
+        => _store.SaveRegistrarExchange(
             registrar.Id, null, null, nextLocalNumber, null, ticket.OfflineSessionId, ticket.OfflineSeed);
 
     private static JsonNode? Redact(JsonNode? node)
@@ -233,9 +233,9 @@ public sealed partial class FiscalService
 
     private void SaveCopy(
         FiscalRegistrarRecord registrar, string documentType, byte[] xml, byte[] signed,
-        FiscalDocumentDraft draft, string? fiscalNumber, string status, bool participates)
+        FiscalDocumentDraft draft, string? fiscalNumber, string status, bool participates = false)
     {
-        store.SaveFiscalDocument(new FiscalDocumentInsert(
+        _store.SaveFiscalDocument(new FiscalDocumentInsert(
             Guid.NewGuid().ToString("N"), registrar.CompanyId, registrar.Id, null, documentType, xml,
             DpsFiscalProtocol.Sha256Hex(signed), draft.PreviousDocumentHash, status, fiscalNumber,
             DateTimeOffset.UtcNow.ToString("O"),
@@ -249,8 +249,15 @@ public sealed partial class FiscalService
     }
 
     private FiscalRegistrarRecord RequireRegistrar(string? companyId, string? fiscalNumber)
+        => Describe(companyId, fiscalNumber)
+            ?? throw new FiscalRequestException(409, "Немає зареєстрованого ПРРО. Спочатку викличте отримання господарських одиниць з КЕП.");
+
+    /// <summary>
+    /// The registrar for the caller, or null when none is stored.
+    /// </summary>
+    public FiscalRegistrarRecord? Describe(string? companyId, string? fiscalNumber)
     {
-        var login = cashier.Current;
+        var login = _cashierContext.Current;
         // A logged-in cashier may not ask for another company or fiscal number. Null arguments
         // mean "use the login's own".
         if (login is not null && ((companyId is not null && companyId != login.CompanyId)
@@ -259,17 +266,16 @@ public sealed partial class FiscalService
             throw new FiscalRequestException(403, "Користувачу не надано доступ до цього ПРРО.");
         }
         // The login's identifiers take precedence over the arguments when a cashier is present.
-        var registrar = store.GetRegistrar(OwnerId, login?.CompanyId ?? companyId, login?.FiscalNumber ?? fiscalNumber)
-            ?? throw new FiscalRequestException(409, "Немає зареєстрованого ПРРО. Спочатку викличте отримання господарських одиниць з КЕП.");
-        return ApplyCashierIdentity(registrar);
+        var registrar = _store.GetRegistrar(OwnerId, login?.CompanyId ?? companyId, login?.FiscalNumber ?? fiscalNumber);
+        return registrar is null ? null : ApplyCashierIdentity(registrar);
     }
 
     private FiscalRegistrarRecord Reload(FiscalRegistrarRecord registrar)
-        => ApplyCashierIdentity(store.GetRegistrar(OwnerId, registrar.CompanyId, registrar.FiscalNumber) ?? registrar);
+        => ApplyCashierIdentity(_store.GetRegistrar(OwnerId, registrar.CompanyId, registrar.FiscalNumber) ?? registrar);
 
     private FiscalRegistrarRecord ApplyCashierIdentity(FiscalRegistrarRecord registrar)
     {
-        var current = cashier.Current;
+        var current = _cashierContext.Current;
         if (current is null) return registrar;
         return registrar with
         {
@@ -298,15 +304,15 @@ public sealed partial class FiscalService
 
     private FiscalDocumentDraft CreateDraft(
         FiscalRegistrarRecord registrar, int docType, int? subType, long orderNumber,
-        bool offline, string? offlineFiscalNumber, string? previousHash, DateTimeOffset? createdAt)
+        bool offline, string? offlineFiscalNumber = null, string? previousHash = null, DateTimeOffset? fiscalizedAt = null)
         => new(NewUid(), docType, subType,
             string.IsNullOrWhiteSpace(registrar.Tin) ? registrar.TaxId : registrar.Tin, registrar.Ipn,
             string.IsNullOrWhiteSpace(registrar.OrganizationName) ? registrar.LegalName : registrar.OrganizationName,
             string.IsNullOrWhiteSpace(registrar.PointName) ? registrar.RegistrarName : registrar.PointName,
-            registrar.PointAddress, createdAt ?? DpsFiscalProtocol.UkrainianNow(), orderNumber,
+            registrar.PointAddress, fiscalizedAt ?? DpsFiscalProtocol.UkrainianNow(), orderNumber,
             registrar.CashDeskNumber < 1 ? 1 : registrar.CashDeskNumber, registrar.FiscalNumber,
             string.IsNullOrWhiteSpace(registrar.CashierName) ? registrar.LegalName : registrar.CashierName,
-            null, offline, registrar.Testing || taxServer.TestingMode, offlineFiscalNumber, previousHash,
+            null, offline, IsTestingMode(registrar), offlineFiscalNumber, previousHash,
             null, null, null, null, null, null, null, null, null, null,
             Array.Empty<FiscalProductDraft>(), Array.Empty<FiscalPaymentDraft>(), Array.Empty<FiscalTaxDraft>());
 
@@ -339,14 +345,14 @@ public sealed partial class FiscalService
             && now - started > DpsFiscalProtocol.MaxOfflineChain)
         {
             // The company setting overrides the limit; the case is still logged as a warning.
-            if (store.GetIgnoreOfflineChainLimit(registrar.CompanyId))
+            if (_store.GetIgnoreOfflineChainLimit(registrar.CompanyId))
             {
-                logger.LogWarning("The 168-hour offline chain limit is exceeded but disabled in the company settings. FN={FiscalNumber} ChainStarted={ChainStarted}",
+                _logger.LogWarning("The 168-hour offline chain limit is exceeded but disabled in the company settings. FN={FiscalNumber} ChainStarted={ChainStarted}",
                     registrar.FiscalNumber, chainStarted);
                 return;
             }
             // Розрізняємо причину офлайну точним текстом, щоб касир бачив, що зупиняє роботу.
-            if (licenseGate.Evaluate(registrar).Kind == BrilelorLicenseDecisionKind.ForceOffline)
+            if (_licenseGate.Evaluate(registrar).Kind == BrilelorLicenseDecisionKind.ForceOffline)
             {
                 throw new FiscalRequestException(409,
                     "Вичерпано 168 годин безперервної офлайн-роботи. Каса працює офлайн, бо Brilelor не підтверджує ліцензію (немає зв'язку з licensing.example). Відновіть зв'язок із Brilelor або вимкніть обмеження 168 годин у налаштуваннях компанії, щоб продовжити роботу.");

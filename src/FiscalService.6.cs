@@ -27,6 +27,63 @@ public sealed partial class FiscalService
         catch (System.InvalidOperationException) { return false; }
     }
 
+    private static string SerializeCommand(JsonObject command) => command.ToJsonString(DpsCommandJson);
+
+    // DPS takes the registrar number as a JSON number when it is numeric.
+    private static JsonNode RegistrarNumber(string fiscalNumber)
+        => long.TryParse(fiscalNumber, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var number)
+            ? JsonValue.Create(number)
+            : JsonValue.Create(fiscalNumber);
+
+    private static JsonObject CreateCheckCommand(string registrarFiscalNumber, string receiptFiscalNumber) => new()
+    {
+        ["Command"] = "Check",
+        ["RegistrarNumFiscal"] = RegistrarNumber(registrarFiscalNumber),
+        ["NumFiscal"] = receiptFiscalNumber,
+        ["Original"] = true,
+        ["UID"] = NewUid()
+    };
+
+    private static JsonObject CreateZReportCommand(string registrarFiscalNumber, string zFiscalNumber) => new()
+    {
+        ["Command"] = "ZRep",
+        ["RegistrarNumFiscal"] = RegistrarNumber(registrarFiscalNumber),
+        ["NumFiscal"] = zFiscalNumber,
+        ["Original"] = true,
+        ["UID"] = NewUid()
+    };
+
+    /// <summary>
+    /// A command answer with an error code other than "0" is a rejection, as in package answers.
+    /// </summary>
+    private static void ThrowIfCommandRejected(JsonNode? response)
+    {
+        var code = ReadStringIgnoreCase(response, "ErrorCode")?.Trim();
+        if (!string.IsNullOrEmpty(code) && code != "0")
+        {
+            throw new DpsRejectedException(400, code, ReadStringIgnoreCase(response, "ErrorText")
+                ?? ReadStringIgnoreCase(response, "Message")
+                ?? "Фіскальний сервер ДПС відхилив команду.");
+        }
+    }
+
+    /// <summary>
+    /// A short diagnostic of a DPS list answer: the item count, or what came back instead.
+    /// </summary>
+    public static string DescribeDpsPayload(JsonNode? payload, string arrayName)
+    {
+        if (payload is null)
+        {
+            return "ДПС не повернула даних";
+        }
+        if (GetPropertyIgnoreCase(payload, arrayName) is JsonArray items)
+        {
+            return $"{arrayName}: {items.Count}";
+        }
+        var text = DpsFiscalProtocol.RedactSecrets(payload.ToJsonString(DpsCommandJson));
+        return $"відповідь ДПС без {arrayName}: {(text.Length <= 300 ? text : text[..300] + "…")}";
+    }
+
     // JSON for DPS commands with non-ASCII characters left unescaped.
     private static readonly JsonSerializerOptions DpsCommandJson = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     // Block-scoped ignore of the KNEDP-outage check. AsyncLocal flows to every

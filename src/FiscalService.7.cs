@@ -55,7 +55,7 @@ public sealed partial class FiscalService
             if (!IsOfflineRenewalDue(
                     registrar,
                     DateTimeOffset.UtcNow,
-                    hub.GetIgnoreOfflineChainLimit(registrar.CompanyId)))
+                    _store.GetIgnoreOfflineChainLimit(registrar.CompanyId)))
             {
                 return;
             }
@@ -70,7 +70,7 @@ public sealed partial class FiscalService
                     || !IsOfflineRenewalDue(
                         registrar,
                         DateTimeOffset.UtcNow,
-                        hub.GetIgnoreOfflineChainLimit(registrar.CompanyId)))
+                        _store.GetIgnoreOfflineChainLimit(registrar.CompanyId)))
                 {
                     return;
                 }
@@ -91,7 +91,7 @@ public sealed partial class FiscalService
                     await FinishOfflineSessionWithinLocksAsync(
                         registrar,
                         cancellationToken,
-                        requireOnline: true);
+                        rotating: true);
                     // Uses a fresh record, since finishing the session changes the stored
                     // register.
                     await EnterOfflineWithinLockAsync(
@@ -118,7 +118,7 @@ public sealed partial class FiscalService
             await FinishOfflineSessionWithinLocksAsync(
                 Reload(registrar),
                 cancellationToken,
-                requireOnline: false);
+                rotating: false);
         }
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class FiscalService
                 !document.ParticipatesInHash
                 || document.OfflineFiscalNumber?.StartsWith(sessionPrefix, StringComparison.Ordinal) != true))
         {
-            logger.LogError(
+            _logger.LogError(
                 "Offline Z-report that DPS would reject is outside the current offline chain and cannot be repaired. FN={FiscalNumber} Documents={Documents}",
                 registrar.FiscalNumber,
                 string.Join(",", repair.Tail.Select(item => item.OfflineFiscalNumber ?? item.DocumentType)));
@@ -57,7 +57,7 @@ public sealed partial class FiscalService
                     document.OfflineFiscalNumber,
                     hash) != document.OfflineFiscalNumber)
             {
-                logger.LogError(
+                _logger.LogError(
                     "Offline chain cannot be reproduced; Z-report repair is not applied. FN={FiscalNumber} Document={Document}",
                     registrar.FiscalNumber,
                     document.OfflineFiscalNumber);
@@ -101,8 +101,8 @@ public sealed partial class FiscalService
 
         // All rewrites are handed over in one call, only after every document in the tail has been
         // signed. A signing failure midway therefore leaves the stored queue unchanged.
-        localStore.RewriteOfflineDocuments(registrar.Id, rewrites);
-        logger.LogWarning(
+        _store.RewriteOfflineDocuments(registrar.Id, rewrites);
+        _logger.LogWarning(
             "Offline Z-report repaired before delivery; the following queued documents were re-signed. FN={FiscalNumber} ZReports={ZReports} DrawerBalancesMovedFromZRepCash={Balances} Documents={Documents}",
             registrar.FiscalNumber,
             repair.RepairedZReports.Count,
@@ -171,12 +171,12 @@ public sealed partial class FiscalService
         {
             // The session end was rolled back; make sure no stale entry remains.
             _unconfirmedOfflineEnd.TryRemove(registrar.Id, out _);
-            logger.LogWarning(
+            _logger.LogWarning(
                 "DPS rolled back an offline session closure whose response was lost; the session continues. FN={FiscalNumber} OfflineSessionId={OfflineSessionId}",
                 registrar.FiscalNumber,
                 registrar.OfflineSessionId);
         }
-        var pending = localStore.GetPendingDocuments(registrar.Id);
+        var pending = _store.GetPendingDocuments(registrar.Id);
         var currentOfflineSessionId = ReadString(state, "OfflineSessionId");
         if (!string.IsNullOrWhiteSpace(currentOfflineSessionId)
             && !string.IsNullOrWhiteSpace(registrar.OfflineSessionId)
@@ -186,7 +186,7 @@ public sealed partial class FiscalService
             // documents would belong to a session DPS has already closed.
             if (pending.Count > 0)
             {
-                logger.LogError(
+                _logger.LogError(
                     "DPS already closed offline session {OfflineSessionId} but documents of it are still queued. FN={FiscalNumber} Pending={Pending} DpsOfflineSessionId={DpsOfflineSessionId}",
                     registrar.OfflineSessionId,
                     registrar.FiscalNumber,
@@ -211,7 +211,7 @@ public sealed partial class FiscalService
                     "acknowledged",
                     false);
             }
-            logger.LogWarning(
+            _logger.LogWarning(
                 "DPS already accepted the offline session end whose response was lost. FN={FiscalNumber} OfflineSessionId={OfflineSessionId}",
                 registrar.FiscalNumber,
                 registrar.OfflineSessionId);
@@ -219,7 +219,7 @@ public sealed partial class FiscalService
             // continues from the DPS value. It is skipped when DPS omits the value.
             if (ReadLong(state, "NextLocalNum") is { } recoveredNextLocalNumber)
             {
-                localStore.SaveRegistrarExchange(registrar.Id, null, null, recoveredNextLocalNumber, null, null, null, null);
+                _store.SaveRegistrarExchange(registrar.Id, null, null, recoveredNextLocalNumber, null, null, null, null);
             }
             CompleteOfflineSession(registrar, new DpsPackageResult(
                 true,
@@ -258,7 +258,7 @@ public sealed partial class FiscalService
             && last.OfflineFiscalNumber is not null
             && !string.Equals(dpsFiscalNumber.Trim(), last.OfflineFiscalNumber.Trim(), StringComparison.OrdinalIgnoreCase))
         {
-            logger.LogError(
+            _logger.LogError(
                 "DPS holds a different document under a queued local number; the queue is kept. FN={FiscalNumber} LocalNumber={LocalNumber} Expected={Expected} Dps={Dps}",
                 registrar.FiscalNumber,
                 last.LocalNumber,
@@ -268,7 +268,7 @@ public sealed partial class FiscalService
                 "ДПС містить інший документ під локальним номером із черги офлайн-документів.");
         }
 
-        logger.LogWarning(
+        _logger.LogWarning(
             "DPS already holds queued offline documents whose response was lost. FN={FiscalNumber} Documents={Documents} NextLocalNum={NextLocalNum}",
             registrar.FiscalNumber,
             string.Join(",", delivered.Select(item => item.OfflineFiscalNumber ?? item.DocumentType)),
@@ -285,7 +285,7 @@ public sealed partial class FiscalService
         FiscalRegistrarRecord registrar,
         CancellationToken cancellationToken)
     {
-        foreach (var document in localStore.GetUncertainDocuments(registrar.Id))
+        foreach (var document in _store.GetUncertainDocuments(registrar.Id))
         {
             var found = await FindRegisteredDocumentAsync(
                 registrar,
@@ -299,8 +299,8 @@ public sealed partial class FiscalService
             }
             if (found.Registered == false)
             {
-                localStore.ResolveUncertainDocument(document.Id, "unregistered", null);
-                logger.LogWarning(
+                _store.ResolveUncertainDocument(document.Id, "unregistered", null);
+                _logger.LogWarning(
                     "Unconfirmed online document was not registered by DPS. FN={FiscalNumber} Type={DocumentType} LocalNumber={LocalNumber}",
                     registrar.FiscalNumber,
                     document.DocumentType,
@@ -312,14 +312,14 @@ public sealed partial class FiscalService
             // pending offline session begins right after it, that session is made
             // to revoke the check; otherwise the document is acknowledged.
             var offlineBegin = document.CheckDocumentType == "0" && document.DocumentClass == "Check"
-                ? localStore.GetPendingDocuments(registrar.Id)
+                ? _store.GetPendingDocuments(registrar.Id)
                     .FirstOrDefault(item => item.DocumentType == "offline-begin"
                         && item.LocalNumber == document.LocalNumber + 1)
                 : null;
             if (offlineBegin is null)
             {
-                localStore.ResolveUncertainDocument(document.Id, "acknowledged", found.FiscalNumber);
-                logger.LogWarning(
+                _store.ResolveUncertainDocument(document.Id, "acknowledged", found.FiscalNumber);
+                _logger.LogWarning(
                     "Unconfirmed online document was registered by DPS. FN={FiscalNumber} Type={DocumentType} LocalNumber={LocalNumber} DocumentFiscalNumber={DocumentFiscalNumber}",
                     registrar.FiscalNumber,
                     document.DocumentType,
@@ -330,17 +330,17 @@ public sealed partial class FiscalService
 
             // The offline-begin payload is replaced and re-signed before the check is marked
             // revoked. If signing fails, the check stays uncertain and is retried on the next run.
-            var beginXml = localStore.GetDocumentPayload(offlineBegin.Id)
+            var beginXml = _store.GetDocumentPayload(offlineBegin.Id)
                 ?? throw new InvalidOperationException("Не знайдено документ початку офлайн-сесії.");
             var revoking = DpsFiscalProtocol.WithRevokeLastOnlineDocument(beginXml);
             var signed = await SignAsync(registrar, revoking, false, cancellationToken);
-            localStore.ReplacePendingDocumentPayload(
+            _store.ReplacePendingDocumentPayload(
                 offlineBegin.Id,
                 revoking,
                 signed,
                 DpsFiscalProtocol.Sha256Hex(signed));
-            localStore.ResolveUncertainDocument(document.Id, "revoked", found.FiscalNumber);
-            logger.LogWarning(
+            _store.ResolveUncertainDocument(document.Id, "revoked", found.FiscalNumber);
+            _logger.LogWarning(
                 "DPS registered an online check whose response was lost; the offline session revokes it because the sale was issued offline. FN={FiscalNumber} LocalNumber={LocalNumber} DocumentFiscalNumber={DocumentFiscalNumber} OfflineBegin={OfflineBegin}",
                 registrar.FiscalNumber,
                 document.LocalNumber,
@@ -370,7 +370,7 @@ public sealed partial class FiscalService
             && dpsClass is not null
             && !string.Equals(dpsClass, expectedClass, StringComparison.OrdinalIgnoreCase))
         {
-            logger.LogError(
+            _logger.LogError(
                 "DPS holds a {DpsClass} under local number {LocalNumber}, expected {ExpectedClass}. FN={FiscalNumber}",
                 dpsClass,
                 localNumber,
@@ -403,13 +403,13 @@ public sealed partial class FiscalService
     {
         var package = DpsFiscalProtocol.BuildPackage(documents);
         var signed = await SignAsync(registrar, package, true, cancellationToken);
-        var exchange = await fiscalClient.PostAsync("pck", signed, "application/octet-stream", cancellationToken);
+        var exchange = await _client.PostAsync("pck", signed, "application/octet-stream", cancellationToken);
         var body = Unwrap(exchange.Body);
         var result = DpsFiscalProtocol.ParsePackageResponse(body);
         if (!result.Recognized)
         {
             // An unrecognized response is verified against the registrar state.
-            logger.LogWarning(
+            _logger.LogWarning(
                 "Unrecognized DPS offline package response; verifying by register state. FN={FiscalNumber} Status={Status} Body={Body}",
                 registrar.FiscalNumber,
                 exchange.StatusCode,
@@ -418,7 +418,7 @@ public sealed partial class FiscalService
         }
         if (!result.Accepted)
         {
-            logger.LogWarning(
+            _logger.LogWarning(
                 "DPS rejected offline package. FN={FiscalNumber} Documents={Documents} ErrorCode={ErrorCode} ErrorText={ErrorText}",
                 registrar.FiscalNumber,
                 description,
@@ -427,7 +427,7 @@ public sealed partial class FiscalService
             throw new DpsRejectedException(400, result.ErrorCode, result.ErrorText
                 ?? "ДПС не підтвердив прийняття пакета офлайн-документів.");
         }
-        logger.LogInformation(
+        _logger.LogInformation(
             "DPS accepted offline package. FN={FiscalNumber} Documents={Documents} NextOfflineSessionId={OfflineSessionId}",
             registrar.FiscalNumber,
             description,
@@ -479,13 +479,13 @@ public sealed partial class FiscalService
     /// </summary>
     private async Task<FiscalTicket> PostDocumentAsync(byte[] signed, CancellationToken cancellationToken)
     {
-        var exchange = await fiscalClient.PostAsync("doc", signed, "application/octet-stream", cancellationToken);
+        var exchange = await _client.PostAsync("doc", signed, "application/octet-stream", cancellationToken);
         var body = Unwrap(exchange.Body);
         var ticket = DpsFiscalProtocol.TryParseTicket(body)
             ?? throw new DpsRejectedException(502, null, "Фіскальний сервер не повернув квитанцію документа.");
         if (!ticket.IsSuccessful)
         {
-            logger.LogWarning(
+            _logger.LogWarning(
                 "DPS rejected document. ErrorCode={ErrorCode} ErrorText={ErrorText}",
                 ticket.ErrorCode,
                 ticket.ErrorText);
@@ -502,14 +502,14 @@ public sealed partial class FiscalService
     private async Task<System.Text.Json.Nodes.JsonNode?> SignedCommandAsync(FiscalRegistrarRecord registrar, System.Text.Json.Nodes.JsonObject command, CancellationToken cancellationToken)
     {
         var serializedCommand = SerializeCommand(command);
-        logger.LogInformation(
+        _logger.LogInformation(
             "DPS command request FN={FiscalNumber} Body={Body}",
             registrar.FiscalNumber,
             DpsFiscalProtocol.RedactSecrets(serializedCommand));
         var exchange = await SignedBytesAsync(registrar, Encoding.UTF8.GetBytes(serializedCommand), cancellationToken);
         if (exchange.IsNoContent)
         {
-            logger.LogInformation(
+            _logger.LogInformation(
                 "DPS command response FN={FiscalNumber} Status={Status} Body=<порожньо>",
                 registrar.FiscalNumber,
                 exchange.StatusCode);
@@ -517,7 +517,7 @@ public sealed partial class FiscalService
         }
 
         var node = System.Text.Json.Nodes.JsonNode.Parse(DpsFiscalClient.Decode(Unwrap(exchange.Body)));
-        logger.LogInformation(
+        _logger.LogInformation(
             "DPS command response FN={FiscalNumber} Status={Status} Body={Body}",
             registrar.FiscalNumber,
             exchange.StatusCode,
@@ -535,7 +535,7 @@ public sealed partial class FiscalService
         System.Text.Json.Nodes.JsonObject command,
         CancellationToken cancellationToken)
     {
-        var certificateFile = localStore.GetCertificateFile(companyId)
+        var certificateFile = _store.GetCertificateFile(companyId)
             ?? throw new FiscalRequestException(409, "Для компанії не збережено КЕП.");
         var exchange = await PostSignedAsync(
             certificateFile,
@@ -568,7 +568,7 @@ public sealed partial class FiscalService
         try
         {
             var signed = SignWithTimestamp(certificateFile, content, key);
-            var exchange = await fiscalClient.PostAsync("cmd", signed, "application/octet-stream", cancellationToken);
+            var exchange = await _client.PostAsync("cmd", signed, "application/octet-stream", cancellationToken);
             return exchange;
         }
         finally
@@ -590,7 +590,7 @@ public sealed partial class FiscalService
         {
             return qualifiedTimestamp
                 ? SignWithTimestamp(certificateFile, content, key)
-                : signer.SignAttached(content, key, false);
+                : _signer.SignAttached(content, key, false);
         }
         finally
         {

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Brilelor.Windows.Forensic;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -347,15 +348,15 @@ public sealed partial class FiscalService
                 _store.UpsertRegistrar(new FiscalRegistrarUpsert(
                     CompanyId: company.Id,
                     FiscalNumber: number,
-                    Name: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(transaction, "Name") ?? "ПРРО",
-                    Address: ReadStringIgnoreCase(taxObject, "Address") ?? string.Empty,
-                    TransactionName: ReadStringIgnoreCase(transaction, "Name") ?? number,
+                    PointName: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(transaction, "Name") ?? "ПРРО",
+                    PointAddress: ReadStringIgnoreCase(taxObject, "Address") ?? string.Empty,
+                    RegistrarName: ReadStringIgnoreCase(transaction, "Name") ?? number,
                     OrganizationName: orgName ?? identity.LegalName,
-                    TaxId: ReadStringIgnoreCase(taxObject, "Tin") ?? identity.TaxId,
+                    Tin: ReadStringIgnoreCase(taxObject, "Tin") ?? identity.TaxId,
                     Ipn: ReadStringIgnoreCase(taxObject, "Ipn"),
-                    LocalNumber: ReadLongIgnoreCase(transaction, "NumLocal") is > 0 ? ReadLongIgnoreCase(transaction, "NumLocal")!.Value : 1,
+                    CashDeskNumber: ReadLongIgnoreCase(transaction, "NumLocal") is > 0 ? ReadLongIgnoreCase(transaction, "NumLocal")!.Value : 1,
                     Closed: closed,
-                    Active: !closed));
+                    IsActive: !closed));
             }
         }
 
@@ -463,15 +464,15 @@ public sealed partial class FiscalService
                 _store.UpsertRegistrar(new FiscalRegistrarUpsert(
                     CompanyId: company.Id,
                     FiscalNumber: number,
-                    Name: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(transaction, "Name") ?? "ПРРО",
-                    Address: ReadStringIgnoreCase(taxObject, "Address") ?? string.Empty,
-                    TransactionName: ReadStringIgnoreCase(transaction, "Name") ?? number,
+                    PointName: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(transaction, "Name") ?? "ПРРО",
+                    PointAddress: ReadStringIgnoreCase(taxObject, "Address") ?? string.Empty,
+                    RegistrarName: ReadStringIgnoreCase(transaction, "Name") ?? number,
                     OrganizationName: orgName ?? company.LegalName,
-                    TaxId: ReadStringIgnoreCase(taxObject, "Tin") ?? company.TaxId,
+                    Tin: ReadStringIgnoreCase(taxObject, "Tin") ?? company.TaxId,
                     Ipn: ReadStringIgnoreCase(taxObject, "Ipn"),
-                    LocalNumber: ReadLongIgnoreCase(transaction, "NumLocal") is > 0 ? ReadLongIgnoreCase(transaction, "NumLocal")!.Value : 1,
+                    CashDeskNumber: ReadLongIgnoreCase(transaction, "NumLocal") is > 0 ? ReadLongIgnoreCase(transaction, "NumLocal")!.Value : 1,
                     Closed: isClosed,
-                    Active: !isClosed));
+                    IsActive: !isClosed));
             }
         }
         // Placeholders are removed only after every upsert, so registers just returned by the
