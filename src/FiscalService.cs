@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using Brilelor.Windows.Forensic;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
