@@ -171,11 +171,11 @@ public sealed class BrilelorLicenseGate
             case BrilelorLicenseDecisionKind.Allowed:
                 if (decision.SyncDue)
                 {
-                    TriggerBackgroundSync(registrar);
+                    _ = TriggerBackgroundSync(registrar);
                 }
                 return BrilelorLicenseAdmission.Confirmed;
             case BrilelorLicenseDecisionKind.ForceOffline:
-                TriggerBackgroundSync(registrar);
+                _ = TriggerBackgroundSync(registrar);
                 return BrilelorLicenseAdmission.ForceOffline;
             case BrilelorLicenseDecisionKind.Denied:
                 throw Refused(registrar.LicenseStatus, registrar.LicensePaymentUrl);
