@@ -1,0 +1,156 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using Brilelor.Stubs.KeyTool;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+
+namespace Brilelor.Tests;
+
+// FiscalService as Program.cs wires it, against stubs/dps and the stand-in uapki.dll built by
+// `bash stubs/uapki/build.sh` (or UAPKI_LIBRARY_DIR). The licence server cannot be reached.
+public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandIn>, IDisposable
+{
+    private const string Password = "Тест-пароль-1";
+    private const string Owner = "owner-1";
+    private static readonly string RepositoryRoot = FindRepositoryRoot();
+    private static readonly X509Certificate2 TestCa = TestKeyIssuer.LoadCa(Path.Combine(RepositoryRoot, "stubs", "keytool", "test-ca.pem"));
+    private readonly string root = Path.Combine(Path.GetTempPath(), "brilelor-fiscal-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(root)) Directory.Delete(root, recursive: true);
+    }
+
+    [Fact]
+    public async Task ShiftRunsOnTheStandInsAndTheLicenceGraceEndsInRefusal()
+    {
+        using var services = Services();
+        var fiscal = services.GetRequiredService<FiscalService>();
+        var store = services.GetRequiredService<LocalDataStore>();
+        using var account = services.GetRequiredService<LocalAccountExecutionContext>()
+            .Use(new LocalAccountSession(Owner, "owner@example.com", null, DateTimeOffset.MaxValue));
+        var key = TestKeyIssuer.Issue(TestCa, "1234567890", "Тестовий Тарас Петрович", Password);
+        var ct = CancellationToken.None;
+
+        await fiscal.ImportObjectsAsync(key.Pkcs12, Password, ct);
+        var company = Assert.Single(store.GetCompanies(Owner));
+        const string fn = "4000000001";
+
+        var opened = await fiscal.OpenShiftAsync(company.Id, fn, ct);
+        var cashIn = await fiscal.OperatorCashAsync(company.Id, fn, 1000m, cashIn: true, ct);
+        var sale = await fiscal.ReceiptAsync(company.Id, fn, Sale(), 0, ct);
+
+        var totals = (await fiscal.CurrentShiftTotalsAsync(company.Id, fn, ct))!["Totals"]!;
+        Assert.Equal((150m, 1000m), (totals["Real"]!["Sum"]!.GetValue<decimal>(), totals["ServiceInput"]!.GetValue<decimal>()));
+        Assert.Equal(["А", "Б"], totals["Real"]!["Tax"]!.AsArray().Select(tax => tax!["Letter"]!.GetValue<string>()).Order());
+        var xReport = await fiscal.CurrentShiftXReportJsonAsync(company.Id, fn, ct);
+        Assert.NotNull(xReport);
+
+        // Three fiscal documents of the shift went through as grace operations; the fourth is refused.
+        var secondSale = await fiscal.ReceiptAsync(company.Id, fn, Sale(), 0, ct);
+        var refused = await Assert.ThrowsAsync<FiscalRequestException>(() => fiscal.ReceiptAsync(company.Id, fn, Sale(), 0, ct));
+        Assert.Equal(503, refused.StatusCode);
+        Assert.Contains("Brilelor", refused.Message);
+
+        // The automatic cash-out before the Z report is a fiscal document too, so it is refused as well;
+        // without it the Z report and the closing go through.
+        refused = await Assert.ThrowsAsync<FiscalRequestException>(() => fiscal.CloseShiftAsync(company.Id, fn, ct));
+        Assert.Equal(503, refused.StatusCode);
+        store.SetAutomaticCashWithdrawal(Owner, company.Id, false);
+        var closed = await fiscal.CloseShiftAsync(company.Id, fn, ct);
+
+        string[] numbers = [opened, cashIn.FiscalNumber, sale, secondSale];
+        Assert.All(numbers, number => Assert.Matches("^[0-9]+$", number));
+        Assert.Equal(numbers.Length, numbers.Distinct().Count());
+        Assert.Equal(1000m, cashIn.FinalBalance);
+        Assert.False(string.IsNullOrEmpty(closed));
+        var state = await fiscal.GetStateAsync(company.Id, fn, ct);
+        Assert.Equal(0, FiscalService.ReadLong(state, "ShiftState"));
+        Assert.Equal(6, store.CountDocuments(store.GetRegistrar(Owner, company.Id, fn)!.Id, onlyPending: false));
+    }
+
+    private static FiscalReceiptInput Sale() => new(
+        150m, 150m, null, null, null, null, null, null, null, null, null,
+        [
+            new FiscalProductDraft("1", "", "", "Хліб", 2m, 25m, 50m, "А"),
+            new FiscalProductDraft("2", "", "", "Вода", 1m, 100m, 100m, "Б"),
+        ],
+        [new FiscalPaymentDraft(0, "Готівка", 150m, 150m, 0m)],
+        [
+            new FiscalTaxDraft(0, "ПДВ", "А", 20m, 50m, 50m, 8.33m),
+            new FiscalTaxDraft(0, "ПДВ", "Б", 7m, 100m, 100m, 6.54m),
+        ]);
+
+    // The registrations of Program.cs for the fiscal path; the licence client gets a handler that
+    // cannot connect, as the fixed licence host is unreachable here.
+    private ServiceProvider Services()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["BRILELOR_DATA_DIR"] = root,
+            ["Uapki:CertificateDiscovery:Enabled"] = "false",
+        }).Build();
+        var environment = new HostingEnvironment { EnvironmentName = "Production" };
+        var dataPaths = BrilelorDataPaths.Create(configuration, environment);
+        var localDataStore = new LocalDataStore(dataPaths.DatabaseFile);
+        localDataStore.Initialize();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.AddSingleton<IHostEnvironment>(environment);
+        services.AddSingleton(dataPaths);
+        services.AddSingleton(localDataStore);
+        services.AddSingleton(new EncryptedCertificateStore(dataPaths));
+        services.AddSingleton(new EncryptedBrilelorTokenStore(dataPaths));
+        services.AddSingleton(new BrilelorLicenseAccountStore(dataPaths));
+        services.AddSingleton(serviceProvider => new BrilelorServerEndpoints(
+            serviceProvider.GetRequiredService<IConfiguration>(),
+            serviceProvider.GetRequiredService<IHostEnvironment>()));
+        services.AddHttpClient<BrilelorApiClient>(client => client.Timeout = TimeSpan.FromSeconds(15))
+            .ConfigurePrimaryHttpMessageHandler(() => new Unreachable());
+        services.AddSingleton<CertificateAuthorityRegistry>();
+        services.AddSingleton<IssuerTrustBundle>();
+        services.AddSingleton(new CertificateDiscoveryOptions(false, 15));
+        services.AddHttpClient<CmpClient>(client => client.Timeout = Timeout.InfiniteTimeSpan);
+        services.AddSingleton(new TaxServerOptions(
+            $"http://127.0.0.1:{dps.Port}/fs", 30, false, [],
+            Environment.GetEnvironmentVariable("UAPKI_LIBRARY_DIR") ?? Path.Combine(RepositoryRoot, "stubs", "uapki", "bin", "uapki"),
+            Path.Combine(dataPaths.Certificates, "uapki-cache")));
+        services.AddSingleton<UapkiSessionFactory>();
+        services.AddSingleton<IssuerCertificateResolver>();
+        services.AddSingleton<UapkiCertificateInspector>();
+        services.AddHttpClient<DpsFiscalClient>((serviceProvider, client) =>
+        {
+            var tax = serviceProvider.GetRequiredService<TaxServerOptions>();
+            client.BaseAddress = new Uri(tax.BaseUrl.TrimEnd('/') + "/");
+            client.Timeout = TimeSpan.FromSeconds(Math.Clamp(tax.TimeoutSeconds, 5, 120));
+        });
+        services.AddSingleton<UapkiDocumentSigner>();
+        services.AddSingleton<IFiscalSigner>(serviceProvider => serviceProvider.GetRequiredService<UapkiDocumentSigner>());
+        services.AddSingleton<OfflineSyncSignal>();
+        services.AddSingleton<CashierExecutionContext>();
+        services.AddSingleton(new LocalAccountExecutionContext());
+        services.AddSingleton(BrilelorLicenseTicketVerifier.Production());
+        services.AddSingleton<BrilelorLicenseGate>();
+        services.AddSingleton<FiscalService>();
+        return services.BuildServiceProvider();
+    }
+
+    private sealed class Unreachable : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            throw new HttpRequestException("Connection refused (" + request.RequestUri!.Host + ")");
+    }
+
+    private static string FindRepositoryRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "stubs", "keytool", "test-ca.pem")))
+            directory = directory.Parent;
+        return directory?.FullName ?? throw new InvalidOperationException("stubs/keytool/test-ca.pem not found above the test directory.");
+    }
+}
