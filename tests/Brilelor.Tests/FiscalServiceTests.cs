@@ -73,6 +73,40 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
         Assert.Equal(6, store.CountDocuments(store.GetRegistrar(Owner, company.Id, fn)!.Id, onlyPending: false));
     }
 
+    [Fact]
+    public async Task SaleGoesOfflineWhileDpsIsDownAndIsDeliveredWhenItIsBack()
+    {
+        var dpsDown = false;
+        using var services = Services(() => dpsDown);
+        var fiscal = services.GetRequiredService<FiscalService>();
+        var store = services.GetRequiredService<LocalDataStore>();
+        var ct = CancellationToken.None;
+        string companyId;
+        using (services.GetRequiredService<LocalAccountExecutionContext>()
+            .Use(new LocalAccountSession(Owner, "owner@example.com", null, DateTimeOffset.MaxValue)))
+        {
+            await fiscal.ImportObjectsAsync(TestKeyIssuer.Issue(TestCa, "1234567890", "Тестовий Тарас Петрович", Password).Pkcs12, Password, ct);
+            companyId = Assert.Single(store.GetCompanies(Owner)).Id;
+            await fiscal.OpenShiftAsync(companyId, "4000000002", ct);
+
+            dpsDown = true;
+            var offlineNumber = await fiscal.ReceiptAsync(companyId, "4000000002", Sale(), 0, ct);
+
+            Assert.Matches(@"^\d+\.\d+\.\d+$", offlineNumber);
+            Assert.True(fiscal.Describe(companyId, "4000000002")!.ManualOffline);
+            Assert.Equal(2, fiscal.CountLocalDocuments(companyId, "4000000002", onlyNotUploaded: true));
+        }
+
+        // The background pass runs without a signed-in account and sends the queue once DPS answers.
+        dpsDown = false;
+        await fiscal.SynchronizeOfflineRegistrarsAsync(ct, force: true);
+
+        var registrar = store.ListAllManualOfflineRegistrars().Single(item => item.FiscalNumber == "4000000002");
+        Assert.Equal(0, store.CountDocuments(registrar.Id, onlyPending: true));
+        // Brilelor cannot confirm the licence, so the register stays in offline mode.
+        Assert.True(registrar.ManualOffline);
+    }
+
     private static FiscalReceiptInput Sale() => new(
         150m, 150m, null, null, null, null, null, null, null, null, null,
         [
@@ -87,7 +121,7 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
 
     // The registrations of Program.cs for the fiscal path; the licence client gets a handler that
     // cannot connect, as the fixed licence host is unreachable here.
-    private ServiceProvider Services()
+    private ServiceProvider Services(Func<bool>? dpsDown = null)
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
@@ -128,7 +162,7 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
             var tax = serviceProvider.GetRequiredService<TaxServerOptions>();
             client.BaseAddress = new Uri(tax.BaseUrl.TrimEnd('/') + "/");
             client.Timeout = TimeSpan.FromSeconds(Math.Clamp(tax.TimeoutSeconds, 5, 120));
-        });
+        }).ConfigurePrimaryHttpMessageHandler(() => new Switch(dpsDown ?? (() => false)));
         services.AddSingleton<UapkiDocumentSigner>();
         services.AddSingleton<IFiscalSigner>(serviceProvider => serviceProvider.GetRequiredService<UapkiDocumentSigner>());
         services.AddSingleton<OfflineSyncSignal>();
@@ -138,6 +172,13 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
         services.AddSingleton<BrilelorLicenseGate>();
         services.AddSingleton<FiscalService>();
         return services.BuildServiceProvider();
+    }
+
+    // Connection refused while down, else the real loopback connection to the stand-in.
+    private sealed class Switch(Func<bool> down) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            down() ? throw new HttpRequestException(HttpRequestError.ConnectionError, "Connection refused") : base.SendAsync(request, cancellationToken);
     }
 
     private sealed class Unreachable : HttpMessageHandler
