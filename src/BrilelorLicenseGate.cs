@@ -104,7 +104,7 @@ public sealed class BrilelorLicenseGate
         var allowed = ticket?.Allowed == true && response.Allowed;
         if (_store.GetRegistrarById(registrar.Id)?.LicenseSessionId is { } sessionId)
         {
-            _store.CompleteLicenseCheck(registrar.Id, sessionId, allowed, response.Status, response.PaymentLink, refreshDenied: true);
+            _store.CompleteLicenseCheck(registrar.Id, sessionId, allowed, response.Status, response.PaymentLink, offlineAllowed: true);
         }
 
         _logger.LogInformation(

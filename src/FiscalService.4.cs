@@ -82,10 +82,10 @@ public sealed partial class FiscalService
             _store.CompleteLicenseCheck(
                 registrar.Id,
                 sessionId,
-                allowed: true,
+                success: true,
                 status: response.Status,
                 paymentUrl: response.PaymentLink,
-                refreshDenied: true);
+                offlineAllowed: true);
         }
 
         // After a success the throttle entry is cleared, so a later check is not delayed.
