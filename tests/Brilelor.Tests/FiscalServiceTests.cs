@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Brilelor.Stubs.KeyTool;
@@ -6,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Brilelor.Tests;
 
@@ -105,6 +107,56 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
         Assert.Equal(0, store.CountDocuments(registrar.Id, onlyPending: true));
         // Brilelor cannot confirm the licence, so the register stays in offline mode.
         Assert.True(registrar.ManualOffline);
+    }
+
+    [Theory]
+    [InlineData(201, 0, 0, 1)]
+    [InlineData(503, 1, 0, 1)]
+    [InlineData(0, 0, 1, 0)]
+    public async Task ShiftClosureReportIsDeliveredWithTheCompanyToken(int answer, int pending, int needsAttention, int calls)
+    {
+        using var services = Services();
+        var store = services.GetRequiredService<LocalDataStore>();
+        var company = store.AddCompanyWithCertificate(Owner, "12345678", "ТОВ Тест", "01", "key.pfx.dpapi", "2030-01-01T00:00:00.0000000+00:00");
+        var report = new ShiftClosureReport("4000000101:15", "4000000101", "15", DateTimeOffset.UtcNow.AddHours(-8), DateTimeOffset.UtcNow,
+            [new ShiftPaymentSummary("sale", 0, "Готівка", 150m)], [new ShiftTaxGroupSummary("А", "ПДВ", 150m, 25m)]);
+        // answer 0 stands for a payload that cannot be read back.
+        store.EnqueueOutbox(company.Id, "shift-closure", answer == 0 ? "{\"ReportId\":" : System.Text.Json.JsonSerializer.Serialize(report), "queued");
+        var tokens = services.GetRequiredService<EncryptedBrilelorTokenStore>();
+        var server = new ReportServer((HttpStatusCode)answer);
+        var delivery = new BrilelorOutboxDeliveryService(store, tokens,
+            new BrilelorApiClient(new HttpClient(server), services.GetRequiredService<BrilelorServerEndpoints>()),
+            NullLogger<BrilelorOutboxDeliveryService>.Instance);
+
+        // Without a token the company is not connected and nothing is sent.
+        await delivery.RunOnceAsync(CancellationToken.None);
+        Assert.Null(server.Authorization);
+
+        tokens.Save(company.Id, "report-token-1");
+        await delivery.RunOnceAsync(CancellationToken.None);
+        await delivery.RunOnceAsync(CancellationToken.None);
+
+        var summary = store.GetBrilelorOutboxSummary(company.Id);
+        Assert.Equal((pending, needsAttention, calls), (summary.Pending, summary.NeedsAttention, server.Calls));
+        if (calls > 0)
+        {
+            Assert.Equal(("Bearer report-token-1", "4000000101:15"), (server.Authorization, server.IdempotencyKey));
+        }
+    }
+
+    private sealed class ReportServer(HttpStatusCode status) : HttpMessageHandler
+    {
+        public int Calls;
+        public string? Authorization;
+        public string? IdempotencyKey;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Calls++;
+            Authorization = request.Headers.Authorization?.ToString();
+            IdempotencyKey = request.Headers.GetValues("Idempotency-Key").Single();
+            return Task.FromResult(new HttpResponseMessage(status));
+        }
     }
 
     private static FiscalReceiptInput Sale() => new(
