@@ -3,9 +3,12 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 using MigraDocCore.DocumentObjectModel.Shapes;
 using MigraDocCore.Rendering;
 using PdfSharpCore.Fonts;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace Brilelor.Windows.Infrastructure;
 
@@ -123,7 +126,7 @@ public sealed class FiscalDocumentRenderer
         }
 
         var text = FiscalCheckFormatter.Render(content.Payload, receipt.FiscalNumber, ReceiptLineWidth,
-            title: receipt.Title);
+            fallbackTitle: receipt.Title);
         var lines = text.Split([Environment.NewLine], StringSplitOptions.None);
         return new FiscalDocumentView(document, text, lines, receipt);
     }
@@ -140,7 +143,7 @@ public sealed class FiscalDocumentRenderer
     {
         // Set on every render because PDFsharp font resolution is process-wide and must be enabled
         // before any document is laid out with Courier New.
-        GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        GlobalFontSettings.FontResolver = DejaVuFontResolver.Instance;
         var document = new Document();
         document.Info.Title = view.Receipt.Title;
         var section = document.AddSection();
@@ -172,7 +175,7 @@ public sealed class FiscalDocumentRenderer
         // width and selects page width, line pitch and font size below.
         if (paperWidth is not ReceiptLineWidth and not 80)
             throw new ArgumentOutOfRangeException(nameof(paperWidth), "Paper width must be 53 or 80.");
-        GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        GlobalFontSettings.FontResolver = DejaVuFontResolver.Instance;
         var lines = text.Split([Environment.NewLine], StringSplitOptions.None);
         var document = new Document();
         document.Info.Title = "Періодичний звіт";
@@ -202,11 +205,13 @@ public sealed class FiscalDocumentRenderer
         // The logo is looked up beside the executable; when it is absent a bold text mark is used
         // instead so the footer is never empty.
         var path = Path.Combine(AppContext.BaseDirectory, "wwwroot", "assets", "BrileLor_logo.svg");
-        if (File.Exists(path))
+        // An image ImageSharp cannot decode (the SVG logo among them) also gets the text mark.
+        if (File.Exists(path) && SixLabors.ImageSharp.Image.DetectFormat(path) is not null)
         {
             var paragraph = section.Footers.Primary.AddParagraph();
             paragraph.Format.Alignment = ParagraphAlignment.Center;
-            var image = paragraph.AddImage(path);
+            ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
+            var image = paragraph.AddImage(ImageSource.FromFile(path, 75));
             image.Width = Unit.FromMillimeter(25);
             image.LockAspectRatio = true;
             return;
@@ -217,12 +222,12 @@ public sealed class FiscalDocumentRenderer
         fallback.Format.Font.Name = "Arial";
         fallback.Format.Font.Size = 12;
         fallback.Format.Font.Bold = true;
-        fallback.Format.Font.Color = Color.FromRgb(0, 66, 255);
+        fallback.Format.Font.Color = new Color(0, 66, 255);
     }
 
     private static byte[] SavePdf(Document document)
     {
-        var renderer = new PdfDocumentRenderer { Document = document };
+        var renderer = new PdfDocumentRenderer(true) { Document = document };
         renderer.RenderDocument();
         using var stream = new MemoryStream();
         // The false argument leaves the stream open so ToArray can read it before disposal.

@@ -142,7 +142,14 @@ public sealed class FiscalPeriodicReportService
         var ordered = DpsFiscalProtocol.ToUkrainianTime(report.Head.OrderDate);
 
         Add(lines, separator);
-        Add(lines, Center("HeaderLines", width));
+        // Organisation, point and address, each cut into width-sized pieces so nothing is lost.
+        foreach (var headerLine in new[] { report.Head.OrganizationName, report.Head.PointName, report.Head.PointAddress })
+        {
+            foreach (var part in (headerLine ?? string.Empty).Trim().Chunk(width))
+            {
+                Add(lines, Center(new string(part), width));
+            }
+        }
         Add(lines, Center("ПЕРІОДИЧНИЙ ЗВІТ", width));
         Add(lines, Center("ПОВНИЙ", width));
         // Because the totals are sorted newest first, "first" is the most recent Z report and
