@@ -513,7 +513,7 @@ public sealed class FiscalHistoryService
         DateTimeOffset? afterDate,
         string? afterId,
         int take,
-        bool includeCount)
+        bool includeCount = true)
     {
         RequireOpenRegister(companyId, fiscalNumber);
         return _store.ListRegisterDocumentsPage(
