@@ -104,7 +104,7 @@ public sealed class BrilelorLicenseGate
         var allowed = ticket?.Allowed == true && response.Allowed;
         if (_store.GetRegistrarById(registrar.Id)?.LicenseSessionId is { } sessionId)
         {
-            _store.CompleteLicenseCheck(registrar.Id, sessionId, allowed, response.Status, response.PaymentLink, refreshDenied: true);
+            _store.CompleteLicenseCheck(registrar.Id, sessionId, allowed, response.Status, response.PaymentLink, offlineAllowed: true);
         }
 
         _logger.LogInformation(
@@ -171,11 +171,11 @@ public sealed class BrilelorLicenseGate
             case BrilelorLicenseDecisionKind.Allowed:
                 if (decision.SyncDue)
                 {
-                    TriggerBackgroundSync(registrar);
+                    _ = TriggerBackgroundSync(registrar);
                 }
                 return BrilelorLicenseAdmission.Confirmed;
             case BrilelorLicenseDecisionKind.ForceOffline:
-                TriggerBackgroundSync(registrar);
+                _ = TriggerBackgroundSync(registrar);
                 return BrilelorLicenseAdmission.ForceOffline;
             case BrilelorLicenseDecisionKind.Denied:
                 throw Refused(registrar.LicenseStatus, registrar.LicensePaymentUrl);

@@ -57,15 +57,31 @@ public sealed class DataStoreTests : IDisposable
     {
         var again = new LocalDataStore(Path.Combine(_directory, "brilelor.db"));
         again.Initialize();
-        Assert.Equal(_store.SchemaVersion, again.SchemaVersion);
+        Assert.Equal((21, 21), (_store.SchemaVersion, again.SchemaVersion));
+        Assert.Equal("21", Sql("SELECT COUNT(*) || '' FROM schema_migrations;"));
+    }
+
+    [Fact]
+    public void Initialize_upgrades_a_version_20_file_whose_shifts_repeat_a_key()
+    {
+        Sql($"""
+            DROP INDEX ux_shifts_register_import_key; DROP INDEX ix_documents_register_uncertain;
+            ALTER TABLE shifts DROP COLUMN import_key; DELETE FROM schema_migrations WHERE version = 21;
+            INSERT INTO shifts(id, company_id, fiscal_register_id, state, opened_at_utc, dps_shift_id)
+            VALUES ('s1', '{_company.Id}', '{_registrar.Id}', 'closed', '{At(0)}', '77'),
+                   ('s2', '{_company.Id}', '{_registrar.Id}', 'closed', '{At(1)}', '77');
+            """);
+        new LocalDataStore(Path.Combine(_directory, "brilelor.db")).Initialize();
+        Assert.Equal("1|21", Sql("SELECT COUNT(import_key) || '|' || (SELECT MAX(version) FROM schema_migrations) FROM shifts;"));
+    }
+
+    private string? Sql(string text)
+    {
         using var connection = new SqliteConnection("Data Source=" + Path.Combine(_directory, "brilelor.db"));
         connection.Open();
         using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*), MAX(version) FROM schema_migrations;";
-        using var reader = command.ExecuteReader();
-        reader.Read();
-        Assert.Equal(21, reader.GetInt32(0));
-        Assert.Equal(21, reader.GetInt32(1));
+        command.CommandText = text;
+        return command.ExecuteScalar() as string;
     }
 
     [Fact]
@@ -208,6 +224,12 @@ public sealed class DataStoreTests : IDisposable
         _store.MarkDocumentsAcknowledged(_store.GetPendingDocuments(_registrar.Id).Select(item => item.Id).ToArray(), At(9));
         Assert.False(_store.HasUndeliveredDocuments(_registrar.Id));
         Assert.Equal(3, _store.CountDocuments(_registrar.Id, onlyPending: false));
+
+        // The opening cash of a later shift replays from the last Z-report's stored balance.
+        SaveDocument("zrep", "acknowledged", 5, 10, "Z-9");
+        Assert.True(_store.SaveZReportCashBalance(_registrar.Id, "Z-9", 50m));
+        SaveDocument("cash-in", "acknowledged", 6, 11, "F-6", total: 20m);
+        Assert.Equal(70m, _store.GetOrCreateShiftOpeningCashBalance(_registrar.Id, DateTimeOffset.Parse(At(12), CultureInfo.InvariantCulture)));
     }
 
     [Fact]
@@ -229,12 +251,24 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
-    public void Outbox_enqueue_summary_and_requeue()
+    public void Outbox_enqueue_summary_delivery_and_requeue()
     {
+        var now = DateTimeOffset.UtcNow;
         _store.EnqueueOutbox(_company.Id, "shift-closure", "{}", "queued");
+        _store.EnqueueOutbox(_company.Id, "shift-closure", "[]", "queued");
         _store.EnqueueOutbox(_company.Id, "shift-closure-needs-data", "{}", "needs-attention", "Немає даних");
-        Assert.Equal(new BrilelorOutboxSummary(1, 1, "Немає даних"), _store.GetBrilelorOutboxSummary(_company.Id));
+        Assert.Equal(new BrilelorOutboxSummary(2, 1, "Немає даних"), _store.GetBrilelorOutboxSummary(_company.Id));
+
+        var due = _store.GetDueOutboxEvents("shift-closure", now.AddSeconds(1));
+        Assert.Equal(2, due.Count);
+        _store.MarkOutboxDelivered(due[0].EventId);
+        _store.MarkOutboxFailed(due[1].EventId, "queued", now.AddMinutes(15), "503");
+        Assert.Empty(_store.GetDueOutboxEvents("shift-closure", now.AddMinutes(1)));
+        Assert.Equal(1, _store.GetDueOutboxEvents("shift-closure", now.AddMinutes(16)).Single().Attempts);
+        Assert.Equal(new BrilelorOutboxSummary(1, 1, "503"), _store.GetBrilelorOutboxSummary(_company.Id));
+
         _store.RequeueOutboxForCompany(_company.Id);
         Assert.Equal(new BrilelorOutboxSummary(2, 0, null!), _store.GetBrilelorOutboxSummary(_company.Id));
+        Assert.Single(_store.GetDueOutboxEvents("shift-closure", now.AddSeconds(1)));
     }
 }
