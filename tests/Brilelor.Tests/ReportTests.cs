@@ -276,6 +276,10 @@ public sealed class ReportHistoryTests : IClassFixture<DpsStandIn>, IDisposable
         Assert.StartsWith("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
         Assert.Contains("Кава зернова", ReportTests.PdfText(pdf));
 
+        var origin = history.FindRefundOrigin(_companyId, Registrar, [new FiscalRefundOriginItem("1", "", "Кава зернова", 1m, 60m)]);
+        Assert.Equal((sale.OrderTaxNum, 2m), (origin?.FiscalNumber, origin?.AvailableQuantity));
+        Assert.Null(history.FindRefundOrigin(_companyId, Registrar, [new FiscalRefundOriginItem("9", "", "Чай", 1m, 60m)]));
+
         var report = Get<FiscalPeriodicReportService>().Build(_companyId, Registrar, from, to);
         Assert.Equal((120m, 1), (report.Sales.Sum, report.Sales.OrdersCount));
         var text = FiscalPeriodicReportService.RenderText(report);
