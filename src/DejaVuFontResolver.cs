@@ -3,8 +3,8 @@ using PdfSharpCore.Fonts;
 namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>
-/// Resolves the fonts the PDF renderer asks for (Courier New, Arial) to the Windows font files under
-/// Windows and to the DejaVu files of Debian fonts-dejavu-core elsewhere.
+/// Resolves the fonts the PDF renderer asks for (Courier New, Arial) to the DejaVu files of Debian
+/// fonts-dejavu-core.
 /// </summary>
 public sealed class DejaVuFontResolver : IFontResolver
 {
@@ -12,14 +12,13 @@ public sealed class DejaVuFontResolver : IFontResolver
 
     private const string DejaVuDirectory = "/usr/share/fonts/truetype/dejavu";
 
-    // Face name -> (Windows file, DejaVu file).
-    private static readonly IReadOnlyDictionary<string, (string Windows, string DejaVu)> Faces =
-        new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase)
+    private static readonly IReadOnlyDictionary<string, string> Faces =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["mono"] = ("cour.ttf", "DejaVuSansMono.ttf"),
-            ["mono-bold"] = ("courbd.ttf", "DejaVuSansMono-Bold.ttf"),
-            ["sans"] = ("arial.ttf", "DejaVuSans.ttf"),
-            ["sans-bold"] = ("arialbd.ttf", "DejaVuSans-Bold.ttf")
+            ["mono"] = "DejaVuSansMono.ttf",
+            ["mono-bold"] = "DejaVuSansMono-Bold.ttf",
+            ["sans"] = "DejaVuSans.ttf",
+            ["sans-bold"] = "DejaVuSans-Bold.ttf"
         };
 
     public string DefaultFontName => "Arial";
@@ -31,12 +30,5 @@ public sealed class DejaVuFontResolver : IFontResolver
         return new FontResolverInfo(isBold ? family + "-bold" : family);
     }
 
-    public byte[] GetFont(string faceName)
-    {
-        var (windows, dejaVu) = Faces[faceName];
-        var windowsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), windows);
-        return File.ReadAllBytes(OperatingSystem.IsWindows() && File.Exists(windowsPath)
-            ? windowsPath
-            : Path.Combine(DejaVuDirectory, dejaVu));
-    }
+    public byte[] GetFont(string faceName) => File.ReadAllBytes(Path.Combine(DejaVuDirectory, Faces[faceName]));
 }
