@@ -6,9 +6,14 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.OpenApi;
 using Serilog;
 using Swashbuckle.AspNetCore.SwaggerGen;
+
+if (WindowsServiceHelpers.IsWindowsService())
+    Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+var backendProcessStopwatch = Stopwatch.StartNew();
 
 if (args.Length == 1 && string.Equals(args[0], "--stage-auto-update", StringComparison.Ordinal))
 {
@@ -62,7 +67,14 @@ builder.Host.UseWindowsService(options =>
     options.ServiceName = "Brilelor";
 });
 #pragma warning disable CA1416 // The service host is Windows-only, matching UseWindowsService above.
-builder.WebHost.ConfigureKestrel(options => options.ListenLoopback(port));
+builder.WebHost.ConfigureKestrel(options =>
+{
+    // Localhost serves the bounded local API without a socket idle ceiling. The
+    // container-oriented six-minute ceiling otherwise drops the authenticated
+    // Brilelor desktop channel while a cashier workspace is deliberately left open.
+    options.Limits.KeepAliveTimeout = Timeout.InfiniteTimeSpan;
+    options.ListenLocalhost(port);
+});
 #pragma warning restore CA1416
 
 builder.Logging.ClearProviders();
@@ -175,7 +187,9 @@ builder.Services.AddSingleton<AutomaticUpdateService>();
 builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<AutomaticUpdateService>());
 
 var app = builder.Build();
-Func<string> localOwnerIdentityId = static () => LocalAccountSessionManager.LocalAccountId;
+Func<string> localOwnerIdentityId = () => localAccountExecutionContext.Current?.UserId
+    ?? throw new InvalidOperationException("Бізнес-дані доступні лише для підтвердженого сеансу облікового запису.");
+LocalApi.Configure(port, localDataStore, localAccountExecutionContext, localOwnerIdentityId);
 try
 {
     localDataStore.Initialize();
@@ -186,6 +200,7 @@ catch (Exception exception)
     throw;
 }
 
+UseLocalhostCors(app);
 app.Use(async (context, next) =>
 {
     BrilelorBuildInfo.AddVersionHeader(context);
@@ -203,7 +218,10 @@ app.Use(async (context, next) =>
         !path.StartsWith("/api/mg/", StringComparison.OrdinalIgnoreCase) &&
         !path.StartsWith("/api/companies/from-key", StringComparison.OrdinalIgnoreCase) &&
         !path.Contains("/certificates", StringComparison.OrdinalIgnoreCase) &&
-        !path.Contains("/brilelor-token", StringComparison.OrdinalIgnoreCase);
+        !path.Contains("/brilelor-token", StringComparison.OrdinalIgnoreCase) &&
+        !path.Contains("/brilelor-account", StringComparison.OrdinalIgnoreCase) &&
+        !path.StartsWith("/api/companies/import/uapki", StringComparison.OrdinalIgnoreCase) &&
+        !path.Contains("/certificate/replacement", StringComparison.OrdinalIgnoreCase);
 
     if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) && !isUpdateStatusPoll)
     {
@@ -260,8 +278,26 @@ app.Use(async (context, next) =>
         }
     }
 });
-app.UseDefaultFiles();
-app.UseStaticFiles();
+// The signed-in local account (session cookie) is the owner of the company data of the request.
+app.Use(async (context, next) =>
+{
+    var session = context.RequestServices.GetRequiredService<LocalAccountSessionManager>()
+        .Authenticate(context.Request.Cookies[LocalAccountSessionManager.CookieName]);
+    if (session is null)
+    {
+        await next();
+        return;
+    }
+    using (localAccountExecutionContext.Use(session))
+    {
+        await next();
+    }
+});
+var apiEndpoints = app.MapGroup("")
+    .WithMetadata(new OpenApiEndpointMetadata(RequiresBearerToken: false))
+    .WithTags("Local cabinet");
+var openApiFile = Path.Combine(AppContext.BaseDirectory, "wwwroot", "openapi", "v1_API.json");
+MapDesktopClientApi(app, apiEndpoints, port, openApiFile, localOwnerIdentityId, localAccountExecutionContext);
 app.MapGet("/integrations/maria-installed.json", (HttpContext context, IHostEnvironment environment) =>
 {
     context.Response.Headers.CacheControl = "no-store";
@@ -299,10 +335,6 @@ app.Use(async (context, next) =>
     await next();
 });
 
-var apiEndpoints = app.MapGroup("")
-    .WithMetadata(new OpenApiEndpointMetadata(includeInPublicSchema: false))
-    .WithTags("Local cabinet");
-
 apiEndpoints.MapGet("/api/app-config", (IHostEnvironment environment) =>
 {
     var mgAvailability = BridgeMarkerValidator.ResolveAvailability(
@@ -339,7 +371,12 @@ apiEndpoints.MapGet("/api/account/session", (HttpContext context, LocalAccountSe
     });
 });
 apiEndpoints.MapPost("/api/account/logout",
-    (HttpContext context, LocalAccountSessionManager sessions) => Results.NoContent());
+    (HttpContext context, LocalAccountSessionManager sessions) =>
+    {
+        sessions.Logout(context.Request.Cookies[LocalAccountSessionManager.CookieName]);
+        context.Response.Cookies.Delete(LocalAccountSessionManager.CookieName);
+        return Results.NoContent();
+    });
 
 apiEndpoints.MapPost("/api/auth/register", static async (
     AuthRegisterRequest request,
@@ -347,14 +384,14 @@ apiEndpoints.MapPost("/api/auth/register", static async (
     HttpContext context) =>
 {
     if (!IsValidEmail(request.Email)
-        || !IsValidPersonName(request.FirstName)
-        || !IsValidPersonName(request.LastName)
+        || !IsValidShortText(request.FirstName)
+        || !IsValidShortText(request.LastName)
         || request.Password is null || request.Password.Length is < 6 or > 100
         || request.PartnerCode?.Length > 100)
     {
         return Results.BadRequest(new { message = "Перевірте правильність введених даних.", code = "VALIDATION_ERROR" });
     }
-    return await ForwardJsonAsync(
+    return await PostAuthRequestAsync(
         clients.CreateClient("PublicAuth"),
         "register",
         request,
@@ -372,7 +409,7 @@ apiEndpoints.MapPost("/api/auth/password/reset-request", static async (
     {
         return Results.BadRequest(new { message = "Вкажіть коректну електронну пошту.", code = "VALIDATION_ERROR" });
     }
-    return await ForwardJsonAsync(
+    return await PostAuthRequestAsync(
         clients.CreateClient("PublicAuth"),
         "password/reset-request",
         request,
@@ -380,7 +417,7 @@ apiEndpoints.MapPost("/api/auth/password/reset-request", static async (
 });
 
 apiEndpoints.MapGet("/api/health",
-    () => BrilelorBuildInfo.AddVersion(new { status = "ok", product = "Brilelor" }));
+    () => Results.Ok(new { status = "ok", product = "Brilelor", version = BrilelorBuildInfo.Version }));
 
 apiEndpoints.MapGet("/api/updates/status", async (
     UpdateProgressStore progressStore,
@@ -504,170 +541,67 @@ apiEndpoints.MapMethods("/api/mg/bridge/{**path}", ["GET", "PUT", "POST"], async
     return Results.Content(result.Body ?? "{}", "application/json", statusCode: result.StatusCode);
 });
 
-apiEndpoints.MapGet("/api/companies", () => BrilelorBuildInfo.AddVersion(LocalApi.ListCompanies(localDataStore)));
-apiEndpoints.MapDelete("/api/companies/{companyId}",
-        (string companyId, HttpContext context, LocalDataStore store, EncryptedCertificateStore certificateStore,
-            EncryptedBrilelorTokenStore tokenStore, BrilelorLicenseAccountStore accountStore, CashierSessionManager cashierSessions) =>
-            LocalApi.DeleteCompany(companyId, null, store, certificateStore, tokenStore, accountStore, cashierSessions))
-    .WithSummary("Видалити компанію та пов’язані локальні дані")
-    .WithDescription("Видаляє компанію, її фіскальну історію, налаштування, облікові записи, локальні сертифікати та ліцензійні дані.")
-    .Produces(204).Produces(403).Produces(404);
 apiEndpoints.MapGet("/api/companies/{companyId}/brilelor-token",
     (string companyId, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
-        CompanyLocalEndpoints.GetBrilelorToken(companyId, context.Request.Cookies[LocalAccountSessionManager.CookieName], store, tokenStore));
+        CompanyLocalEndpoints.GetBrilelorToken(companyId, context, store, tokenStore));
 apiEndpoints.MapPut("/api/companies/{companyId}/brilelor-token",
-    (string companyId, BrilelorTokenSaveRequest request, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
-        CompanyLocalEndpoints.SaveBrilelorToken(companyId, request.Token, store, tokenStore));
+    (string companyId, BrilelorTokenSaveRequest request, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
+        CompanyLocalEndpoints.SaveBrilelorToken(companyId, request, context, store, tokenStore));
 apiEndpoints.MapDelete("/api/companies/{companyId}/brilelor-token",
-    (string companyId, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
-        CompanyLocalEndpoints.SaveBrilelorToken(companyId, null, store, tokenStore));
+    (string companyId, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
+        CompanyLocalEndpoints.DeleteBrilelorToken(companyId, context, store, tokenStore));
 apiEndpoints.MapGet("/api/companies/{companyId}/license-email",
     (string companyId, HttpContext context, LocalDataStore store, BrilelorLicenseAccountStore accountStore) =>
-        CompanyLocalEndpoints.GetLicenseEmail(companyId, context.Request.Cookies[LocalAccountSessionManager.CookieName], store, accountStore));
+        CompanyLocalEndpoints.GetLicenseEmail(companyId, context, store, accountStore));
 apiEndpoints.MapPut("/api/companies/{companyId}/license-email",
     (string companyId, HttpContext context, LocalDataStore store, BrilelorLicenseAccountStore accountStore) =>
-        CompanyLocalEndpoints.ClearLicenseEmail(companyId, context.Request.Cookies[LocalAccountSessionManager.CookieName], store, accountStore));
-apiEndpoints.MapGet("/api/companies/{companyId}/workspace",
-        (string companyId, UapkiCertificateInspector inspector, EncryptedCertificateStore certificateStore, ILoggerFactory loggerFactory, CancellationToken cancellationToken) =>
-            LocalApi.GetCompanyWorkspace(companyId, inspector, certificateStore, loggerFactory, cancellationToken));
+        CompanyLocalEndpoints.ClearLicenseEmail(companyId, context, store, accountStore));
 apiEndpoints.MapGet("/api/companies/{companyId}/operator/{userId}/state",
-        async (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-        {
-            using var operatorContext = OpenCashierContext(cashierContext);
-            try
-            {
-                var state = await OperatorWorkspace.GetStateAsync(
-                    companyId,
-                    userId,
-                    context.Request.Cookies[LocalAccountSessionManager.CookieName],
-                    store,
-                    fiscal,
-                    cancellationToken);
-                return Results.Ok(BrilelorBuildInfo.AddVersion(state));
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
+            OperatorWorkspace.GetStateAsync(companyId, userId, context, store, fiscal, cashierContext, cancellationToken));
 apiEndpoints.MapPost("/api/companies/{companyId}/operator/{userId}/open-shift",
-        async (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-        {
-            using var operatorContext = OpenCashierContext(cashierContext);
-            try
-            {
-                var result = await fiscal.OpenOperatorShiftAsync(
-                    companyId,
-                    userId,
-                    context.Request.Cookies[LocalAccountSessionManager.CookieName],
-                    cancellationToken);
-                return Results.Ok(BrilelorBuildInfo.AddVersion(result));
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
+            OperatorWorkspace.OpenShiftAsync(companyId, userId, context, store, fiscal, cashierContext, cancellationToken));
 apiEndpoints.MapPost("/api/companies/{companyId}/operator/{userId}/cash",
-        async (string companyId, string userId, OperatorCashRequest request, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-        {
-            using var operatorContext = OpenCashierContext(cashierContext);
-            try
-            {
-                var result = await fiscal.IssueOperatorCashDocumentAsync(
-                    companyId,
-                    userId,
-                    (CashDocumentKind)request.Operation,
-                    request.Amount,
-                    context.Request.Cookies[LocalAccountSessionManager.CookieName],
-                    cancellationToken);
-                return Results.Ok(result);
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, string userId, OperatorCashRequest request, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
+            OperatorWorkspace.CashAsync(
+                companyId,
+                userId,
+                request.Operation is null ? request : request with { CashIn = (CashDocumentKind)request.Operation == CashDocumentKind.CashIn },
+                context, store, fiscal, cashierContext, cancellationToken));
 apiEndpoints.MapPost("/api/companies/{companyId}/operator/{userId}/sale",
-        async (string companyId, string userId, OperatorSaleRequest request, HttpContext context, LocalDataStore store, FiscalService fiscal, FiscalHistoryService history, FiscalDocumentRenderer renderer, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-        {
-            using var operatorContext = OpenCashierContext(cashierContext);
-            try
-            {
-                var result = await fiscal.IssueOperatorSaleReceiptAsync(
-                    companyId,
-                    userId,
-                    new SaleReceiptRequest(
-                        request.Items,
-                        request.Payments?.Select(item => new SalePaymentRequest((PaymentForm)item.PaymentForm, item.Amount)).ToArray(),
-                        request.Discounts),
-                    context.Request.Cookies[LocalAccountSessionManager.CookieName],
-                    cancellationToken);
-                return Results.Ok(result);
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, string userId, OperatorSaleRequest request, HttpContext context, LocalDataStore store, FiscalService fiscal, FiscalHistoryService history, FiscalDocumentRenderer renderer, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
+            OperatorWorkspace.SaleAsync(
+                companyId,
+                userId,
+                request.Items is null ? request : request with
+                {
+                    Products = request.Items,
+                    // One payment form per receipt, as the shared body fiscalizes it.
+                    PaymentMethod = request.Payments is [var payment]
+                        ? (PaymentForm)payment.PaymentForm switch { PaymentForm.Cash => "cash", PaymentForm.Card => "card", _ => null }
+                        : null
+                },
+                context, store, fiscal, history, renderer, cashierContext, cancellationToken));
 apiEndpoints.MapPost("/api/companies/{companyId}/operator/{userId}/x-report",
-        async (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-        {
-            using var operatorContext = OpenCashierContext(cashierContext);
-            try
-            {
-                var result = await fiscal.PrintOperatorXReportAsync(
-                    companyId,
-                    userId,
-                    context.Request.Cookies[LocalAccountSessionManager.CookieName],
-                    cancellationToken);
-                return Results.Ok(result);
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
+            OperatorWorkspace.XReportAsync(companyId, userId, context, store, fiscal, cashierContext, cancellationToken));
 apiEndpoints.MapPost("/api/companies/{companyId}/operator/{userId}/z-report",
-        async (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, FiscalHistoryService history, FiscalDocumentRenderer renderer, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-        {
-            using var operatorContext = OpenCashierContext(cashierContext);
-            try
-            {
-                var result = await fiscal.CloseOperatorShiftAsync(
-                    companyId,
-                    userId,
-                    context.Request.Cookies[LocalAccountSessionManager.CookieName],
-                    cancellationToken);
-                return Results.Ok(result);
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, string userId, HttpContext context, LocalDataStore store, FiscalService fiscal, FiscalHistoryService history, FiscalDocumentRenderer renderer, CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
+            OperatorWorkspace.CloseShiftAsync(companyId, userId, context, store, fiscal, history, renderer, cashierContext, cancellationToken));
 apiEndpoints.MapPut("/api/companies/{companyId}/settings/automatic-cash-withdrawal",
     static (string companyId, AutomaticCashWithdrawalSaveRequest request) =>
         CompanyLocalEndpoints.SaveAutomaticCashWithdrawal(companyId, request));
 apiEndpoints.MapPut("/api/companies/{companyId}/settings/ignore-offline-chain-limit",
     static (string companyId, IgnoreOfflineChainLimitSaveRequest request) =>
         CompanyLocalEndpoints.SaveIgnoreOfflineChainLimit(companyId, request));
-apiEndpoints.MapGet("/api/companies/{companyId}/tax-codes",
-    static (string companyId) => CompanyLocalEndpoints.ListTaxCodes(companyId));
-apiEndpoints.MapPost("/api/companies/{companyId}/tax-codes",
-    static (string companyId, TaxCodeSaveRequest? request) => CompanyLocalEndpoints.CreateTaxCode(companyId, request));
-apiEndpoints.MapPut("/api/companies/{companyId}/tax-codes/{taxCodeId}",
-    static (string companyId, string taxCodeId, TaxCodeSaveRequest? request)
-        => CompanyLocalEndpoints.UpdateTaxCode(companyId, taxCodeId, request));
-apiEndpoints.MapDelete("/api/companies/{companyId}/tax-codes/{taxCodeId}",
-    static (string companyId, string taxCodeId) => CompanyLocalEndpoints.DeleteTaxCode(companyId, taxCodeId));
 
 apiEndpoints.MapGet("/api/companies/{companyId}/registers/{fiscalNumber}/documents/page", (
         string companyId, string fiscalNumber, DateTimeOffset? from, DateTimeOffset? to,
         string? kind, string? documentType, string? search, DateTimeOffset? afterDate, string? afterId,
         int? take, bool? includeCount, FiscalHistoryService history) =>
 {
-    if (!IsValidHistoryPeriod(from, to))
+    if (!IsValidDateRange(from, to))
     {
         return Results.BadRequest(new { message = "Некоректний період: початок має передувати завершенню, а тривалість не може перевищувати 366 днів." });
     }
@@ -675,12 +609,12 @@ apiEndpoints.MapGet("/api/companies/{companyId}/registers/{fiscalNumber}/documen
     {
         return Results.BadRequest(new { message = "Параметр kind має бути receipts або reports." });
     }
-    if (!IsValidHistoryDocumentType(documentType))
+    if (!IsValidDocumentType(documentType))
     {
         return Results.BadRequest(new { message = "Некоректний тип документа." });
     }
     if (take is < 1 or > 100 || search is { Length: > 128 }
-        || !IsValidHistorySearch(search)
+        || !IsValidSearch(search)
         || afterDate.HasValue != !string.IsNullOrWhiteSpace(afterId)
         || afterId is { Length: > 128 })
     {
@@ -703,12 +637,12 @@ apiEndpoints.MapGet("/api/companies/{companyId}/registers/{fiscalNumber}/shifts/
         string? search, DateTimeOffset? afterDate, string? afterId, int? take, bool? includeCount,
         FiscalHistoryService history) =>
 {
-    if (!IsValidHistoryPeriod(from, to))
+    if (!IsValidDateRange(from, to))
     {
         return Results.BadRequest(new { message = "Некоректний період: початок має передувати завершенню, а тривалість не може перевищувати 366 днів." });
     }
     if (take is < 1 or > 100 || search is { Length: > 128 }
-        || !IsValidHistorySearch(search)
+        || !IsValidSearch(search)
         || afterDate.HasValue != !string.IsNullOrWhiteSpace(afterId)
         || afterId is { Length: > 128 })
     {
@@ -730,7 +664,7 @@ apiEndpoints.MapGet("/api/companies/{companyId}/registers/{fiscalNumber}/documen
         string companyId, string fiscalNumber, DateTimeOffset? from, DateTimeOffset? to,
         string? kind, int? skip, int? take, FiscalHistoryService history) =>
 {
-    if (!IsValidHistoryPeriod(from, to))
+    if (!IsValidDateRange(from, to))
     {
         return Results.BadRequest(new { message = "Некоректний період: початок має передувати завершенню, а тривалість не може перевищувати 366 днів." });
     }
@@ -752,7 +686,7 @@ apiEndpoints.MapGet("/api/companies/{companyId}/registers/{fiscalNumber}/shifts"
         string companyId, string fiscalNumber, DateTimeOffset? from, DateTimeOffset? to,
         FiscalHistoryService history) =>
 {
-    if (!IsValidHistoryPeriod(from, to))
+    if (!IsValidDateRange(from, to))
     {
         return Results.BadRequest(new { message = "Некоректний період: початок має передувати завершенню, а тривалість не може перевищувати 366 днів." });
     }
@@ -773,7 +707,7 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/histor
         CancellationToken cancellationToken) =>
 {
     if (request.From is not { } from || request.To is not { } to
-        || !IsValidHistoryPeriod(from, to))
+        || !IsValidDateRange(from, to))
     {
         return Results.BadRequest(new
         {
@@ -786,9 +720,9 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/histor
         var result = await history.FetchShiftsAsync(companyId, fiscalNumber, from, to, cancellationToken);
         return Results.Ok(result);
     }
-    catch (Exception exception)
+    catch (Exception exception) when (IsFiscalError(exception))
     {
-        return HistoryFailure(exception);
+        return ToFiscalErrorResult(exception);
     }
 });
 apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/history/shifts/{shiftId}/import", async (
@@ -803,16 +737,16 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/histor
         var result = await history.ImportShiftAsync(companyId, fiscalNumber, shiftId, cancellationToken);
         return Results.Ok(result);
     }
-    catch (Exception exception)
+    catch (Exception exception) when (IsFiscalError(exception))
     {
-        return HistoryFailure(exception);
+        return ToFiscalErrorResult(exception);
     }
 });
 apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/periodic-report", (
         string companyId, string fiscalNumber, PeriodicReportRequest request,
         FiscalPeriodicReportService reports) =>
 {
-    if (!IsValidHistoryPeriod(request.StartDate, request.EndDate))
+    if (!IsValidDateRange(request.StartDate, request.EndDate))
     {
         return Results.BadRequest(new { message = "Некоректний період: початок має передувати завершенню, а тривалість не може перевищувати 366 днів." });
     }
@@ -823,9 +757,9 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/period
             FiscalPeriodicReportService.RenderText(report, request.PaperWidth ?? 53),
             "text/plain; charset=utf-8");
     }
-    catch (Exception exception)
+    catch (Exception exception) when (IsFiscalError(exception))
     {
-        return HistoryFailure(exception);
+        return ToFiscalErrorResult(exception);
     }
 });
 apiEndpoints.MapPost("/api/companies/{companyId}/periodic-report/pdf", (
@@ -870,17 +804,7 @@ apiEndpoints.MapGet("/api/companies/{companyId}/documents/{documentId}/export",
     });
 apiEndpoints.MapGet("/api/companies/{companyId}/certificates/{certificateId}/holder",
         (string companyId, string certificateId, CashierCertificateHolderReader reader) =>
-        {
-            try
-            {
-                var result = reader.ReadAsync(companyId, certificateId, CancellationToken.None).GetAwaiter().GetResult();
-                return Results.Ok(BrilelorBuildInfo.AddVersion(result));
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+            CompanyLocalEndpoints.GetCertificateHolder(companyId, certificateId, reader));
 
 apiEndpoints.MapPost("/api/companies/{companyId}/users", (
         string companyId, CashierUserSaveRequest request, CashierSessionManager cashierSessions, CashierCertificateHolderReader certificateReader) =>
@@ -891,21 +815,10 @@ apiEndpoints.MapPut("/api/companies/{companyId}/users/{userId}", (
         CashierSessionManager cashierSessions, CashierCertificateHolderReader certificateReader) =>
             CompanyLocalEndpoints.SaveUser(companyId, userId, request, cashierSessions, certificateReader));
 
-apiEndpoints.MapPost("/api/companies/{companyId}/users/refresh-shifts", async (
+apiEndpoints.MapPost("/api/companies/{companyId}/users/refresh-shifts", (
     string companyId, LocalDataStore store, FiscalService fiscalService,
     CashierExecutionContext cashierContext, CancellationToken cancellationToken) =>
-{
-    using var operatorContext = OpenCashierContext(cashierContext);
-    try
-    {
-        await fiscalService.RefreshUserShiftStateAsync(companyId, cancellationToken);
-        return Results.Ok(BrilelorBuildInfo.AddVersion(LocalApi.ListCompanies(store)));
-    }
-    catch (FiscalRequestException exception)
-    {
-        return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-    }
-});
+        CompanyLocalEndpoints.RefreshRegistersAsync(companyId, store, fiscalService, cashierContext, cancellationToken));
 
 
 apiEndpoints.MapPut("/api/companies/{companyId}/registers/{fiscalNumber}/active", (
@@ -913,18 +826,8 @@ apiEndpoints.MapPut("/api/companies/{companyId}/registers/{fiscalNumber}/active"
             CompanyLocalEndpoints.SaveRegisterActive(companyId, fiscalNumber, request));
 
 apiEndpoints.MapPost("/api/companies/{companyId}/registers/refresh",
-        async (string companyId, FiscalService fiscalService, CancellationToken cancellationToken) =>
-        {
-            try
-            {
-                var registers = await fiscalService.RefreshActiveRegistersAsync(companyId, cancellationToken);
-                return Results.Ok(BrilelorBuildInfo.AddVersion(registers));
-            }
-            catch (FiscalRequestException exception)
-            {
-                return Results.Problem(statusCode: exception.StatusCode, detail: BrilelorBuildInfo.WithVersion(exception.Message));
-            }
-        });
+        (string companyId, FiscalService fiscalService, CancellationToken cancellationToken) =>
+            CompanyLocalEndpoints.CompleteRegistrationAsync(companyId, fiscalService, cancellationToken));
 
 apiEndpoints.MapPost("/api/companies/from-key", (
     HttpContext context,
@@ -965,14 +868,10 @@ apiEndpoints.MapPost("/api/companies/{companyId}/certificates", (
     .WithSummary("Додати ще один ключ і сертифікат компанії")
     .WithDescription("Перевіряє, що tax ID КЕП збігається з компанією, і виконує підписаний DPS Objects. Після успіху сертифікат стає доступним для призначення касирам.");
 
-apiEndpoints.MapDelete("/api/companies/{companyId}/certificates/{certificateId}", (
-        string companyId, string certificateId, HttpContext context, LocalDataStore store,
-        EncryptedCertificateStore certificateStore, ILoggerFactory loggerFactory) =>
-        CompanyLocalEndpoints.DeleteCertificate(companyId, certificateId, context, store, certificateStore, loggerFactory))
-    .WithSummary("Видалити сертифікат компанії")
-    .WithDescription("Видаляє незакріплений за користувачами сертифікат. Останній сертифікат компанії видалити не можна.");
+MapWindowsLocalApi(apiEndpoints, port, localDataStore, localOwnerIdentityId, localAccountExecutionContext,
+    app.Configuration, Path.GetDirectoryName(dataPaths.DatabaseFile)!, backendProcessStopwatch);
+MapCompanyCashierEndpoints(apiEndpoints, localDataStore, localOwnerIdentityId);
 
-var openApiFile = Path.Combine(AppContext.BaseDirectory, "wwwroot", "openapi", "v1_API.json");
 LegacyApiEndpoints.Map(
     app,
     openApiFile,

@@ -6,16 +6,14 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 
-namespace Brilelor.Windows;
-
 public partial class Program
 {
     /// <summary>
     /// The 254-character cap is checked before the attribute runs, and blank input is rejected
     /// outright.
     /// </summary>
-    internal static bool IsValidEmail(string email) => !string.IsNullOrWhiteSpace(email) && email.Length <= 254 && new System.ComponentModel.DataAnnotations.EmailAddressAttribute().IsValid(email);
-    internal static bool IsValidShortText(string value) => !string.IsNullOrWhiteSpace(value) && value.Length <= 100;
+    internal static bool IsValidEmail(string? email) => !string.IsNullOrWhiteSpace(email) && email.Length <= 254 && new System.ComponentModel.DataAnnotations.EmailAddressAttribute().IsValid(email);
+    internal static bool IsValidShortText(string? value) => !string.IsNullOrWhiteSpace(value) && value.Length <= 100;
 
     internal static async Task<Microsoft.AspNetCore.Http.IResult> PostAuthRequestAsync(HttpClient client, string path, object request, CancellationToken cancellationToken)
     {
@@ -191,7 +189,7 @@ public partial class Program
 
     internal static FiscalDocumentView? FindReceiptView(FiscalHistoryService history, FiscalDocumentRenderer renderer, string companyId, string fiscalNumber, string documentType, string documentNumber)
     {
-        var page = history.ListDocumentsPage(companyId, fiscalNumber, null, null, "receipts", documentType, documentNumber, null, null, 10);
+        var page = history.ListDocumentsPage(companyId, fiscalNumber, null, null, "receipts", documentType, documentNumber, null, null, 10, false);
         // Only the first 10 results are searched. The type match ignores case, but the number must
         // match exactly. The offline number is used when there is no fiscal number.
         var item = page.Items.FirstOrDefault(item => item.DocumentType.Equals(documentType, StringComparison.OrdinalIgnoreCase) && string.Equals(item.FiscalNumber ?? item.OfflineFiscalNumber, documentNumber, StringComparison.Ordinal));
@@ -201,7 +199,7 @@ public partial class Program
 
     internal static FiscalDocumentView? FindLatestDocumentView(FiscalHistoryService history, FiscalDocumentRenderer renderer, string companyId, string fiscalNumber, string kind, string documentType)
     {
-        var page = history.ListDocumentsPage(companyId, fiscalNumber, null, null, kind, documentType, null, null, null, 10);
+        var page = history.ListDocumentsPage(companyId, fiscalNumber, null, null, kind, documentType, null, null, null, 10, false);
         // Takes the first matching item among at most 10 results, or null when none match.
         var item = page.Items.FirstOrDefault(item => item.DocumentType.Equals(documentType, StringComparison.OrdinalIgnoreCase));
         var content = item == null ? null : history.GetDocument(companyId, item.Id);
