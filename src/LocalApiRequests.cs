@@ -12,13 +12,3 @@ public sealed record PeriodicReportPdfRequest(string? Text, int PaperWidth);
 /// Payment line of the operator sale contract of /operator/{userId}/sale.
 /// </summary>
 public sealed record OperatorSalePaymentRequest(int PaymentForm, decimal Amount);
-
-/// <summary>
-/// Operator cash documents, numbered as the DPS document subtypes of service cash-in and cash-out.
-/// </summary>
-public enum CashDocumentKind { CashIn = 2, CashOut = 4 }
-
-/// <summary>
-/// Operator payment forms, numbered as the receipt payment codes (0 cash, 1 card).
-/// </summary>
-public enum PaymentForm { Cash = 0, Card = 1 }
