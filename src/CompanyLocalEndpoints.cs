@@ -364,12 +364,9 @@ internal static class CompanyLocalEndpoints
             // The stored container is rewritten in place, so every record pointing at the file
             // keeps pointing at it.
             certificateStore.Update(metadata.FileName, container, password, resolvedCertificate ?? throw new InvalidDataException("UAPKI не повернула сертифікат нового КЕП."), identity.KeyId);
-            var replacement = store.ReplaceCompanyCertificate(ownerId, companyId, certificateId, identity.CertificateSerialNumber, identity.CertificateExpiresAt, identity.IssuerCommonName, identity.HolderName);
-            if (!replacement.Found)
-                return Results.NotFound();
+            store.SaveCertificateDisplayMetadata(ownerId, companyId, certificateId, identity.IssuerCommonName, identity.HolderName);
             // Cashiers signed in with the old key get a new session under the new one.
-            foreach (var userId in replacement.AffectedUserIds)
-                cashierSessions.RevokeUserSessions(userId);
+            cashierSessions.RevokeCompanySessions(companyId);
             return Results.Ok(new {certificate = new {Id = certificateId, identity.TaxId, identity.CertificateSerialNumber, identity.CertificateExpiresAt, identity.HolderName, identity.IssuerCommonName}});
         } catch (UapkiUnavailableException) {
             return Results.Problem(statusCode: 503, title: "UAPKI native runtime не встановлено.");

@@ -44,7 +44,7 @@ public partial class Program {
                 var latest = await updateClient.CheckAsync(cancellationToken);
                 return Results.Ok(new {
                     name = "Brilelor", version, repositoryUrl,
-                    latestVersion = latest.LatestVersion, updateStatus = latest.Status, updateMessage = latest.Message
+                    latestVersion = latest.AvailableVersion, updateStatus = latest.Status, updateMessage = latest.Message
                 });
             } catch (Exception exception) {
                 // A lookup failure is logged and the basic program info is still returned, with an
@@ -62,7 +62,7 @@ public partial class Program {
             var activationLink = string.IsNullOrEmpty(expectedEmail) ? null : new { expectedEmail = MaskEmail(expectedEmail) };
             try {
                 var latest = await updateClient.CheckAsync(cancellationToken);
-                return Results.Ok(new { product = new { name = "Brilelor", version = BrilelorBuildInfo.Version }, update = new { status = latest.Status, latestVersion = latest.LatestVersion }, activation = activationLink });
+                return Results.Ok(new { product = new { name = "Brilelor", version = BrilelorBuildInfo.Version }, update = new { status = latest.Status, latestVersion = latest.AvailableVersion }, activation = activationLink });
             } catch (Exception exception) {
                 // A failed release lookup still returns 200 with status updateCheckFailed, so the
                 // page can render the rest of the state.
