@@ -38,6 +38,7 @@ public sealed class UapkiTests : IDisposable
         Assert.Equal((taxId, legalName, organizationTaxId, holder), (identity.TaxId, identity.LegalName, identity.OrganizationTaxId, identity.HolderName));
         Assert.Equal(notAfter.ToString("yyyy-MM-dd HH:mm:ss"), identity.CertificateExpiresAt);
         Assert.Equal(TestCa.GetNameInfo(X509NameType.SimpleName, false), identity.IssuerCommonName);
+        Assert.Equal([Convert.ToBase64String(TestCa.RawData)], services.GetRequiredService<IssuerTrustBundle>().TrustedCertificates);
         Assert.Equal(key.Certificate, identity.Certificate);
         Assert.False(string.IsNullOrEmpty(identity.KeyId));
 
@@ -153,6 +154,34 @@ public sealed class UapkiTests : IDisposable
         using var services = Services(libraryDirectory: cacheDirectory);
         Assert.Throws<UapkiUnavailableException>(() => services.GetRequiredService<UapkiSessionFactory>().Create(offline: false));
     }
+
+    [Fact]
+    public void CashierCertificateHolderIsReadFromTheStoredKey()
+    {
+        var key = TestKeyIssuer.Issue(TestCa, "1234567890", "Іваненко Іван Іванович", Password);
+        var paths = BrilelorDataPaths.Create(
+            new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["BRILELOR_DATA_DIR"] = cacheDirectory }).Build(),
+            new Microsoft.Extensions.Hosting.Internal.HostingEnvironment { EnvironmentName = "Production" });
+        var store = new LocalDataStore(paths.DatabaseFile);
+        store.Initialize();
+        var certificates = new EncryptedCertificateStore(paths);
+        var company = store.AddCompanyWithCertificate("owner", "1234567890", "Іваненко Іван Іванович", "01", "other.pfx.dpapi", "2030-01-01 00:00:00");
+        var certificateId = store.AddCompanyCertificate("owner", company.Id, "02", certificates.Save(key.Pkcs12, Password, key.Certificate), "2030-01-01 00:00:00", null, null)!;
+        using var services = Services();
+        var reader = new CashierCertificateHolderReader(store, certificates, services.GetRequiredService<UapkiCertificateInspector>());
+
+        Assert.Equal(new CashierCertificateHolder("Іваненко Іван Іванович", "ivanenko.i"), reader.Read("owner", company.Id, certificateId));
+        Assert.Null(reader.Read("someone-else", company.Id, certificateId));
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+    }
+
+    [Theory]
+    [InlineData("Іваненко", "Іван Іванович", "ivanenko.i")]
+    [InlineData("Євтушенко", "Юрій", "yevtushenko.y")]
+    [InlineData("Шевчук-Зінчук", null, "shevchuk-zinchuk")]
+    [InlineData(null, null, "")]
+    public void CashierLoginIsSuggestedFromTheHolderName(string? surname, string? givenName, string login) =>
+        Assert.Equal(login, CashierLoginFormatter.SuggestLogin(surname, givenName));
 
     // The registrations of Program.cs for the UAPKI layer.
     private ServiceProvider Services(bool discovery = false, string? libraryDirectory = null)
