@@ -261,6 +261,44 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         Assert.Equal("fop@brilelor.test", (string?)(await Json(await client.GetAsync($"/api/companies/{companyId}/license-email"), HttpStatusCode.OK))["email"]);
     }
 
+    [Fact]
+    public async Task CompanyKeysSettingsAndRemoval()
+    {
+        var client = await SignedInClient("tov@brilelor.test");
+        var ca = TestKeyIssuer.LoadCa(Path.Combine(_standIns.Root, "stubs", "keytool", "test-ca.pem"));
+        var imported = await Json(await client.PostAsync("/api/companies/from-key", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Created);
+        var company = $"/api/companies/{(string)imported["company"]!["id"]!}";
+
+        var added = await Json(await client.PostAsync($"{company}/certificates", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Created);
+        var certificates = (await Json(await client.GetAsync($"{company}/workspace"), HttpStatusCode.OK))["certificates"]!.AsArray();
+        Assert.Equal(2, certificates.Count);
+        var first = (string)certificates.First(item => (string?)item!["id"] != (string?)added["certificate"]!["id"])!["id"]!;
+        await Json(await client.DeleteAsync($"{company}/certificates/{(string)added["certificate"]!["id"]!}"), HttpStatusCode.NoContent);
+        Assert.Equal("LAST_CERTIFICATE", (string?)(await Json(await client.DeleteAsync($"{company}/certificates/{first}"), HttpStatusCode.Conflict))["code"]);
+        await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.OK);
+        await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "1234567890", "Інший Платник", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Conflict);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"{company}/certificates", KeyForm([1, 2, 3], ""))).StatusCode);
+
+        await Json(await client.PutAsJsonAsync($"{company}/settings/automatic-cash-withdrawal", new { enabled = true }), HttpStatusCode.NoContent);
+        await Json(await client.PostAsJsonAsync($"{company}/ignore-offline-chain-limit", new { enabled = true }), HttpStatusCode.NoContent);
+        var workspace = await Json(await client.GetAsync($"{company}/workspace"), HttpStatusCode.OK);
+        Assert.True((bool)workspace["automaticCashWithdrawal"]! && (bool)workspace["ignoreOfflineChainLimit"]!);
+        Assert.Equal("Закритий у ДПС ПРРО не можна активувати.", (string?)(await Json(await client.PutAsJsonAsync($"{company}/registers/4000000102/active", new { active = true }), HttpStatusCode.Conflict))["error"]);
+        await Json(await client.PutAsJsonAsync($"{company}/registers/4000000101/active", new { active = false }), HttpStatusCode.NoContent);
+        await Json(await client.PostAsJsonAsync($"{company}/brilelor-account", new { token = "account-token-2" }), HttpStatusCode.NoContent);
+        Assert.True((bool)(await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.OK))["connected"]!);
+        await Json(await client.DeleteAsync($"{company}/brilelor-token"), HttpStatusCode.NoContent);
+        Assert.False((bool)(await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.OK))["connected"]!);
+        await Json(await client.PutAsync($"{company}/license-email", null), HttpStatusCode.NoContent);
+
+        // Another account sees none of it.
+        var stranger = await SignedInClient("stranger@brilelor.test");
+        await Json(await stranger.GetAsync($"{company}/workspace"), HttpStatusCode.NotFound);
+        Assert.Empty((await Json(await stranger.GetAsync("/api/companies"), HttpStatusCode.OK)).AsArray());
+        await Json(await client.DeleteAsync(company), HttpStatusCode.NoContent);
+        Assert.Empty((await Json(await client.GetAsync("/api/companies"), HttpStatusCode.OK)).AsArray());
+    }
+
     private static MultipartFormDataContent KeyForm(byte[] key, string password)
     {
         var file = new ByteArrayContent(key);
