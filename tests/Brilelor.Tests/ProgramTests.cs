@@ -6,9 +6,11 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Brilelor.Stubs.KeyTool;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Brilelor.Tests;
@@ -181,6 +183,19 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         var response = await client.PostAsJsonAsync("/api/public/auth/login", new { email = "a@brilelor.test", password = "secret-1" });
 
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+    }
+
+    [Fact]
+    public void EveryMethodAndPathIsMappedOnce()
+    {
+        var routes = _factory.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
+            .SelectMany(endpoint => (endpoint.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods ?? ["*"])
+                .Select(method => method + " " + Regex.Replace(endpoint.RoutePattern.RawText ?? "", "{[^}]*}", "{}").ToLowerInvariant()))
+            .ToList();
+
+        Assert.Empty(routes.GroupBy(route => route).Where(group => group.Count() > 1).Select(group => group.Key));
+        Assert.Contains("POST /api/companies/{}/operator/{}/z-report", routes);
+        Assert.Contains("POST /api/companies/{}/users/{}/z-report", routes);
     }
 
     [Fact]
