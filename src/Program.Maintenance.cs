@@ -1,23 +1,23 @@
 using System.Diagnostics;
 using Brilelor.Windows.Infrastructure;
 
-// Program.2.cs's maintenance modes (issue 12), kept as they were; not called yet and not built.
+// Program.2.cs's maintenance modes, run by Program.cs before the web host starts.
 public partial class Program
 {
-    static int? RunMaintenanceMode(string[] args, ApplicationRunMode mode, string uapkiModulePath)
+    static int? RunMaintenanceMode(string[] args, ApplicationRunMode mode, string uapkiModulePath, BrilelorDataPaths dataPaths)
     {
         if (mode == ApplicationRunMode.ImportLocalData)
         {
             BrilelorMigrationUI.RunLocalDataMigration(
                 sourceDirectory: ReadMigrationSourcePath(args) ?? GetArgumentValue(args, "--source") ?? BrilelorMigrationUI.SelectSourceFolder(AppContext.BaseDirectory),
-                targetDirectory: AppContext.BaseDirectory,
+                targetDirectory: dataPaths.Root,
                 loggerFactory: null);
             return 0;
         }
         if (mode == ApplicationRunMode.CertificateMigration)
         {
             var result = new CertificateMigrationService().EncryptExistingCertificates(
-                Path.Combine(AppContext.BaseDirectory, "Certificates"));
+                dataPaths.Certificates);
             Console.WriteLine($"Міграцію сертифікатів завершено: éencrypted-{result.ReEncrypted}, уже-éencrypted-{result.AlreadyEncrypted}.");
             return 0;
         }
@@ -27,7 +27,7 @@ public partial class Program
             var new1 = Prompt("Новий пароль");
             var new2 = Prompt("Повторіть новий пароль");
             if (new1 != new2) throw new ArgumentException("Нові паролі не збігаються.");
-            var result = new CertificateMigrationService().ChangePassphrase(Path.Combine(AppContext.BaseDirectory, "Certificates"), old, new1);
+            var result = new CertificateMigrationService().ChangePassphrase(dataPaths.Certificates, old, new1);
             Console.WriteLine($"Пароль зміненено. Оновлено сертифікатів: {result.ReEncrypted}.");
             return 0;
         }

@@ -35,6 +35,29 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 
 var port = builder.Configuration.GetValue<int?>("BRILELOR_PORT") ?? 11000;
 var dataPaths = BrilelorDataPaths.Create(builder.Configuration, builder.Environment);
+ApplicationRunMode? maintenanceMode = args.Length == 0 ? null : args[0] switch
+{
+    "--import-local-data" => ApplicationRunMode.ImportLocalData,
+    "--migrate-certificates" => ApplicationRunMode.CertificateMigration,
+    "--change-passphrase" => ApplicationRunMode.PassphraseChange,
+    "--certificate-diagnostics" => ApplicationRunMode.CertificateDiagnostics,
+    _ => null,
+};
+if (maintenanceMode is { } mode)
+{
+    var uapkiDirectory = builder.Configuration["Uapki:LibraryDirectory"];
+    try
+    {
+        Environment.ExitCode = RunMaintenanceMode(args, mode, Path.Combine(
+            string.IsNullOrWhiteSpace(uapkiDirectory) ? AppContext.BaseDirectory : Path.GetFullPath(uapkiDirectory), "uapki.dll"), dataPaths) ?? 1;
+    }
+    catch (Exception exception)
+    {
+        Console.Error.WriteLine(exception.Message);
+        Environment.ExitCode = 1;
+    }
+    return;
+}
 var localDataStore = new LocalDataStore(dataPaths.DatabaseFile);
 
 builder.Services.Configure<FormOptions>(options =>

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -154,6 +155,77 @@ public sealed class MaintenanceTests : IDisposable
         var error = Assert.Throws<UapkiException>(() => new UapkiProcess(Path.Combine(LibraryDirectory, "uapki.dll"))
             .OpenMemoryToken(new PluginCallContext(LibraryDirectory, "uk-UA", TimeSpan.FromSeconds(30), path), path, "wrong"));
         Assert.Equal("OPEN", error.Method);
+    }
+
+    [Fact]
+    public void ProgramImportsAnotherDataFolder()
+    {
+        var source = Paths("old");
+        new EncryptedCertificateStore(source).Save([1], "Пароль-1");
+        new LocalDataStore(source.DatabaseFile).Initialize();
+
+        var (exitCode, _, _) = RunProgram("new", "", "--import-local-data", "--source", source.Root);
+
+        Assert.Equal(0, exitCode);
+        Assert.True(File.Exists(Paths("new").DatabaseFile));
+        Assert.Single(Directory.GetFiles(Paths("new").Certificates));
+    }
+
+    [Fact]
+    public void ProgramMigratesPlainKeyFiles()
+    {
+        WritePlain(Paths("data"), [.. Int32(2), 5, 6, .. "Пароль-1"u8]);
+
+        var (exitCode, output, _) = RunProgram("data", "", "--migrate-certificates");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("éencrypted-1, уже-éencrypted-0", output);
+    }
+
+    [Fact]
+    public void ProgramChangesThePassphraseTypedAtThePrompt()
+    {
+        var key = TestKeyIssuer.Issue(TestCa, "1234567890", "Іваненко Іван", "Старий-1");
+        var file = new EncryptedCertificateStore(Paths("data")).Save(key.Pkcs12, "Старий-1");
+
+        var (exitCode, output, _) = RunProgram("data", "Старий-1\nНовий-3\nНовий-3\n", "--change-passphrase");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Оновлено сертифікатів: 1.", output);
+        Assert.Equal("Новий-3", new EncryptedCertificateStore(Paths("data")).Load(file).Password);
+    }
+
+    [Fact]
+    public void ProgramDiagnosesAKeyFileAndEndsWithTheCodesMessageOnBadInput()
+    {
+        var path = Path.Combine(Directory.CreateDirectory(root).FullName, "key.p12");
+        File.WriteAllBytes(path, TestKeyIssuer.Issue(TestCa, "1234567890", "Іваненко Іван", "Пароль-1").Pkcs12);
+
+        var listed = RunProgram("data", "Пароль-1\n", "--certificate-diagnostics", "--pfx", path);
+        var noPath = RunProgram("data", "", "--certificate-diagnostics");
+        var wrongPassword = RunProgram("data", "wrong\n", "--certificate-diagnostics", "--pfx", path);
+
+        Assert.Equal(0, listed.ExitCode);
+        Assert.Contains("1234567890", listed.Output);
+        Assert.Equal((1, "Вкажіть --pfx \"шлях\"."), (noPath.ExitCode, noPath.Error.Trim()));
+        Assert.Equal(1, wrongPassword.ExitCode);
+    }
+
+    private (int ExitCode, string Output, string Error) RunProgram(string dataFolder, string input, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Brilelor.dll"));
+        foreach (var argument in arguments)
+            start.ArgumentList.Add(argument);
+        start.Environment["BRILELOR_DATA_DIR"] = Path.Combine(root, dataFolder);
+        start.Environment["Uapki__LibraryDirectory"] = LibraryDirectory;
+        using var process = Process.Start(start)!;
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output, error.Result);
     }
 
     private static string LibraryDirectory =>
