@@ -28,11 +28,11 @@ async function fillCompanies(selectId) {
   const result = await call('GET', '/api/companies');
   const select = document.getElementById(selectId);
   select.innerHTML = '';
-  const companies = Array.isArray(result.data) ? result.data : (result.data && result.data.companies) || [];
+  const companies = Array.isArray(result.data) ? result.data : [];
   for (const company of companies) {
     const option = document.createElement('option');
     option.value = company.id;
-    option.textContent = (company.name || company.id) + ' (' + (company.taxId || company.tin || '') + ')';
+    option.textContent = company.legalName + ' (' + company.taxId + ')';
     select.appendChild(option);
   }
   return show(result);
