@@ -15,7 +15,7 @@ async function call(method, url, body) {
 
 function show(result) {
   const out = document.getElementById('out');
-  const message = result.data && (result.data.detail || result.data.message || result.data.error);
+  const message = result.data && (result.data.detail || result.data.title || result.data.message || result.data.error);
   out.textContent = (result.ok ? 'OK ' : 'Помилка ') + result.status + '\n'
     + (message && !result.ok ? message + '\n' : '')
     + (typeof result.data === 'string' ? result.data : JSON.stringify(result.data, null, 2));
