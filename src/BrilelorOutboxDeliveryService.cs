@@ -17,7 +17,6 @@ public sealed class BrilelorOutboxDeliveryService(
 {
     private static readonly TimeSpan PassInterval = TimeSpan.FromMinutes(5);
     private static readonly TimeSpan RetryDelay = TimeSpan.FromMinutes(15);
-    private const int MaxAttempts = 10;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -60,9 +59,8 @@ public sealed class BrilelorOutboxDeliveryService(
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                // An unreadable report or token, or one that keeps failing, is set aside for attention.
-                var final = exception is JsonException or InvalidDataException or CryptographicException
-                    || item.Attempts + 1 >= MaxAttempts;
+                // An unreadable report or token is set aside for attention; anything else is retried.
+                var final = exception is JsonException or InvalidDataException or CryptographicException;
                 var retryAfter = (exception as BrilelorApiException)?.RetryAfter is { } delay && delay > TimeSpan.Zero ? delay : RetryDelay;
                 store.MarkOutboxFailed(item.EventId, final ? "needs-attention" : "queued", DateTimeOffset.UtcNow + retryAfter, exception.Message);
                 logger.LogWarning(exception, "Brilelor shift-closure delivery failed. EventId={EventId} Final={Final}", item.EventId, final);
