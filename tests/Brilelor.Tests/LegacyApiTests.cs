@@ -173,14 +173,28 @@ public sealed class LegacyApiTests : IClassFixture<ProgramStandIns>, IDisposable
         var units = await cashier.PostAsync("/api/Certificates/GetBusinessUnitsFromPrivateKey",
             new MultipartFormDataContent { { new StringContent("1"), "KeyType" } });
         Assert.Contains("is documented but its business behavior is not available", await Body(units, HttpStatusCode.NotImplemented));
-        // An operation mapped from the file that the handler does not dispatch on.
+        // Any other operation Map hands over from the file is one the handler does not dispatch on.
         var context = new DefaultHttpContext { RequestServices = _factory.Services };
         context.Request.Headers.Authorization = "Bearer " + token["accessToken"];
         var result = await _factory.Services.GetRequiredService<FiscalLegacyApi>()
-            .HandleAsync(context, new LegacyApiOperation("/api/Receipt/CreateEInvoice", "POST", "Е-накладна"));
+            .HandleAsync(context, new LegacyApiOperation("/api/Receipt/Unlisted", "POST", "Не реалізовано"));
         context.Response.Body = new MemoryStream();
         await result.ExecuteAsync(context);
         Assert.Equal(StatusCodes.Status501NotImplemented, context.Response.StatusCode);
+    }
+
+    [Theory]
+    [InlineData("""{"openapi":"3.0.1"}""", typeof(KeyNotFoundException))]
+    [InlineData("""{"paths":{}}""", typeof(InvalidDataException))]
+    [InlineData("""{"paths":{"api/Shift/Open":{"get":{}}}}""", typeof(InvalidDataException))]
+    [InlineData("""{"paths":{"/api/Shift/Open":{"parameters":[]}}}""", typeof(InvalidDataException))]
+    [InlineData("""{"paths":{"/api/Shift/Open":{"get":{}},"/api/shift/open":{"GET":{}}}}""", typeof(InvalidDataException))]
+    public void AnOpenApiFileTheMappingCannotUseIsRejected(string json, Type expected)
+    {
+        var file = Path.Combine(Path.GetTempPath(), "brilelor-openapi-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(file, json);
+        try { Assert.IsType(expected, Record.Exception(() => LegacyApiEndpoints.ReadOperations(file))); }
+        finally { File.Delete(file); }
     }
 
     [Fact]
