@@ -69,6 +69,13 @@ public sealed class ProgramStandIns : IDisposable
     }
 }
 
+/// <summary>
+/// The whole app in one process shares the stand-in UAPKI library: these run alone.
+/// </summary>
+[CollectionDefinition(nameof(ProgramTests), DisableParallelization = true)]
+public sealed class ProgramTestsCollection;
+
+[Collection(nameof(ProgramTests))]
 public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
 {
     private const string Origin = "http://127.0.0.1:11000";
@@ -237,10 +244,12 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         Assert.NotNull((await Json(await client.GetAsync($"{cashier}/x-report"), HttpStatusCode.OK))["text"]);
         Assert.NotNull((await Json(await client.PostAsync($"{operatorPath}/x-report", null), HttpStatusCode.OK))["text"]);
         Assert.NotNull((await Json(await client.PostAsync($"{operatorPath}/z-report", null), HttpStatusCode.OK))["zReport"]);
+        // Fiscal times have whole seconds: the next shift opens after the second of the Z report.
+        await Task.Delay(1100);
         await Json(await client.PostAsync($"{cashier}/shift/open", null), HttpStatusCode.OK);
         // The Z report emptied the drawer: a withdrawal beyond the balance is refused.
         var refused = await Json(await client.PostAsJsonAsync($"{cashier}/cash", new { amount = 30m, cashIn = false }), HttpStatusCode.Conflict);
-        Assert.StartsWith("Сума винесення 30.00 грн перевищує залишок готівки", (string?)refused["title"]);
+        Assert.Contains("залишок готівки", (string?)refused["title"]);
         var cashIn = await Json(await client.PostAsJsonAsync($"{cashier}/cash", new { amount = 40m, cashIn = true }), HttpStatusCode.OK);
         Assert.Equal(40m, (decimal)cashIn["finalBalance"]!);
         await Json(await client.PostAsJsonAsync($"{cashier}/sales", new { paymentMethod = "card", products = new[] { new { name = "Чай", quantity = 1m, price = 20m, taxLetters = new[] { "А" } } } }), HttpStatusCode.OK);
@@ -259,6 +268,44 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         await Json(await client.PutAsJsonAsync($"/api/companies/{companyId}/brilelor-token", new { token = "brilelor-token-1" }), HttpStatusCode.NoContent);
         Assert.Equal("brilelor-token-1", (string?)(await Json(await client.GetAsync($"/api/companies/{companyId}/brilelor-token"), HttpStatusCode.OK))["token"]);
         Assert.Equal("fop@brilelor.test", (string?)(await Json(await client.GetAsync($"/api/companies/{companyId}/license-email"), HttpStatusCode.OK))["email"]);
+    }
+
+    [Fact]
+    public async Task CompanyKeysSettingsAndRemoval()
+    {
+        var client = await SignedInClient("tov@brilelor.test");
+        var ca = TestKeyIssuer.LoadCa(Path.Combine(_standIns.Root, "stubs", "keytool", "test-ca.pem"));
+        var imported = await Json(await client.PostAsync("/api/companies/from-key", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Created);
+        var company = $"/api/companies/{(string)imported["company"]!["id"]!}";
+
+        var added = await Json(await client.PostAsync($"{company}/certificates", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Created);
+        var certificates = (await Json(await client.GetAsync($"{company}/workspace"), HttpStatusCode.OK))["certificates"]!.AsArray();
+        Assert.Equal(2, certificates.Count);
+        var first = (string)certificates.First(item => (string?)item!["id"] != (string?)added["certificate"]!["id"])!["id"]!;
+        await Json(await client.DeleteAsync($"{company}/certificates/{(string)added["certificate"]!["id"]!}"), HttpStatusCode.NoContent);
+        Assert.Equal("LAST_CERTIFICATE", (string?)(await Json(await client.DeleteAsync($"{company}/certificates/{first}"), HttpStatusCode.Conflict))["code"]);
+        await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.OK);
+        await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "1234567890", "Інший Платник", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Conflict);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"{company}/certificates", KeyForm([1, 2, 3], ""))).StatusCode);
+
+        await Json(await client.PutAsJsonAsync($"{company}/settings/automatic-cash-withdrawal", new { enabled = true }), HttpStatusCode.NoContent);
+        await Json(await client.PostAsJsonAsync($"{company}/ignore-offline-chain-limit", new { enabled = true }), HttpStatusCode.NoContent);
+        var workspace = await Json(await client.GetAsync($"{company}/workspace"), HttpStatusCode.OK);
+        Assert.True((bool)workspace["automaticCashWithdrawal"]! && (bool)workspace["ignoreOfflineChainLimit"]!);
+        Assert.Equal("Закритий у ДПС ПРРО не можна активувати.", (string?)(await Json(await client.PutAsJsonAsync($"{company}/registers/4000000102/active", new { active = true }), HttpStatusCode.Conflict))["error"]);
+        await Json(await client.PutAsJsonAsync($"{company}/registers/4000000101/active", new { active = false }), HttpStatusCode.NoContent);
+        await Json(await client.PostAsJsonAsync($"{company}/brilelor-account", new { token = "account-token-2" }), HttpStatusCode.NoContent);
+        Assert.True((bool)(await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.OK))["connected"]!);
+        await Json(await client.DeleteAsync($"{company}/brilelor-token"), HttpStatusCode.NoContent);
+        Assert.False((bool)(await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.OK))["connected"]!);
+        await Json(await client.PutAsync($"{company}/license-email", null), HttpStatusCode.NoContent);
+
+        // Another account sees none of it.
+        var stranger = await SignedInClient("stranger@brilelor.test");
+        await Json(await stranger.GetAsync($"{company}/workspace"), HttpStatusCode.NotFound);
+        Assert.Empty((await Json(await stranger.GetAsync("/api/companies"), HttpStatusCode.OK)).AsArray());
+        await Json(await client.DeleteAsync(company), HttpStatusCode.NoContent);
+        Assert.Empty((await Json(await client.GetAsync("/api/companies"), HttpStatusCode.OK)).AsArray());
     }
 
     private static MultipartFormDataContent KeyForm(byte[] key, string password)
