@@ -14,6 +14,7 @@ namespace Brilelor.Tests;
 
 // The legacy cashier API (bearer token) through the real Program, with stubs/accounts, stubs/dps and
 // the stand-in uapki.dll; the licence server cannot be reached.
+[Collection(nameof(ProgramTests))]
 public sealed class LegacyApiTests : IClassFixture<ProgramStandIns>, IDisposable
 {
     private const string Origin = "http://127.0.0.1:11000";
