@@ -129,7 +129,7 @@ public sealed class LegacyApiTests : IClassFixture<ProgramStandIns>, IDisposable
         Assert.Contains("51,00", xReport);
         await Body(await cashier.GetAsync("/api/Shift/Close"), HttpStatusCode.OK);
         var zReport = JsonNode.Parse(await Body(await cashier.PostAsync("/api/SalesReport/GetZReport", Json(shiftId)), HttpStatusCode.OK))!;
-        Assert.NotNull(zReport);
+        Assert.Equal((long.Parse(shiftId), 51m), ((long)zReport["shiftId"]!, (decimal)zReport["sumReal"]!["totalSumReal"]!));
         var zText = await Body(await cashier.PostAsync("/api/SalesReport/GetTxtZReport", Json($$"""{"shiftId":{{shiftId}}}""")), HttpStatusCode.OK);
         Assert.Contains("Z-ЗВІТ", zText);
 
