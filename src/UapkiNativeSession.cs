@@ -108,6 +108,7 @@ public sealed class UapkiNativeSession : IDisposable
     {
         var zeroTerminated = GC.AllocateUninitializedArray<byte>(requestBytes.Length + 1);
         requestBytes.CopyTo(zeroTerminated, 0);
+        zeroTerminated[^1] = 0;
         var started = System.Diagnostics.Stopwatch.GetTimestamp();
         try
         {

@@ -71,13 +71,6 @@ public sealed class ProgramStandIns : IDisposable
     }
 }
 
-/// <summary>
-/// The whole app in one process shares the stand-in UAPKI library: these run alone.
-/// </summary>
-[CollectionDefinition(nameof(ProgramTests), DisableParallelization = true)]
-public sealed class ProgramTestsCollection;
-
-[Collection(nameof(ProgramTests))]
 public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
 {
     private const string Origin = "http://127.0.0.1:11000";
