@@ -71,6 +71,13 @@ public sealed class ProgramStandIns : IDisposable
     }
 }
 
+/// <summary>
+/// The program keeps its start-up values (store, owner of the request) in static state: one app at a time.
+/// </summary>
+[CollectionDefinition(nameof(ProgramTests), DisableParallelization = true)]
+public sealed class ProgramTestsCollection;
+
+[Collection(nameof(ProgramTests))]
 public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
 {
     private const string Origin = "http://127.0.0.1:11000";
