@@ -1,11 +1,9 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 using Brilelor.Stubs.KeyTool;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,27 +24,7 @@ public sealed class LegacyApiTests : IClassFixture<ProgramStandIns>, IDisposable
     public LegacyApiTests(ProgramStandIns standIns)
     {
         _standIns = standIns;
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
-        {
-            builder.UseSetting("BRILELOR_DATA_DIR", _dataDirectory);
-            builder.UseSetting("PublicAuth:BaseUrl", $"https://127.0.0.1:{standIns.AccountsPort}");
-            builder.UseSetting("Tax:BaseUrl", $"http://127.0.0.1:{standIns.Dps.Port}/fs");
-            builder.UseSetting("Uapki:LibraryDirectory", Environment.GetEnvironmentVariable("UAPKI_LIBRARY_DIR")
-                ?? Path.Combine(standIns.Root, "stubs", "uapki", "bin", "uapki"));
-            builder.UseSetting("Uapki:CertificateDiscovery:Enabled", "false");
-            builder.ConfigureServices(services => services.AddHttpClient("PublicAuth")
-                .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
-                {
-                    ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
-                    {
-                        using var chain = new X509Chain();
-                        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                        chain.ChainPolicy.CustomTrustStore.Add(standIns.AccountsCa);
-                        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                        return certificate is not null && chain.Build(certificate);
-                    },
-                }));
-        });
+        _factory = standIns.CreateApp(_dataDirectory);
     }
 
     public void Dispose()

@@ -69,6 +69,30 @@ public sealed class ProgramStandIns : IDisposable
         Dps.Dispose();
         File.Delete(_caFile);
     }
+
+    public WebApplicationFactory<Program> CreateApp(string dataDirectory) =>
+        new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+        {
+            builder.UseSetting("BRILELOR_DATA_DIR", dataDirectory);
+            builder.UseSetting("PublicAuth:BaseUrl", $"https://127.0.0.1:{AccountsPort}");
+            builder.UseSetting("Tax:BaseUrl", $"http://127.0.0.1:{Dps.Port}/fs");
+            builder.UseSetting("Uapki:LibraryDirectory", Environment.GetEnvironmentVariable("UAPKI_LIBRARY_DIR")
+                ?? Path.Combine(Root, "stubs", "uapki", "bin", "uapki"));
+            builder.UseSetting("Uapki:CertificateDiscovery:Enabled", "false");
+            // The run trusts the accounts stand-in's CA for the sign-in client only.
+            builder.ConfigureServices(services => services.AddHttpClient("PublicAuth")
+                .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+                {
+                    ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
+                    {
+                        using var chain = new X509Chain();
+                        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                        chain.ChainPolicy.CustomTrustStore.Add(AccountsCa);
+                        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                        return certificate is not null && chain.Build(certificate);
+                    },
+                }));
+        });
 }
 
 /// <summary>
@@ -89,28 +113,7 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
     public ProgramTests(ProgramStandIns standIns)
     {
         _standIns = standIns;
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
-        {
-            builder.UseSetting("BRILELOR_DATA_DIR", _dataDirectory);
-            builder.UseSetting("PublicAuth:BaseUrl", $"https://127.0.0.1:{standIns.AccountsPort}");
-            builder.UseSetting("Tax:BaseUrl", $"http://127.0.0.1:{standIns.Dps.Port}/fs");
-            builder.UseSetting("Uapki:LibraryDirectory", Environment.GetEnvironmentVariable("UAPKI_LIBRARY_DIR")
-                ?? Path.Combine(standIns.Root, "stubs", "uapki", "bin", "uapki"));
-            builder.UseSetting("Uapki:CertificateDiscovery:Enabled", "false");
-            // The run trusts the accounts stand-in's CA for the sign-in client only.
-            builder.ConfigureServices(services => services.AddHttpClient("PublicAuth")
-                .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
-                {
-                    ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
-                    {
-                        using var chain = new X509Chain();
-                        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                        chain.ChainPolicy.CustomTrustStore.Add(standIns.AccountsCa);
-                        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                        return certificate is not null && chain.Build(certificate);
-                    },
-                }));
-        });
+        _factory = standIns.CreateApp(_dataDirectory);
     }
 
     public void Dispose()
