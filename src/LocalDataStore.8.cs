@@ -135,22 +135,7 @@ LIMIT $limit;
         command.Parameters.AddWithValue("$prefix", Blank(fiscalNumberPrefix));
         command.Parameters.AddWithValue("$after_date", Utc(afterDate));
         command.Parameters.AddWithValue("$after_id", (object?)afterId ?? DBNull.Value);
-        // One row more than asked tells whether another page follows.
-        command.Parameters.AddWithValue("$limit", take < 0 ? -1 : take + 1);
-        var items = new List<HistoryShiftRecord>();
-        using (var reader = command.ExecuteReader())
-            while (reader.Read())
-                items.Add(ReadHistoryShift(reader));
-        var hasMore = take >= 0 && items.Count > take;
-        if (hasMore)
-            items.RemoveAt(items.Count - 1);
-        long? total = null;
-        if (includeCount)
-        {
-            command.CommandText = "SELECT COUNT(*) FROM shifts s " + scope + HistoryShiftFilter + ";";
-            total = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
-        }
-        return new HistoryPage<HistoryShiftRecord>(items, total, hasMore);
+        return ReadHistoryPage(command, take, ReadHistoryShift, "SELECT COUNT(*) FROM shifts s " + scope + HistoryShiftFilter + ";", includeCount);
     }
 
     public IReadOnlyList<HistoryDocumentRecord> ListRegisterDocuments(
@@ -212,21 +197,27 @@ LIMIT $limit;
         command.Parameters.AddWithValue("$prefix", Blank(fiscalNumberPrefix));
         command.Parameters.AddWithValue("$after_date", Utc(afterDate));
         command.Parameters.AddWithValue("$after_id", (object?)afterId ?? DBNull.Value);
-        command.Parameters.AddWithValue("$limit", take + 1);
-        var items = new List<HistoryDocumentRecord>();
+        return ReadHistoryPage(command, take, ReadHistoryDocument, "SELECT COUNT(*) " + scope + HistoryDocumentFilter + ";", includeCount);
+    }
+
+    private static HistoryPage<T> ReadHistoryPage<T>(SqliteCommand command, int take, Func<SqliteDataReader, T> read, string countSql, bool includeCount)
+    {
+        // One row more than asked tells whether another page follows.
+        command.Parameters.AddWithValue("$limit", take < 0 ? -1 : take + 1);
+        var items = new List<T>();
         using (var reader = command.ExecuteReader())
             while (reader.Read())
-                items.Add(ReadHistoryDocument(reader));
-        var hasMore = items.Count > take;
+                items.Add(read(reader));
+        var hasMore = take >= 0 && items.Count > take;
         if (hasMore)
             items.RemoveAt(items.Count - 1);
         long? total = null;
         if (includeCount)
         {
-            command.CommandText = "SELECT COUNT(*) " + scope + HistoryDocumentFilter + ";";
+            command.CommandText = countSql;
             total = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
         }
-        return new HistoryPage<HistoryDocumentRecord>(items, total, hasMore);
+        return new HistoryPage<T>(items, total, hasMore);
     }
 
     /// <summary>
