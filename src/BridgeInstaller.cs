@@ -152,7 +152,7 @@ public static class BridgeInstaller
             // Bridges are only installed once the main service answers ready; a timeout aborts
             // everything before any bridge is touched.
             await WaitForBrilelorReadyAsync(
-                log, new Uri($"http://127.0.0.1:{port}/api/health"), CancellationToken.None);
+                log, new Uri($"http://127.0.0.1:{port}/api/product/local-web"), CancellationToken.None);
 
             var failures = new List<string>();
             // One bridge failing does not stop the others; any failure still makes the exit code

@@ -12,8 +12,10 @@ public sealed class BrilelorLicenseAccountStore
         this.dataPaths = dataPaths;
     }
 
+    public const string FileName = "license-accounts.json";
+
     // The licence e-mail of each company, as a JSON object keyed by company id.
-    private string FilePath => Path.Combine(dataPaths.Data, "license-accounts.json");
+    private string FilePath => Path.Combine(dataPaths.Data, FileName);
 
     public string? GetCompanyEmail(string companyId)
     {

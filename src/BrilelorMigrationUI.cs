@@ -9,7 +9,7 @@ namespace Brilelor.Windows.Infrastructure;
 public static class BrilelorMigrationUI
 {
     /// <summary>
-    /// Copies the database and the key files from <paramref name="sourceDirectory"/>, a data folder
+    /// Copies the database, the companies' licence e-mails and the key files from <paramref name="sourceDirectory"/>, a data folder
     /// laid out as BrilelorDataPaths names it, into the data folder <paramref name="targetDirectory"/>.
     /// </summary>
     public static void RunLocalDataMigration(string? sourceDirectory, string targetDirectory, ILoggerFactory? loggerFactory)
@@ -36,6 +36,10 @@ public static class BrilelorMigrationUI
             to.Open();
             from.BackupDatabase(to);
         }
+
+        var sourceAccounts = Path.Combine(Path.GetDirectoryName(sourceDatabase)!, BrilelorLicenseAccountStore.FileName);
+        if (File.Exists(sourceAccounts))
+            File.Copy(sourceAccounts, Path.Combine(target.Data, BrilelorLicenseAccountStore.FileName), overwrite: true);
 
         var keyFiles = 0;
         if (Directory.Exists(sourceCertificates))

@@ -3,7 +3,7 @@ using System.Security.Cryptography.Pkcs;
 
 namespace Brilelor.Windows.Infrastructure;
 
-public sealed record CertificateMigrationResult(int ReEncrypted, int AlreadyEncrypted);
+public sealed record CertificateMigrationResult(int ReEncrypted, int AlreadyEncrypted, int Skipped = 0);
 
 /// <summary>
 /// Maintenance jobs over the key files of EncryptedCertificateStore in a certificates folder:
@@ -70,10 +70,23 @@ public sealed class CertificateMigrationService
 
         var store = StoreFor(certificatesDirectory);
         var reEncrypted = 0;
+        var skipped = 0;
         foreach (var path in Directory.GetFiles(certificatesDirectory, StoreFilePattern))
         {
             var fileName = Path.GetFileName(path);
-            var key = store.Load(fileName);
+            EncryptedCertificateStore.StoredKeyContainer key;
+            try
+            {
+                key = store.Load(fileName);
+            }
+            catch (Exception exception) when (exception is CryptographicException or InvalidDataException)
+            {
+                // A file this user cannot read (still unprotected, or protected for another user)
+                // is left as it is, as --migrate-certificates leaves what it cannot protect.
+                skipped++;
+                continue;
+            }
+
             if (!string.Equals(key.Password, oldPassphrase, StringComparison.Ordinal))
                 continue;
 
@@ -84,7 +97,7 @@ public sealed class CertificateMigrationService
         if (reEncrypted == 0)
             throw new CryptographicException("Поточний пароль не підходить до жодного збереженого ключа.");
 
-        return new CertificateMigrationResult(reEncrypted, 0);
+        return new CertificateMigrationResult(reEncrypted, 0, skipped);
     }
 
     // The store reads and writes only its certificates folder.

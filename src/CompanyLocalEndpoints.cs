@@ -8,10 +8,10 @@ namespace Brilelor.Windows.Infrastructure;
 /// </summary>
 internal static class CompanyLocalEndpoints
 {
-    public static IResult GetBrilelorToken(string companyId, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokens)
+    public static IResult GetBrilelorToken(string companyId, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokens, bool checkOrigin)
     {
         context.Response.Headers["Cache-Control"] = "no-store";
-        if (!LocalRequestOriginValidator.IsAllowed(context.Request, LocalApi.Port))
+        if (checkOrigin && !LocalRequestOriginValidator.IsAllowed(context.Request, LocalApi.Port))
             return Results.Json(new { error = "Керування токеном Brilelor дозволено лише з локальної сторінки Brilelor.", code = "INVALID_REQUEST_ORIGIN" }, statusCode: StatusCodes.Status403Forbidden);
         if (!store.CompanyBelongsTo(LocalApi.OwnerIdentityId(), companyId)) return Results.NotFound();
         var summary = store.GetBrilelorOutboxSummary(companyId);
@@ -361,10 +361,12 @@ internal static class CompanyLocalEndpoints
             var validation = await fiscalService.ValidateCertificateReplacementAsync(ownerId, companyId, certificateId, identity, container, password, cancellationToken);
             if (validation.MissingFiscalNumbers.Count > 0)
                 return Results.Conflict(new {code = "REGISTERS_NOT_AVAILABLE", message = "Новий КЕП не має доступу до активних ПРРО: " + string.Join(", ", validation.MissingFiscalNumbers) + "."});
+            // The new key's details are stored first: a serial number another certificate of the
+            // company already has is refused before the file is touched.
+            store.ReplaceCertificateMetadata(ownerId, companyId, certificateId, identity.CertificateSerialNumber, identity.CertificateExpiresAt, identity.IssuerCommonName, identity.HolderName);
             // The stored container is rewritten in place, so every record pointing at the file
             // keeps pointing at it.
             certificateStore.Update(metadata.FileName, container, password, resolvedCertificate ?? throw new InvalidDataException("UAPKI не повернула сертифікат нового КЕП."), identity.KeyId);
-            store.SaveCertificateDisplayMetadata(ownerId, companyId, certificateId, identity.IssuerCommonName, identity.HolderName);
             // Cashiers signed in with the old key get a new session under the new one.
             cashierSessions.RevokeCompanySessions(companyId);
             return Results.Ok(new {certificate = new {Id = certificateId, identity.TaxId, identity.CertificateSerialNumber, identity.CertificateExpiresAt, identity.HolderName, identity.IssuerCommonName}});
@@ -383,6 +385,8 @@ internal static class CompanyLocalEndpoints
             return Results.BadRequest(new {message = "UAPKI не змогла відкрити файл ключа. Перевірте пароль і внутрішній формат контейнера; саме розширення файла не гарантує сумісність." + hint});
         } catch (InvalidDataException ex) {
             return Results.BadRequest(new {message = BrilelorBuildInfo.WithVersion(ex.Message)});
+        } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == 2067) {
+            return Results.Conflict(new {message = "Цей ключ уже додано до компанії."});
         } finally {
             System.Security.Cryptography.CryptographicOperations.ZeroMemory(container); if (certificate is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(certificate);
             if (resolvedCertificate is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(resolvedCertificate);
@@ -437,6 +441,8 @@ internal static class CompanyLocalEndpoints
             return Results.BadRequest(new {message = "UAPKI не змогла відкрити файл ключа. Перевірте пароль і внутрішній формат контейнера; саме розширення файла не гарантує сумісність." + hint});
         } catch (InvalidDataException ex) {
             return Results.BadRequest(new {message = BrilelorBuildInfo.WithVersion(ex.Message)});
+        } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == 2067) {
+            return Results.Conflict(new {message = "Цей ключ уже додано до компанії."});
         } finally {
             // A file saved but not handed to a company record is removed.
             if (encryptedFileName is not null) certificateStore.Delete(encryptedFileName);

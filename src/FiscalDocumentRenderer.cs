@@ -159,7 +159,7 @@ public sealed class FiscalDocumentRenderer
         section.PageSetup.BottomMargin = Unit.FromMillimeter(4);
         foreach (var line in view.Lines)
         {
-            var paragraph = section.AddParagraph(line);
+            var paragraph = section.AddParagraph(KeepSpaces(line));
             paragraph.Format.Font.Name = "Courier New";
             paragraph.Format.Font.Size = 6;
             paragraph.Format.SpaceAfter = 0;
@@ -191,7 +191,7 @@ public sealed class FiscalDocumentRenderer
         section.PageSetup.BottomMargin = Unit.FromMillimeter(4);
         foreach (var line in lines)
         {
-            var paragraph = section.AddParagraph(line);
+            var paragraph = section.AddParagraph(KeepSpaces(line));
             paragraph.Format.Font.Name = "Courier New";
             paragraph.Format.Font.Size = paperWidth == ReceiptLineWidth ? 6 : 7;
             paragraph.Format.SpaceAfter = 0;
@@ -335,12 +335,15 @@ public sealed class FiscalDocumentRenderer
         return XDocument.Load(reader).Root ?? throw new InvalidDataException("XML документа не містить кореневого елемента.");
     }
 
+    // MigraDoc collapses runs of spaces; non-breaking spaces keep the text layout's columns.
+    private static string KeepSpaces(string line) => line.Replace(' ', '\u00A0');
+
     private static string FormatDate(string value)
     {
-        // Parsed with the current culture, then shown in local time in Ukrainian format; an
+        // Parsed with the current culture, then shown in Ukrainian time and format; an
         // unparsable value is shown unchanged.
         return DateTimeOffset.TryParse(value, out var date)
-            ? date.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("uk-UA"))
+            ? DpsFiscalProtocol.ToUkrainianTime(date).ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("uk-UA"))
             : value;
     }
 }

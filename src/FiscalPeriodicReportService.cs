@@ -152,10 +152,10 @@ public sealed class FiscalPeriodicReportService
         }
         Add(lines, Center("ПЕРІОДИЧНИЙ ЗВІТ", width));
         Add(lines, Center("ПОВНИЙ", width));
-        // Because the totals are sorted newest first, "first" is the most recent Z report and
-        // "last" is the oldest. With no Z reports, both lines print "—".
-        var first = report.ZReportTotals.FirstOrDefault();
-        var last = report.ZReportTotals.LastOrDefault();
+        // The totals are sorted newest first, so "first" (З №) is the oldest Z report of the period
+        // and "last" (ПО №) the newest. With no Z reports, both lines print "—".
+        var first = report.ZReportTotals.LastOrDefault();
+        var last = report.ZReportTotals.FirstOrDefault();
         AddPair(lines, "З № " + (first?.ZReporFiscalNumber ?? "—"), from.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
         AddPair(lines, "ПО № " + (last?.ZReporFiscalNumber ?? "—"), to.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
         AddPair(lines, "ЗАПИС ДО ФП ЗАНЕСЕНО", ordered.ToString("dd.MM.yy HH:mm", CultureInfo.InvariantCulture), width);
@@ -214,8 +214,7 @@ public sealed class FiscalPeriodicReportService
             AddPair(lines, payForm.Name, Money(payForm.Sum), width);
         }
         Add(lines, Center("ЗАГАЛЬНИЙ ПІДСУМОК РОЗРАХ. ОПЕРАЦІЙ", width));
-        // The grand total of settlement operations is always printed as 0,00.
-        AddPair(lines, string.Empty, "0,00", width);
+        AddPair(lines, string.Empty, Money(summary.PayForms.Count == 0 ? summary.Sum : summary.PayForms.Sum(payForm => payForm.Sum)), width);
         AddPair(lines, "КІЛЬКІСТЬ ЧЕКІВ", summary.OrdersCount.ToString(CultureInfo.InvariantCulture), width);
     }
 

@@ -275,9 +275,8 @@ public static class FiscalZReportFormatter
         AppendPair(lines, "ЗАПИС ЗРОБЛЕНО", reportAt.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture), width);
         AppendPair(lines, "ОСТАННІЙ ФІСКАЛЬН. ЧЕК", lastReceiptAt ?? "НЕМАЄ ІНФОРМАЦІЇ", width);
         AppendPair(lines, "НОМЕР ОСТАНЬОГО ФІСКАЛЬН. ЧЕКА", lastReceiptNumber ?? "НЕМАЄ ІНФОРМАЦІЇ", width);
-        // Shift-open time is converted to the machine's local zone before formatting. reportAt is
-        // printed in the offset it was parsed or given with.
-        AppendPair(lines, "ЗМІНА ВІДКРИТА", openedAt?.ToLocalTime().ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) ?? "НЕМАЄ ІНФОРМАЦІЇ", width);
+        // Shift-open time is printed in Ukrainian time, as the other times of the report.
+        AppendPair(lines, "ЗМІНА ВІДКРИТА", openedAt.HasValue ? DpsFiscalProtocol.ToUkrainianTime(openedAt.Value).ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "НЕМАЄ ІНФОРМАЦІЇ", width);
         AppendDivider(lines, width);
         AppendCentered(lines, "РЕАЛІЗАЦІЯ", width);
         AppendCentered(lines, SectionDivider(width), width);

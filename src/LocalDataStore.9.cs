@@ -38,7 +38,7 @@ JOIN cashier_username_claims cl ON cl.cashier_user_id = u.id
 WHERE cl.username = $username AND r.fiscal_number = $fiscal_number AND u.is_enabled = 1;
 """;
         command.Parameters.AddWithValue("$username", username);
-        command.Parameters.AddWithValue("$fiscal_number", fiscalNumber);
+        command.Parameters.AddWithValue("$fiscal_number", (object?)fiscalNumber ?? DBNull.Value);
         using var reader = command.ExecuteReader();
         if (!reader.Read())
             return null;
@@ -141,6 +141,32 @@ SET issuer_common_name = COALESCE($issuer, issuer_common_name),
 WHERE id = $certificate_id
   AND company_id IN (SELECT id FROM companies WHERE id = $company_id AND owner_identity_id = $owner);
 """;
+        command.Parameters.AddWithValue("$issuer", (object?)issuerCommonName ?? DBNull.Value);
+        command.Parameters.AddWithValue("$holder", (object?)holderFullName ?? DBNull.Value);
+        command.Parameters.AddWithValue("$certificate_id", certificateId);
+        command.Parameters.AddWithValue("$company_id", companyId);
+        command.Parameters.AddWithValue("$owner", ownerIdentityId);
+        command.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Stores a replacement key's serial number, expiry, issuer and holder on the certificate it
+    /// replaces; a serial number the company already holds fails the (company, serial) constraint.
+    /// </summary>
+    public void ReplaceCertificateMetadata(
+        string ownerIdentityId, string companyId, string certificateId, string serialNumber, string expiresAtUtc,
+        string? issuerCommonName, string? holderFullName)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+UPDATE certificate_metadata
+SET serial_number = $serial, expires_at_utc = $expires, issuer_common_name = $issuer, holder_name = $holder
+WHERE id = $certificate_id
+  AND company_id IN (SELECT id FROM companies WHERE id = $company_id AND owner_identity_id = $owner);
+""";
+        command.Parameters.AddWithValue("$serial", serialNumber);
+        command.Parameters.AddWithValue("$expires", (object?)expiresAtUtc ?? DBNull.Value);
         command.Parameters.AddWithValue("$issuer", (object?)issuerCommonName ?? DBNull.Value);
         command.Parameters.AddWithValue("$holder", (object?)holderFullName ?? DBNull.Value);
         command.Parameters.AddWithValue("$certificate_id", certificateId);

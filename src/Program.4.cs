@@ -70,7 +70,7 @@ public partial class Program {
                 return Results.Ok(new { product = new { name = "Brilelor", version = BrilelorBuildInfo.Version }, update = new { status = "updateCheckFailed" }, activation = activationLink });
             }
         });
-        endpoints.MapGet("/api/me", () => Results.Ok());
+        endpoints.MapGet("/api/me", AccountSession);
         endpoints.MapPost("/api/companies/import/uapki", CompanyLocalEndpoints.AddCompanyFromKeyAsync);
         // certificateId is not in the route template, so minimal APIs bind it from the query
         // string. A request without it is rejected with 400 before the handler runs.

@@ -29,6 +29,8 @@ public partial class Program
             if (new1 != new2) throw new ArgumentException("Нові паролі не збігаються.");
             var result = new CertificateMigrationService().ChangePassphrase(dataPaths.Certificates, old, new1);
             Console.WriteLine($"Пароль зміненено. Оновлено сертифікатів: {result.ReEncrypted}.");
+            if (result.Skipped > 0)
+                Console.WriteLine($"Пропущено файлів ключів, які не вдалося прочитати: {result.Skipped}.");
             return 0;
         }
         if (mode == ApplicationRunMode.CertificateDiagnostics)

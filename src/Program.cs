@@ -374,25 +374,7 @@ apiEndpoints.MapGet("/api/app-config", (IHostEnvironment environment) =>
     });
 });
 
-apiEndpoints.MapGet("/api/account/session", (HttpContext context, LocalAccountSessionManager sessions) =>
-{
-    var currentSession = sessions.Authenticate(context.Request.Cookies["brilelor-local-account-session"]);
-    if (currentSession is null)
-    {
-        return Results.Unauthorized();
-    }
-    context.Response.Headers.CacheControl = "no-store";
-    return Results.Ok(new
-    {
-        user = new
-        {
-            id = currentSession.UserId,
-            email = currentSession.Email,
-            name = currentSession.Name
-        },
-        sessionExpiresAtUtc = currentSession.ExpiresAtUtc
-    });
-});
+apiEndpoints.MapGet("/api/account/session", AccountSession);
 apiEndpoints.MapPost("/api/account/logout",
     (HttpContext context, LocalAccountSessionManager sessions) =>
     {
@@ -566,7 +548,7 @@ apiEndpoints.MapMethods("/api/mg/bridge/{**path}", ["GET", "PUT", "POST"], async
 
 apiEndpoints.MapGet("/api/companies/{companyId}/brilelor-token",
     (string companyId, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
-        CompanyLocalEndpoints.GetBrilelorToken(companyId, context, store, tokenStore));
+        CompanyLocalEndpoints.GetBrilelorToken(companyId, context, store, tokenStore, checkOrigin: false));
 apiEndpoints.MapPut("/api/companies/{companyId}/brilelor-token",
     (string companyId, BrilelorTokenSaveRequest request, HttpContext context, LocalDataStore store, EncryptedBrilelorTokenStore tokenStore) =>
         CompanyLocalEndpoints.SaveBrilelorToken(companyId, request, context, store, tokenStore));
@@ -769,7 +751,7 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/period
         string companyId, string fiscalNumber, PeriodicReportRequest request,
         FiscalPeriodicReportService reports) =>
 {
-    if (!IsValidDateRange(request.StartDate, request.EndDate))
+    if (request.StartDate is null || request.EndDate is null || !IsValidDateRange(request.StartDate, request.EndDate))
     {
         return Results.BadRequest(new { message = "Некоректний період: початок має передувати завершенню, а тривалість не може перевищувати 366 днів." });
     }
@@ -932,4 +914,24 @@ app.Run();
 
 public partial class Program
 {
+    // The signed-in local account; GET /api/account/session and GET /api/me.
+    static IResult AccountSession(HttpContext context, LocalAccountSessionManager sessions)
+    {
+        var currentSession = sessions.Authenticate(context.Request.Cookies["brilelor-local-account-session"]);
+        if (currentSession is null)
+        {
+            return Results.Unauthorized();
+        }
+        context.Response.Headers.CacheControl = "no-store";
+        return Results.Ok(new
+        {
+            user = new
+            {
+                id = currentSession.UserId,
+                email = currentSession.Email,
+                name = currentSession.Name
+            },
+            sessionExpiresAtUtc = currentSession.ExpiresAtUtc
+        });
+    }
 }

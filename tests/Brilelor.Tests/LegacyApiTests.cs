@@ -91,6 +91,7 @@ public sealed class LegacyApiTests : IClassFixture<ProgramStandIns>, IDisposable
         var anonymous = Client();
         await Body(await anonymous.GetAsync("/api/PRRO/GetInfo"), HttpStatusCode.Unauthorized);
         await Body(await anonymous.PostAsJsonAsync("/api/Auth/Login", new { userName = "kasyr1", password = "wrong-pass", prroFiscalNumber = 4000000001 }), HttpStatusCode.Unauthorized);
+        await Body(await anonymous.PostAsJsonAsync("/api/Auth/Login", new { userName = "kasyr1", password = CashierPassword }), HttpStatusCode.Unauthorized);
         var (cashier, token) = await LoggedInCashier();
         Assert.Equal("bearer", (string?)token["tokenType"]);
 

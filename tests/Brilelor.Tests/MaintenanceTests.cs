@@ -27,6 +27,7 @@ public sealed class MaintenanceTests : IDisposable
         var source = Paths("old");
         var target = Paths("new");
         var keyFile = new EncryptedCertificateStore(source).Save([1, 2, 3], "Пароль-1", [4], "key-1");
+        new BrilelorLicenseAccountStore(source).SaveCompanyEmail("company-1", "owner@brilelor.test");
         // The old installation still runs: its last write is only in the WAL file.
         using var running = new SqliteConnection($"Data Source={source.DatabaseFile};Pooling=False");
         running.Open();
@@ -41,6 +42,7 @@ public sealed class MaintenanceTests : IDisposable
         Assert.Equal("ТОВ Тест", query.ExecuteScalar());
         var key = new EncryptedCertificateStore(target).Load(keyFile);
         Assert.Equal(("010203", "Пароль-1", "key-1"), (Convert.ToHexString(key.Container), key.Password, key.KeyId));
+        Assert.Equal("owner@brilelor.test", new BrilelorLicenseAccountStore(target).GetCompanyEmail("company-1"));
     }
 
     [Fact]
@@ -187,11 +189,13 @@ public sealed class MaintenanceTests : IDisposable
     {
         var key = TestKeyIssuer.Issue(TestCa, "1234567890", "Іваненко Іван", "Старий-1");
         var file = new EncryptedCertificateStore(Paths("data")).Save(key.Pkcs12, "Старий-1");
+        WritePlain(Paths("data"), [1, 2]);
 
         var (exitCode, output, _) = RunProgram("data", "Старий-1\nНовий-3\nНовий-3\n", "--change-passphrase");
 
         Assert.Equal(0, exitCode);
         Assert.Contains("Оновлено сертифікатів: 1.", output);
+        Assert.Contains("Пропущено файлів ключів, які не вдалося прочитати: 1.", output);
         Assert.Equal("Новий-3", new EncryptedCertificateStore(Paths("data")).Load(file).Password);
     }
 

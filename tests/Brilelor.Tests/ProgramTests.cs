@@ -153,8 +153,10 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         var session = await Json(await client.GetAsync("/api/account/session"), HttpStatusCode.OK);
         Assert.Equal("owner@brilelor.test", (string?)session["user"]!["email"]);
         Assert.Equal("Тарас Тестовий", (string?)session["user"]!["name"]);
+        Assert.Equal("owner@brilelor.test", (string?)(await Json(await client.GetAsync("/api/me"), HttpStatusCode.OK))["user"]!["email"]);
         await Json(await client.PostAsync("/api/account/logout", null), HttpStatusCode.NoContent);
         await Json(await client.GetAsync("/api/account/session"), HttpStatusCode.Unauthorized);
+        await Json(await client.GetAsync("/api/me"), HttpStatusCode.Unauthorized);
 
         var wrong = await Json(await client.PostAsJsonAsync("/api/public/auth/login", new { email = "owner@brilelor.test", password = "nope-nope" }), HttpStatusCode.Unauthorized);
         Assert.Equal("Неправильна електронна пошта або пароль.", (string?)wrong["error"]);
@@ -293,16 +295,24 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
     {
         var client = await SignedInClient("tov@brilelor.test");
         var ca = TestKeyIssuer.LoadCa(Path.Combine(_standIns.Root, "stubs", "keytool", "test-ca.pem"));
-        var imported = await Json(await client.PostAsync("/api/companies/from-key", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Created);
+        var firstKey = TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword, notAfter: DateTimeOffset.UtcNow.AddDays(10));
+        var imported = await Json(await client.PostAsync("/api/companies/from-key", KeyForm(firstKey.Pkcs12, KeyPassword)), HttpStatusCode.Created);
         var company = $"/api/companies/{(string)imported["company"]!["id"]!}";
 
-        var added = await Json(await client.PostAsync($"{company}/certificates", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Created);
+        var secondKey = TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12;
+        var added = await Json(await client.PostAsync($"{company}/certificates", KeyForm(secondKey, KeyPassword)), HttpStatusCode.Created);
+        await Json(await client.PostAsync($"{company}/certificates", KeyForm(secondKey, KeyPassword)), HttpStatusCode.Conflict);
         var certificates = (await Json(await client.GetAsync($"{company}/workspace"), HttpStatusCode.OK))["certificates"]!.AsArray();
         Assert.Equal(2, certificates.Count);
         var first = (string)certificates.First(item => (string?)item!["id"] != (string?)added["certificate"]!["id"])!["id"]!;
         await Json(await client.DeleteAsync($"{company}/certificates/{(string)added["certificate"]!["id"]!}"), HttpStatusCode.NoContent);
         Assert.Equal("LAST_CERTIFICATE", (string?)(await Json(await client.DeleteAsync($"{company}/certificates/{first}"), HttpStatusCode.Conflict))["code"]);
-        await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.OK);
+        var replaced = await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "12345678", "ТОВ «Тест»", KeyPassword, notAfter: DateTimeOffset.UtcNow.AddDays(365)).Pkcs12, KeyPassword)), HttpStatusCode.OK);
+        // The workspace shows the new key's serial and expiry; the replaced key can be added again.
+        var current = (await Json(await client.GetAsync($"{company}/workspace"), HttpStatusCode.OK))["certificates"]![0]!;
+        Assert.Equal((string?)replaced["certificate"]!["certificateSerialNumber"], (string?)current["serialNumber"]);
+        Assert.True(DateTimeOffset.Parse((string)current["expiresAtUtc"]!) > DateTimeOffset.UtcNow.AddDays(300));
+        await Json(await client.PostAsync($"{company}/certificates", KeyForm(firstKey.Pkcs12, KeyPassword)), HttpStatusCode.Created);
         await Json(await client.PostAsync($"{company}/certificates/{first}/replace", KeyForm(TestKeyIssuer.Issue(ca, "1234567890", "Інший Платник", KeyPassword).Pkcs12, KeyPassword)), HttpStatusCode.Conflict);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"{company}/certificates", KeyForm([1, 2, 3], ""))).StatusCode);
 
@@ -314,6 +324,11 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         await Json(await client.PutAsJsonAsync($"{company}/registers/4000000101/active", new { active = false }), HttpStatusCode.NoContent);
         await Json(await client.PostAsJsonAsync($"{company}/brilelor-account", new { token = "account-token-2" }), HttpStatusCode.NoContent);
         Assert.True((bool)(await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.OK))["connected"]!);
+        // A browser sends no Origin on a same-origin GET: the token state is read without it, the account route refuses.
+        client.DefaultRequestHeaders.Remove("Origin");
+        await Json(await client.GetAsync($"{company}/brilelor-token"), HttpStatusCode.OK);
+        await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.Forbidden);
+        client.DefaultRequestHeaders.Add("Origin", Origin);
         await Json(await client.DeleteAsync($"{company}/brilelor-token"), HttpStatusCode.NoContent);
         Assert.False((bool)(await Json(await client.GetAsync($"{company}/brilelor-account"), HttpStatusCode.OK))["connected"]!);
         await Json(await client.PutAsync($"{company}/license-email", null), HttpStatusCode.NoContent);

@@ -111,7 +111,7 @@ public sealed class ReportTests
             false, false, false, "{}", "{}", "", 0, "", "", "", "", 0, "", "", "");
 
         var text = FiscalZReportFormatter.RenderX(totals, registrar, new JsonObject(), At, 10m,
-            serviceTotals: (30m, 0m));
+            shiftOpenedAt: At.AddHours(-1).ToUniversalTime(), serviceTotals: (30m, 0m));
 
         Assert.Contains("X-ЗВІТ", text);
         Assert.Matches(@"ЗАГАЛЬНИЙ ОБОРОТ +120,40", text);
@@ -119,6 +119,8 @@ public sealed class ReportTests
         Assert.Matches(@"КІЛЬКІСТЬ ЧЕКІВ +3", text);
         Assert.Matches(@"ЗАГАЛЬНИЙ ОБОРОТ +5,00", text);
         Assert.Matches(@"КІНЦЕВИЙ ЗАЛИШОК +140,40", text);
+        // Opened at 08:15 Kyiv time, whatever the machine's zone.
+        Assert.Matches(@"ЗМІНА ВІДКРИТА +10-03-2026 08:15:00", text);
     }
 
     [Theory]
@@ -286,6 +288,13 @@ public sealed class ReportHistoryTests : IClassFixture<DpsStandIn>, IDisposable
         Assert.DoesNotContain("HeaderLines", text);
         Assert.Contains("ФОП Тестовий Тарас Петрович", text);
         Assert.Matches(@"ЗАГАЛЬНИЙ ОБОРОТ +120[.,]00", text);
+        Assert.Matches(@"ЗАГАЛЬНИЙ ПІДСУМОК РОЗРАХ\. ОПЕРАЦІЙ\s+120,00", text);
+        // Z reports come newest first: "З №" names the oldest of the period, "ПО №" the newest.
+        var twoShifts = FiscalPeriodicReportService.RenderText(report with
+        {
+            ZReportTotals = [new PeriodicZReportTotal("Z-NEWEST", DateTimeOffset.UtcNow, 0m, 0m, 0m), report.ZReportTotals[0]]
+        });
+        Assert.Matches(@"З № " + shift.ZReportFiscalNumber + " .*\n.*ПО № Z-NEWEST", twoShifts);
     }
 
     [Fact]
