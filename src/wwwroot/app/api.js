@@ -13,13 +13,34 @@ async function call(method, url, body) {
   return { ok: response.ok, status: response.status, data };
 }
 
+// Printable text of the documents in an answer: X report {text}, sale {document: {text}},
+// Z report {zReport: {text}, reportClosed: {text}}, document view {text}.
+function documentTexts(data) {
+  if (!data || typeof data !== 'object') return [];
+  return [data, data.document, data.zReport, data.reportClosed]
+    .filter(part => part && typeof part.text === 'string')
+    .map(part => part.text);
+}
+
 function show(result) {
   const out = document.getElementById('out');
   const message = result.data && (result.data.detail || result.data.title || result.data.message || result.data.error);
+  const texts = documentTexts(result.data);
   out.textContent = (result.ok ? 'OK ' : 'Помилка ') + result.status + '\n'
-    + (message && !result.ok ? message + '\n' : '')
-    + (typeof result.data === 'string' ? result.data : JSON.stringify(result.data, null, 2));
+    + (message && (!result.ok || texts.length) ? message + '\n' : '')
+    + (texts.length ? '\n' + texts.join('\n\n')
+      : typeof result.data === 'string' ? result.data : JSON.stringify(result.data, null, 2));
   return result;
+}
+
+// For pages that need a signed-in account: without a session go to the account page.
+async function requireSession() {
+  const result = await call('GET', '/api/account/session');
+  if (result.status === 401) {
+    location.replace('/app/account.html');
+    return false;
+  }
+  return true;
 }
 
 function value(id) { return document.getElementById(id).value.trim(); }
