@@ -193,7 +193,8 @@ public sealed class FiscalDocumentRenderer
         {
             var paragraph = section.AddParagraph(KeepSpaces(line));
             paragraph.Format.Font.Name = "Courier New";
-            paragraph.Format.Font.Size = paperWidth == ReceiptLineWidth ? 6 : 7;
+            // A full line of 53 or 80 monospaced characters (0.6 em each) fits the 54 or 76 mm text width.
+            paragraph.Format.Font.Size = paperWidth == ReceiptLineWidth ? 4.7 : 4.4;
             paragraph.Format.SpaceAfter = 0;
         }
 
