@@ -4,7 +4,12 @@
 // A test print succeeds only when the configured serial port exists on this machine.
 // Run: dotnet run --project stubs/bridge -- --product maria|mg --port 11010 --marker-dir <Brilelor content root>/wwwroot/integrations
 // With --marker-dir it writes {maria|mg}-installed.json there once it listens, the file Brilelor reads.
+// Maria with --management-port 5090 --app-secret <BRILELOR_APP_SECRET> [--profile 1] also serves, on that port,
+// the Maria management service's /api/bridge-status and the HMAC-signed /api/bridge-management/profiles/{id}/stats
+// (counts of this stand-in's print operations) that Brilelor's /api/server/brilelor-bridge routes call.
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -28,17 +33,36 @@ public static class BridgeStandInApp
         }
 
         var port = builder.Configuration.GetValue("port", product == "maria" ? 11010 : 11020);
-        builder.WebHost.ConfigureKestrel(options => options.Listen(System.Net.IPAddress.Loopback, port));
+        var managementPort = product == "maria" ? builder.Configuration.GetValue<int?>("management-port") : null;
+        var appSecret = builder.Configuration["app-secret"];
+        if (managementPort is not null && string.IsNullOrEmpty(appSecret))
+        {
+            throw new ArgumentException("--management-port needs --app-secret.");
+        }
+
+        builder.WebHost.ConfigureKestrel(options =>
+        {
+            options.Listen(System.Net.IPAddress.Loopback, port);
+            if (managementPort is { } second)
+            {
+                options.Listen(System.Net.IPAddress.Loopback, second);
+            }
+        });
         builder.Logging.ClearProviders();
         var app = builder.Build();
         var state = new BridgeState(product);
         MapRoutes(app, state);
+        if (managementPort is { } managementPortValue)
+        {
+            MapMariaManagementService(app, state, managementPortValue, appSecret!, builder.Configuration.GetValue("profile", 1));
+        }
+
         await app.StartAsync();
 
         var markerDirectory = builder.Configuration["marker-dir"];
         if (!string.IsNullOrEmpty(markerDirectory))
         {
-            var address = new Uri(app.Urls.First());
+            var address = app.Urls.Select(url => new Uri(url)).First(uri => uri.Port != managementPort);
             Directory.CreateDirectory(markerDirectory);
             await File.WriteAllTextAsync(Path.Combine(markerDirectory, $"{product}-installed.json"), JsonSerializer.Serialize(new
             {
@@ -128,6 +152,46 @@ public static class BridgeStandInApp
         {
             state.LastUpdateCheck = DateTimeOffset.UtcNow;
             return Results.Json(state.UpdateStatus());
+        });
+    }
+
+    // The Maria management service: its status names the authorised profile; the stats of that profile are the
+    // stand-in's print operations, for requests signed with the app secret over "timestamp\npath".
+    private static void MapMariaManagementService(WebApplication app, BridgeState state, int port, string appSecret, int profileId)
+    {
+        var service = app.MapGroup("/api").RequireHost($"*:{port}");
+        service.MapGet("/bridge-status", () => Results.Json(new
+        {
+            status = "ready",
+            brilelorAccess = new { profiles = new[] { new { id = profileId } } }
+        }));
+        service.MapGet("/bridge-management/profiles/{id:int}/stats", (int id, HttpRequest request) =>
+        {
+            var timestamp = request.Headers["X-Brilelor-App-Timestamp"].ToString();
+            var signature = request.Headers["X-Brilelor-App-Signature"].ToString();
+            var expected = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(appSecret),
+                Encoding.UTF8.GetBytes($"{timestamp}\n{request.Path}"))).ToLowerInvariant();
+            if (!long.TryParse(timestamp, out var milliseconds)
+                || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - milliseconds) > 300_000
+                || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(signature), Encoding.UTF8.GetBytes(expected)))
+            {
+                return Results.Json(new { error = "Signature does not verify." }, statusCode: StatusCodes.Status401Unauthorized);
+            }
+
+            if (id != profileId)
+            {
+                return Results.NotFound(new { error = $"Profile {id} is not authorised." });
+            }
+
+            // Every print job is queued first; completed and failed are its current outcome.
+            var operations = state.Operations.Values.ToList();
+            return Results.Json(new
+            {
+                profileId = id,
+                queued = operations.Count,
+                completed = operations.Count(operation => operation.State == "completed"),
+                failed = operations.Count(operation => operation.State == "failed")
+            });
         });
     }
 }

@@ -123,9 +123,9 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
             Directory.Delete(_dataDirectory, recursive: true);
     }
 
-    private HttpClient Client()
+    private HttpClient Client(WebApplicationFactory<Program>? factory = null)
     {
-        var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(Origin), AllowAutoRedirect = false });
+        var client = (factory ?? _factory).CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(Origin), AllowAutoRedirect = false });
         client.DefaultRequestHeaders.Add("Origin", Origin);
         return client;
     }
@@ -324,6 +324,34 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         Assert.Empty((await Json(await stranger.GetAsync("/api/companies"), HttpStatusCode.OK)).AsArray());
         await Json(await client.DeleteAsync(company), HttpStatusCode.NoContent);
         Assert.Empty((await Json(await client.GetAsync("/api/companies"), HttpStatusCode.OK)).AsArray());
+    }
+
+    [Fact]
+    public async Task BrilelorBridgeStatsAreSignedWithTheAppSecretAndCountThePrints()
+    {
+        // The program calls the Maria management service on its fixed port 5090.
+        var contentRoot = Directory.CreateTempSubdirectory("brilelor-root-").FullName;
+        await using var bridge = await BridgeStandIn.BridgeStandInApp.StartAsync(["--product", "maria", "--port", "0",
+            "--marker-dir", Path.Combine(contentRoot, "wwwroot", "integrations"), "--management-port", "5090", "--app-secret", "bridge-secret-1"]);
+        WebApplicationFactory<Program> App(string secret) =>
+            _factory.WithWebHostBuilder(builder => builder.UseContentRoot(contentRoot).UseSetting("BRILELOR_APP_SECRET", secret));
+
+        using (var app = App("bridge-secret-1"))
+        {
+            var client = Client(app);
+            var before = await Json(await client.GetAsync("/api/server/brilelor-bridge"), HttpStatusCode.OK);
+            Assert.Equal(1, (int)before["profileId"]!);
+            // No serial port is configured: the test print fails and is counted.
+            await client.PostAsync("/api/maria/bridge/management/test-print", null);
+            var after = await Json(await client.GetAsync("/api/server/brilelor-bridge"), HttpStatusCode.OK);
+            Assert.Equal((int)before["failed"]! + 1, (int)after["failed"]!);
+            var diagnostics = await Json(await client.GetAsync("/api/server/brilelor-bridge/diagnostics"), HttpStatusCode.OK);
+            Assert.Equal(200, (int)diagnostics["mariadanManagement"]!["attempts"]![0]!["status"]!);
+        }
+
+        using var wrong = App("other-secret");
+        var refused = await Json(await Client(wrong).GetAsync("/api/server/brilelor-bridge"), HttpStatusCode.OK);
+        Assert.Contains("відповів: HTTP 401", (string?)refused["message"]);
     }
 
     private static MultipartFormDataContent KeyForm(byte[] key, string password)
