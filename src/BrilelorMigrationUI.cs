@@ -52,8 +52,8 @@ public static class BrilelorMigrationUI
         }
 
         loggerFactory?.CreateLogger("Brilelor.Migration").LogInformation(
-            "Local data imported from {Source}: database and {KeyFiles} key files.", source, keyFiles);
-        Console.WriteLine($"Дані перенесено з {source}: базу даних і файли ключів ({keyFiles}).");
+            "Local data imported from {Source}: database, licence e-mails and {KeyFiles} key files.", source, keyFiles);
+        Console.WriteLine($"Дані перенесено з {source}: базу даних, e-mail ліцензій і файли ключів ({keyFiles}).");
     }
 
     /// <summary>A folder picker on an interactive Windows desktop; elsewhere null.</summary>
