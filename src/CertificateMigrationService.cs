@@ -90,7 +90,20 @@ public sealed class CertificateMigrationService
             if (!string.Equals(key.Password, oldPassphrase, StringComparison.Ordinal))
                 continue;
 
-            store.Update(fileName, ChangePkcs12Password(key.Container, oldPassphrase, newPassphrase), newPassphrase, key.Certificate ?? [], key.KeyId ?? string.Empty);
+            byte[] container;
+            try
+            {
+                container = ChangePkcs12Password(key.Container, oldPassphrase, newPassphrase);
+            }
+            catch (CryptographicException)
+            {
+                // A container that is not PKCS#12 (any format UAPKI opens can be stored) is left
+                // as it is and counted with the unreadable files.
+                skipped++;
+                continue;
+            }
+
+            store.Update(fileName, container, newPassphrase, key.Certificate ?? [], key.KeyId ?? string.Empty);
             reEncrypted++;
         }
 

@@ -161,7 +161,8 @@ public sealed class FiscalDocumentRenderer
         {
             var paragraph = section.AddParagraph(KeepSpaces(line));
             paragraph.Format.Font.Name = "Courier New";
-            paragraph.Format.Font.Size = 6;
+            // A Z report's 57 monospaced characters (0.6 em each) fit the 70 mm text width at 5.5 pt.
+            paragraph.Format.Font.Size = view.Receipt.IsZReport ? 5.5 : 6;
             paragraph.Format.SpaceAfter = 0;
         }
 

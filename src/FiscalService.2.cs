@@ -405,7 +405,7 @@ public sealed partial class FiscalService
                 // opening number.
                 string shiftNumber = ReadString(state, "ShiftNumber") ?? ReadString(state, "FiscalShiftNumber") ?? ReadString(state, "NumShift") ?? shiftId ?? openingFiscalNumber;
                 string shiftName = ReadString(state, "Name");
-                _store.UpsertHistoryShift(new HistoryShiftInsert(registrar.CompanyId, registrar.Id, shiftNumber, shiftId, openingFiscalNumber, closeFiscalNumber, zFiscalNumber, openingTime.ToString("O", CultureInfo.InvariantCulture), closedAt.ToString("O", CultureInfo.InvariantCulture), shiftName, shiftName, ReadBool(state, "Testing") || registrar.Testing));
+                _store.UpsertHistoryShift(new HistoryShiftInsert(registrar.CompanyId, registrar.Id, shiftNumber, shiftId, openingFiscalNumber, closeFiscalNumber, zFiscalNumber, openingTime.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture), closedAt.ToString("O", CultureInfo.InvariantCulture), shiftName, shiftName, ReadBool(state, "Testing") || registrar.Testing));
             }
             // For example, registrar "4000" and Z-report "15" give "4000:15".
             string reportId = registrar.FiscalNumber + ":" + zFiscalNumber;

@@ -2,7 +2,7 @@
 // It keeps registrars, shifts and documents from a seed file, unwraps the signed (CMS) requests,
 // takes the signer's tax id from the certificate, checks ownership and shift rules and assigns
 // local and fiscal numbers. Every answer is computed from that state; nothing is canned.
-// Start: dotnet run --project stubs/dps -- --urls http://127.0.0.1:5099 --seed stubs/dps/seed.example.json [--state file]
+// Start: dotnet run --project stubs/dps -- --urls http://127.0.0.1:5099 --seed "$PWD/stubs/dps/seed.example.json" [--state file]
 using System.Text;
 using Brilelor.Stubs.Dps;
 

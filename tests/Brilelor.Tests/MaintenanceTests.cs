@@ -89,10 +89,11 @@ public sealed class MaintenanceTests : IDisposable
         var first = store.Save(withCertificate.Pkcs12, "Старий-1", withCertificate.Certificate, "key-1");
         var second = store.Save(keyOnly.Pkcs12, "Старий-1", keyOnly.Certificate);
         var other = store.Save(keyOnly.Pkcs12, "Інший-2");
+        var notPkcs12 = store.Save([1, 2, 3], "Старий-1");
 
         var result = new CertificateMigrationService().ChangePassphrase(paths.Certificates, "Старий-1", "Новий-3");
 
-        Assert.Equal(2, result.ReEncrypted);
+        Assert.Equal((2, 1, "010203"), (result.ReEncrypted, result.Skipped, Convert.ToHexString(store.Load(notPkcs12).Container)));
         var changed = store.Load(first);
         Assert.Equal(("Новий-3", "key-1"), (changed.Password, changed.KeyId));
         Assert.Equal(withCertificate.Certificate, changed.Certificate);

@@ -281,6 +281,8 @@ public sealed class ProgramTests : IClassFixture<ProgramStandIns>, IDisposable
         var pdf = await client.GetAsync($"/api/companies/{companyId}/documents/{documentId}/export?format=pdf");
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString((await pdf.Content.ReadAsByteArrayAsync())[..4]));
         var from = DateTimeOffset.UtcNow.AddDays(-1);
+        // Shift opening times are stored in UTC, so a UTC range ending now holds both shifts.
+        Assert.Equal(2, (await Json(await client.GetAsync($"/api/companies/{companyId}/registers/4000000001/shifts?from={from:yyyy-MM-ddTHH:mm:ssZ}&to={DateTimeOffset.UtcNow.AddMinutes(1):yyyy-MM-ddTHH:mm:ssZ}"), HttpStatusCode.OK)).AsArray().Count);
         var periodic = await client.PostAsJsonAsync($"/api/companies/{companyId}/registers/4000000001/periodic-report", new { startDate = from, endDate = from.AddDays(2) });
         Assert.Equal(HttpStatusCode.OK, periodic.StatusCode);
         Assert.Contains("4000000001", await periodic.Content.ReadAsStringAsync());
