@@ -110,10 +110,10 @@ public static class BridgeInstaller
             return 1;
         }
 
-        // The ?? only catches an unset variable, not a blank one, so this can differ from the
-        // directory chosen in RunAsync.
-        var dataDirectory = Environment.GetEnvironmentVariable("BRILELOR_DATA_DIR")
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Brilelor");
+        // An unset or blank variable gives the default, as in RunAsync.
+        var dataDirectory = Environment.GetEnvironmentVariable("BRILELOR_DATA_DIR") is { } configured && !string.IsNullOrWhiteSpace(configured)
+            ? configured
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Brilelor");
         var protectedRoot = Path.Combine(
             Path.GetFullPath(Environment.ExpandEnvironmentVariables(dataDirectory)), "bridge-setup");
         Directory.CreateDirectory(protectedRoot);

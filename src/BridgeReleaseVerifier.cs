@@ -94,7 +94,7 @@ public sealed class BridgeReleaseVerifier
     {
         // The descriptor is checked again here because callers may build or persist a
         // BridgeRelease without going through GetVerifiedReleaseAsync.
-        if (!string.Equals(product.Product, release.Product, StringComparison.Ordinal) || !IsValidPackagePath(product, release.PackagePath) || !IsLowercaseSha256(release.Sha256) || release.SizeBytes is < 1 or > MaximumPackageBytes)
+        if (!string.Equals(product.Product, release.Product, StringComparison.Ordinal) || !IsReleaseVersion(release.Version) || !IsValidPackagePath(product, release.PackagePath) || !IsLowercaseSha256(release.Sha256) || release.SizeBytes is < 1 or > MaximumPackageBytes)
         {
             throw new InvalidDataException("The bridge package release descriptor is invalid.");
         }
@@ -103,8 +103,7 @@ public sealed class BridgeReleaseVerifier
         // A random name with CreateNew means two concurrent downloads never write into the same
         // temporary file.
         string temporaryPath = Path.Combine(downloadDirectory, $"{product.Product}-{Guid.NewGuid():N}.tmp");
-        // The version is not rechecked in this method, so this name is only as constrained as the
-        // release passed in.
+        // The version was checked above to be three numeric parts, so this name stays in the folder.
         string packagePath = Path.Combine(downloadDirectory, product.Product + "-" + release.Version + ".exe");
         try
         {

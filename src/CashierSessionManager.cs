@@ -27,7 +27,8 @@ public sealed class CashierSessionManager
             return null;
         if (session.AccessExpiresAtUtc <= DateTimeOffset.UtcNow)
         {
-            Remove(session);
+            // Only the access token ends here; its refresh token stays valid for its own lifetime.
+            _accessSessions.TryRemove(hash, out _);
             return null;
         }
         // Returns the current stored record, not the one captured at login, so it can be null if
@@ -69,15 +70,15 @@ public sealed class CashierSessionManager
 
     public void RevokeUserSessions(string userId)
     {
-        // Revocation scans access sessions only; Remove also drops each paired refresh token.
-        // ToArray snapshots before removing.
-        foreach (var session in _accessSessions.Values.Where(item => item.User.UserId == userId).ToArray())
+        // Revocation scans refresh sessions, which outlive their access tokens; Remove also drops
+        // each paired access token. ToArray snapshots before removing.
+        foreach (var session in _refreshSessions.Values.Where(item => item.User.UserId == userId).ToArray())
             Remove(session);
     }
 
     public void RevokeCompanySessions(string companyId)
     {
-        foreach (var session in _accessSessions.Values.Where(item => item.User.CompanyId == companyId).ToArray())
+        foreach (var session in _refreshSessions.Values.Where(item => item.User.CompanyId == companyId).ToArray())
             Remove(session);
     }
     private CashierTokenResponse CreateSession(CashierLoginRecord user)
@@ -93,9 +94,12 @@ public sealed class CashierSessionManager
         var session = new CashierSession(user, HashToken(accessToken), HashToken(refreshToken), now.Add(AccessLifetime), now.Add(RefreshLifetime));
         _accessSessions[session.AccessTokenHash] = session;
         _refreshSessions[session.RefreshTokenHash] = session;
-        // Expired sessions are swept only here, on each new login or refresh, so stale entries
-        // stay until the next session is created or the token is presented.
+        // Expired tokens are swept only here, on each new login or refresh, so stale entries
+        // stay until the next session is created or the token is presented. An expired access
+        // token leaves its refresh token, which goes when its own lifetime ends.
         foreach (var expired in _accessSessions.Values.Where(item => item.AccessExpiresAtUtc <= now).ToArray())
+            _accessSessions.TryRemove(expired.AccessTokenHash, out _);
+        foreach (var expired in _refreshSessions.Values.Where(item => item.RefreshExpiresAtUtc <= now).ToArray())
             Remove(expired);
         var (firstName, lastName) = SplitHolderName(user.HolderName);
         return new CashierTokenResponse(

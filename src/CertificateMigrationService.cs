@@ -64,10 +64,6 @@ public sealed class CertificateMigrationService
     /// </summary>
     public CertificateMigrationResult ChangePassphrase(string certificatesDirectory, string oldPassphrase, string newPassphrase)
     {
-        // The store refuses to load a payload with an empty password.
-        if (string.IsNullOrEmpty(newPassphrase))
-            throw new ArgumentException("Новий пароль не може бути порожнім.");
-
         var store = StoreFor(certificatesDirectory);
         var reEncrypted = 0;
         var skipped = 0;

@@ -608,7 +608,7 @@ public static class DpsFiscalProtocol
             ["revokeLastOnlineDoc"] = false,
             ["cashier"] = Text(Child(check, "CASHIER")),
             ["totalSum"] = JsonNumber(total),
-            ["roundSum"] = JsonNumber(0m),
+            ["roundSum"] = JsonNumber(ParseMoney(Child(checkTotal, "RNDSUM")) ?? 0m),
             ["noRoundSum"] = JsonNumber(ParseMoney(Child(checkTotal, "NORNDSUM")) ?? total),
             ["discount"] = JsonNumber(ParseMoney(Child(checkTotal, "DISCOUNTSUM")) ?? 0m),
             ["headerFiscalLines"] = null,
@@ -663,7 +663,7 @@ public static class DpsFiscalProtocol
                     .ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture)),
             ["shiftOpenAt"] = openedAt is null
                 ? null
-                : JsonValue.Create(openedAt.Value.ToLocalTime().DateTime
+                : JsonValue.Create(ToUkrainianTime(openedAt.Value)
                     .ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture)),
             ["tin"] = Text(Child(head, "TIN")),
             ["ipn"] = Text(Child(head, "IPN")),

@@ -114,9 +114,8 @@ public sealed class EncryptedCertificateStore
         var propertiesOffset = certificateOffset + certificateLength;
         var passwordOffset = propertiesOffset + propertiesLength;
 
-        // At least one password byte must remain, so a payload saved with an empty password is
-        // rejected on load.
-        if (passwordOffset >= payload.Length)
+        // The password runs to the end and may be empty, as Save writes an empty password.
+        if (passwordOffset > payload.Length)
             throw new InvalidDataException("The protected key payload is invalid.");
 
         var container = payload.AsSpan(containerOffset, containerLength).ToArray();

@@ -719,8 +719,8 @@ public sealed class FiscalHistoryService
 
     /// <summary>
     /// Reads SUM under CHECKTOTAL first, then the first matching element anywhere. Parsing tries
-    /// invariant culture first and then uk-UA, so "12,50" is read as 12.50. An unparsable value
-    /// returns null.
+    /// invariant culture (without group separators) first and then uk-UA, so "12,50" is read as
+    /// 12.50. An unparsable value returns null.
     /// </summary>
     private static decimal? ParseXmlDecimal(byte[] xml, string elementName)
     {
@@ -731,7 +731,7 @@ public sealed class FiscalHistoryService
                 .FirstOrDefault(element => element.Name.LocalName.Equals(elementName, StringComparison.OrdinalIgnoreCase))?.Value)
                     ?? document.DescendantsAndSelf()
                         .FirstOrDefault(element => element.Name.LocalName.Equals(elementName, StringComparison.OrdinalIgnoreCase))?.Value;
-        if (!decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var result))
+        if (!decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result))
         {
             return decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("uk-UA"), out result)
                 ? result

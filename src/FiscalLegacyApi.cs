@@ -107,7 +107,9 @@ public sealed class FiscalLegacyApi
         // final and later retries replay them.
         if (captured.StatusCode is >= 200 and < 300) store.CompleteMariaFiscalOperation(registerScope, operationKey, "completed", captured.StatusCode, captured.ContentType, captured.Body, null);
         else if (captured.StatusCode < 500) store.CompleteMariaFiscalOperation(registerScope, operationKey, "failed", captured.StatusCode, captured.ContentType, captured.Body, Encoding.UTF8.GetString(captured.Body));
-        // Do not cache responses that may represent a transport outcome to DPS. A retry must get a chance to verify that outcome.
+        // Do not cache responses that may represent a transport outcome to DPS. The row is released, so a retry
+        // runs the operation again, which first verifies at DPS what became of the earlier document.
+        else store.ReleaseMariaFiscalOperation(registerScope, operationKey);
         return ReplaySavedOperation(new MariaFiscalOperationRecord(registerScope, operationKey, requestHash,
             captured.StatusCode is >= 200 and < 300 ? "completed" : captured.StatusCode < 500 ? "failed" : "pending",
             captured.StatusCode, captured.ContentType, captured.Body,
@@ -243,7 +245,7 @@ public sealed class FiscalLegacyApi
         }
         catch (DpsTransportException ex)
         {
-            // Transport failures become 503, which ExecuteIdempotentAsync leaves pending, so a
+            // Transport failures become 503, which ExecuteIdempotentAsync does not store, so a
             // retry can check whether DPS actually received the document.
             logger.LogWarning("Legacy API {Key} failed: DPS unavailable. Message={Message} Reason={Reason} RequestNotSent={RequestNotSent}", key, ex.Message, ex.Reason ?? ex.InnerException?.Message, ex.RequestNotSent);
             return Results.Problem(ex.Message, statusCode: 503, title: "Фіскальний сервер недоступний");
@@ -569,9 +571,9 @@ public sealed class FiscalLegacyApi
     {
         var body = await Body(context, cancellationToken);
         if (body is null) throw new FiscalRequestException(400, "Вкажіть суму.");
-        // The amount must be a bare JSON number; a string or object throws, and no sign check is
-        // done here.
-        var amount = body.GetValue<decimal>();
+        // The amount must be a bare JSON number; a string or object is a JsonException (400), and
+        // no sign check is done here.
+        var amount = body.Deserialize<decimal>();
         var result = await fiscal.OperatorCashAsync(Company(context), FiscalNumber(context), amount, cashIn, cancellationToken);
         // DPS provides registrar state, not the legacy OperatorCash totals or cashierLogin. Keep the optional
         // response minimal.

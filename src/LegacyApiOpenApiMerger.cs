@@ -27,13 +27,13 @@ public static class LegacyApiOpenApiMerger
     {
         // A literal "null" document parses to null and is reported the same way as a non-object
         // document.
-        if (JsonNode.Parse(generatedDocumentJson)?.AsObject() is not { } generatedDocument)
+        if (JsonNode.Parse(generatedDocumentJson) is not JsonObject generatedDocument)
         {
             throw new InvalidDataException(
                 "Generated OpenAPI document is not a JSON object.");
         }
 
-        if (JsonNode.Parse(legacyContractJson)?.AsObject() is not { } legacyContract)
+        if (JsonNode.Parse(legacyContractJson) is not JsonObject legacyContract)
         {
             throw new InvalidDataException(
                 "Legacy OpenAPI contract is not a JSON object.");

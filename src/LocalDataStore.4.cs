@@ -442,4 +442,21 @@ ORDER BY r.created_at_utc;
                 "Maria fiscal operation was no longer pending when its result was stored.");
         }
     }
+
+    /// <summary>
+    /// Drops a still pending row, so a retry under the same key runs the operation again.
+    /// </summary>
+    public void ReleaseMariaFiscalOperation(string registerScope, string operationKey)
+    {
+        using var connection = Open();
+        using var delete = connection.CreateCommand();
+        delete.CommandText =
+            """
+            DELETE FROM maria_fiscal_operations
+            WHERE register_scope = $scope AND operation_key = $key AND status = 'pending';
+            """;
+        delete.Parameters.AddWithValue("$scope", registerScope);
+        delete.Parameters.AddWithValue("$key", operationKey);
+        delete.ExecuteNonQuery();
+    }
 }

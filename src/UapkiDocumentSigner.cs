@@ -174,7 +174,7 @@ public sealed class UapkiDocumentSigner(
             // Only an explicit validSignatures of false rejects the response. A missing
             // signatureInfos entry or field falls through to the content check, since STRUCT
             // validation checks the structure and not the trust chain.
-            var info = response["result"]?["signatureInfos"]?[0];
+            var info = (response["result"]?["signatureInfos"] as JsonArray)?.FirstOrDefault();
             if (info is not null && info["validSignatures"]?.GetValue<bool>() is false)
                 throw new UapkiException("UAPKI rejected the signature structure.");
             // Missing or blank content bytes are treated as a failure rather than an empty

@@ -141,6 +141,18 @@ public sealed class LegacyApiTests : IClassFixture<ProgramStandIns>, IDisposable
         Assert.Equal("completed", (string?)status["status"]);
         Assert.Equal(first, status["result"]!.ToJsonString());
         await Body(await cashier.GetAsync($"/api/maria/operations/{Guid.NewGuid():N}"), HttpStatusCode.NotFound);
+
+        // A rounded sale: the receipt JSON carries its rounding.
+        var rounded = await Body(await cashier.SendAsync(Keyed(Sale.Replace("51.00,", "51.00,\"noRoundAmount\":50.98,\"roundSum\":0.02,")
+            .Replace("25.50", "25.49"), Guid.NewGuid().ToString("N"))), HttpStatusCode.OK);
+        var receipt = JsonNode.Parse(await Body(await cashier.PostAsync("/api/Receipt/Get", Json($$"""{"receiptFiscalNumber":"{{rounded}}"}""")), HttpStatusCode.OK))!;
+        Assert.Equal((51m, 0.02m, 50.98m), ((decimal)receipt["totalSum"]!, (decimal)receipt["roundSum"]!, (decimal)receipt["noRoundSum"]!));
+        // A third sale uses the last licence grace operation of the shift; past it the answer is 503, which is
+        // not stored, so a retry under the same key runs again instead of being refused as pending.
+        await Body(await cashier.SendAsync(Keyed(Sale, Guid.NewGuid().ToString("N"))), HttpStatusCode.OK);
+        var unavailable = Guid.NewGuid().ToString("N");
+        await Body(await cashier.SendAsync(Keyed(Sale, unavailable)), HttpStatusCode.ServiceUnavailable);
+        await Body(await cashier.SendAsync(Keyed(Sale, unavailable)), HttpStatusCode.ServiceUnavailable);
     }
 
     [Fact]

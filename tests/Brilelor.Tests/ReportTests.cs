@@ -295,6 +295,14 @@ public sealed class ReportHistoryTests : IClassFixture<DpsStandIn>, IDisposable
             ZReportTotals = [new PeriodicZReportTotal("Z-NEWEST", DateTimeOffset.UtcNow, 0m, 0m, 0m), report.ZReportTotals[0]]
         });
         Assert.Matches(@"З № " + shift.ZReportFiscalNumber + " .*\n.*ПО № Z-NEWEST", twoShifts);
+
+        // A document whose sum is written with a decimal comma is imported with that amount.
+        await SendAsync(DpsFiscalProtocol.BuildCheck(Draft(100, null, 5)));
+        var comma = Encoding.Latin1.GetString(DpsFiscalProtocol.BuildCheck(Draft(0, 0, 6, 12.5m))).Replace("12.50", "12,50");
+        var commaSale = await SendAsync(Encoding.Latin1.GetBytes(comma));
+        var second = (await history.FetchShiftsAsync(_companyId, Registrar, from, to, default)).Shifts.Single(item => item.ImportKey != shift.ImportKey);
+        await history.ImportShiftAsync(_companyId, Registrar, second.ImportKey!, default);
+        Assert.Equal("12.50", Assert.Single(history.ListDocumentsPage(_companyId, Registrar, from, to, "receipts", "sale", commaSale.OrderTaxNum, null, null, 10).Items).TotalSum);
     }
 
     [Fact]

@@ -48,6 +48,7 @@ public sealed class StoreTests : IDisposable
 
         store.Update(fileName, [9], "other", [], "key-2");
         Assert.Equal(("other", "key-2"), (store.Load(fileName).Password, store.Load(fileName).KeyId));
+        Assert.Equal("", store.Load(store.Save(container, "")).Password);
 
         store.Delete(fileName);
         Assert.False(File.Exists(filePath));

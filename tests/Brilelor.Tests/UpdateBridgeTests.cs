@@ -197,6 +197,22 @@ public sealed class UpdateBridgeTests
         Assert.Equal("kept", query.ExecuteScalar());
     }
 
+    [Fact]
+    public async Task Bridge_package_is_verified_into_its_download_folder_only()
+    {
+        var package = RandomNumberGenerator.GetBytes(3000);
+        const string packagePath = "bridges/maria-bridge/MariaBridge-Setup.exe";
+        var verifier = new BridgeReleaseVerifier(new HttpClient(new UpdateServerHandler(new() { ["/" + packagePath] = package })), "");
+        var release = new BridgeRelease("maria-bridge", "1.2.3", packagePath, Convert.ToHexStringLower(SHA256.HashData(package)), package.Length);
+        var folder = TempPaths().Updates;
+
+        var downloaded = await verifier.DownloadAndVerifyPackageAsync(BridgeReleaseProduct.Maria, release, folder, CancellationToken.None);
+        Assert.Equal(Path.Combine(folder, "maria-bridge-1.2.3.exe"), downloaded);
+        Assert.Equal(package, await File.ReadAllBytesAsync(downloaded));
+        await Assert.ThrowsAsync<InvalidDataException>(() => verifier.DownloadAndVerifyPackageAsync(
+            BridgeReleaseProduct.Maria, release with { Version = "../../1.2.3" }, folder, CancellationToken.None));
+    }
+
     private static BrilelorDataPaths TempPaths()
     {
         var root = Directory.CreateTempSubdirectory("brilelor-updates-").FullName;
