@@ -1,6 +1,6 @@
 namespace Brilelor.Windows.Infrastructure;
 
-/// <summary>The maintenance jobs the program runs instead of the web host (Program.2.cs).</summary>
+/// <summary>The maintenance jobs the program runs instead of the web host (Program.Maintenance.cs).</summary>
 public enum ApplicationRunMode
 {
     ImportLocalData,

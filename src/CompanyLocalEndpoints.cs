@@ -4,7 +4,7 @@ namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>
 /// Company cabinet endpoint bodies shared by the routes of Program.cs and the routes of
-/// Program.2/3/4 that do the same job under another path.
+/// the other Program files that do the same job under another path.
 /// </summary>
 internal static class CompanyLocalEndpoints
 {

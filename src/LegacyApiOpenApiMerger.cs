@@ -4,9 +4,9 @@ using System.Text.Json.Nodes;
 namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>
-/// Prenosi ugovor operacija iz starog OpenAPI dokumenta u generisani dokument:
-/// parametre, telo zahteva i sadržaj odgovora, kao i komponente koje u
-/// generisanom dokumentu nedostaju.
+/// Carries the operation contract of the legacy OpenAPI document into the generated document:
+/// parameters, request body and response content, and the components the generated document
+/// lacks.
 /// </summary>
 public static class LegacyApiOpenApiMerger
 {
@@ -17,10 +17,10 @@ public static class LegacyApiOpenApiMerger
     ];
 
     /// <summary>
-    /// Ujedinjuje generisani dokument sa starim ugovorom i vraća rezultat
-    /// kao uvučeni JSON.
+    /// Merges the generated document with the legacy contract and returns the result as
+    /// indented JSON.
     /// </summary>
-    /// <exception cref="InvalidDataException">Dokument ili ugovor nije JSON objekat.</exception>
+    /// <exception cref="InvalidDataException">The document or the contract is not a JSON object.</exception>
     public static string Merge(
         string generatedDocumentJson,
         string legacyContractJson)

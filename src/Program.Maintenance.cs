@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Brilelor.Windows.Infrastructure;
 
-// Program.2.cs's maintenance modes, run by Program.cs before the web host starts.
+// The maintenance modes, run by Program.cs before the web host starts.
 public partial class Program
 {
     static int? RunMaintenanceMode(string[] args, ApplicationRunMode mode, string uapkiModulePath, BrilelorDataPaths dataPaths)

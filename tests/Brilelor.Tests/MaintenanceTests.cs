@@ -11,7 +11,7 @@ using Microsoft.Extensions.Hosting.Internal;
 
 namespace Brilelor.Tests;
 
-// Maintenance modes of Program.2.cs: local data import, key file migration, password change and
+// Maintenance modes: local data import, key file migration, password change and
 // certificate diagnostics (the last against the stand-in uapki.dll, see UapkiTests).
 public sealed class MaintenanceTests : IDisposable
 {

@@ -14,10 +14,10 @@ namespace Brilelor.Windows.Infrastructure;
 public sealed partial class FiscalService
 {
     /// <summary>
-    /// Pre pokladňu v ručnom offline režime opraví offline uzávierky a odošle čakajúce
-    /// balíky. Ak licencia nepovoľuje online režim a je na rade obnovenie, offline
-    /// session sa uzavrie a otvorí sa nová s pôvodným začiatkom reťazca. Inak sa
-    /// offline session ukončí.
+    /// For a register in manual offline mode, repairs the offline Z reports and sends the pending
+    /// packages. If the licence does not allow online mode and a renewal is due, the offline
+    /// session is closed and a new one opens with the original start of the chain. Otherwise the
+    /// offline session ends.
     /// </summary>
     private async Task EnsureOnlineLicenseVerifiedAsync(
         FiscalRegistrarRecord registrar,

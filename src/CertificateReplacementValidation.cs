@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>
-/// Výsledok kontroly pri výmene certifikátu: počet skontrolovaných aktívnych
-/// registračných pokladní a fiškálne čísla, ktoré neboli nájdené.
+/// Result of the check on a certificate replacement: the number of active registers checked and
+/// the fiscal numbers that were not found.
 /// </summary>
 public sealed record CertificateReplacementValidation(
     int ActiveRegistersChecked,
