@@ -3,19 +3,19 @@ using System;
 namespace Brilelor.Windows.Infrastructure
 {
     /// <summary>
-    /// Заголовок периодического отчёта.
+    /// Header of a periodic report.
     /// </summary>
-    /// <param name="FromDate">Дата начала периода</param>
-    /// <param name="ToDate">Дата конца периода</param>
-    /// <param name="OrderDate">Дата операции</param>
-    /// <param name="Tin">Налоговый номер собственника ПРРО</param>
-    /// <param name="Ipn">Индивидуальный налоговый номер собственника ПРРО</param>
-    /// <param name="OrganizationName">Название собственника ПРРО</param>
-    /// <param name="PointName">Название точки продаж</param>
-    /// <param name="PointAddress">Адрес точки продаж</param>
+    /// <param name="FromDate">Start date of the period</param>
+    /// <param name="ToDate">End date of the period</param>
+    /// <param name="OrderDate">Date of the operation</param>
+    /// <param name="Tin">Tax number of the ПРРО owner</param>
+    /// <param name="Ipn">Individual tax number of the ПРРО owner</param>
+    /// <param name="OrganizationName">Name of the ПРРО owner</param>
+    /// <param name="PointName">Name of the point of sale</param>
+    /// <param name="PointAddress">Address of the point of sale</param>
     /// <param name="LocalrroNumber">Local ПРРО serial number</param>
     /// <param name="FiscalrroNumber">Fiscal ПРРО serial number</param>
-    /// <param name="CashierName">Имя кассира</param>
+    /// <param name="CashierName">Cashier's name</param>
     public sealed record PeriodicReportHead(
         DateTimeOffset FromDate,
         DateTimeOffset ToDate,
