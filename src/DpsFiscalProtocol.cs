@@ -409,8 +409,7 @@ public static class DpsFiscalProtocol
                     writer.WriteElementString("COST", Money(product.Cost));
                     // A discount is written only when the net cost differs from the cost. Type 0
                     // marks a lower net cost and type 1 a higher one; the amount is always
-                    // positive, e.g. cost 100.00 and net 90.00 give type 0 and 15.00… rather
-                    // 10.00.
+                    // positive, e.g. cost 100.00 and net 90.00 give type 0 and 10.00.
                     if (product.NetCost is { } netCost && netCost != product.Cost)
                     {
                         writer.WriteElementString("DISCOUNTTYPE", netCost < product.Cost ? "0" : "1");
@@ -504,7 +503,7 @@ public static class DpsFiscalProtocol
         var offline = Child(check, "OFFLINE") == "true";
         // An offline fiscal number has the form session.local.control, and only that three-part
         // form yields a session id; anything else leaves it null.
-        var sessionField = offline
+        var offlineSessionId = offline
             ? fiscalNumber?.Split('.') is { Length: 3 } offlineParts ? offlineParts[0] : null
             : null;
         // The link is built only when both the fiscal number and a parseable date and time exist;
@@ -599,7 +598,7 @@ public static class DpsFiscalProtocol
             ["sent"] = true,
             ["canceled"] = false,
             ["offline"] = offline,
-            ["oflsid"] = JsonInteger(sessionField),
+            ["oflsid"] = JsonInteger(offlineSessionId),
             ["controlNumber"] = null,
             ["orderNum"] = JsonInteger(Child(check, "ORDERNUM")),
             ["orderTaxNum"] = Text(fiscalNumber),
@@ -793,7 +792,7 @@ public static class DpsFiscalProtocol
     private static JsonNode? Text(string? value) => value is null ? null : JsonValue.Create(value);
 
     /// <summary>
-    /// Логи консолі не повинні зберігати офлайн-зерно або пароль клієнта.
+    /// Console logs must not keep the offline seed or the client's password.
     /// </summary>
     public static string RedactSecrets(string value)
     {
@@ -811,8 +810,8 @@ public static class DpsFiscalProtocol
     }
 
     /// <summary>
-    /// Розпізнає відповідь ДПС на пакет: XML-квитанцію або JSON-тіло, поля якого
-    /// шукаються без урахування регістру.
+    /// Recognizes the tax service's reply to a package: an XML ticket or a JSON body whose
+    /// fields are matched case-insensitively.
     /// </summary>
     public static DpsPackageResult ParsePackageResponse(byte[] body)
     {
@@ -974,12 +973,12 @@ public static class DpsFiscalProtocol
             var element = new XElement("REVOKELASTONLINEDOC", "true");
             // The new element is placed before the first of these head children so it keeps its
             // place in the element order; with none of them present it is appended at the end.
-            var beforeProductData = head.Elements()
+            var followingElement = head.Elements()
                 .FirstOrDefault(item => item.Name.LocalName is "CASHIER" or "LOGOURL" or "COMMENT" or "VER");
-            if (beforeProductData is null)
+            if (followingElement is null)
                 head.Add(element);
             else
-                beforeProductData.AddBeforeSelf(element);
+                followingElement.AddBeforeSelf(element);
         }
         return SaveXml(document);
     }
