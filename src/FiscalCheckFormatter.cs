@@ -21,7 +21,7 @@ public static class FiscalCheckFormatter
         // Shift reports go to their own formatter with the raw bytes and a fixed width of 57,
         // ignoring the width and placeholder arguments given here.
         if (root.Name.LocalName.Equals("ZREP", StringComparison.OrdinalIgnoreCase))
-            return FiscalZReportFormatter.Render(xml, fiscalNumber, null, 0, null, 57);
+            return FiscalZReportFormatter.Render(xml, fiscalNumber, null, 0, null, FiscalZReportFormatter.LineWidth);
 
         if (!root.Name.LocalName.Equals("CHECK", StringComparison.OrdinalIgnoreCase))
             return RenderUnavailable(fiscalNumber, width, printerPlaceholders, fallbackTitle);
@@ -36,7 +36,7 @@ public static class FiscalCheckFormatter
         var docSubType = ReadInt(head, "DOCSUBTYPE") ?? 0;
         // Any nonzero DOCTYPE is a service document: items, totals, payments and taxes are left
         // out and only the header, date and registry numbers print.
-        var isDocument = docType != 0;
+        var isServiceDocument = docType != 0;
         var title = Title(docType, docSubType) ?? fallbackTitle;
         // A fiscal number supplied by the caller takes precedence over ORDERTAXNUM in the XML.
         var fiscalId = string.IsNullOrWhiteSpace(receiptFiscalNumber)
@@ -46,7 +46,7 @@ public static class FiscalCheckFormatter
         AppendHeader(lines, head, width);
         var cashier = FirstValue(head, "CASHIER");
         if (cashier is not null) lines.AddRange(Wrap("Касир: " + cashier, width));
-        lines.AddRange(Wrap($"{(isDocument ? "Документ" : "Чек")}: №{fiscalId ?? "—"} {status}", width));
+        lines.AddRange(Wrap($"{(isServiceDocument ? "Документ" : "Чек")}: №{fiscalId ?? "—"} {status}", width));
         var returnNumber = FirstValue(head, "ORDERRETNUM");
         if (returnNumber is not null) lines.AddRange(Wrap("Повернення за чеком №" + returnNumber, width));
         var stornoNumber = FirstValue(head, "ORDERSTORNUM");
@@ -60,7 +60,7 @@ public static class FiscalCheckFormatter
         }
 
         lines.Add(new('_', width));
-        if (!isDocument)
+        if (!isServiceDocument)
         {
             var rows = Rows(Child(root, "CHECKBODY")).ToArray();
             if (rows.Length > 0)
@@ -111,7 +111,7 @@ public static class FiscalCheckFormatter
         AppendPair(lines, "ФН ПРРО", FirstValue(head, "CASHREGISTERNUM") ?? "—", width);
         lines.Add(new('_', width));
         lines.Add(string.Empty);
-        AppendFooter(lines, width, placeholders, isDocument ? "СЛУЖБОВИЙ ДОКУМЕНТ" : "ФІСКАЛЬНИЙ ЧЕК");
+        AppendFooter(lines, width, placeholders, isServiceDocument ? "СЛУЖБОВИЙ ДОКУМЕНТ" : "ФІСКАЛЬНИЙ ЧЕК");
         return string.Join(Environment.NewLine, lines);
     }
 
