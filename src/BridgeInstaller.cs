@@ -25,11 +25,11 @@ public static class BridgeInstaller
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Brilelor");
         }
         dataDirectory = Path.GetFullPath(Environment.ExpandEnvironmentVariables(dataDirectory));
-        var log = Path.Combine(dataDirectory, "logs");
-        var logPath = Path.Combine(log, "bridge-install.log");
+        var logDirectory = Path.Combine(dataDirectory, "logs");
+        var logPath = Path.Combine(logDirectory, "bridge-install.log");
         try
         {
-            Directory.CreateDirectory(log);
+            Directory.CreateDirectory(logDirectory);
             // AutoFlush keeps the log complete even if the process ends abruptly during an
             // installer run.
             using var writer = new StreamWriter(logPath, append: true) { AutoFlush = true };

@@ -336,16 +336,16 @@ public static class BrilelorShiftClosureBuilder
 
             // Rows are merged by direction, code and normalized name. Duplicate PayForm rows are
             // summed, not listed twice.
-            var existing = result.FindIndex(
+            var existingIndex = result.FindIndex(
                 payment => payment.Type == direction && payment.Code == code && payment.Name == name);
-            if (existing < 0)
+            if (existingIndex < 0)
             {
                 result.Add(new ShiftPaymentSummary(direction, code, name, amount));
                 continue;
             }
 
-            var payment = result[existing];
-            result[existing] = payment with { Amount = payment.Amount + amount };
+            var payment = result[existingIndex];
+            result[existingIndex] = payment with { Amount = payment.Amount + amount };
         }
     }
 

@@ -68,8 +68,7 @@ public sealed class UapkiNativeSession : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
         // The method name is used only in error text; "?" stands in when the request has none.
         var method = request["method"]?.GetValue<string>() ?? "?";
-        var bytes = Encoding.UTF8.GetBytes(request.ToJsonString());
-        return Process(bytes, method);
+        return Process(Encoding.UTF8.GetBytes(request.ToJsonString()), method);
     }
 
     public JsonObject OpenKeyContainerMemory(ReadOnlySpan<byte> container, string password)
