@@ -311,7 +311,7 @@ public sealed partial class LocalDataStore
         using var transaction = connection.BeginTransaction();
 
         string registerId;
-        bool shiftClosed;
+        bool registerClosed;
         using (var read = connection.CreateCommand())
         {
             read.Transaction = transaction;
@@ -337,11 +337,11 @@ public sealed partial class LocalDataStore
 
             registerId = reader.GetString(0);
             // The closed column is read as an integer, and only 1 counts as closed.
-            shiftClosed = reader.GetInt32(1) == 1;
+            registerClosed = reader.GetInt32(1) == 1;
         }
 
         // A closed register can still be deactivated. Only turning it back on is refused.
-        if (isActive && shiftClosed)
+        if (isActive && registerClosed)
         {
             // A closed register stays closed.
             return RegisterActivationResult.Closed;

@@ -439,9 +439,9 @@ VALUES ($id, $register_id, $balance);
             // still match the document after renumbering.
             if (rewrite.OldFiscalNumber != rewrite.NewFiscalNumber)
             {
-                using var ids = connection.CreateCommand();
-                ids.Transaction = transaction;
-                ids.CommandText = """
+                using var shiftUpdate = connection.CreateCommand();
+                shiftUpdate.Transaction = transaction;
+                shiftUpdate.CommandText = """
 UPDATE shifts SET
     open_shift_fiscal_num = CASE WHEN open_shift_fiscal_num = $old_fn THEN $new_fn ELSE open_shift_fiscal_num END,
     close_shift_fiscal_num = CASE WHEN close_shift_fiscal_num = $old_fn THEN $new_fn ELSE close_shift_fiscal_num END,
@@ -450,10 +450,10 @@ UPDATE shifts SET
 WHERE fiscal_register_id = $register_id
   AND $old_fn IN (open_shift_fiscal_num, close_shift_fiscal_num, z_rep_fiscal_num, fiscal_shift_number);
 """;
-                ids.Parameters.AddWithValue("$register_id", registrarId);
-                ids.Parameters.AddWithValue("$old_fn", rewrite.OldFiscalNumber);
-                ids.Parameters.AddWithValue("$new_fn", rewrite.NewFiscalNumber);
-                ids.ExecuteNonQuery();
+                shiftUpdate.Parameters.AddWithValue("$register_id", registrarId);
+                shiftUpdate.Parameters.AddWithValue("$old_fn", rewrite.OldFiscalNumber);
+                shiftUpdate.Parameters.AddWithValue("$new_fn", rewrite.NewFiscalNumber);
+                shiftUpdate.ExecuteNonQuery();
             }
         }
         transaction.Commit();

@@ -203,18 +203,18 @@ public sealed partial class LocalDataStore
             deleteCommand.Parameters.AddWithValue("$company_id", companyId);
             deleteCommand.ExecuteNonQuery();
         }
-        using (var maskedDeleteCommand = connection.CreateCommand())
+        using (var mariaOperationsDeleteCommand = connection.CreateCommand())
         {
-            maskedDeleteCommand.Transaction = transaction;
+            mariaOperationsDeleteCommand.Transaction = transaction;
             // These rows are matched through the company's registers, so this must run before the
             // company row is deleted, while the register rows it selects from still exist.
-            maskedDeleteCommand.CommandText = """
+            mariaOperationsDeleteCommand.CommandText = """
                 DELETE FROM maria_fiscal_operations
                 WHERE register_scope IN (
                     SELECT id FROM fiscal_registers WHERE company_id = $company_id);
                 """;
-            maskedDeleteCommand.Parameters.AddWithValue("$company_id", companyId);
-            maskedDeleteCommand.ExecuteNonQuery();
+            mariaOperationsDeleteCommand.Parameters.AddWithValue("$company_id", companyId);
+            mariaOperationsDeleteCommand.ExecuteNonQuery();
         }
         using (var deleteCommand = connection.CreateCommand())
         {
