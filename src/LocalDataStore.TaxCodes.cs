@@ -89,13 +89,13 @@ public sealed partial class LocalDataStore
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                var ownerId = reader.GetString(0);
-                if (!components.TryGetValue(ownerId, out var ownerComponents))
+                var groupId = reader.GetString(0);
+                if (!components.TryGetValue(groupId, out var groupComponents))
                 {
-                    ownerComponents = [];
-                    components.Add(ownerId, ownerComponents);
+                    groupComponents = [];
+                    components.Add(groupId, groupComponents);
                 }
-                ownerComponents.Add(new TaxCodeComponentRecord(
+                groupComponents.Add(new TaxCodeComponentRecord(
                     reader.GetString(1),
                     reader.GetString(2),
                     Convert.ToDecimal(reader.GetDouble(3))));
@@ -140,7 +140,7 @@ public sealed partial class LocalDataStore
             InsertComponents(connection, transaction, id, companyId, components);
             transaction.Commit();
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new TaxCodeConflictException($"Літера «{input.Letter}» уже використовується в цій компанії.");
         }
@@ -227,7 +227,7 @@ public sealed partial class LocalDataStore
             InsertComponents(connection, transaction, taxCodeId, companyId, components);
             transaction.Commit();
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new TaxCodeConflictException($"Літера «{input.Letter}» уже використовується або на код посилається складена група.");
         }
@@ -629,8 +629,8 @@ public sealed partial class LocalDataStore
             transaction.Commit();
             return CashierSaveResult.Saved;
         }
-        catch (SqliteException exception) when (exception.SqliteExtendedErrorCode == 2067
-                                                || exception.SqliteExtendedErrorCode == 1811
+        catch (SqliteException exception) when (exception.SqliteExtendedErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT_UNIQUE
+                                                || exception.SqliteExtendedErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT_TRIGGER
                                                 && exception.Message.Contains("cashier username conflict", StringComparison.Ordinal))
         {
             throw new CashierUsernameConflictException();
