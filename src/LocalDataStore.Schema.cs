@@ -427,8 +427,7 @@ public sealed partial class LocalDataStore
                     {
                         // When ReadCheckTotal gives no value, the row is skipped and stays NULL.
                         // Only parsed totals are written back, in invariant form.
-                        var readCheckTotal = DpsFiscalProtocol.ReadCheckTotal((byte[])reader[1]);
-                        if (readCheckTotal is { } sum)
+                        if (DpsFiscalProtocol.ReadCheckTotal((byte[])reader[1]) is { } sum)
                             found.Add((reader.GetString(0), sum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                     }
                 }
