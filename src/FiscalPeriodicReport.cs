@@ -3,16 +3,16 @@ using System.Collections.Generic;
 namespace Brilelor.Windows.Infrastructure
 {
     /// <summary>
-    /// Периодический отчёт ПРРО.
+    /// Periodic report of a software cash register (PRRO).
     /// </summary>
-    /// <param name="Head">Заголовок отчёта</param>
-    /// <param name="Sales">Сводка по продажам</param>
-    /// <param name="Refunds">Сводка по возвратам</param>
-    /// <param name="CashIssuanceOperations">Операции выдачи наличных из кассы</param>
-    /// <param name="CurrencyExchangeOperations">Операции обмена валюты</param>
-    /// <param name="FuelOperations">Операции по топливу</param>
-    /// <param name="Body">Тело отчёта с записями чеков</param>
-    /// <param name="ZReportTotals">Z-отчёты за период</param>
+    /// <param name="Head">Report header</param>
+    /// <param name="Sales">Sales summary</param>
+    /// <param name="Refunds">Refunds summary</param>
+    /// <param name="CashIssuanceOperations">Cash issuance operations from the register</param>
+    /// <param name="CurrencyExchangeOperations">Currency exchange operations</param>
+    /// <param name="FuelOperations">Fuel operations</param>
+    /// <param name="Body">Report body with the receipt entries</param>
+    /// <param name="ZReportTotals">Z reports for the period</param>
     public sealed record FiscalPeriodicReport(
         PeriodicReportHead Head,
         PeriodicReportSummary Sales,

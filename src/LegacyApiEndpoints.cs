@@ -6,10 +6,10 @@ public sealed record LegacyApiOperation(string Path, string Method, string Summa
 
 public static class LegacyApiEndpoints
 {
-    //Это множество поддерживаемых HTTP-методов
+    // The HTTP methods an OpenAPI path may declare.
     private static readonly HashSet<string> SupportedMethods = new(StringComparer.OrdinalIgnoreCase)
         { "GET", "POST", "PUT", "PATCH", "DELETE", "OPTIONS", "HEAD", "TRACE", "CONNECT" };
-    //Делается перебор операций из open api в список
+    // Collects the operations of the OpenAPI document into a list.
     public static IReadOnlyList<LegacyApiOperation> ReadOperations(string openApiFile)
     {
         // Reads the whole file. A missing "paths" property throws from GetProperty.
@@ -17,7 +17,7 @@ public static class LegacyApiEndpoints
         JsonElement paths = document.RootElement.GetProperty("paths");
         var operations = new List<LegacyApiOperation>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        //Переборка всех эндпоинтов со значениями через ObjectEnumerator
+        // Walks every path object and its operations.
         foreach (JsonProperty path in paths.EnumerateObject())
         {
             // Route templates are built from these names, so each must start with '/'.
@@ -28,8 +28,8 @@ public static class LegacyApiEndpoints
 
             foreach (JsonProperty method in path.Value.EnumerateObject())
             {
-                //Проверка на метод и дубликаты, под конец operations.Add добавляет операцию в список,
-                //если метод неподдерживаемый или повторяется, активируется exception
+                // An unsupported or repeated method throws; otherwise the operation is added to the
+                // list.
                 string upperMethod = method.Name.ToUpperInvariant();
                 // Any key under a path that is not an HTTP verb, such as "parameters", is rejected
                 // rather than skipped.
@@ -67,7 +67,7 @@ public static class LegacyApiEndpoints
     public static void Map(WebApplication app, string openApiFile,
         Func<HttpContext, LegacyApiOperation, Task<IResult>>? handler = null)
     {
-        //Связь эндпоинта из openapi к route: обработчик или ответ 501, если обработчика нет
+        // Maps each OpenAPI operation to a route: the handler, or a 501 response without one.
         foreach (LegacyApiOperation operation in ReadOperations(openApiFile))
         {
             // Each endpoint closes over its own operation.
@@ -84,22 +84,22 @@ public static class LegacyApiEndpoints
             {
                 builder.Produces<OperatorCashResult>(StatusCodes.Status200OK, "application/json");
             }
-            //Вывод краткого описания операций
+            // The operation summary.
             if (!string.IsNullOrWhiteSpace(operation.Summary))
             {
                 builder.WithSummary(operation.Summary);
             }
-            //Тегирование, типо "каталог/категория"
+            // The tag, used as a catalogue group.
             if (!string.IsNullOrWhiteSpace(operation.Tag))
             {
                 builder.WithTags(operation.Tag);
             }
 
-            //Такая метадата для сваггера, типо замок входов и тому подобное
+            // OpenAPI metadata: whether the operation is documented with a bearer token.
             builder.WithMetadata(new OpenApiEndpointMetadata(!OpenApiEndpointMetadata.IsOpenLegacyOperation(operation)));
         }
     }
-    //Вернуть проблемку чтоб именно посмотрели, если конечная точка не реализована
+    // A problem response for a documented endpoint that is not implemented.
     public static IResult Unimplemented(LegacyApiOperation operation) => Results.Problem(
         detail: $"'{operation.Method} {operation.Path}' is documented but its business behavior is not available in this service.",
         title: "Legacy API operation is not implemented", statusCode: StatusCodes.Status501NotImplemented);

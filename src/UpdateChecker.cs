@@ -4,8 +4,8 @@ using System.Text.Json;
 
 namespace Brilelor.Windows.Infrastructure;
 
-// Отримання та перевірка маніфесту оновлення. Канал збірки зашитий у бінарник,
-// і конфігурація сервера не може його змінити.
+// Fetches and verifies the update manifest. The build channel is fixed in the binary,
+// and server configuration cannot change it.
 public sealed partial class UpdateChecker
 {
     private const string StableChannel = "stable";
@@ -153,7 +153,7 @@ public sealed partial class UpdateChecker
         string currentVersion = _buildVersion;
         string channel = _buildChannel;
 
-        // Канал зашитий у бінарник і не може бути змінений через конфігурацію сервера (fail closed).
+        // The channel is fixed in the binary and cannot be changed by server configuration (fail closed).
         if (!string.Equals(channel, StableChannel, StringComparison.Ordinal)
             && !string.Equals(channel, LocalChannel, StringComparison.Ordinal))
         {
