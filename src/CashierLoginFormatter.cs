@@ -20,9 +20,9 @@ public static class CashierLoginFormatter
     public static string SuggestLogin(string? surname, string? givenName)
     {
         var login = Transliterate(surname);
-        var initial = Transliterate(givenName);
-        if (initial.Length > 0)
-            login = login.Length > 0 ? $"{login}.{initial[0]}" : initial;
+        var latinGivenName = Transliterate(givenName);
+        if (latinGivenName.Length > 0)
+            login = login.Length > 0 ? $"{login}.{latinGivenName[0]}" : latinGivenName;
         return login.Length > 50 ? login[..50] : login;
     }
 

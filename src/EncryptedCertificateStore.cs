@@ -96,23 +96,23 @@ public sealed class EncryptedCertificateStore
 
         var containerLength = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan()[PayloadMagic.Length..]);
         var certificateLength = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan()[(PayloadMagic.Length + 4)..]);
-        var propertiesLength = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan()[(PayloadMagic.Length + 8)..]);
+        var keyIdLength = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan()[(PayloadMagic.Length + 8)..]);
 
         // Each length is checked against what remains rather than summed, so huge values cannot
         // overflow into a passing total. The container must be non-empty; the certificate and key
         // id may be empty.
-        if (containerLength <= 0 || certificateLength < 0 || propertiesLength < 0 ||
+        if (containerLength <= 0 || certificateLength < 0 || keyIdLength < 0 ||
             containerLength > payload.Length - headerLength ||
             certificateLength > payload.Length - headerLength - containerLength ||
-            propertiesLength > payload.Length - headerLength - containerLength - certificateLength)
+            keyIdLength > payload.Length - headerLength - containerLength - certificateLength)
         {
             throw new InvalidDataException("The protected key payload is invalid.");
         }
 
         var containerOffset = headerLength;
         var certificateOffset = containerOffset + containerLength;
-        var propertiesOffset = certificateOffset + certificateLength;
-        var passwordOffset = propertiesOffset + propertiesLength;
+        var keyIdOffset = certificateOffset + certificateLength;
+        var passwordOffset = keyIdOffset + keyIdLength;
 
         // The password runs to the end and may be empty, as Save writes an empty password.
         if (passwordOffset > payload.Length)
@@ -122,7 +122,7 @@ public sealed class EncryptedCertificateStore
         // Zero lengths come back as null, matching Save, where a null certificate or key id is
         // written as length 0.
         var certificate = certificateLength == 0 ? null : payload.AsSpan(certificateOffset, certificateLength).ToArray();
-        var keyId = propertiesLength == 0 ? null : Encoding.UTF8.GetString(payload.AsSpan(propertiesOffset, propertiesLength));
+        var keyId = keyIdLength == 0 ? null : Encoding.UTF8.GetString(payload.AsSpan(keyIdOffset, keyIdLength));
         var password = Encoding.UTF8.GetString(payload.AsSpan(passwordOffset));
 
         return new StoredKeyContainer(container, password, certificate, keyId);

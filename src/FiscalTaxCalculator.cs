@@ -19,9 +19,9 @@ public static class FiscalTaxCalculator
             // Repeated letters count once per product. An unknown letter throws here, before
             // anything is accumulated for this product.
             var effectiveTaxes = product.Letters.Distinct().Select(letter => ResolveDefinition(letter, taxCodes)).ToList();
-            var quantity = product.Cost;
+            var cost = product.Cost;
             var effectiveNetCost = product.NetCost ?? product.Cost;
-            var lineDiscount = quantity - effectiveNetCost;
+            var lineDiscount = cost - effectiveNetCost;
             var totalExcise = 0m;
 
             foreach (var tax in effectiveTaxes.Where(definition => definition.Type == "excise"))
@@ -30,7 +30,7 @@ public static class FiscalTaxCalculator
                 // gives 120*5/105 = 5.714, rounded to 5.71.
                 var taxSum = Round(effectiveNetCost * tax.Rate / (100 + tax.Rate));
                 totalExcise += taxSum;
-                Accumulate(rows, tax, ExciseType, "Акциз", quantity, lineDiscount, effectiveNetCost, taxSum);
+                Accumulate(rows, tax, ExciseType, "Акциз", cost, lineDiscount, effectiveNetCost, taxSum);
             }
 
             // VAT is charged on the price minus excise, so excise must be summed first. Continuing
@@ -39,7 +39,7 @@ public static class FiscalTaxCalculator
             foreach (var tax in effectiveTaxes.Where(definition => definition.Type is "vat" or "noVat"))
             {
                 var taxSum = Round(taxableBase * tax.Rate / (100 + tax.Rate));
-                Accumulate(rows, tax, VatType, "ПДВ", quantity, lineDiscount, taxableBase, taxSum);
+                Accumulate(rows, tax, VatType, "ПДВ", cost, lineDiscount, taxableBase, taxSum);
             }
         }
 

@@ -45,11 +45,11 @@ public static class LegacyApiEndpoints
                     throw new InvalidDataException($"Duplicate OpenAPI operation '{upperMethod} {path.Name}'.");
                 }
 
-                string? summary = method.Value.TryGetProperty("summary", out var p0) ? p0.GetString() : null;
+                string? summary = method.Value.TryGetProperty("summary", out var summaryElement) ? summaryElement.GetString() : null;
                 // Only the first tag is kept, and an empty tags array gives no tag.
-                string? tag = method.Value.TryGetProperty("tags", out var p1) &&
-                               p1.ValueKind == JsonValueKind.Array && p1.GetArrayLength() > 0
-                    ? p1[0].GetString()
+                string? tag = method.Value.TryGetProperty("tags", out var tagsElement) &&
+                               tagsElement.ValueKind == JsonValueKind.Array && tagsElement.GetArrayLength() > 0
+                    ? tagsElement[0].GetString()
                     : null;
                 operations.Add(new LegacyApiOperation(path.Name, upperMethod, summary!, tag));
             }
