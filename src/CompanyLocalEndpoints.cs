@@ -236,7 +236,7 @@ internal static class CompanyLocalEndpoints
         // The origin check comes before the form is read, so a rejected page never has its
         // key file or password parsed.
         if (!LocalRequestOriginValidator.IsAllowed(context.Request, LocalApi.Port))
-            return Results.Problem(statusCode: 403, title: $"Імпорт дозволений лише з локальної сторінки Brilelor: http://127.0.0.1:{LocalApi.Port} або http://localhost:{LocalApi.Port}.");
+            return Results.Problem(statusCode: StatusCodes.Status403Forbidden, title: $"Імпорт дозволений лише з локальної сторінки Brilelor: http://127.0.0.1:{LocalApi.Port} або http://localhost:{LocalApi.Port}.");
         var requestSizeFeature = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>();
         // The limit can only be changed while the feature is writable, which stops being
         // true once the body has started to be read.
@@ -313,9 +313,9 @@ internal static class CompanyLocalEndpoints
                 throw;
             }
         } catch (UapkiUnavailableException) {
-            return Results.Problem(statusCode: 503, title: "UAPKI native runtime не встановлено.");
+            return Results.Problem(statusCode: StatusCodes.Status503ServiceUnavailable, title: "UAPKI native runtime не встановлено.");
         } catch (IssuerDiscoveryException ex) {
-            return Results.Problem(ex.Message, statusCode: 503, title: "Не вдалося отримати сертифікат у КНЕДП.");
+            return Results.Problem(ex.Message, statusCode: StatusCodes.Status503ServiceUnavailable, title: "Не вдалося отримати сертифікат у КНЕДП.");
         } catch (UapkiException) {
             // The .zs2 hint is added only when the file extension matches, ignoring case.
             var hint = string.Equals(Path.GetExtension(keyFile.FileName), ".zs2", StringComparison.OrdinalIgnoreCase) ? " UAPKI може не підтримувати внутрішній формат цього .zs2; за потреби скористайтеся конвертером, наданим вашим КНЕДП, до IIT key-6.dat." : string.Empty;
@@ -336,7 +336,7 @@ internal static class CompanyLocalEndpoints
     public static async Task<IResult> ReplaceCertificateAsync(string companyId, string certificateId, HttpContext context, LocalDataStore store, EncryptedCertificateStore certificateStore, UapkiCertificateInspector certificateInspector, FiscalService fiscalService, CashierSessionManager cashierSessions, ILoggerFactory loggerFactory, CancellationToken cancellationToken)
     {
         if (!LocalRequestOriginValidator.IsAllowed(context.Request, LocalApi.Port))
-            return Results.Problem(statusCode: 403, title: $"Заміна КЕП дозволена лише з локальної сторінки Brilelor: http://127.0.0.1:{LocalApi.Port} або http://localhost:{LocalApi.Port}.");
+            return Results.Problem(statusCode: StatusCodes.Status403Forbidden, title: $"Заміна КЕП дозволена лише з локальної сторінки Brilelor: http://127.0.0.1:{LocalApi.Port} або http://localhost:{LocalApi.Port}.");
         if (context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>() is {IsReadOnly: false} size) size.MaxRequestBodySize = 8 * 1024 * 1024;
         if (context.Request.HasFormContentType && context.Request.ContentLength > 8 * 1024 * 1024)
             return Results.BadRequest(new {message = "Файл КЕП не відповідає допустимому розміру."});
@@ -371,13 +371,13 @@ internal static class CompanyLocalEndpoints
             cashierSessions.RevokeCompanySessions(companyId);
             return Results.Ok(new {certificate = new {Id = certificateId, identity.TaxId, identity.CertificateSerialNumber, identity.CertificateExpiresAt, identity.HolderName, identity.IssuerCommonName}});
         } catch (UapkiUnavailableException) {
-            return Results.Problem(statusCode: 503, title: "UAPKI native runtime не встановлено.");
+            return Results.Problem(statusCode: StatusCodes.Status503ServiceUnavailable, title: "UAPKI native runtime не встановлено.");
         } catch (IssuerDiscoveryException ex) {
-            return Results.Problem(ex.Message, statusCode: 503, title: "Не вдалося отримати сертифікат у КНЕДП.");
+            return Results.Problem(ex.Message, statusCode: StatusCodes.Status503ServiceUnavailable, title: "Не вдалося отримати сертифікат у КНЕДП.");
         } catch (DpsRejectedException ex) {
             return Results.BadRequest(new {code = ex.ErrorCode, message = ex.Message});
         } catch (DpsTransportException) {
-            return Results.Problem(statusCode: 503, title: "Не вдалося перевірити КЕП у ДПС. Спроба не була виконана як успішна повторна реєстрація.");
+            return Results.Problem(statusCode: StatusCodes.Status503ServiceUnavailable, title: "Не вдалося перевірити КЕП у ДПС. Спроба не була виконана як успішна повторна реєстрація.");
         } catch (FiscalRequestException ex) {
             return Results.Problem(statusCode: ex.StatusCode, title: BrilelorBuildInfo.WithVersion(ex.Message));
         } catch (UapkiException) {
@@ -398,7 +398,7 @@ internal static class CompanyLocalEndpoints
     public static async Task<IResult> AddCertificateAsync(string companyId, HttpContext context, LocalDataStore store, EncryptedCertificateStore certificateStore, UapkiCertificateInspector certificateInspector, FiscalService fiscalService, ILoggerFactory loggerFactory, CancellationToken cancellationToken)
     {
         if (!LocalRequestOriginValidator.IsAllowed(context.Request, LocalApi.Port))
-            return Results.Problem(statusCode: 403, title: $"Додавання КЕП дозволене лише з локальної сторінки Brilelor: http://127.0.0.1:{LocalApi.Port} або http://localhost:{LocalApi.Port}.");
+            return Results.Problem(statusCode: StatusCodes.Status403Forbidden, title: $"Додавання КЕП дозволене лише з локальної сторінки Brilelor: http://127.0.0.1:{LocalApi.Port} або http://localhost:{LocalApi.Port}.");
         if (context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>() is {IsReadOnly: false} size) size.MaxRequestBodySize = 8 * 1024 * 1024;
         if (context.Request.HasFormContentType && context.Request.ContentLength > 8 * 1024 * 1024)
             return Results.BadRequest(new {message = "Файл КЕП не відповідає допустимому розміру."});
@@ -427,13 +427,13 @@ internal static class CompanyLocalEndpoints
             encryptedFileName = null;
             return Results.Created($"/api/companies/{companyId}/certificates/{certificateId}", new {certificate = new {Id = certificateId, identity.TaxId, identity.CertificateSerialNumber, identity.CertificateExpiresAt, identity.HolderName, identity.IssuerCommonName}});
         } catch (UapkiUnavailableException) {
-            return Results.Problem(statusCode: 503, title: "UAPKI native runtime не встановлено.");
+            return Results.Problem(statusCode: StatusCodes.Status503ServiceUnavailable, title: "UAPKI native runtime не встановлено.");
         } catch (IssuerDiscoveryException ex) {
-            return Results.Problem(ex.Message, statusCode: 503, title: "Не вдалося отримати сертифікат у КНЕДП.");
+            return Results.Problem(ex.Message, statusCode: StatusCodes.Status503ServiceUnavailable, title: "Не вдалося отримати сертифікат у КНЕДП.");
         } catch (DpsRejectedException ex) {
             return Results.BadRequest(new {code = ex.ErrorCode, message = ex.Message});
         } catch (DpsTransportException) {
-            return Results.Problem(statusCode: 503, title: "Не вдалося перевірити КЕП у ДПС.");
+            return Results.Problem(statusCode: StatusCodes.Status503ServiceUnavailable, title: "Не вдалося перевірити КЕП у ДПС.");
         } catch (FiscalRequestException ex) {
             return Results.Problem(statusCode: ex.StatusCode, title: BrilelorBuildInfo.WithVersion(ex.Message));
         } catch (UapkiException) {
