@@ -670,8 +670,7 @@ public sealed class FiscalHistoryService
 
     private static string? ReadString(JsonNode node, string name)
     {
-        var value = GetIgnoreCase(node, name);
-        return value?.ToString();
+        return GetIgnoreCase(node, name)?.ToString();
     }
 
     /// <summary>
