@@ -111,8 +111,8 @@ public static class FiscalZReportFormatter
             ReadJsonSummary("ZREPREALIZ", realization),
             ReadJsonSummary("ZREPRETURN", returning),
             new XElement("ZREPCASH",
-                new XElement("SUM", JsonNumberText(cash, "Sum") ?? "0"),
-                new XElement("ORDERSCNT", JsonNumberText(cash, "OrdersCount") ?? "0")),
+                new XElement("SUM", JsonText(cash, "Sum") ?? "0"),
+                new XElement("ORDERSCNT", JsonText(cash, "OrdersCount") ?? "0")),
             new XElement("ZREPBODY",
                 new XElement("SERVICEINPUT", serviceInput),
                 new XElement("SERVICEOUTPUT", serviceOutput)));
@@ -140,12 +140,12 @@ public static class FiscalZReportFormatter
     private static XElement ReadJsonSummary(string name, JsonNode? summary)
     {
         var element = new XElement(name,
-            new XElement("SUM", JsonNumberText(summary, "Sum") ?? "0"),
-            new XElement("ORDERSCNT", JsonNumberText(summary, "OrdersCount") ?? "0"));
+            new XElement("SUM", JsonText(summary, "Sum") ?? "0"),
+            new XElement("ORDERSCNT", JsonText(summary, "OrdersCount") ?? "0"));
         var payForms = new XElement("PAYFORMS");
         foreach (JsonNode row in JsonRows(summary, "PayForm", "PayForms"))
         {
-            string? rawCode = JsonNumberText(row, "PayFormCode", "Code");
+            string? rawCode = JsonText(row, "PayFormCode", "Code");
             // A missing or non-integer code becomes -1. That row is then never counted as cash,
             // because only code 0 is.
             int code = int.TryParse(rawCode, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : -1;
@@ -153,26 +153,26 @@ public static class FiscalZReportFormatter
             payForms.Add(new XElement("ROW",
                 new XElement("PAYFORMCD", rawCode ?? string.Empty),
                 new XElement("PAYFORMNM", FiscalPaymentForms.NormalizeName(code, payFormName)),
-                new XElement("SUM", JsonNumberText(row, "Sum") ?? "0")));
+                new XElement("SUM", JsonText(row, "Sum") ?? "0")));
         }
         element.Add(payForms);
         var taxes = new XElement("TAXES");
         foreach (JsonNode tax in JsonRows(summary, "Tax", "Taxes"))
         {
             taxes.Add(new XElement("ROW",
-                new XElement("TYPE", JsonNumberText(tax, "Type") ?? "0"),
+                new XElement("TYPE", JsonText(tax, "Type") ?? "0"),
                 new XElement("NAME", FirstJsonValue(tax, "Name") ?? string.Empty),
                 new XElement("LETTER", FirstJsonValue(tax, "Letter") ?? string.Empty),
-                new XElement("PRC", JsonNumberText(tax, "Prc", "Rate") ?? "0"),
-                new XElement("SIGN", JsonNumberText(tax, "Sign") ?? "false"),
-                new XElement("TURNOVER", JsonNumberText(tax, "Turnover") ?? "0"),
-                new XElement("SUM", JsonNumberText(tax, "Sum") ?? "0")));
+                new XElement("PRC", JsonText(tax, "Prc", "Rate") ?? "0"),
+                new XElement("SIGN", JsonText(tax, "Sign") ?? "false"),
+                new XElement("TURNOVER", JsonText(tax, "Turnover") ?? "0"),
+                new XElement("SUM", JsonText(tax, "Sum") ?? "0")));
         }
         element.Add(taxes);
-        element.Add(new XElement("RNDSUM", JsonNumberText(summary, "Rounding", "RoundSum", "RndSum") ?? "0"));
+        element.Add(new XElement("RNDSUM", JsonText(summary, "Rounding", "RoundSum", "RndSum") ?? "0"));
         // NORNDSUM is written only when the JSON has it. Without it, NoRoundTotal derives the
         // value as total + rounding.
-        string? noRound = JsonNumberText(summary, "NoRndSum", "NoRoundSum");
+        string? noRound = JsonText(summary, "NoRndSum", "NoRoundSum");
         if (noRound is not null)
         {
             element.Add(new XElement("NORNDSUM", noRound));
@@ -190,13 +190,13 @@ public static class FiscalZReportFormatter
     }
 
     /// <summary>
-    /// Unlike JsonNumberText, this skips blank values and tries the next name.
+    /// Unlike JsonText, this skips blank values and tries the next name.
     /// </summary>
     private static string? FirstJsonValue(JsonNode? node, params string[] names)
     {
         foreach (string name in names)
         {
-            string? value = JsonNumberText(node, name);
+            string? value = JsonText(node, name);
             if (!string.IsNullOrWhiteSpace(value))
             {
                 return value;
@@ -210,7 +210,7 @@ public static class FiscalZReportFormatter
     /// Returns the first non-null node as text, even an empty string. Object and array nodes come
     /// back as JSON text.
     /// </summary>
-    private static string? JsonNumberText(JsonNode? node, params string[] names) =>
+    private static string? JsonText(JsonNode? node, params string[] names) =>
         names.Select(name => FindJson(node, name)).FirstOrDefault(value => value is not null)?.ToString();
 
     private static DateTimeOffset? ReadJsonDateTime(JsonNode? node, params string[] names)
