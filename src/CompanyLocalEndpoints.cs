@@ -320,7 +320,7 @@ internal static class CompanyLocalEndpoints
             // The .zs2 hint is added only when the file extension matches, ignoring case.
             var hint = string.Equals(Path.GetExtension(keyFile.FileName), ".zs2", StringComparison.OrdinalIgnoreCase) ? " UAPKI може не підтримувати внутрішній формат цього .zs2; за потреби скористайтеся конвертером, наданим вашим КНЕДП, до IIT key-6.dat." : string.Empty;
             return Results.BadRequest(new {message = "UAPKI не змогла відкрити файл ключа. Перевірте пароль і внутрішній формат контейнера; саме розширення файла не гарантує сумісність." + hint});
-        } catch (InvalidDataException ex) { return Results.BadRequest(new {message = BrilelorBuildInfo.WithVersion(ex.Message)}); } catch (LegacyCompanyOwnershipConflictException) { return Results.Conflict(new {message = "Компанію з таким ІПН уже додано до цього облікового запису."}); } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == 2067 && ex.Message.Contains("companies.owner_identity_id, companies.tax_id", StringComparison.Ordinal)) {
+        } catch (InvalidDataException ex) { return Results.BadRequest(new {message = BrilelorBuildInfo.WithVersion(ex.Message)}); } catch (LegacyCompanyOwnershipConflictException) { return Results.Conflict(new {message = "Компанію з таким ІПН уже додано до цього облікового запису."}); } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT_UNIQUE && ex.Message.Contains("companies.owner_identity_id, companies.tax_id", StringComparison.Ordinal)) {
             return Results.Conflict(new {message = "Компанія з таким ІПН уже додана."});
         } finally {
             // The finally runs on every return and exception path, so key, certificate and
@@ -385,7 +385,7 @@ internal static class CompanyLocalEndpoints
             return Results.BadRequest(new {message = "UAPKI не змогла відкрити файл ключа. Перевірте пароль і внутрішній формат контейнера; саме розширення файла не гарантує сумісність." + hint});
         } catch (InvalidDataException ex) {
             return Results.BadRequest(new {message = BrilelorBuildInfo.WithVersion(ex.Message)});
-        } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == 2067) {
+        } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT_UNIQUE) {
             return Results.Conflict(new {message = "Цей ключ уже додано до компанії."});
         } finally {
             System.Security.Cryptography.CryptographicOperations.ZeroMemory(container); if (certificate is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(certificate);
@@ -441,7 +441,7 @@ internal static class CompanyLocalEndpoints
             return Results.BadRequest(new {message = "UAPKI не змогла відкрити файл ключа. Перевірте пароль і внутрішній формат контейнера; саме розширення файла не гарантує сумісність." + hint});
         } catch (InvalidDataException ex) {
             return Results.BadRequest(new {message = BrilelorBuildInfo.WithVersion(ex.Message)});
-        } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == 2067) {
+        } catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteExtendedErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT_UNIQUE) {
             return Results.Conflict(new {message = "Цей ключ уже додано до компанії."});
         } finally {
             // A file saved but not handed to a company record is removed.
