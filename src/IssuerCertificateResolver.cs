@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Brilelor.Windows.Infrastructure;
-//Тут находит сертификат издателя по ключу
+// Finds the issuer certificate for a key.
 public sealed class IssuerCertificateResolver(CmpClient cmpClient, CertificateDiscoveryOptions options, ILogger<IssuerCertificateResolver> logger)
 {
     /// <summary>

@@ -46,7 +46,7 @@ public partial class Program
                 // session is touched.
                 return Microsoft.AspNetCore.Http.Results.Content(RewriteAuthResponse(content, response.StatusCode, "login"), "application/json; charset=utf-8", null, (int)response.StatusCode);
             }
-            // Перевіряємо годинник локально до встановлення cookie.
+            // The clock is checked locally before the cookie is set.
             if (AuthClockSkewDetector.IsClockSkewed(DateTimeOffset.UtcNow, response.Headers.Date))
             {
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Можлива розбіжність системного часу. Перевірте, що на комп’ютері ввімкнено автоматичне встановлення часу та синхронізацію, а потім спробуйте увійти ще раз.", code = "AUTH_CLOCK_SKEW" }, statusCode: 409);
@@ -65,8 +65,8 @@ public partial class Program
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректні дані сеансу.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
             }
 
-            // Відповідь сервісу може не містити електронної пошти.
-            // Для локальної сесії зберігає фактичну адресу, з якою пройдено автентифікацію.
+            // The service reply may lack an email address; the local session then keeps the address
+            // the user signed in with.
             var email = user.TryGetProperty("email", out var email1) && email1.ValueKind == JsonValueKind.String && IsValidEmail(email1.GetString()) ? email1.GetString()! : login.Email;
             if (!IsValidEmail(email))
             {
@@ -136,7 +136,7 @@ public partial class Program
         catch (JsonException) { map = new(); }
         if ((int)statusCode >= 400)
         {
-            // Користувач має бачити дію повідомлення, а технічна діагностика залишається лише у статусі.
+            // The user gets an actionable message; the technical detail stays only in the status code.
             var text = statusCode switch
             {
                 System.Net.HttpStatusCode.Unauthorized => "Неправильна електронна пошта або пароль.",

@@ -135,7 +135,7 @@ public sealed class UapkiDocumentSigner(
         }
     }
 
-    /// <summary>Returns the encapsulated payload from Diia's signed response.</summary>
+    /// <summary>Returns the encapsulated payload from a signed DPS response.</summary>
     /// <remarks>
     /// The response is encoded exactly as this class emitted it: DER SignedData with a nested
     /// <c>iso(1)</c> content type, which places the eContent length at offset 25 rather than the
