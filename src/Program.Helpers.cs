@@ -67,7 +67,7 @@ public partial class Program
 
             // The service reply may lack an email address; the local session then keeps the address
             // the user signed in with.
-            var email = user.TryGetProperty("email", out var email1) && email1.ValueKind == JsonValueKind.String && IsValidEmail(email1.GetString()) ? email1.GetString()! : login.Email;
+            var email = user.TryGetProperty("email", out var emailProperty) && emailProperty.ValueKind == JsonValueKind.String && IsValidEmail(emailProperty.GetString()) ? emailProperty.GetString()! : login.Email;
             if (!IsValidEmail(email))
             {
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректну адресу електронної пошти.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
@@ -75,7 +75,7 @@ public partial class Program
             // The address is trimmed and lowercased only after validation, so the stored session
             // always holds one normal form.
             email = email.Trim().ToLowerInvariant();
-            var name = user.TryGetProperty("name", out var name1) && name1.ValueKind == JsonValueKind.String ? name1.GetString() : null;
+            var name = user.TryGetProperty("name", out var nameProperty) && nameProperty.ValueKind == JsonValueKind.String ? nameProperty.GetString() : null;
 
             // Ends any session the browser already holds before creating the new one, so a repeat
             // sign-in leaves only one live session for this cookie.

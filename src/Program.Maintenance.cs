@@ -23,11 +23,11 @@ public partial class Program
         }
         if (mode == ApplicationRunMode.PassphraseChange)
         {
-            var old = Prompt("Поточний пароль");
-            var new1 = Prompt("Новий пароль");
-            var new2 = Prompt("Повторіть новий пароль");
-            if (new1 != new2) throw new ArgumentException("Нові паролі не збігаються.");
-            var result = new CertificateMigrationService().ChangePassphrase(dataPaths.Certificates, old, new1);
+            var currentPassword = Prompt("Поточний пароль");
+            var newPassword = Prompt("Новий пароль");
+            var repeatedPassword = Prompt("Повторіть новий пароль");
+            if (newPassword != repeatedPassword) throw new ArgumentException("Нові паролі не збігаються.");
+            var result = new CertificateMigrationService().ChangePassphrase(dataPaths.Certificates, currentPassword, newPassword);
             Console.WriteLine($"Пароль зміненено. Оновлено сертифікатів: {result.ReEncrypted}.");
             if (result.Skipped > 0)
                 Console.WriteLine($"Пропущено файлів ключів, які не вдалося прочитати: {result.Skipped}.");
@@ -36,11 +36,11 @@ public partial class Program
         if (mode == ApplicationRunMode.CertificateDiagnostics)
         {
             var path = GetArgumentValue(args, "--pfx") ?? throw new ArgumentException("Вкажіть --pfx \"шлях\".");
-            var pass = Prompt($"Пароль для {Path.GetFileName(path)}");
+            var password = Prompt($"Пароль для {Path.GetFileName(path)}");
             var context = new PluginCallContext(Path.GetDirectoryName(uapkiModulePath)!, "uk-UA", TimeSpan.FromSeconds(30), path);
-            var token = new UapkiProcess(uapkiModulePath).OpenMemoryToken(context, path, pass);
+            var token = new UapkiProcess(uapkiModulePath).OpenMemoryToken(context, path, password);
             try { foreach (var identity in token.LoadPkcs12Identities().Select(i => i.Identity).Where(IsUsefulCertificateDiagnostic).OrderBy(i => i.KeyUsagePriority).ThenByDescending(i => i.ValidTo)) WriteCertificateDiagnostics(identity); }
-            finally { token.Dispose(); Console.WriteLine($"Після {WholeCustomUapkiOperationDiagnostic()}"); }
+            finally { token.Dispose(); Console.WriteLine($"Після {DescribeLastUapkiOperationTime()}"); }
             return 0;
         }
         return null;
