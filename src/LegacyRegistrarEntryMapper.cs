@@ -40,7 +40,7 @@ internal static class LegacyRegistrarEntryMapper
         // default values. Sections other than the head become null or empty arrays when missing.
         var head = El(root, "CHECKHEAD") ?? new XElement("CHECKHEAD");
         var total = El(root, "CHECKTOTAL");
-        var result = new JsonObject
+        return new JsonObject
         {
             ["head"] = new JsonObject
             {
@@ -179,7 +179,6 @@ internal static class LegacyRegistrarEntryMapper
                 return item;
             }),
         };
-        return result;
     }
 
     private static JsonObject MapZReport(XElement root, string? fiscalNumber, DateTime today)

@@ -428,8 +428,7 @@ apiEndpoints.MapGet("/api/updates/status", async (
     UpdateProgressStore progressStore,
     CancellationToken cancellationToken) =>
 {
-    var progress = await progressStore.ReadStatusAsync(cancellationToken);
-    return Results.Ok(progress);
+    return Results.Ok(await progressStore.ReadStatusAsync(cancellationToken));
 });
 
 apiEndpoints.MapPost("/api/updates/check", (
@@ -722,8 +721,7 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/histor
 
     try
     {
-        var result = await history.FetchShiftsAsync(companyId, fiscalNumber, from, to, cancellationToken);
-        return Results.Ok(result);
+        return Results.Ok(await history.FetchShiftsAsync(companyId, fiscalNumber, from, to, cancellationToken));
     }
     catch (Exception exception) when (IsFiscalError(exception))
     {
@@ -739,8 +737,7 @@ apiEndpoints.MapPost("/api/companies/{companyId}/registers/{fiscalNumber}/histor
 {
     try
     {
-        var result = await history.ImportShiftAsync(companyId, fiscalNumber, shiftId, cancellationToken);
-        return Results.Ok(result);
+        return Results.Ok(await history.ImportShiftAsync(companyId, fiscalNumber, shiftId, cancellationToken));
     }
     catch (Exception exception) when (IsFiscalError(exception))
     {
@@ -797,7 +794,6 @@ apiEndpoints.MapGet("/api/companies/{companyId}/documents/{documentId}/export",
             return Results.NotFound();
         }
         var view = renderer.RenderView(content);
-        var extension = format;
         var bytes = format == "pdf" ? renderer.RenderPdf(view) : renderer.RenderTxt(view);
         var fileNumber = content.Document.FiscalNumber ?? content.Document.OfflineFiscalNumber ?? content.Document.Id;
         var safeFileNumber = new string(fileNumber.Where(character =>
@@ -805,7 +801,7 @@ apiEndpoints.MapGet("/api/companies/{companyId}/documents/{documentId}/export",
         return Results.File(
             bytes,
             format == "pdf" ? "application/pdf" : "text/plain; charset=utf-8",
-            $"check-{safeFileNumber}.{extension}");
+            $"check-{safeFileNumber}.{format}");
     });
 apiEndpoints.MapGet("/api/companies/{companyId}/certificates/{certificateId}/holder",
         (string companyId, string certificateId, CashierCertificateHolderReader reader) =>
