@@ -46,7 +46,7 @@ public partial class Program
                 // session is touched.
                 return Microsoft.AspNetCore.Http.Results.Content(RewriteAuthResponse(content, response.StatusCode, "login"), "application/json; charset=utf-8", null, (int)response.StatusCode);
             }
-            // Перевіряємо годинник локально до встановлення cookie.
+            // The clock is checked locally before the cookie is set.
             if (AuthClockSkewDetector.IsClockSkewed(DateTimeOffset.UtcNow, response.Headers.Date))
             {
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Можлива розбіжність системного часу. Перевірте, що на комп’ютері ввімкнено автоматичне встановлення часу та синхронізацію, а потім спробуйте увійти ще раз.", code = "AUTH_CLOCK_SKEW" }, statusCode: 409);
@@ -65,9 +65,9 @@ public partial class Program
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректні дані сеансу.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
             }
 
-            // Відповідь сервісу може не містити електронної пошти.
-            // Для локальної сесії зберігає фактичну адресу, з якою пройдено автентифікацію.
-            var email = user.TryGetProperty("email", out var email1) && email1.ValueKind == JsonValueKind.String && IsValidEmail(email1.GetString()) ? email1.GetString()! : login.Email;
+            // The service reply may lack an email address; the local session then keeps the address
+            // the user signed in with.
+            var email = user.TryGetProperty("email", out var emailProperty) && emailProperty.ValueKind == JsonValueKind.String && IsValidEmail(emailProperty.GetString()) ? emailProperty.GetString()! : login.Email;
             if (!IsValidEmail(email))
             {
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректну адресу електронної пошти.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
@@ -75,7 +75,7 @@ public partial class Program
             // The address is trimmed and lowercased only after validation, so the stored session
             // always holds one normal form.
             email = email.Trim().ToLowerInvariant();
-            var name = user.TryGetProperty("name", out var name1) && name1.ValueKind == JsonValueKind.String ? name1.GetString() : null;
+            var name = user.TryGetProperty("name", out var nameProperty) && nameProperty.ValueKind == JsonValueKind.String ? nameProperty.GetString() : null;
 
             // Ends any session the browser already holds before creating the new one, so a repeat
             // sign-in leaves only one live session for this cookie.
@@ -136,7 +136,7 @@ public partial class Program
         catch (JsonException) { map = new(); }
         if ((int)statusCode >= 400)
         {
-            // Користувач має бачити дію повідомлення, а технічна діагностика залишається лише у статусі.
+            // The user gets an actionable message; the technical detail stays only in the status code.
             var text = statusCode switch
             {
                 System.Net.HttpStatusCode.Unauthorized => "Неправильна електронна пошта або пароль.",
