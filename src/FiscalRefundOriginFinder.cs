@@ -12,11 +12,11 @@ public static class FiscalRefundOriginFinder
     /// </summary>
     static FiscalRefundOriginFinder()
     {
-        // Реєструє додаткові кодові сторінки.
+        // Registers the extra code pages.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     }
 
-    // Шукає одну продажу, у якій достатньо неповернених позицій для вказаного списку.
+    // Finds one sale that still has enough unreturned items for the requested list.
     public static FiscalRefundOriginMatch? Find(
         IReadOnlyList<FiscalRefundOriginDocument> documents,
         IReadOnlyList<FiscalRefundOriginItem> requestedItems,
@@ -62,7 +62,7 @@ public static class FiscalRefundOriginFinder
 
             var dateUtc = parsedDate.ToUniversalTime();
 
-            // Документи поза контрольним строком пропускаються без парсингу їхнього вмісту.
+            // Documents outside the window are skipped without parsing their content.
             if (dateUtc < threshold || dateUtc > now.ToUniversalTime())
             {
                 continue;
@@ -98,8 +98,8 @@ public static class FiscalRefundOriginFinder
 
         foreach (var sale in sales)
         {
-            // Повернення прив'язується до продажу лише за ORDERRETNUM,
-            // що збігається з фіскальним номером продажу.
+            // A refund is tied to a sale only by an ORDERRETNUM
+            // that equals the sale's fiscal number.
             var relatedRefunds = refunds
                 .Where(refund => string.Equals(
                     NormalizeIdentifier(refund.OriginalFiscalNumber),
@@ -126,8 +126,8 @@ public static class FiscalRefundOriginFinder
                     }
                 }
 
-                // Якщо основного збігу не вистачило, решта списується
-                // з рядків з такою самою назвою і ціною.
+                // If the main match was not enough, the rest is taken
+                // from rows with the same name and price.
                 if (remaining > 0)
                 {
                     // The fallback compares by name and price alone, ignoring codes. This lets a
@@ -163,8 +163,8 @@ public static class FiscalRefundOriginFinder
                 .Sum(item => item.RemainingQuantity);
             var matchedRows = available.Count(item => item.RemainingQuantity > 0 && groups.Any(requested => Matches(item.Product, requested)));
 
-            // Стабільні збіги враховуються лише для документів, які покривають
-            // всі потрібні позиції.
+            // Stable matches count only for documents that cover
+            // all requested items.
             var stableIdentifierMatches = 0;
             var canFullyReturn = true;
             // This pass consumes rows from the same array. Two requested groups that match one row
@@ -180,7 +180,7 @@ public static class FiscalRefundOriginFinder
                 {
                     var consumed = Math.Min(row.RemainingQuantity, remaining);
 
-                    // Вичерпані рядки не впливають на ознаку стабільного збігу.
+                    // Exhausted rows do not affect the stable-match flag.
                     if (consumed == 0)
                     {
                         continue;
@@ -328,7 +328,7 @@ public static class FiscalRefundOriginFinder
     /// </summary>
     private static bool Matches(ProductItem documentItem, RequestedItem requested)
     {
-        // Якщо обидві сторони мають код або штрихкод, збіг визначається лише ними.
+        // If both sides have a code or barcode, only these decide the match.
         if (requested.HasStableIdentifier && documentItem.HasStableIdentifier)
         {
             return HasStableIdentifierMatch(documentItem, requested);
@@ -364,7 +364,7 @@ public static class FiscalRefundOriginFinder
     /// </summary>
     private static bool HasStableIdentifierMatch(ProductItem documentItem, RequestedItem requested)
     {
-        // Відсутній код або штрихкод запиту не може бути доказом збігу.
+        // A missing code or barcode in the request cannot prove a match.
         return (requested.Code is not null && string.Equals(requested.Code, documentItem.Code, StringComparison.Ordinal)) ||
                (requested.Barcode is not null && string.Equals(requested.Barcode, documentItem.Barcode, StringComparison.Ordinal));
     }

@@ -3,19 +3,19 @@ using System.Collections.Generic;
 namespace Brilelor.Windows.Infrastructure
 {
     /// <summary>
-    /// Сводка периодического отчёта (продажи или возвраты).
+    /// Periodic report summary (sales or refunds).
     /// </summary>
-    /// <param name="Sum">Общая сумма</param>
-    /// <param name="PawnshopSumIssued">Сумма, выданная ломбардом</param>
-    /// <param name="PawnshopSumReceived">Сумма, полученная ломбардом</param>
-    /// <param name="RoundSum">Округленная сумма</param>
-    /// <param name="NoRoundSum">Не округленная сумма</param>
-    /// <param name="OrdersCount">Количество чеков</param>
-    /// <param name="TotalCurrencyCost">Общая валютная стоимость</param>
-    /// <param name="TotalCurrencySum">Общая сумма в валюте</param>
-    /// <param name="TotalCurrencyCommission">Общая валютная комиссия</param>
-    /// <param name="PayForms">Список форм оплат</param>
-    /// <param name="Taxes">Список налогов</param>
+    /// <param name="Sum">Total sum</param>
+    /// <param name="PawnshopSumIssued">Sum issued by the pawnshop</param>
+    /// <param name="PawnshopSumReceived">Sum received by the pawnshop</param>
+    /// <param name="RoundSum">Rounding amount</param>
+    /// <param name="NoRoundSum">Sum without rounding</param>
+    /// <param name="OrdersCount">Number of receipts</param>
+    /// <param name="TotalCurrencyCost">Total currency cost</param>
+    /// <param name="TotalCurrencySum">Total sum in currency</param>
+    /// <param name="TotalCurrencyCommission">Total currency commission</param>
+    /// <param name="PayForms">Payment forms</param>
+    /// <param name="Taxes">Taxes</param>
     public sealed record PeriodicReportSummary(
         decimal Sum,
         decimal PawnshopSumIssued,
