@@ -56,7 +56,7 @@ public sealed class FiscalLegacyApi
             // so a key accepted there can always be looked up here.
             if (value is null || value.Length != 32 || !Guid.TryParseExact(value, "N", out var parsedKey))
                 return Results.BadRequest(new { error = "invalid_idempotency_key" });
-            value = parsedKey.ToString("N"); // canonicalize case and braces in public status responses/storage lookups
+            value = parsedKey.ToString("N"); // canonicalize case in public status responses/storage lookups
             // Lookups are scoped to the cashier's register, so a key from another register reads
             // as not found.
             var operationRecord = store.GetMariaFiscalOperation(cashier.FiscalRegisterId, value);
@@ -403,7 +403,7 @@ public sealed class FiscalLegacyApi
             currentTime = now.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture),
             isTestingMode = fiscal.IsTestingMode(registrar),
             prroWorkMode = ReadInfoLong(state, "Mode") ?? (registrar.ManualOffline ? 2 : 1),
-            prroOpenShiftTime = openingTime is null ? (string?)null : DpsFiscalProtocol.ToUkrainianTime(openingTime.Value).ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture),
+            prroOpenShiftTime = openingTime is null ? null : DpsFiscalProtocol.ToUkrainianTime(openingTime.Value).ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture),
             cashierName = registrar.CashierName,
             offlineSec = offlineSeconds,
             offlineSecMonth = offlineMonth,
@@ -496,12 +496,11 @@ public sealed class FiscalLegacyApi
         var sessionId = Guid.TryParse(registrar.Id, out var sessionGuid) ? sessionGuid.ToString("D") : registrar.Id;
         if (!long.TryParse(registrar.FiscalNumber, NumberStyles.None, CultureInfo.InvariantCulture, out var registrarFiscalNumber))
             throw new FiscalRequestException(409, "Некоректний фіскальний номер ПРРО.");
-        var fullFiscalNumber = registrarFiscalNumber;
         return Results.Json(new
         {
             orgnm = sessionId,
             crstshft = ReadInfoLong(state, "ShiftState"),
-            rpt_fm_id = fullFiscalNumber,
+            rpt_fm_id = registrarFiscalNumber,
             nextNum = ReadInfoLong(state, "NextLocalNum") ?? registrar.NextLocalNumber,
             isManualOffline = ReadInfoBool(state, "OfflineSupported") ?? false,
             offlineSessionId = registrar.OfflineSessionId,
@@ -587,7 +586,7 @@ public sealed class FiscalLegacyApi
         var companyId = Company(context);
         // Without a company id no tax codes are loaded, so tax-letter resolution and excise checks
         // run against an empty list.
-        var taxCodes = string.IsNullOrWhiteSpace(companyId) ? (IReadOnlyList<TaxCodeRecord>)[] : store.GetCompanyTaxCodes(companyId);
+        var taxCodes = string.IsNullOrWhiteSpace(companyId) ? [] : store.GetCompanyTaxCodes(companyId);
         var products = ReadProducts(body["products"]?.AsArray(), taxCodes);
         var totalAmount = FiscalService.ReadDecimal(body, "totalAmount");
         var noRoundAmount = FiscalService.ReadDecimal(body, "noRoundAmount");
@@ -654,14 +653,14 @@ public sealed class FiscalLegacyApi
     async Task<IResult> ReceiptText(HttpContext context, CancellationToken cancellationToken)
     {
         var body = await Body(context, cancellationToken);
-        var receipt = FiscalService.ReadFiscalNumber(body, "receiptFiscalNumber")
+        var receiptNumber = FiscalService.ReadFiscalNumber(body, "receiptFiscalNumber")
             ?? throw new FiscalRequestException(400, "Вкажіть фіскальний номер чека.");
         var paperWidth = ReceiptTextWidth(body);
         // Fetch raw DPS bytes and render printer text locally; DPS's print option is not needed.
-        var bytes = await fiscal.GetCheckAsync(Company(context), FiscalNumber(context, body), receipt, cancellationToken, false);
+        var bytes = await fiscal.GetCheckAsync(Company(context), FiscalNumber(context, body), receiptNumber, cancellationToken, false);
         // The false argument fetches raw bytes, which are then formatted locally at the resolved
         // width.
-        return bytes is null ? Results.NoContent() : Results.Text(FiscalCheckFormatter.Render(bytes, receipt, paperWidth), "text/plain");
+        return bytes is null ? Results.NoContent() : Results.Text(FiscalCheckFormatter.Render(bytes, receiptNumber, paperWidth), "text/plain");
     }
 
     async Task<IResult> ZReport(HttpContext context, CancellationToken cancellationToken)
@@ -1015,7 +1014,7 @@ public sealed class FiscalLegacyApi
         });
     }
 
-    static IResult Text(string fiscalNumber) => Results.Text(fiscalNumber, "text/plain");
+    static IResult Text(string text) => Results.Text(text, "text/plain");
 
     static Task<IResult> JsonOrNoContent(JsonNode? node) => Task.FromResult(node is null ? Results.NoContent() : Results.Json(node));
 
