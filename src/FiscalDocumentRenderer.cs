@@ -117,7 +117,7 @@ public sealed class FiscalDocumentRenderer
             // Z-reports are laid out 57 characters wide, wider than ordinary receipts, and a
             // missing opening cash balance is treated as zero.
             var zReportText = FiscalZReportFormatter.Render(content.Payload, receipt.FiscalNumber, shiftOpenedAt,
-                content.OpeningCashBalance ?? 0m, content.LastReceipt, 57);
+                content.OpeningCashBalance ?? 0m, content.LastReceipt, FiscalZReportFormatter.LineWidth);
             // Split uses Environment.NewLine because both formatters join lines with it;
             // StringSplitOptions.None keeps blank lines so the receipt spacing and the page-height
             // estimate match the text.

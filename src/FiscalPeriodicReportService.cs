@@ -310,8 +310,8 @@ public sealed class FiscalPeriodicReportService
                     discountRows.Select(item => item.Row.Turnover).ToArray());
 
             var allocatedByRow = discountRows
-                .Select((item, index) => (item.Index, allocatedDiscounts[index]))
-                .ToDictionary(item => item.Index, item => item.Item2);
+                .Select((item, index) => (item.Index, Discount: allocatedDiscounts[index]))
+                .ToDictionary(item => item.Index, item => item.Discount);
 
             for (var index = 0; index < rows.Length; index++)
             {
