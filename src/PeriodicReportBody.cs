@@ -10,7 +10,7 @@ namespace Brilelor.Windows.Infrastructure;
 /// number and creation time.
 /// </summary>
 public sealed record PeriodicZReportTotal(
-    string ZReporFiscalNumber,
+    [property: JsonPropertyName("zReporFiscalNumber")] string ZReportFiscalNumber,
     DateTimeOffset ZReportCreatedAt,
     decimal SalesSum,
     decimal RefundsSum,
