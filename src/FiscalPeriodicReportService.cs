@@ -156,8 +156,8 @@ public sealed class FiscalPeriodicReportService
         // and "last" (ПО №) the newest. With no Z reports, both lines print "—".
         var first = report.ZReportTotals.LastOrDefault();
         var last = report.ZReportTotals.FirstOrDefault();
-        AddPair(lines, "З № " + (first?.ZReporFiscalNumber ?? "—"), from.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
-        AddPair(lines, "ПО № " + (last?.ZReporFiscalNumber ?? "—"), to.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
+        AddPair(lines, "З № " + (first?.ZReportFiscalNumber ?? "—"), from.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
+        AddPair(lines, "ПО № " + (last?.ZReportFiscalNumber ?? "—"), to.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
         AddPair(lines, "ЗАПИС ДО ФП ЗАНЕСЕНО", ordered.ToString("dd.MM.yy HH:mm", CultureInfo.InvariantCulture), width);
         AddPair(lines, $" ФН {report.Head.FiscalrroNumber}", string.Empty, width);
         AddPair(lines, " ПН " + (report.Head.Ipn ?? string.Empty), string.Empty, width);
@@ -567,15 +567,15 @@ public sealed class FiscalPeriodicReportService
     private static TaxRowForDocument ReadTaxRow(XElement row)
     {
         var turnover = Math.Abs(DecimalWithFallback(row, "TURNOVER", "SUM"));
-        var explicitDiscount = Math.Abs(Decimal(row, "TURNOVERDISCOUNT", "TURNOVER_DISCOUNT"));
-        // An explicit discount counts only if its tag exists and is non-zero, or if the turnover
-        // is zero.
+        var discountedTurnover = Math.Abs(Decimal(row, "TURNOVERDISCOUNT", "TURNOVER_DISCOUNT"));
+        // The turnover after discount counts only if its tag exists and is non-zero, or if the
+        // turnover is zero.
         var hasTurnoverDiscount = Child(row, "TURNOVERDISCOUNT", "TURNOVER_DISCOUNT") is not null
-            && (explicitDiscount != decimal.Zero || turnover == decimal.Zero);
-        // When the flag is set, the record's TurnoverDiscount field holds turnover minus the
-        // explicit discount. When it is not set, the field holds zero.
-        var taxableTurnover = hasTurnoverDiscount
-            ? turnover - explicitDiscount
+            && (discountedTurnover != decimal.Zero || turnover == decimal.Zero);
+        // When the flag is set, the record's TurnoverDiscount field holds the row's discount:
+        // turnover minus the turnover after discount. When it is not set, the field holds zero.
+        var discount = hasTurnoverDiscount
+            ? turnover - discountedTurnover
             : 0m;
         return new TaxRowForDocument(
             row,
@@ -586,7 +586,7 @@ public sealed class FiscalPeriodicReportService
             bool.TryParse(Text(row, "SIGN"), out var sign) && sign,
             turnover,
             hasTurnoverDiscount,
-            taxableTurnover);
+            discount);
     }
 
     private static string Center(string value, int width)
