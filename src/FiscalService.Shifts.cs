@@ -45,7 +45,7 @@ public sealed partial class FiscalService
             }
             catch (DpsTransportException ex) when (registrar.StateJson != null)
             {
-                _logger.LogWarning(ex, "DPS unavailable; operator state uses the last known register state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex, "DPS unavailable; operator state uses the last known register state. FN={FiscalNumber}", registrar.FiscalNumber);
                 // This fallback applies only when a stored state exists. Otherwise the transport
                 // error reaches the caller.
                 state = JsonNode.Parse(registrar.StateJson);
@@ -74,17 +74,17 @@ public sealed partial class FiscalService
             }
             catch (DpsTransportException ex)
             {
-                _logger.LogWarning(ex, "Unable to retrieve DPS cash totals for operator state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex, "Unable to retrieve DPS cash totals for operator state. FN={FiscalNumber}", registrar.FiscalNumber);
                 cashBalanceError = "ДПС не повернула підсумки готівки.";
             }
-            catch (DpsRejectedException ex2)
+            catch (DpsRejectedException exception)
             {
-                _logger.LogWarning(ex2, "DPS rejected operator cash totals request. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(exception, "DPS rejected operator cash totals request. FN={FiscalNumber}", registrar.FiscalNumber);
                 cashBalanceError = "ДПС відхилила запит підсумків готівки.";
             }
-            catch (Exception ex3) when (ex3 is FiscalRequestException || ex3 is UapkiUnavailableException || ex3 is IssuerDiscoveryException || ex3 is UapkiException || ex3 is InvalidDataException || ex3 is JsonException)
+            catch (Exception exception) when (exception is FiscalRequestException || exception is UapkiUnavailableException || exception is IssuerDiscoveryException || exception is UapkiException || exception is InvalidDataException || exception is JsonException)
             {
-                _logger.LogWarning(ex3, "Unable to read DPS cash totals for operator state. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(exception, "Unable to read DPS cash totals for operator state. FN={FiscalNumber}", registrar.FiscalNumber);
                 cashBalanceError = "Не вдалося отримати підсумки готівки з ДПС.";
             }
         }
@@ -98,9 +98,9 @@ public sealed partial class FiscalService
                 cashBalance = ReadCashBalance(totals);
                 cashBalanceKnown = cashBalance.HasValue;
             }
-            catch (FiscalRequestException ex4)
+            catch (FiscalRequestException exception)
             {
-                cashBalanceError = ex4.Message;
+                cashBalanceError = exception.Message;
                 cashBalanceRejected = true;
             }
         }
@@ -120,12 +120,12 @@ public sealed partial class FiscalService
                 cashBalanceKnown = registrar.ManualOffline || dpsUnavailable || totals != null;
                 cashBalanceError = null;
             }
-            catch (Exception exception5) when (exception5 is InvalidDataException || exception5 is FormatException || exception5 is XmlException || exception5 is SqliteException)
+            catch (Exception exception) when (exception is InvalidDataException || exception is FormatException || exception is XmlException || exception is SqliteException)
             {
-                _logger.LogWarning(exception5, "Unable to calculate operator cash balance. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(exception, "Unable to calculate operator cash balance. FN={FiscalNumber}", registrar.FiscalNumber);
                 // Any earlier DPS error text is replaced by this one, because the local fallback
                 // was attempted.
-                cashBalanceError = "Не вдалося визначити залишок готівки за локальними фіскальними документами: " + exception5.Message;
+                cashBalanceError = "Не вдалося визначити залишок готівки за локальними фіскальними документами: " + exception.Message;
             }
         }
         return new FiscalOperatorState(true, cashBalance, registrar.ManualOffline, cashBalanceKnown, cashBalanceError);
@@ -141,8 +141,7 @@ public sealed partial class FiscalService
             JsonNode state = null;
             try
             {
-                JsonNode fetchedState = await SignedCommandAsync(registrar, StateCommand(registrar), cancellationToken);
-                state = fetchedState ?? throw new FiscalRequestException(409, "ДПС не повернув стан ПРРО.");
+                state = await SignedCommandAsync(registrar, StateCommand(registrar), cancellationToken) ?? throw new FiscalRequestException(409, "ДПС не повернув стан ПРРО.");
                 // A null generation and a zero timestamp are passed, unlike the read path, which
                 // passes values captured before the request.
                 RememberState(registrar, state, null, 0L);
@@ -156,7 +155,7 @@ public sealed partial class FiscalService
                 {
                     throw new FiscalRequestException(409, "ДПС недоступна, а остання відома зміна не відкрита. Офлайн-сесію можна почати лише у відкритій зміні.");
                 }
-                _logger.LogWarning(ex, "DPS unavailable; starting offline session from the last known open shift. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(ex, "DPS unavailable; starting offline session from the last known open shift. FN={FiscalNumber}", registrar.FiscalNumber);
             }
             if (state != null)
             {
@@ -237,7 +236,7 @@ public sealed partial class FiscalService
     public async Task<string> CloseShiftAsync(string companyId, string fiscalNumber, bool forceCashWithdrawal, CancellationToken cancellationToken)
     {
         ZReportTotals reportTotals;
-        (decimal, decimal) serviceTotals;
+        (decimal ServiceInput, decimal ServiceOutput) serviceTotals;
         FiscalRegistrarRecord registrar = RequireRegistrar(companyId, fiscalNumber);
         await using (await LockAsync(registrar.Id, cancellationToken))
         {
@@ -260,7 +259,7 @@ public sealed partial class FiscalService
                 }
                 catch (DpsTransportException ex) when (LastKnownShiftOpen(registrar) && HasOfflineSessionData(registrar))
                 {
-                    _logger.LogWarning(ex, "DPS unavailable while closing the shift; closing it offline. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(ex, "DPS unavailable while closing the shift; closing it offline. FN={FiscalNumber}", registrar.FiscalNumber);
                     registrar = await EnterOfflineWithinLockAsync(registrar, "shift closure", cancellationToken);
                 }
             }
@@ -281,13 +280,13 @@ public sealed partial class FiscalService
                     state = await SignedCommandAsync(registrar, StateCommand(registrar), cancellationToken);
                     RememberState(registrar, state, null, 0L);
                 }
-                catch (DpsTransportException ex2)
+                catch (DpsTransportException exception)
                 {
-                    _logger.LogWarning(ex2, "Unable to read DPS shift context for Brilelor report. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(exception, "Unable to read DPS shift context for Brilelor report. FN={FiscalNumber}", registrar.FiscalNumber);
                 }
-                catch (DpsRejectedException ex3)
+                catch (DpsRejectedException exception)
                 {
-                    _logger.LogWarning(ex3, "DPS rejected shift-context request for Brilelor report. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(exception, "DPS rejected shift-context request for Brilelor report. FN={FiscalNumber}", registrar.FiscalNumber);
                 }
             }
             // closedAt marks the end of the window for service totals and documents. It moves
@@ -303,9 +302,9 @@ public sealed partial class FiscalService
             {
                 cashBalance = CalculateLocalCashBalance(registrar, totals, openingTime, closedAt);
             }
-            catch (InvalidDataException ex4)
+            catch (InvalidDataException exception)
             {
-                _logger.LogWarning(ex4, "Unable to calculate a reliable local cash balance. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                _logger.LogWarning(exception, "Unable to calculate a reliable local cash balance. FN={FiscalNumber}", registrar.FiscalNumber);
                 throw new FiscalRequestException(409, "Не вдалося достовірно визначити залишок готівки. Зміну не закрито.");
             }
             // Closing with a negative balance is refused before anything is sent.
@@ -327,7 +326,7 @@ public sealed partial class FiscalService
                 FiscalReceiptInput input = new FiscalReceiptInput(cashBalance, cashBalance, null, null, null, null, null, null, null, null, null, Array.Empty<FiscalProductDraft>(), new List<FiscalPaymentDraft> { new FiscalPaymentDraft(0, "Готівка", cashBalance, cashBalance, 0m, null) }, Array.Empty<FiscalTaxDraft>());
                 await SendDocumentCoreAsync(registrar, "cash-out", 0, 4, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildCheck(WithReceipt(draft, input)), canFallBackOffline: true, cancellationToken);
                 registrar = Reload(registrar);
-                _logger.LogInformation("Automatically fiscalized cash withdrawal before shift closure. FN={FiscalNumber} Amount={Amount}", new object[2] { registrar.FiscalNumber, cashBalance });
+                _logger.LogInformation("Automatically fiscalized cash withdrawal before shift closure. FN={FiscalNumber} Amount={Amount}", registrar.FiscalNumber, cashBalance);
                 cashBalance = 0m;
                 // Moved after the cash-out so that document falls inside the totals window. Totals
                 // are fetched again so the Z-report includes it.
@@ -337,8 +336,8 @@ public sealed partial class FiscalService
                     totals = (await SignedCommandAsync(registrar, new JsonObject { ["Command"] = "LastShiftTotals", ["NumFiscal"] = RegistrarNumber(registrar.FiscalNumber), ["UID"] = NewUid() }, cancellationToken)) ?? throw new FiscalRequestException(409, "ДПС не повернув оновлені підсумки зміни після службової видачі. Повторіть Z-звіт.");
                 }
             }
-            (decimal, int) cashInTotals;
-            (decimal, int) cashOutTotals;
+            (decimal CashSum, int Count) cashInTotals;
+            (decimal CashSum, int Count) cashOutTotals;
             try
             {
                 cashInTotals = _store.GetShiftServiceTotals(registrar.Id, "cash-in", openingTime, closedAt);
@@ -350,10 +349,10 @@ public sealed partial class FiscalService
             }
             // Values come from ResolveServiceTotals. A mismatch with the local sums is only
             // logged.
-            serviceTotals = ResolveServiceTotals(totals, cashInTotals.Item1, cashOutTotals.Item1);
-            if (serviceTotals.Item1 != cashInTotals.Item1 || serviceTotals.Item2 != cashOutTotals.Item1)
+            serviceTotals = ResolveServiceTotals(totals, cashInTotals.CashSum, cashOutTotals.CashSum);
+            if (serviceTotals.ServiceInput != cashInTotals.CashSum || serviceTotals.ServiceOutput != cashOutTotals.CashSum)
             {
-                _logger.LogWarning("Local cash service totals differ from DPS shift totals. FN={FiscalNumber} LocalInput={LocalInput} DpsInput={DpsInput} LocalOutput={LocalOutput} DpsOutput={DpsOutput}", new object[5] { registrar.FiscalNumber, cashInTotals.Item1, serviceTotals.Item1, cashOutTotals.Item1, serviceTotals.Item2 });
+                _logger.LogWarning("Local cash service totals differ from DPS shift totals. FN={FiscalNumber} LocalInput={LocalInput} DpsInput={DpsInput} LocalOutput={LocalOutput} DpsOutput={DpsOutput}", registrar.FiscalNumber, cashInTotals.CashSum, serviceTotals.ServiceInput, cashOutTotals.CashSum, serviceTotals.ServiceOutput);
             }
             reportTotals = ReadTotals(totals);
             // Offline with no DPS totals, the Z-report totals are rebuilt from the local documents
@@ -364,9 +363,9 @@ public sealed partial class FiscalService
                 {
                     reportTotals = DpsFiscalProtocol.AggregateLocalZTotals(_store.GetShiftClosureDocuments(registrar.Id, openingTime, closedAt).Select((BrilelorShiftFiscalDocument document) => (document.DocumentType, document.Payload)).ToArray());
                 }
-                catch (InvalidDataException ex5)
+                catch (InvalidDataException exception)
                 {
-                    _logger.LogWarning(ex5, "Offline Z-report totals cannot be rebuilt from local receipts. FN={FiscalNumber}", new object[1] { registrar.FiscalNumber });
+                    _logger.LogWarning(exception, "Offline Z-report totals cannot be rebuilt from local receipts. FN={FiscalNumber}", registrar.FiscalNumber);
                     throw new FiscalRequestException(409, "Не вдалося підрахувати продажі зміни для офлайн-Z-звіту. Зміну не закрито; закрийте її після відновлення зв'язку з ДПС.");
                 }
             }
@@ -376,11 +375,11 @@ public sealed partial class FiscalService
                 Cash = reportTotals.Cash ?? new ZCashTotals(0m, 0)
             };
             // The Z-report is sent before the close-shift document.
-            string zFiscalNumber = await SendDocumentCoreAsync(registrar, "zrep", 0, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildZReport(draft, reportTotals, serviceTotals.Item1, serviceTotals.Item2), canFallBackOffline: false, cancellationToken);
+            string zFiscalNumber = await SendDocumentCoreAsync(registrar, "zrep", 0, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildZReport(draft, reportTotals, serviceTotals.ServiceInput, serviceTotals.ServiceOutput), canFallBackOffline: false, cancellationToken);
             // A failure to record the balance is only logged. The Z-report is already sent.
             if (!_store.SaveZReportCashBalance(registrar.Id, zFiscalNumber, cashBalance))
             {
-                _logger.LogWarning("Closing cash balance of the Z-report was not recorded. FN={FiscalNumber} ZReport={ZReport} Balance={Balance}", new object[3] { registrar.FiscalNumber, zFiscalNumber, cashBalance });
+                _logger.LogWarning("Closing cash balance of the Z-report was not recorded. FN={FiscalNumber} ZReport={ZReport} Balance={Balance}", registrar.FiscalNumber, zFiscalNumber, cashBalance);
             }
             registrar = Reload(registrar);
             string closeFiscalNumber = await SendDocumentCoreAsync(registrar, "close-shift", 101, null, (FiscalDocumentDraft draft) => DpsFiscalProtocol.BuildCheck(draft), canFallBackOffline: false, cancellationToken);
@@ -392,8 +391,7 @@ public sealed partial class FiscalService
 {
     _offlineSync.Request();
     }
-            long? shiftIdValue = ReadLong(state, "ShiftId");
-            string shiftId = shiftIdValue?.ToString(CultureInfo.InvariantCulture);
+            string shiftId = ReadLong(state, "ShiftId")?.ToString(CultureInfo.InvariantCulture);
             // The locally stored opening fiscal number is used only offline and only when there is
             // no ShiftId.
             string openingFiscalNumber = ReadString(state, "OpenShiftFiscalNum") ?? ((string.IsNullOrWhiteSpace(shiftId) && registrar.ManualOffline) ? _store.GetLatestShiftOpeningFiscalNumber(registrar.Id) : null);
@@ -418,7 +416,7 @@ public sealed partial class FiscalService
                 // the close number is empty.
                 return shiftId ?? ((closeFiscalNumber.Length == 0) ? zFiscalNumber : closeFiscalNumber);
             }
-            catch (InvalidDataException ex7)
+            catch (InvalidDataException exception)
             {
                 string payload = JsonSerializer.Serialize(new
                 {
@@ -427,8 +425,8 @@ public sealed partial class FiscalService
                     Totals = totals?.DeepClone(),
                     Offline = totals == null
                 });
-                _store.EnqueueOutbox(registrar.CompanyId, "shift-closure-needs-data", payload, "needs-attention", ex7.Message);
-                _logger.LogError(ex7, "Shift closed but Brilelor report data is incomplete. CompanyId={CompanyId} FN={FiscalNumber} ReportId={ReportId}", new object[3] { registrar.CompanyId, registrar.FiscalNumber, reportId });
+                _store.EnqueueOutbox(registrar.CompanyId, "shift-closure-needs-data", payload, "needs-attention", exception.Message);
+                _logger.LogError(exception, "Shift closed but Brilelor report data is incomplete. CompanyId={CompanyId} FN={FiscalNumber} ReportId={ReportId}", registrar.CompanyId, registrar.FiscalNumber, reportId);
                 return shiftId ?? ((closeFiscalNumber.Length == 0) ? zFiscalNumber : closeFiscalNumber);
             }
         }
@@ -437,14 +435,14 @@ public sealed partial class FiscalService
     private static decimal? ReadCashBalance(JsonNode totals)
     {
         // Returns null when Totals, Cash or Sum is missing.
-        JsonNode propertyIgnoreCase = GetPropertyIgnoreCase(GetPropertyIgnoreCase(totals, "Totals"), "Cash");
-        decimal? num = ReadDecimal(propertyIgnoreCase, "Sum");
+        JsonNode cash = GetPropertyIgnoreCase(GetPropertyIgnoreCase(totals, "Totals"), "Cash");
+        decimal? cashSum = ReadDecimal(cash, "Sum");
         // A null sum passes. Only a negative value is rejected.
-        if (num < 0m)
+        if (cashSum < 0m)
         {
             throw new FiscalRequestException(409, "ДПС повернув від'ємний залишок готівки. Зміну не закрито.");
         }
-        return num;
+        return cashSum;
     }
 
     private decimal CalculateLocalCashBalance(FiscalRegistrarRecord registrar, JsonNode totals, DateTimeOffset openedAt, DateTimeOffset closedAt, bool openingVerifiedByDps = false)
@@ -452,16 +450,16 @@ public sealed partial class FiscalService
         // The opening balance is created if it is missing for this opening time.
         decimal openingBalance = CalculateOpeningCashBalance(registrar.Id, openedAt);
         IReadOnlyList<BrilelorShiftFiscalDocument> shiftCashBalanceDocuments = _store.GetShiftCashBalanceDocuments(registrar.Id, openedAt, closedAt);
-        JsonNode propertyIgnoreCase = GetPropertyIgnoreCase(totals, "Totals");
-        JsonNode propertyIgnoreCase2 = GetPropertyIgnoreCase(propertyIgnoreCase, "Real");
-        JsonNode propertyIgnoreCase3 = GetPropertyIgnoreCase(propertyIgnoreCase, "Ret");
-        long? num = ReadLongIgnoreCase(propertyIgnoreCase2, "OrdersCount");
-        long? num2 = ReadLongIgnoreCase(propertyIgnoreCase3, "OrdersCount");
+        JsonNode totalsNode = GetPropertyIgnoreCase(totals, "Totals");
+        JsonNode sales = GetPropertyIgnoreCase(totalsNode, "Real");
+        JsonNode returns = GetPropertyIgnoreCase(totalsNode, "Ret");
+        long? salesCount = ReadLongIgnoreCase(sales, "OrdersCount");
+        long? returnsCount = ReadLongIgnoreCase(returns, "OrdersCount");
         // Without DPS totals, both DPS sums stay null and only local documents count.
-        decimal? dpsSalesTotal = ((totals != null) ? ReadDecimal(propertyIgnoreCase2, "Sum") : null);
+        decimal? dpsSalesTotal = ((totals != null) ? ReadDecimal(sales, "Sum") : null);
         // With totals present but no Ret section, returns count as zero.
-        decimal? dpsReturnsTotal = ((totals != null) ? ((propertyIgnoreCase3 == null) ? new decimal?(0m) : ReadDecimal(propertyIgnoreCase3, "Sum")) : null);
-        return BrilelorShiftClosureBuilder.CalculateCashBalanceFromDocuments(shiftCashBalanceDocuments, num, num2, openingVerifiedByDps, dpsSalesTotal, dpsReturnsTotal, openingBalance);
+        decimal? dpsReturnsTotal = ((totals != null) ? ((returns == null) ? 0m : ReadDecimal(returns, "Sum")) : null);
+        return BrilelorShiftClosureBuilder.CalculateCashBalanceFromDocuments(shiftCashBalanceDocuments, salesCount, returnsCount, openingVerifiedByDps, dpsSalesTotal, dpsReturnsTotal, openingBalance);
     }
 
     private decimal CalculateOpeningCashBalance(string registrarId, DateTimeOffset openedAt) => _store.GetOrCreateShiftOpeningCashBalance(registrarId, openedAt);
