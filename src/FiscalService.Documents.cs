@@ -432,7 +432,7 @@ public sealed partial class FiscalService
 
     public async Task<string?> ShiftZReportTextAsync(
         string companyId, string fiscalNumber, long shiftId,
-        CancellationToken cancellationToken, int width = 57)
+        CancellationToken cancellationToken, int width = FiscalZReportFormatter.LineWidth)
     {
         var registrar = RequireRegistrar(companyId, fiscalNumber);
         var shift = FindShiftByDpsId(registrar, shiftId);

@@ -763,8 +763,8 @@ public sealed partial class FiscalService
                 // A package holds at most 100 documents and at most 204800 bytes, counting each
                 // signed payload plus 4 bytes of framing. For example, three 70000-byte payloads
                 // make 210012 bytes, so only the first two are sent.
-                if (chunk.Count == 100 ||
-                    bytes + document.SignedPayload.Length + 4 > 204800)
+                if (chunk.Count == DpsFiscalProtocol.MaxPackageDocuments ||
+                    bytes + document.SignedPayload.Length + 4 > DpsFiscalProtocol.MaxPackageBytes)
                 {
                     break;
                 }
