@@ -64,8 +64,7 @@ public sealed partial class FiscalService
             {
                 // For cash-out the validator throws when the withdrawal exceeds the verified
                 // balance, so a withdrawal is never sent without a balance.
-                var balance = await ValidateCashWithdrawalAsync(registrar, amount, token);
-                initialBalance = balance;
+                initialBalance = await ValidateCashWithdrawalAsync(registrar, amount, token);
             };
 
         var number = await SendOperationalDocumentAsync(companyId, fiscalNumber,

@@ -227,7 +227,7 @@ public sealed partial class FiscalService
     private static JsonNode? Redact(JsonNode? node)
     {
         // The offline seed is never persisted with the state.
-        if (node is JsonObject object_) object_.Remove("OfflineSeed");
+        if (node is JsonObject state) state.Remove("OfflineSeed");
         return node;
     }
 
@@ -351,7 +351,7 @@ public sealed partial class FiscalService
                     registrar.FiscalNumber, chainStarted);
                 return;
             }
-            // Розрізняємо причину офлайну точним текстом, щоб касир бачив, що зупиняє роботу.
+            // Each offline cause gets its own exact message, so the cashier sees what stops work.
             if (_licenseGate.Evaluate(registrar).Kind == BrilelorLicenseDecisionKind.ForceOffline)
             {
                 throw new FiscalRequestException(409,

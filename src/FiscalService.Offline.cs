@@ -780,15 +780,15 @@ public sealed partial class FiscalService
                 throw new FiscalRequestException(409, "Офлайн-документ не вміщується в пакет ДПС.");
             }
 
-            // Despite its name, this takes the highest local number in the chunk, and that value
-            // is passed as the package order number.
-            var firstOrder = chunk.Max(item => item.LocalNumber);
-            var firstSerial = string.Join(",", chunk.Select(item => item.OfflineFiscalNumber ?? item.DocumentType));
+            // This takes the highest local number in the chunk, and that value is passed as the
+            // package order number.
+            var lastLocalNumber = chunk.Max(item => item.LocalNumber);
+            var description = string.Join(",", chunk.Select(item => item.OfflineFiscalNumber ?? item.DocumentType));
             var result = await PostPackageAsync(
                 registrar,
                 chunk.Select(item => item.SignedPayload).ToArray(),
-                firstOrder,
-                firstSerial,
+                lastLocalNumber,
+                description,
                 cancellationToken);
             AcknowledgePackage(registrar, chunk, result);
             // The list is reloaded after every package because acknowledging an offline-end can

@@ -568,8 +568,7 @@ public sealed partial class FiscalService
         try
         {
             var signed = SignWithTimestamp(certificateFile, content, key);
-            var exchange = await _client.PostAsync("cmd", signed, "application/octet-stream", cancellationToken);
-            return exchange;
+            return await _client.PostAsync("cmd", signed, "application/octet-stream", cancellationToken);
         }
         finally
         {
