@@ -334,26 +334,26 @@ public sealed partial class FiscalService
             {
                 _store.UpdateCompanyLegalName(ownerIdentityId, company.Id, orgName);
             }
-            var transactions = GetPropertyIgnoreCase(taxObject, "TransactionsRegistrars")?.AsArray() ?? [];
-            foreach (var transaction in transactions)
+            var registrars = GetPropertyIgnoreCase(taxObject, "TransactionsRegistrars")?.AsArray() ?? [];
+            foreach (var registrar in registrars)
             {
-                var number = ReadStringIgnoreCase(transaction, "NumFiscal");
+                var number = ReadStringIgnoreCase(registrar, "NumFiscal");
                 if (string.IsNullOrWhiteSpace(number))
                 {
                     continue;
                 }
 
-                var closed = ReadBoolIgnoreCase(transaction, "Closed");
+                var closed = ReadBoolIgnoreCase(registrar, "Closed");
                 _store.UpsertRegistrar(new FiscalRegistrarUpsert(
                     CompanyId: company.Id,
                     FiscalNumber: number,
-                    PointName: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(transaction, "Name") ?? "ПРРО",
+                    PointName: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(registrar, "Name") ?? "ПРРО",
                     PointAddress: ReadStringIgnoreCase(taxObject, "Address") ?? string.Empty,
-                    RegistrarName: ReadStringIgnoreCase(transaction, "Name") ?? number,
+                    RegistrarName: ReadStringIgnoreCase(registrar, "Name") ?? number,
                     OrganizationName: orgName ?? identity.LegalName,
                     Tin: ReadStringIgnoreCase(taxObject, "Tin") ?? identity.TaxId,
                     Ipn: ReadStringIgnoreCase(taxObject, "Ipn"),
-                    CashDeskNumber: ReadLongIgnoreCase(transaction, "NumLocal") is > 0 ? ReadLongIgnoreCase(transaction, "NumLocal")!.Value : 1,
+                    CashDeskNumber: ReadLongIgnoreCase(registrar, "NumLocal") is > 0 ? ReadLongIgnoreCase(registrar, "NumLocal")!.Value : 1,
                     Closed: closed,
                     IsActive: !closed));
             }
@@ -361,10 +361,10 @@ public sealed partial class FiscalService
 
         // The raw exchange is saved on whichever register the store selects for the company, not
         // on every register that was upserted.
-        var registrar = _store.GetRegistrar(ownerIdentityId, company.Id);
-        if (registrar is not null)
+        var selected = _store.GetRegistrar(ownerIdentityId, company.Id);
+        if (selected is not null)
         {
-            _store.SaveRegistrarExchange(registrar.Id, null, result.ToJsonString());
+            _store.SaveRegistrarExchange(selected.Id, null, result.ToJsonString());
         }
         return result;
     }
@@ -434,10 +434,10 @@ public sealed partial class FiscalService
             {
                 _store.UpdateCompanyLegalName(ownerIdentityId, company.Id, orgName);
             }
-            var transactions = GetPropertyIgnoreCase(taxObject, "TransactionsRegistrars")?.AsArray() ?? [];
-            foreach (var transaction in transactions)
+            var registrars = GetPropertyIgnoreCase(taxObject, "TransactionsRegistrars")?.AsArray() ?? [];
+            foreach (var registrar in registrars)
             {
-                var number = ReadStringIgnoreCase(transaction, "NumFiscal");
+                var number = ReadStringIgnoreCase(registrar, "NumFiscal");
                 if (string.IsNullOrWhiteSpace(number))
                 {
                     // Entries with no fiscal number are counted as skipped and never stored.
@@ -445,7 +445,7 @@ public sealed partial class FiscalService
                     continue;
                 }
 
-                var isClosed = ReadBoolIgnoreCase(transaction, "Closed");
+                var isClosed = ReadBoolIgnoreCase(registrar, "Closed");
                 if (isClosed)
                 {
                     // The counts are per distinct number, so a number listed twice counts once. A
@@ -463,13 +463,13 @@ public sealed partial class FiscalService
                 _store.UpsertRegistrar(new FiscalRegistrarUpsert(
                     CompanyId: company.Id,
                     FiscalNumber: number,
-                    PointName: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(transaction, "Name") ?? "ПРРО",
+                    PointName: ReadStringIgnoreCase(taxObject, "Name") ?? ReadStringIgnoreCase(registrar, "Name") ?? "ПРРО",
                     PointAddress: ReadStringIgnoreCase(taxObject, "Address") ?? string.Empty,
-                    RegistrarName: ReadStringIgnoreCase(transaction, "Name") ?? number,
+                    RegistrarName: ReadStringIgnoreCase(registrar, "Name") ?? number,
                     OrganizationName: orgName ?? company.LegalName,
                     Tin: ReadStringIgnoreCase(taxObject, "Tin") ?? company.TaxId,
                     Ipn: ReadStringIgnoreCase(taxObject, "Ipn"),
-                    CashDeskNumber: ReadLongIgnoreCase(transaction, "NumLocal") is > 0 ? ReadLongIgnoreCase(transaction, "NumLocal")!.Value : 1,
+                    CashDeskNumber: ReadLongIgnoreCase(registrar, "NumLocal") is > 0 ? ReadLongIgnoreCase(registrar, "NumLocal")!.Value : 1,
                     Closed: isClosed,
                     IsActive: !isClosed));
             }
