@@ -1,8 +1,8 @@
 namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>
-/// Документ, хранящийся в файле реестра КСА по расширенному контракту:
-/// тип документа, fiscalnumber, дата и т.д.
+/// A document stored in the register file of a КСА under the extended contract: document type,
+/// fiscal number, date and so on.
 /// </summary>
 public sealed record LegacyRegisterDocument(
     string DocumentType,

@@ -1,7 +1,7 @@
 namespace Brilelor.Windows.Infrastructure;
 
 /// <summary>Extracted UAPKI private key reference and certificate.</summary>
-/// <param name="TaxId">UkrTaxpayerNumberFormal subject value, normalized to a 10-digit ЄДРПОУ.</param>
+/// <param name="TaxId">Tax number of the key: the 10-digit ДРФО number, or the 8-digit ЄДРПОУ of an organisation.</param>
 /// <param name="LegalName">Legal entity name from the subject, if UAPKI returned it.</param>
 /// <param name="CertificateSerialNumber">Certificate serial number rendered as uppercase hex.</param>
 /// <param name="CertificateExpiresAt">UTC expiry in ISO-8601 (<c>o</c>) format, when returned.</param>
@@ -21,7 +21,7 @@ public sealed record UapkiCompanyIdentity(
     string? IssuerCommonName = null,
     string? HolderName = null)
 {
-    /// <summary>ЄДРПОУ component of a legal-entity certificate (characters 19-28), when present.</summary>
+    /// <summary>ЄДРПОУ of the certificate's organisation (8 or 10 digits), when present.</summary>
     public string? OrganizationTaxId { get; init; }
 }
 
