@@ -64,8 +64,7 @@ public sealed partial class FiscalService
             {
                 // For cash-out the validator throws when the withdrawal exceeds the verified
                 // balance, so a withdrawal is never sent without a balance.
-                var balance = await ValidateCashWithdrawalAsync(registrar, amount, token);
-                initialBalance = balance;
+                initialBalance = await ValidateCashWithdrawalAsync(registrar, amount, token);
             };
 
         var number = await SendOperationalDocumentAsync(companyId, fiscalNumber,
@@ -432,7 +431,7 @@ public sealed partial class FiscalService
 
     public async Task<string?> ShiftZReportTextAsync(
         string companyId, string fiscalNumber, long shiftId,
-        CancellationToken cancellationToken, int width = 57)
+        CancellationToken cancellationToken, int width = FiscalZReportFormatter.LineWidth)
     {
         var registrar = RequireRegistrar(companyId, fiscalNumber);
         var shift = FindShiftByDpsId(registrar, shiftId);

@@ -763,8 +763,8 @@ public sealed partial class FiscalService
                 // A package holds at most 100 documents and at most 204800 bytes, counting each
                 // signed payload plus 4 bytes of framing. For example, three 70000-byte payloads
                 // make 210012 bytes, so only the first two are sent.
-                if (chunk.Count == 100 ||
-                    bytes + document.SignedPayload.Length + 4 > 204800)
+                if (chunk.Count == DpsFiscalProtocol.MaxPackageDocuments ||
+                    bytes + document.SignedPayload.Length + 4 > DpsFiscalProtocol.MaxPackageBytes)
                 {
                     break;
                 }
@@ -780,15 +780,15 @@ public sealed partial class FiscalService
                 throw new FiscalRequestException(409, "Офлайн-документ не вміщується в пакет ДПС.");
             }
 
-            // Despite its name, this takes the highest local number in the chunk, and that value
-            // is passed as the package order number.
-            var firstOrder = chunk.Max(item => item.LocalNumber);
-            var firstSerial = string.Join(",", chunk.Select(item => item.OfflineFiscalNumber ?? item.DocumentType));
+            // This takes the highest local number in the chunk, and that value is passed as the
+            // package order number.
+            var lastLocalNumber = chunk.Max(item => item.LocalNumber);
+            var description = string.Join(",", chunk.Select(item => item.OfflineFiscalNumber ?? item.DocumentType));
             var result = await PostPackageAsync(
                 registrar,
                 chunk.Select(item => item.SignedPayload).ToArray(),
-                firstOrder,
-                firstSerial,
+                lastLocalNumber,
+                description,
                 cancellationToken);
             AcknowledgePackage(registrar, chunk, result);
             // The list is reloaded after every package because acknowledging an offline-end can
