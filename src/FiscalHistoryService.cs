@@ -607,7 +607,7 @@ public sealed class FiscalHistoryService
     /// </summary>
     private FiscalRegistrarRecord RequireOpenRegister(string companyId, string fiscalNumber)
     {
-        var registrar = _fiscal.Describe(companyId, fiscalNumber)
+        var registrar = _fiscal.FindRegistrar(companyId, fiscalNumber)
                         ?? throw new FiscalRequestException(404, "ФН не належить компанії.");
         if (registrar.Closed)
         {

@@ -375,7 +375,7 @@ public sealed class FiscalLegacyApi
 
     IResult Info(HttpContext context)
     {
-        var registrar = fiscal.Describe(Company(context), FiscalNumber(context));
+        var registrar = fiscal.FindRegistrar(Company(context), FiscalNumber(context));
         if (registrar is null) return Results.Problem(statusCode: 409, detail: "ПРРО ще не отримано з ДПС.");
         // NumberStyles.None accepts only plain digits, so signs, spaces and separators in a stored
         // fiscal number are reported as a 409.
@@ -418,7 +418,7 @@ public sealed class FiscalLegacyApi
 
     IResult ReceiptHeader(HttpContext context)
     {
-        var registrar = fiscal.Describe(Company(context), FiscalNumber(context));
+        var registrar = fiscal.FindRegistrar(Company(context), FiscalNumber(context));
         if (registrar is null) return Results.Problem(statusCode: 409, detail: "ПРРО ще не отримано з ДПС.");
         return Results.Json(BuildReceiptHeader(registrar));
     }
@@ -482,7 +482,7 @@ public sealed class FiscalLegacyApi
         var fiscalNumber = FiscalNumber(context);
         var state = await fiscal.GetStateAsync(companyId, fiscalNumber, cancellationToken);
         if (state is null) return Results.NoContent();
-        var registrar = fiscal.Describe(companyId, fiscalNumber) ?? throw new FiscalRequestException(409, "ПРРО не знайдено після отримання його стану.");
+        var registrar = fiscal.FindRegistrar(companyId, fiscalNumber) ?? throw new FiscalRequestException(409, "ПРРО не знайдено після отримання його стану.");
         if (useConverters)
         {
             var shiftOpened = ReadInfoLong(state, "ShiftState") == 1;
@@ -688,7 +688,7 @@ public sealed class FiscalLegacyApi
         // The time is taken after opening, so the two-day history window below includes the new
         // shift.
         var requestedAt = DateTimeOffset.UtcNow;
-        var openedRegistrar = fiscal.Describe(companyId, fiscalNumber);
+        var openedRegistrar = fiscal.FindRegistrar(companyId, fiscalNumber);
         if (openedRegistrar?.ManualOffline == true)
         {
             // Offline shifts do not immediately create a DPS history shift. Return the locally open marker
@@ -707,7 +707,7 @@ public sealed class FiscalLegacyApi
             logger.LogWarning(ex, "Shift opened, but DPS became unavailable before its shiftId was read. FN={FiscalNumber}", fiscalNumber);
             // When DPS becomes unreachable after opening, the locally saved state id is returned,
             // or "0" when none is recorded, because the shift is already open.
-            return Text(ResolveOfflineOpenShiftId(fiscal.Describe(companyId, fiscalNumber)?.StateJson));
+            return Text(ResolveOfflineOpenShiftId(fiscal.FindRegistrar(companyId, fiscalNumber)?.StateJson));
         }
         catch (Exception ex) when (ex is DpsRejectedException or InvalidDataException or JsonException)
         {
@@ -850,7 +850,7 @@ public sealed class FiscalLegacyApi
         var fiscalNumber = FiscalNumber(context, body);
         var xReport = await fiscal.CurrentShiftTotalsAsync(companyId, fiscalNumber, cancellationToken);
         if (xReport is null) return Results.NoContent();
-        var registrar = fiscal.Describe(companyId, fiscalNumber) ?? throw new FiscalRequestException(409, "ПРРО не знайдено для формування X-звіту.");
+        var registrar = fiscal.FindRegistrar(companyId, fiscalNumber) ?? throw new FiscalRequestException(409, "ПРРО не знайдено для формування X-звіту.");
         var state = string.IsNullOrWhiteSpace(registrar.StateJson) ? null : JsonNode.Parse(registrar.StateJson);
         var reportContext = fiscal.CurrentShiftReportContext(companyId, fiscalNumber, xReport, state);
         var report = FiscalZReportFormatter.RenderX(xReport, registrar, state, DpsFiscalProtocol.UkrainianNow(), reportContext.OpeningCashBalance,
@@ -944,7 +944,7 @@ public sealed class FiscalLegacyApi
     IResult StoredState(HttpContext context)
     {
         // Describe gets a null fiscal number, so the register comes from the company alone.
-        var state = fiscal.Describe(Company(context), null)?.StateJson;
+        var state = fiscal.FindRegistrar(Company(context), null)?.StateJson;
         return string.IsNullOrWhiteSpace(state) ? Results.NoContent() : Results.Text(state, "application/json");
     }
 
@@ -957,7 +957,7 @@ public sealed class FiscalLegacyApi
 
     IResult OfflineSessions(HttpContext context)
     {
-        var registrar = fiscal.Describe(Company(context), null);
+        var registrar = fiscal.FindRegistrar(Company(context), null);
         // At most one session is reported, the current or last recorded one; without a session id
         // an empty array is returned.
         return registrar?.OfflineSessionId is null

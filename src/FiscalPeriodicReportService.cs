@@ -29,7 +29,7 @@ public sealed class FiscalPeriodicReportService
             throw new FiscalRequestException(400, "Період має бути коректним і не перевищувати 12 місяців.");
         }
 
-        var registrar = _fiscalService.Describe(companyId, fiscalNumber)
+        var registrar = _fiscalService.FindRegistrar(companyId, fiscalNumber)
                         ?? throw new FiscalRequestException(404, "ФН не належить компанії.");
         var documents = _store.ListRegisterDocumentContents(
             _fiscalService.OwnerId,

@@ -249,13 +249,13 @@ public sealed partial class FiscalService
     }
 
     private FiscalRegistrarRecord RequireRegistrar(string? companyId, string? fiscalNumber)
-        => Describe(companyId, fiscalNumber)
+        => FindRegistrar(companyId, fiscalNumber)
             ?? throw new FiscalRequestException(409, "Немає зареєстрованого ПРРО. Спочатку викличте отримання господарських одиниць з КЕП.");
 
     /// <summary>
     /// The registrar for the caller, or null when none is stored.
     /// </summary>
-    public FiscalRegistrarRecord? Describe(string? companyId, string? fiscalNumber)
+    public FiscalRegistrarRecord? FindRegistrar(string? companyId, string? fiscalNumber)
     {
         var login = _cashierContext.Current;
         // A logged-in cashier may not ask for another company or fiscal number. Null arguments

@@ -229,7 +229,7 @@ public sealed partial class FiscalService
                 registrar.Id,
                 offlineSessionId: result.OfflineSessionId,
                 offlineSeed: result.OfflineSeed,
-                nextOfflineLocalNumber: 1);
+                nextOfflineSequence: 1);
         }
 
         _nextSyncAttempt.TryRemove(registrar.Id, out _);
@@ -582,7 +582,7 @@ public sealed partial class FiscalService
                 registrar.Id,
                 offlineSessionId: result.OfflineSessionId,
                 offlineSeed: result.OfflineSeed,
-                nextOfflineLocalNumber: 1);
+                nextOfflineSequence: 1);
         }
         _store.SetManualOffline(registrar.Id, false);
         _logger.LogWarning(
@@ -816,7 +816,7 @@ public sealed partial class FiscalService
                 registrar.Id,
                 offlineSessionId: result.OfflineSessionId,
                 offlineSeed: result.OfflineSeed,
-                nextOfflineLocalNumber: 1);
+                nextOfflineSequence: 1);
         }
     }
 

@@ -245,7 +245,7 @@ public sealed partial class LocalDataStore
         string? stateJson = null,
         string? objectsJson = null,
         long? nextLocalNum = null,
-        long? nextOfflineLocalNumber = null,
+        long? nextOfflineSequence = null,
         string? offlineSessionId = null,
         string? offlineSeed = null,
         bool? testing = null)
@@ -268,7 +268,7 @@ public sealed partial class LocalDataStore
         command.Parameters.AddWithValue("$state_json", (object?)stateJson ?? DBNull.Value);
         command.Parameters.AddWithValue("$objects_json", (object?)objectsJson ?? DBNull.Value);
         command.Parameters.AddWithValue("$next_local_num", (object?)nextLocalNum ?? DBNull.Value);
-        command.Parameters.AddWithValue("$offline_sequence", (object?)nextOfflineLocalNumber ?? DBNull.Value);
+        command.Parameters.AddWithValue("$offline_sequence", (object?)nextOfflineSequence ?? DBNull.Value);
         command.Parameters.AddWithValue("$session_id", (object?)offlineSessionId ?? DBNull.Value);
         command.Parameters.AddWithValue("$seed", (object?)offlineSeed ?? DBNull.Value);
         // A nullable bool needs an explicit 1 or 0 here, because SQLite has no boolean type.

@@ -141,7 +141,7 @@ internal static class OperatorWorkspace
             var totals = await fiscal.CurrentShiftTotalsAsync(companyId, cashier.FiscalNumber, cancellationToken);
             if (totals is null)
                 return Results.Problem(statusCode: StatusCodes.Status409Conflict, title: "ДПС не повернула підсумки для X-звіту.");
-            var registrar = fiscal.Describe(companyId, cashier.FiscalNumber) ?? throw new FiscalRequestException(StatusCodes.Status404NotFound, "ПРРО касира не знайдено.");
+            var registrar = fiscal.FindRegistrar(companyId, cashier.FiscalNumber) ?? throw new FiscalRequestException(StatusCodes.Status404NotFound, "ПРРО касира не знайдено.");
             var reportContext = fiscal.CurrentShiftReportContext(companyId, cashier.FiscalNumber, totals, state);
             var text = FiscalZReportFormatter.RenderX(
                 totals, registrar, state, DpsFiscalProtocol.UkrainianNow(),

@@ -92,7 +92,7 @@ public sealed class DataStoreTests : IDisposable
         Assert.Null(_store.GetRegistrar(OtherOwner, _company.Id, FiscalNumber));
         Assert.Equal(("Каса 1", "key-a.pfx", (string?)null, true), (_registrar.PointName, _registrar.CertificateFileName, (string?)_registrar.Ipn, _registrar.IsActive));
 
-        _store.SaveRegistrarExchange(_registrar.Id, stateJson: """{"ShiftState":1}""", offlineSessionId: "S1", offlineSeed: "seed", nextOfflineLocalNumber: 7);
+        _store.SaveRegistrarExchange(_registrar.Id, stateJson: """{"ShiftState":1}""", offlineSessionId: "S1", offlineSeed: "seed", nextOfflineSequence: 7);
         _store.SetManualOffline(_registrar.Id, false);
         var saved = _store.GetRegistrarById(_registrar.Id)!;
         Assert.Equal(("S1", "seed", 7L, false), (saved.OfflineSessionId, saved.OfflineSeed, saved.OfflineSequence, saved.ManualOffline));

@@ -95,7 +95,7 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
             var offlineNumber = await fiscal.ReceiptAsync(companyId, "4000000002", Sale(), 0, ct);
 
             Assert.Matches(@"^\d+\.\d+\.\d+$", offlineNumber);
-            Assert.True(fiscal.Describe(companyId, "4000000002")!.ManualOffline);
+            Assert.True(fiscal.FindRegistrar(companyId, "4000000002")!.ManualOffline);
             Assert.Equal(2, fiscal.CountLocalDocuments(companyId, "4000000002", onlyNotUploaded: true));
         }
 
