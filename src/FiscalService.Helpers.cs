@@ -39,11 +39,11 @@ public sealed partial class FiscalService
             var signed = _signer.SignAttached(content, key, qualifiedTimestamp: true);
             // Any successful timestamped signature clears the remembered outage for this
             // certificate, so the next document signs normally.
-            if (_knedpUnreachableAt.TryRemove(certificateFile, out var recoveredAt))
+            if (_knedpUnreachableAt.TryRemove(certificateFile, out var unreachableSince))
             {
                 _logger.LogInformation(
                     "KNEDP reachable again; online signing restored. UnreachableSince={FailedAt:O} Certificate={CertificateFile}",
-                    recoveredAt, certificateFile);
+                    unreachableSince, certificateFile);
             }
             return signed;
         }
@@ -233,14 +233,14 @@ public sealed partial class FiscalService
 
     private void SaveCopy(
         FiscalRegistrarRecord registrar, string documentType, byte[] xml, byte[] signed,
-        FiscalDocumentDraft draft, string? fiscalNumber, string status, bool participates = false)
+        FiscalDocumentDraft draft, string? fiscalNumber, string status, bool participatesInHash = false)
     {
         _store.SaveFiscalDocument(new FiscalDocumentInsert(
             Guid.NewGuid().ToString("N"), registrar.CompanyId, registrar.Id, null, documentType, xml,
             DpsFiscalProtocol.Sha256Hex(signed), draft.PreviousDocumentHash, status, fiscalNumber,
             DateTimeOffset.UtcNow.ToString("O"),
             status == "acknowledged" ? DateTimeOffset.UtcNow.ToString("O") : null,
-            draft.OrderNumber, null, draft.OfflineFiscalNumber, signed, participates,
+            draft.OrderNumber, null, draft.OfflineFiscalNumber, signed, participatesInHash,
             documentType == "zrep" ? "ZRep" : "Check",
             draft.DocType.ToString(CultureInfo.InvariantCulture),
             draft.DocSubType?.ToString(CultureInfo.InvariantCulture),

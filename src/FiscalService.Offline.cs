@@ -436,7 +436,7 @@ public sealed partial class FiscalService
             {
                 var ticket = await PostDocumentAsync(signed, cancellationToken);
                 RememberTicket(registrar, ticket, localNumber.Value + 1);
-                SaveCopy(registrar, documentType, xml, signed, draft, ticket.OrderTaxNum, "acknowledged", participates: true);
+                SaveCopy(registrar, documentType, xml, signed, draft, ticket.OrderTaxNum, "acknowledged", participatesInHash: true);
                 if (allowCachedState)
                 {
                     StoreCachedState(registrar.Id, CachedStateGeneration(registrar.Id), localNumber.Value + 1, Stopwatch.GetTimestamp());
@@ -469,14 +469,14 @@ public sealed partial class FiscalService
                     if (found is { Registered: true, FiscalNumber: { } registeredNumber })
                     {
                         _store.SaveRegistrarExchange(registrar.Id, null, null, localNumber.Value + 1, null, null, null, null);
-                        SaveCopy(registrar, documentType, xml, signed, draft, registeredNumber, "acknowledged", participates: true);
+                        SaveCopy(registrar, documentType, xml, signed, draft, registeredNumber, "acknowledged", participatesInHash: true);
                         return registeredNumber;
                     }
 
                     if (found?.Registered != false)
                     {
                         // Resolved later by ResolveUncertainDocumentsAsync; the next document takes the next number.
-                        SaveCopy(registrar, documentType, xml, signed, draft, null, "uncertain", participates: true);
+                        SaveCopy(registrar, documentType, xml, signed, draft, null, "uncertain", participatesInHash: true);
                         _store.SaveRegistrarExchange(registrar.Id, null, null, localNumber.Value + 1, null, null, null, null);
                         registrar = Reload(registrar);
                     }
@@ -635,7 +635,7 @@ public sealed partial class FiscalService
 
         try
         {
-            // Offline-begin and offline-end are kept out of reports. If saving fails, the
+            // Offline-begin and offline-end are kept out of the hash chain. If saving fails, the
             // allocated numbers are returned.
             SaveCopy(
                 registrar,
@@ -645,7 +645,7 @@ public sealed partial class FiscalService
                 prepared.Draft,
                 prepared.FiscalNumber,
                 "pending",
-                participates: documentType != "offline-begin" &&
+                participatesInHash: documentType != "offline-begin" &&
                                 documentType != "offline-end");
         }
         catch
