@@ -125,11 +125,11 @@ public sealed partial class FiscalService
         string previousHash)
     {
         // The current number must split on '.' into exactly three parts, with an integer in the
-        // middle part. For a number of the form "A.7.B", the session is 7. The method throws if
+        // middle part. For a number of the form "A.7.B", the offline sequence is 7. The method throws if
         // the number has another shape or the head fields are missing. Callers must not pass null.
         var parts = currentFiscalNumber!.Split('.');
         if (parts.Length != 3
-            || !long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var session)
+            || !long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var offlineSequence)
             || !long.TryParse(DpsFiscalProtocol.ReadHeadValue(xml, "ORDERNUM"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var localNumber)
             || DpsFiscalProtocol.ReadHeadValue(xml, "ORDERDATE") is not { } date
             || DpsFiscalProtocol.ReadHeadValue(xml, "ORDERTIME") is not { } time)
@@ -148,7 +148,7 @@ public sealed partial class FiscalService
             previousHash);
         return DpsFiscalProtocol.OfflineFiscalNumber(
             registrar.OfflineSessionId!,
-            session,
+            offlineSequence,
             DpsFiscalProtocol.OfflineControlNumber(hashSource));
     }
 
@@ -199,15 +199,15 @@ public sealed partial class FiscalService
             // The queue is empty, so the session end was accepted but its
             // response was lost. Complete the local session instead of starting
             // another one.
-            if (_unconfirmedOfflineEnd.TryRemove(registrar.Id, out var endedSession))
+            if (_unconfirmedOfflineEnd.TryRemove(registrar.Id, out var offlineEnd))
             {
                 SaveCopy(
                     registrar,
                     "offline-end",
-                    endedSession.Xml,
-                    endedSession.Signed,
-                    endedSession.Draft,
-                    endedSession.FiscalNumber,
+                    offlineEnd.Xml,
+                    offlineEnd.Signed,
+                    offlineEnd.Draft,
+                    offlineEnd.FiscalNumber,
                     "acknowledged",
                     false);
             }
