@@ -77,8 +77,8 @@ public static class FiscalCheckFormatter
             var formalPaymentIsCash = docSubType is 2 or 4 && rows.Length == 0
                 && Rows(Child(root, "CHECKPAY")).All(row =>
                 {
-                    var type = FirstValue(row, "PAYFORMCD");
-                    return type is null or "0";
+                    var code = FirstValue(row, "PAYFORMCD");
+                    return code is null or "0";
                 });
             if (!formalPaymentIsCash)
                 AppendPayments(footer, Child(root, "CHECKPAY"), width);
