@@ -1006,12 +1006,12 @@ public static class DpsFiscalProtocol
             .Remove();
         // The new sections are written through the same writer code as a fresh report, then moved
         // in right after the head, so their content matches BuildZReport output.
-        var updated = BuildDocument("ZREP", "zrep01.xsd", writer =>
+        var template = BuildDocument("ZREP", "zrep01.xsd", writer =>
         {
             WriteZPay(writer, "ZREPREALIZ", totals.Sales);
             WriteZPay(writer, "ZREPRETURN", totals.Returns);
         });
-        if (TryReadXml(updated, out var templateDocument) && templateDocument.Root is not null)
+        if (TryReadXml(template, out var templateDocument) && templateDocument.Root is not null)
             head.AddAfterSelf(templateDocument.Root.Elements().ToArray());
         return SaveXml(document);
     }
