@@ -55,7 +55,7 @@ SELECT d.id, d.document_type, COALESCE(d.doc_class, ''), d.fiscal_number, d.offl
         command.Parameters.AddWithValue("$to", Utc(to));
     }
 
-    private static object Blank(string? value) => string.IsNullOrWhiteSpace(value) ? DBNull.Value : value;
+    private static object NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? DBNull.Value : value;
 
     private static HistoryShiftRecord ReadHistoryShift(SqliteDataReader reader) => new(
         reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3), reader.GetString(4),
@@ -132,7 +132,7 @@ ORDER BY s.opened_at_utc DESC, s.id DESC
 LIMIT $limit;
 """;
         AddHistoryScope(command, ownerIdentityId, companyId, fiscalNumber, from, to);
-        command.Parameters.AddWithValue("$prefix", Blank(fiscalNumberPrefix));
+        command.Parameters.AddWithValue("$prefix", NullIfBlank(fiscalNumberPrefix));
         command.Parameters.AddWithValue("$after_date", Utc(afterDate));
         command.Parameters.AddWithValue("$after_id", (object?)afterId ?? DBNull.Value);
         return ReadHistoryPage(command, take, ReadHistoryShift, "SELECT COUNT(*) FROM shifts s " + scope + HistoryShiftFilter + ";", includeCount);
@@ -157,7 +157,7 @@ ORDER BY d.doc_date_utc DESC, d.id DESC
 LIMIT $take OFFSET $skip;
 """;
         AddHistoryScope(command, ownerIdentityId, companyId, fiscalNumber, from, to);
-        command.Parameters.AddWithValue("$kind", Blank(kind));
+        command.Parameters.AddWithValue("$kind", NullIfBlank(kind));
         command.Parameters.AddWithValue("$type", DBNull.Value);
         command.Parameters.AddWithValue("$prefix", DBNull.Value);
         command.Parameters.AddWithValue("$take", take);
@@ -192,9 +192,9 @@ ORDER BY d.doc_date_utc DESC, d.id DESC
 LIMIT $limit;
 """;
         AddHistoryScope(command, ownerIdentityId, companyId, fiscalNumber, from, to);
-        command.Parameters.AddWithValue("$kind", Blank(kind));
-        command.Parameters.AddWithValue("$type", Blank(documentType));
-        command.Parameters.AddWithValue("$prefix", Blank(fiscalNumberPrefix));
+        command.Parameters.AddWithValue("$kind", NullIfBlank(kind));
+        command.Parameters.AddWithValue("$type", NullIfBlank(documentType));
+        command.Parameters.AddWithValue("$prefix", NullIfBlank(fiscalNumberPrefix));
         command.Parameters.AddWithValue("$after_date", Utc(afterDate));
         command.Parameters.AddWithValue("$after_id", (object?)afterId ?? DBNull.Value);
         return ReadHistoryPage(command, take, ReadHistoryDocument, "SELECT COUNT(*) " + scope + HistoryDocumentFilter + ";", includeCount);
@@ -339,7 +339,7 @@ LIMIT $take OFFSET $skip;
 """;
         AddHistoryScope(command, ownerIdentityId, companyId, fiscalNumber, from, to);
         command.Parameters.AddWithValue("$types", documentTypes is null ? DBNull.Value : JsonSerializer.Serialize(documentTypes));
-        command.Parameters.AddWithValue("$part", Blank(fiscalNumberPart));
+        command.Parameters.AddWithValue("$part", NullIfBlank(fiscalNumberPart));
         command.Parameters.AddWithValue("$only_fiscal", onlyFiscalDocuments ? 1 : 0);
         command.Parameters.AddWithValue("$take", take);
         command.Parameters.AddWithValue("$skip", skip);
