@@ -7,12 +7,12 @@ namespace Brilelor.Windows.Infrastructure;
 public sealed record MariaBridgeProxyResult(int StatusCode, string Body)
 {
     public static MariaBridgeProxyResult NotInstalled { get; } = new(
-        StatusCode: 404,
+        StatusCode: StatusCodes.Status404NotFound,
         Body: """{"error":"Міст МАРІЯ не встановлено.","code":"MARIA_BRIDGE_NOT_INSTALLED"}"""
     );
 
     public static MariaBridgeProxyResult Unavailable { get; } = new(
-        StatusCode: 502,
+        StatusCode: StatusCodes.Status502BadGateway,
         Body: """{"error":"Не вдалося зв’язатися із сервісом МАРІЯ. Перевірте, що служба запущена.","code":"MARIA_BRIDGE_UNAVAILABLE"}"""
     );
 }

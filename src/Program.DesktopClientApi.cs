@@ -79,7 +79,7 @@ public partial class Program {
             // success and returns its name.
             endpoints.MapDelete("/api/companies/{companyId}/certificates/{certificateId}", (string companyId, string certificateId, HttpContext context, LocalDataStore store, EncryptedCertificateStore certificateStore, ILoggerFactory loggerFactory) => {
                 if (!LocalRequestOriginValidator.IsAllowed(context.Request, port))
-                    return Results.Problem(statusCode: 403, title: "Видалення КЕП дозволено лише з локальної сторінки Brilelor.");
+                    return Results.Problem(statusCode: StatusCodes.Status403Forbidden, title: "Видалення КЕП дозволено лише з локальної сторінки Brilelor.");
                 var result = store.DeleteCompanyCertificate(localOwnerIdentityId(), companyId, certificateId);
                 switch (result.Status) {
                     case CertificateDeletionStatus.NotFound:

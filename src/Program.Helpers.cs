@@ -26,11 +26,11 @@ public partial class Program
         }
         catch (HttpRequestException)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: 503);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: StatusCodes.Status503ServiceUnavailable);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: 503);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -49,7 +49,7 @@ public partial class Program
             // The clock is checked locally before the cookie is set.
             if (AuthClockSkewDetector.IsClockSkewed(DateTimeOffset.UtcNow, response.Headers.Date))
             {
-                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Можлива розбіжність системного часу. Перевірте, що на комп’ютері ввімкнено автоматичне встановлення часу та синхронізацію, а потім спробуйте увійти ще раз.", code = "AUTH_CLOCK_SKEW" }, statusCode: 409);
+                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Можлива розбіжність системного часу. Перевірте, що на комп’ютері ввімкнено автоматичне встановлення часу та синхронізацію, а потім спробуйте увійти ще раз.", code = "AUTH_CLOCK_SKEW" }, statusCode: StatusCodes.Status409Conflict);
             }
             using var document = JsonDocument.Parse(content);
             var root = document.RootElement;
@@ -62,7 +62,7 @@ public partial class Program
                 !root.TryGetProperty("user", out var user) || user.ValueKind != JsonValueKind.Object ||
                 !user.TryGetProperty("id", out var id) || id.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(id.GetString()))
             {
-                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректні дані сеансу.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
+                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректні дані сеансу.", code = "INVALID_AUTH_RESPONSE" }, statusCode: StatusCodes.Status502BadGateway);
             }
 
             // The service reply may lack an email address; the local session then keeps the address
@@ -70,7 +70,7 @@ public partial class Program
             var email = user.TryGetProperty("email", out var emailProperty) && emailProperty.ValueKind == JsonValueKind.String && IsValidEmail(emailProperty.GetString()) ? emailProperty.GetString()! : login.Email;
             if (!IsValidEmail(email))
             {
-                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректну адресу електронної пошти.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
+                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректну адресу електронної пошти.", code = "INVALID_AUTH_RESPONSE" }, statusCode: StatusCodes.Status502BadGateway);
             }
             // The address is trimmed and lowercased only after validation, so the stored session
             // always holds one normal form.
@@ -107,23 +107,23 @@ public partial class Program
         }
         catch (HttpRequestException)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: 503);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: StatusCodes.Status503ServiceUnavailable);
         }
         catch (OperationCanceledException) when (!context.RequestAborted.IsCancellationRequested)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: 503);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів тимчасово недоступний. Спробуйте пізніше.", code = "AUTH_SERVICE_UNAVAILABLE" }, statusCode: StatusCodes.Status503ServiceUnavailable);
         }
         catch (JsonException)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректну відповідь під час входу.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректну відповідь під час входу.", code = "INVALID_AUTH_RESPONSE" }, statusCode: StatusCodes.Status502BadGateway);
         }
         catch (ArgumentOutOfRangeException)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Не вдалося перевірити строк дії сеансу. Можлива розбіжність системного часу: перевірте автоматичне встановлення часу та синхронізацію на комп’ютері.", code = "AUTH_CLOCK_SKEW" }, statusCode: 409);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Не вдалося перевірити строк дії сеансу. Можлива розбіжність системного часу: перевірте автоматичне встановлення часу та синхронізацію на комп’ютері.", code = "AUTH_CLOCK_SKEW" }, statusCode: StatusCodes.Status409Conflict);
         }
         catch (ArgumentException)
         {
-            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректні дані облікового запису.", code = "INVALID_AUTH_RESPONSE" }, statusCode: 502);
+            return Microsoft.AspNetCore.Http.Results.Json(new { error = "Сервіс облікових записів повернув некоректні дані облікового запису.", code = "INVALID_AUTH_RESPONSE" }, statusCode: StatusCodes.Status502BadGateway);
         }
     }
 
@@ -134,7 +134,7 @@ public partial class Program
         // object holding at least "error" for failure statuses.
         try { map = System.Text.Json.Nodes.JsonNode.Parse(content) as System.Text.Json.Nodes.JsonObject ?? new(); }
         catch (JsonException) { map = new(); }
-        if ((int)statusCode >= 400)
+        if ((int)statusCode >= StatusCodes.Status400BadRequest)
         {
             // The user gets an actionable message; the technical detail stays only in the status code.
             var text = statusCode switch

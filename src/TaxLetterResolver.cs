@@ -19,7 +19,7 @@ public static class TaxLetterResolver
         if (taxCode is null)
         {
             throw new FiscalRequestException(
-                400,
+                StatusCodes.Status400BadRequest,
                 $"Податковий код товару «{productLetter}» не налаштований для цієї компанії.");
         }
 
@@ -33,7 +33,7 @@ public static class TaxLetterResolver
         if (taxCode.Components.Count != 2)
         {
             throw new FiscalRequestException(
-                400,
+                StatusCodes.Status400BadRequest,
                 $"Складена податкова група «{taxCode.Letter}» має некоректний склад.");
         }
 
@@ -43,7 +43,7 @@ public static class TaxLetterResolver
         if (letter.Length > 2)
         {
             throw new FiscalRequestException(
-                400,
+                StatusCodes.Status400BadRequest,
                 $"Складена податкова група «{taxCode.Letter}» перевищує підтриманий формат LETTERS.");
         }
 
