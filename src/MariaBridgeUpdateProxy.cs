@@ -18,8 +18,7 @@ public sealed class MariaBridgeUpdateProxy
 
     public async Task<MariaBridgeProxyResult> SendAsync(HttpMethod method, CancellationToken cancellationToken)
     {
-        var result = await _proxy.SendUpdateAsync(BridgeProductDescriptor.Maria, method, cancellationToken);
-        return ToMariaResult(result);
+        return ToMariaResult(await _proxy.SendUpdateAsync(BridgeProductDescriptor.Maria, method, cancellationToken));
     }
 
     public async Task<MariaBridgeProxyResult> SendManagementAsync(
@@ -28,8 +27,7 @@ public sealed class MariaBridgeUpdateProxy
         JsonElement? body,
         CancellationToken cancellationToken)
     {
-        var result = await _proxy.SendManagementAsync(BridgeProductDescriptor.Maria, method, path, body, cancellationToken);
-        return ToMariaResult(result);
+        return ToMariaResult(await _proxy.SendManagementAsync(BridgeProductDescriptor.Maria, method, path, body, cancellationToken));
     }
 
     /// <summary>
