@@ -175,8 +175,8 @@ internal static class OperatorWorkspace
             // the close.
             await fiscal.CloseShiftAsync(companyId, cashier.FiscalNumber, true, cancellationToken);
             // Both documents come from local history after the close. Their values are
-            // whatever FirstDocument returns for the newest matching entry, and a failure
-            // there is not caught by the fiscal-failure filter.
+            // whatever FindLatestDocumentView returns for the newest matching entry, and a
+            // fiscal error there meets the same filter as one from the close.
             var zReport = Program.FindLatestDocumentView(history, renderer, companyId, cashier.FiscalNumber, "reports", "zrep");
             var reportClosed = Program.FindLatestDocumentView(history, renderer, companyId, cashier.FiscalNumber, "receipts", "close-shift");
             return Results.Ok(new { zReport, reportClosed });

@@ -10,7 +10,7 @@ public partial class Program {
     static void MapDesktopClientApi(WebApplication app, IEndpointRouteBuilder endpoints, int port, string openApiFile, Func<string> localOwnerIdentityId, LocalAccountExecutionContext localAccountExecutionContext) {
         app.MapGet("/cabinet", () => Results.LocalRedirect("/operator.html")).ExcludeFromDescription();
         // Only a GET to the exact swagger path, in any letter case, is answered here. The
-        // generated document is merged with the static openapi.json, which is read on every
+        // generated document is merged with the static v1_API.json, which is read on every
         // request, so a missing file fails this request.
         app.Use(async (HttpContext context, Func<Task> next) => {
             if (!HttpMethods.IsGet(context.Request.Method) || !context.Request.Path.Equals("/swagger/v1/swagger.json", StringComparison.OrdinalIgnoreCase)) {
