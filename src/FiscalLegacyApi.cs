@@ -248,7 +248,7 @@ public sealed class FiscalLegacyApi
             // Transport failures become 503, which ExecuteIdempotentAsync does not store, so a
             // retry can check whether DPS actually received the document.
             logger.LogWarning("Legacy API {Key} failed: DPS unavailable. Message={Message} Reason={Reason} RequestNotSent={RequestNotSent}", key, ex.Message, ex.Reason ?? ex.InnerException?.Message, ex.RequestNotSent);
-            return Results.Problem(ex.Message, statusCode: 503, title: "Фіскальний сервер недоступний");
+            return Results.Problem(ex.Message, statusCode: StatusCodes.Status503ServiceUnavailable, title: "Фіскальний сервер недоступний");
         }
         catch (DpsRejectedException ex)
         {
@@ -280,7 +280,7 @@ public sealed class FiscalLegacyApi
             logger.LogWarning("Legacy API {Key} failed: UAPKI signing error. ErrorCode={ErrorCode} ErrorName={ErrorName} Method={Method} MethodMs={MethodMs} NetworkError={NetworkError} Message={Message}", key, ex.ErrorCode, ex.ErrorName, ex.Method, ex.ElapsedMs, ex.IsNetworkError, ex.Message);
             // Signing errors become 400, so keyed calls store them as final failures instead of
             // retryable pending rows.
-            return Results.Problem(detail: ex.Message, statusCode: 400, title: "Не вдалося засвідчити запит КЕП.");
+            return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest, title: "Не вдалося засвідчити запит КЕП.");
         }
         catch (InvalidDataException ex)
         {
@@ -376,7 +376,7 @@ public sealed class FiscalLegacyApi
     IResult Info(HttpContext context)
     {
         var registrar = fiscal.FindRegistrar(Company(context), FiscalNumber(context));
-        if (registrar is null) return Results.Problem(statusCode: 409, detail: "ПРРО ще не отримано з ДПС.");
+        if (registrar is null) return Results.Problem(statusCode: StatusCodes.Status409Conflict, detail: "ПРРО ще не отримано з ДПС.");
         // NumberStyles.None accepts only plain digits, so signs, spaces and separators in a stored
         // fiscal number are reported as a 409.
         if (!long.TryParse(registrar.FiscalNumber, NumberStyles.None, CultureInfo.InvariantCulture, out var fiscalNumber))
@@ -419,7 +419,7 @@ public sealed class FiscalLegacyApi
     IResult ReceiptHeader(HttpContext context)
     {
         var registrar = fiscal.FindRegistrar(Company(context), FiscalNumber(context));
-        if (registrar is null) return Results.Problem(statusCode: 409, detail: "ПРРО ще не отримано з ДПС.");
+        if (registrar is null) return Results.Problem(statusCode: StatusCodes.Status409Conflict, detail: "ПРРО ще не отримано з ДПС.");
         return Results.Json(BuildReceiptHeader(registrar));
     }
 
@@ -472,7 +472,7 @@ public sealed class FiscalLegacyApi
 
     async Task<IResult> GetState(HttpContext context, CancellationToken cancellationToken)
     {
-        var raw = context.Request.Query["isNeedToUseConverters"].FirstOrDefault()?.ToString();
+        var raw = context.Request.Query["isNeedToUseConverters"].FirstOrDefault();
         // Only values bool.TryParse accepts are allowed; a missing parameter means true, so
         // bool.Parse below cannot throw.
         if (raw is not null && !bool.TryParse(raw, out _))
@@ -943,7 +943,7 @@ public sealed class FiscalLegacyApi
 
     IResult StoredState(HttpContext context)
     {
-        // Describe gets a null fiscal number, so the register comes from the company alone.
+        // FindRegistrar gets a null fiscal number, so the register comes from the company alone.
         var state = fiscal.FindRegistrar(Company(context), null)?.StateJson;
         return string.IsNullOrWhiteSpace(state) ? Results.NoContent() : Results.Text(state, "application/json");
     }
@@ -1005,7 +1005,7 @@ public sealed class FiscalLegacyApi
         // 409.
         if (!DateTime.TryParseExact(expiresAtText, ["yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm"],
             CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiresAt))
-            return Results.Problem(statusCode: 409, detail: "Дані сертифіката касира недоступні.");
+            return Results.Problem(statusCode: StatusCodes.Status409Conflict, detail: "Дані сертифіката касира недоступні.");
         return Results.Json(new
         {
             userName = cashier.UserId,
@@ -1063,7 +1063,7 @@ public sealed class FiscalLegacyApi
     }
 
     static DateTimeOffset? ReadDate(JsonNode? body, string name)
-    { var text = FiscalService.ReadString(body, name); return DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var value) ? value : null; }
+    { return DateTimeOffset.TryParse(FiscalService.ReadString(body, name), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var value) ? value : null; }
 
     internal static List<FiscalProductDraft> ReadProducts(JsonArray? products, IReadOnlyList<TaxCodeRecord> taxCodes)
     {
@@ -1133,8 +1133,7 @@ public sealed class FiscalLegacyApi
         var raw = new List<(int Code, string Name, decimal? Paid, decimal? Give, string? PosTransactionNumber)>();
         foreach (var item in payments ?? [])
         {
-            var number = FiscalService.ReadLong(item, "paymentType") ?? FiscalService.ReadLong(item, "type") ?? 0;
-            var code = (int)number;
+            var code = (int)(FiscalService.ReadLong(item, "paymentType") ?? FiscalService.ReadLong(item, "type") ?? 0);
             var name = FiscalPaymentForms.NormalizeName(code, FiscalService.ReadString(item, "paymentFormName") ?? FiscalService.ReadString(item, "name") ?? DefaultPaymentName(code));
             var posTransactionNumber = FiscalService.ReadString(item, "posTransactionNumber")?.Trim();
             if (string.IsNullOrEmpty(posTransactionNumber)) posTransactionNumber = null;
