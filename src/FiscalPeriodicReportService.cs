@@ -318,7 +318,7 @@ public sealed class FiscalPeriodicReportService
                 var row = rows[index];
                 // A row's total discount is its own explicit discount plus whatever share was
                 // allocated to it. Rows that were not candidates receive 0 from GetValueOrDefault.
-                var allocatedDiscount = row.TurnoverDiscount + allocatedByRow.GetValueOrDefault(index);
+                var rowDiscount = row.TurnoverDiscount + allocatedByRow.GetValueOrDefault(index);
                 // Rows from different documents are merged only when type, name, letter, percent
                 // and sign all match exactly.
                 var key = (row.Type, row.Name, row.Letter, row.Percent, row.Sign);
@@ -328,8 +328,8 @@ public sealed class FiscalPeriodicReportService
                     taxes.Add(key, accumulator);
                 }
 
-                accumulator.Turnover += row.Turnover - allocatedDiscount;
-                accumulator.TurnoverDiscount += allocatedDiscount;
+                accumulator.Turnover += row.Turnover - rowDiscount;
+                accumulator.TurnoverDiscount += rowDiscount;
                 accumulator.SourceSum += Math.Abs(DecimalWithFallback(row.Element, "SOURCESUM", "SOURCE_SUM", "TURNOVER", "SUM"));
                 accumulator.Sum += Math.Abs(Decimal(row.Element, "SUM"));
             }
@@ -406,11 +406,11 @@ public sealed class FiscalPeriodicReportService
         // Date sources in order: the date inside the report, then the stored document date, then
         // MinValue.
         var createdAt = ReadReportDate(root) ?? ParseDate(document.DocumentDateUtc) ?? DateTimeOffset.MinValue;
-        var real = Child(root, "ZREPREALIZ", "REAL");
-        var ret = Child(root, "ZREPRETURN", "RET");
-        var realSum = real is null ? 0m : Math.Abs(Decimal(real, "SUM"));
-        var retSum = ret is null ? 0m : Math.Abs(Decimal(ret, "SUM"));
-        return new PeriodicZReportTotal(reportNumber, createdAt, realSum, retSum, realSum - retSum);
+        var sales = Child(root, "ZREPREALIZ", "REAL");
+        var returns = Child(root, "ZREPRETURN", "RET");
+        var salesSum = sales is null ? 0m : Math.Abs(Decimal(sales, "SUM"));
+        var returnsSum = returns is null ? 0m : Math.Abs(Decimal(returns, "SUM"));
+        return new PeriodicZReportTotal(reportNumber, createdAt, salesSum, returnsSum, salesSum - returnsSum);
     }
 
     private static decimal DocumentSum(XElement root)
