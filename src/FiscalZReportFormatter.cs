@@ -240,7 +240,7 @@ public static class FiscalZReportFormatter
         XElement? head = Child(root, "ZREPHEAD");
         XElement? realization = Child(root, "ZREPREALIZ");
         XElement? returning = Child(root, "ZREPRETURN");
-        string? fiscal = FirstValue(head, "ORDERTAXNUM", "NUMFISCAL", "REPORTTAXNUMBER") ?? fiscalNumber;
+        string? reportFiscalNumber = FirstValue(head, "ORDERTAXNUM", "NUMFISCAL", "REPORTTAXNUMBER") ?? fiscalNumber;
         DateTimeOffset reportAt = ReadReportDate(head) ?? generatedAt;
         // Element names are matched case-insensitively, so "OPENED" also finds the "Opened"
         // element added by RenderX.
@@ -269,7 +269,7 @@ public static class FiscalZReportFormatter
         AppendCentered(lines, JoinLabel("Касир: ", FirstValue(head, "CASHIER", "CASHIERNAME")), width);
         AppendDivider(lines, width);
         AppendCentered(lines, showFiscalReportNumber
-            ? $"{reportTitle} № {fiscal ?? "—"} {(online ? "ОНЛАЙН" : "ОФЛАЙН")}"
+            ? $"{reportTitle} № {reportFiscalNumber ?? "—"} {(online ? "ОНЛАЙН" : "ОФЛАЙН")}"
             : $"{reportTitle} {(online ? "ОНЛАЙН" : "ОФЛАЙН")}", width);
         AppendCentered(lines, $"ЗА {reportAt:dd-MM-yyyy}", width);
         AppendPair(lines, "ЗАПИС ЗРОБЛЕНО", reportAt.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture), width);
