@@ -70,12 +70,10 @@ public static class LegacyApiEndpoints
         // Maps each OpenAPI operation to a route: the handler, or a 501 response without one.
         foreach (LegacyApiOperation operation in ReadOperations(openApiFile))
         {
-            // Each endpoint closes over its own operation.
-            LegacyApiOperation captured = operation;
             // When no handler is given, or it returns null, the request gets a 501 problem
             // response.
-            Func<HttpContext, Task<IResult>> endpointHandler = context => handler?.Invoke(context, captured) ??
-                                                                          Task.FromResult(Unimplemented(captured));
+            Func<HttpContext, Task<IResult>> endpointHandler = context => handler?.Invoke(context, operation) ??
+                                                                          Task.FromResult(Unimplemented(operation));
             var builder = app.MapMethods(operation.Path, [operation.Method], endpointHandler);
             // Only the POST cash-in and cash-out routes declare an OperatorCashResult 200
             // response.

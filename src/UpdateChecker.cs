@@ -35,8 +35,7 @@ public sealed partial class UpdateChecker
 
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
     {
-        VerifiedUpdateManifest verified = await FetchVerifiedManifestAsync(cancellationToken);
-        return verified.Result;
+        return (await FetchVerifiedManifestAsync(cancellationToken)).Result;
     }
 
     public Task<VerifiedUpdateManifest> GetVerifiedManifestAsync(CancellationToken cancellationToken)
@@ -190,8 +189,7 @@ public sealed partial class UpdateChecker
                     null);
             }
 
-            byte[] bytes = await ReadManifestBytesAsync(response.Content, cancellationToken);
-            return EvaluateManifest(bytes, publicKeyPem, channel, StableChannel, currentVersion);
+            return EvaluateManifest(await ReadManifestBytesAsync(response.Content, cancellationToken), publicKeyPem, channel, StableChannel, currentVersion);
         }
         catch (HttpRequestException)
         {
