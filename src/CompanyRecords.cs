@@ -38,7 +38,7 @@ public sealed record CertificateReplacementResult(
     IReadOnlyList<string> AffectedUserIds)
 {
     /// <summary>
-    /// Shared empty result: zero users updated and an empty id list rather than null.
+    /// Empty result: zero users updated and an empty id list rather than null.
     /// </summary>
     public static CertificateReplacementResult NotFound => new(
         Found: false,
