@@ -40,39 +40,39 @@ public sealed class FiscalServiceTests(DpsStandIn dps) : IClassFixture<DpsStandI
 
         await fiscal.ImportObjectsAsync(key.Pkcs12, Password, ct);
         var company = Assert.Single(store.GetCompanies(Owner));
-        const string fn = "4000000001";
+        const string fiscalNumber = "4000000001";
 
-        var opened = await fiscal.OpenShiftAsync(company.Id, fn, ct);
-        var cashIn = await fiscal.OperatorCashAsync(company.Id, fn, 1000m, cashIn: true, ct);
-        var sale = await fiscal.ReceiptAsync(company.Id, fn, Sale(), 0, ct);
+        var opened = await fiscal.OpenShiftAsync(company.Id, fiscalNumber, ct);
+        var cashIn = await fiscal.OperatorCashAsync(company.Id, fiscalNumber, 1000m, cashIn: true, ct);
+        var sale = await fiscal.ReceiptAsync(company.Id, fiscalNumber, Sale(), 0, ct);
 
-        var totals = (await fiscal.CurrentShiftTotalsAsync(company.Id, fn, ct))!["Totals"]!;
+        var totals = (await fiscal.CurrentShiftTotalsAsync(company.Id, fiscalNumber, ct))!["Totals"]!;
         Assert.Equal((150m, 1000m), (totals["Real"]!["Sum"]!.GetValue<decimal>(), totals["ServiceInput"]!.GetValue<decimal>()));
         Assert.Equal(["А", "Б"], totals["Real"]!["Tax"]!.AsArray().Select(tax => tax!["Letter"]!.GetValue<string>()).Order());
-        var xReport = await fiscal.CurrentShiftXReportJsonAsync(company.Id, fn, ct);
+        var xReport = await fiscal.CurrentShiftXReportJsonAsync(company.Id, fiscalNumber, ct);
         Assert.NotNull(xReport);
 
         // Three fiscal documents of the shift went through as grace operations; the fourth is refused.
-        var secondSale = await fiscal.ReceiptAsync(company.Id, fn, Sale(), 0, ct);
-        var refused = await Assert.ThrowsAsync<FiscalRequestException>(() => fiscal.ReceiptAsync(company.Id, fn, Sale(), 0, ct));
+        var secondSale = await fiscal.ReceiptAsync(company.Id, fiscalNumber, Sale(), 0, ct);
+        var refused = await Assert.ThrowsAsync<FiscalRequestException>(() => fiscal.ReceiptAsync(company.Id, fiscalNumber, Sale(), 0, ct));
         Assert.Equal(503, refused.StatusCode);
         Assert.Contains("Brilelor", refused.Message);
 
         // The automatic cash-out before the Z report is a fiscal document too, so it is refused as well;
         // without it the Z report and the closing go through.
-        refused = await Assert.ThrowsAsync<FiscalRequestException>(() => fiscal.CloseShiftAsync(company.Id, fn, ct));
+        refused = await Assert.ThrowsAsync<FiscalRequestException>(() => fiscal.CloseShiftAsync(company.Id, fiscalNumber, ct));
         Assert.Equal(503, refused.StatusCode);
         store.SetAutomaticCashWithdrawal(Owner, company.Id, false);
-        var closed = await fiscal.CloseShiftAsync(company.Id, fn, ct);
+        var closed = await fiscal.CloseShiftAsync(company.Id, fiscalNumber, ct);
 
         string[] numbers = [opened, cashIn.FiscalNumber, sale, secondSale];
         Assert.All(numbers, number => Assert.Matches("^[0-9]+$", number));
         Assert.Equal(numbers.Length, numbers.Distinct().Count());
         Assert.Equal(1000m, cashIn.FinalBalance);
         Assert.False(string.IsNullOrEmpty(closed));
-        var state = await fiscal.GetStateAsync(company.Id, fn, ct);
+        var state = await fiscal.GetStateAsync(company.Id, fiscalNumber, ct);
         Assert.Equal(0, FiscalService.ReadLong(state, "ShiftState"));
-        Assert.Equal(6, store.CountDocuments(store.GetRegistrar(Owner, company.Id, fn)!.Id, onlyPending: false));
+        Assert.Equal(6, store.CountDocuments(store.GetRegistrar(Owner, company.Id, fiscalNumber)!.Id, onlyPending: false));
     }
 
     [Fact]
