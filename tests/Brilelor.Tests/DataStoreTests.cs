@@ -90,7 +90,7 @@ public sealed class DataStoreTests : IDisposable
         Assert.Single(_store.GetCompanies(Owner));
         Assert.Empty(_store.GetCompanies(OtherOwner));
         Assert.Null(_store.GetRegistrar(OtherOwner, _company.Id, FiscalNumber));
-        Assert.Equal(("Каса 1", "key-a.pfx", (string?)null, true), (_registrar.PointName, _registrar.CertificateFileName, (string?)_registrar.Ipn, _registrar.IsActive));
+        Assert.Equal(("Каса 1", "key-a.pfx", (string?)null, true), (_registrar.PointName, _registrar.CertificateFileName, _registrar.Ipn, _registrar.IsActive));
 
         _store.SaveRegistrarExchange(_registrar.Id, stateJson: """{"ShiftState":1}""", offlineSessionId: "S1", offlineSeed: "seed", nextOfflineSequence: 7);
         _store.SetManualOffline(_registrar.Id, false);

@@ -94,7 +94,7 @@ public sealed class ReportTests
         Assert.Matches(@"Готівка +75,50", view.Text);
         Assert.Matches(@"СЛУЖБОВЕ ВНЕСЕННЯ +200,00", view.Text);
         Assert.Matches(@"КІНЦЕВИЙ ЗАЛИШОК +325,50", view.Text);
-        Assert.All(view.Lines, line => Assert.True(line.Length <= 57, line));
+        Assert.All(view.Lines, line => Assert.True(line.Length <= FiscalZReportFormatter.LineWidth, line));
         Assert.Equal(325.50m, FiscalZReportFormatter.CalculateClosingCashBalance(ZXml(), 100m));
     }
 
