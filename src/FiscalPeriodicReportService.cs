@@ -159,7 +159,7 @@ public sealed class FiscalPeriodicReportService
         AddPair(lines, "З № " + (first?.ZReportFiscalNumber ?? "—"), from.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
         AddPair(lines, "ПО № " + (last?.ZReportFiscalNumber ?? "—"), to.ToString("dd.MM.yy", CultureInfo.InvariantCulture), width);
         AddPair(lines, "ЗАПИС ДО ФП ЗАНЕСЕНО", ordered.ToString("dd.MM.yy HH:mm", CultureInfo.InvariantCulture), width);
-        AddPair(lines, $" ФН {report.Head.FiscalrroNumber}", string.Empty, width);
+        AddPair(lines, $" ФН {report.Head.FiscalPrroNumber}", string.Empty, width);
         AddPair(lines, " ПН " + (report.Head.Ipn ?? string.Empty), string.Empty, width);
         Add(lines, separator);
         Add(lines, Center("РЕАЛІЗАЦІЯ", width));

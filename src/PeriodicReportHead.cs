@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace Brilelor.Windows.Infrastructure
 {
@@ -13,8 +14,8 @@ namespace Brilelor.Windows.Infrastructure
     /// <param name="OrganizationName">Name of the ПРРО owner</param>
     /// <param name="PointName">Name of the point of sale</param>
     /// <param name="PointAddress">Address of the point of sale</param>
-    /// <param name="LocalrroNumber">Local ПРРО serial number</param>
-    /// <param name="FiscalrroNumber">Fiscal ПРРО serial number</param>
+    /// <param name="LocalPrroNumber">Local ПРРО serial number</param>
+    /// <param name="FiscalPrroNumber">Fiscal ПРРО serial number</param>
     /// <param name="CashierName">Cashier's name</param>
     public sealed record PeriodicReportHead(
         DateTimeOffset FromDate,
@@ -25,7 +26,7 @@ namespace Brilelor.Windows.Infrastructure
         string OrganizationName,
         string PointName,
         string PointAddress,
-        long LocalrroNumber,
-        long FiscalrroNumber,
+        [property: JsonPropertyName("localrroNumber")] long LocalPrroNumber,
+        [property: JsonPropertyName("fiscalrroNumber")] long FiscalPrroNumber,
         string CashierName);
 }

@@ -79,11 +79,11 @@ public partial class Program
 
             // Ends any session the browser already holds before creating the new one, so a repeat
             // sign-in leaves only one live session for this cookie.
-            sessions.Logout(context.Request.Cookies["brilelor-local-account-session"]);
+            sessions.Logout(context.Request.Cookies[LocalAccountSessionManager.CookieName]);
             var (accessCookie, session) = sessions.Create(id.GetString()!, email, name, expiresAt);
             // Secure follows the request scheme so the cookie still works over plain local HTTP.
             // The expiry matches the session.
-            context.Response.Cookies.Append("brilelor-local-account-session", accessCookie, new()
+            context.Response.Cookies.Append(LocalAccountSessionManager.CookieName, accessCookie, new()
             {
                 HttpOnly = true,
                 SameSite = SameSiteMode.Strict,

@@ -913,7 +913,7 @@ public partial class Program
     // The signed-in local account; GET /api/account/session and GET /api/me.
     static IResult AccountSession(HttpContext context, LocalAccountSessionManager sessions)
     {
-        var currentSession = sessions.Authenticate(context.Request.Cookies["brilelor-local-account-session"]);
+        var currentSession = sessions.Authenticate(context.Request.Cookies[LocalAccountSessionManager.CookieName]);
         if (currentSession is null)
         {
             return Results.Unauthorized();
